@@ -1,0 +1,3 @@
+namespace GalbeTor.Core.Detailing;
+
+public sealed record ReportElementChoice(string Key, string Label);
