@@ -3,8 +3,6 @@ using GalbeTor.Geometry;
 namespace GalbeTor.Core.Detailing;
 
 public enum BeamViewDirection { Front, Back, Top, Bottom, Left, Right, Isometric }
-public sealed record BeamScenePoint(double X, double Y, double Z);
-public sealed record BeamScenePath(string Slot, string Mark, double DiameterMm, bool Stirrup, IReadOnlyList<BeamScenePoint> Points);
 public sealed record BeamPreviewScene(IReadOnlyList<BeamScenePath> Steel, IReadOnlyList<IReadOnlyList<BeamScenePoint>> Concrete, int TotalLinks, int ShownLinks, string Note) {
     public static BeamPreviewScene Build(BeamDetailingPlan beam, int maximumLinks = 1600) {
         if (maximumLinks < 1) throw new ArgumentOutOfRangeException(nameof(maximumLinks));

@@ -222,7 +222,5 @@ public sealed record SpiralBar
     }
     private static bool Finite(double x,double max)=>double.IsFinite(x)&&x>0&&x<=max;
 }
-/// <summary>Spiral run.</summary>
-public sealed record SpiralRun(double StartMm,double HeightMm,int Turns,double PitchMm);
 /// <summary>Spiral point.</summary>
 public sealed record SpiralPoint(double X,double Y,double Z);
