@@ -1,0 +1,41 @@
+// A stand-in for AutoCAD: only what the plug-in calls, written from its callers.
+namespace Autodesk.AutoCAD.Colors;
+
+public enum ColorMethod
+{
+    ByLayer,
+    ByBlock,
+    ByColor,
+    ByAci,
+}
+
+public sealed class Color
+{
+    private Color(ColorMethod method, short index, byte red, byte green, byte blue)
+    {
+        ColorMethod = method;
+        ColorIndex = index;
+        Red = red;
+        Green = green;
+        Blue = blue;
+    }
+
+    public ColorMethod ColorMethod { get; }
+
+    public short ColorIndex { get; }
+
+    public byte Red { get; }
+
+    public byte Green { get; }
+
+    public byte Blue { get; }
+
+    /// <summary>Index 0 is by block and 256 by layer, as the entities' ColorIndex reads them.</summary>
+    public static Color FromColorIndex(ColorMethod method, short index) => new(method, index, 0, 0, 0);
+
+    public static Color FromRgb(byte red, byte green, byte blue) => new(ColorMethod.ByColor, 0, red, green, blue);
+
+    public override bool Equals(object? obj) => obj is Color c && c.ColorMethod == ColorMethod && c.ColorIndex == ColorIndex && c.Red == Red && c.Green == Green && c.Blue == Blue;
+
+    public override int GetHashCode() => HashCode.Combine(ColorMethod, ColorIndex, Red, Green, Blue);
+}

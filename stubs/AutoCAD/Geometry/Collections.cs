@@ -1,0 +1,24 @@
+// A stand-in for AutoCAD: only what the plug-in calls, written from its callers.
+using System.Collections.ObjectModel;
+
+namespace Autodesk.AutoCAD.Geometry;
+
+public class Point2dCollection : Collection<Point2d>
+{
+    public Point2dCollection()
+    {
+    }
+
+    public Point2dCollection(Point2d[] points)
+        : base(new List<Point2d>(points))
+    {
+    }
+}
+
+public class Point3dCollection : Collection<Point3d>
+{
+}
+
+public class IntegerCollection : Collection<int>
+{
+}
