@@ -30,6 +30,27 @@ public sealed class Color
 
     public byte Blue { get; }
 
+    /// <summary>
+    /// The colour as a system colour: RGB as given; index colours 1-7 as the named red, yellow,
+    /// green, cyan, blue, magenta and white, other indices a grey of that level; by layer or block black.
+    /// </summary>
+    public System.Drawing.Color ColorValue => ColorMethod switch
+    {
+        ColorMethod.ByColor => System.Drawing.Color.FromArgb(Red, Green, Blue),
+        ColorMethod.ByAci => ColorIndex switch
+        {
+            1 => System.Drawing.Color.FromArgb(255, 0, 0),
+            2 => System.Drawing.Color.FromArgb(255, 255, 0),
+            3 => System.Drawing.Color.FromArgb(0, 255, 0),
+            4 => System.Drawing.Color.FromArgb(0, 255, 255),
+            5 => System.Drawing.Color.FromArgb(0, 0, 255),
+            6 => System.Drawing.Color.FromArgb(255, 0, 255),
+            7 => System.Drawing.Color.FromArgb(255, 255, 255),
+            _ => System.Drawing.Color.FromArgb(ColorIndex & 255, ColorIndex & 255, ColorIndex & 255),
+        },
+        _ => System.Drawing.Color.FromArgb(0, 0, 0),
+    };
+
     /// <summary>Index 0 is by block and 256 by layer, as the entities' ColorIndex reads them.</summary>
     public static Color FromColorIndex(ColorMethod method, short index) => new(method, index, 0, 0, 0);
 

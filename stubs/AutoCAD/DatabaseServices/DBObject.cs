@@ -12,7 +12,7 @@ public enum OpenMode
 /// An object that a database can hold. Objects are not copied when opened: every transaction hands
 /// out the one instance, and the open mode only sets <see cref="IsWriteEnabled"/>.
 /// </summary>
-public abstract class DBObject : IDisposable
+public abstract class DBObject : Autodesk.AutoCAD.GraphicsInterface.Drawable
 {
     private List<TypedValue> _xdata = [];
 
@@ -104,10 +104,6 @@ public abstract class DBObject : IDisposable
         copy.ExtensionDictionary = ObjectId.Null;
         copy._xdata = [.. _xdata];
         return copy;
-    }
-
-    public void Dispose()
-    {
     }
 
     /// <summary>Makes the object one the database holds, under the given owner.</summary>

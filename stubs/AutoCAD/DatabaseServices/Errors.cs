@@ -1,14 +1,16 @@
 // A stand-in for AutoCAD: only what the plug-in calls, written from its callers.
+using Autodesk.AutoCAD.Runtime;
+
 namespace Autodesk.AutoCAD.DatabaseServices;
 
-/// <summary>The failures the database reports.</summary>
+/// <summary>The failures the database reports, as the host's exceptions.</summary>
 internal static class Errors
 {
-    internal static System.Exception NullObjectId() => new InvalidOperationException("eNullObjectId");
+    internal static System.Exception NullObjectId() => new Runtime.Exception(ErrorStatus.NullObjectId);
 
-    internal static System.Exception WasErased() => new InvalidOperationException("eWasErased");
+    internal static System.Exception WasErased() => new Runtime.Exception(ErrorStatus.WasErased);
 
-    internal static System.Exception KeyNotFound(string key) => new InvalidOperationException("eKeyNotFound: " + key);
+    internal static System.Exception KeyNotFound(string key) => new Runtime.Exception(ErrorStatus.KeyNotFound, key);
 
-    internal static System.Exception DuplicateRecordName(string name) => new InvalidOperationException("eDuplicateRecordName: " + name);
+    internal static System.Exception DuplicateRecordName(string name) => new Runtime.Exception(ErrorStatus.DuplicateKey, name);
 }

@@ -61,6 +61,18 @@ public readonly struct Matrix3d : IEquatable<Matrix3d>
 
     public static Matrix3d WorldToPlane(Plane plane) => PlaneToWorld(plane).Inverse();
 
+    /// <summary>Where the transform puts the world origin and axes.</summary>
+    public CoordinateSystem3d CoordinateSystem3d =>
+        new(Apply(Point3d.Origin), Apply(Vector3d.XAxis), Apply(Vector3d.YAxis), Apply(Vector3d.ZAxis));
+
+    public bool IsEqualTo(Matrix3d matrix) => IsEqualTo(matrix, Tolerance.Global);
+
+    public bool IsEqualTo(Matrix3d matrix, Tolerance tolerance)
+    {
+        for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) if (Math.Abs(this[r, c] - matrix[r, c]) > tolerance.EqualVector) return false;
+        return true;
+    }
+
     public Matrix3d Inverse()
     {
         // Gauss-Jordan elimination on the 4x4 matrix.
