@@ -9,7 +9,7 @@ public enum ColorMethod
     ByAci,
 }
 
-public sealed class Color
+public sealed class Color : IDisposable
 {
     private Color(ColorMethod method, short index, byte red, byte green, byte blue)
     {
@@ -59,4 +59,8 @@ public sealed class Color
     public override bool Equals(object? obj) => obj is Color c && c.ColorMethod == ColorMethod && c.ColorIndex == ColorIndex && c.Red == Red && c.Green == Green && c.Blue == Blue;
 
     public override int GetHashCode() => HashCode.Combine(ColorMethod, ColorIndex, Red, Green, Blue);
+
+    public void Dispose()
+    {
+    }
 }
