@@ -15,8 +15,11 @@ public class Point2dCollection : Collection<Point2d>
     }
 }
 
-public class Point3dCollection : Collection<Point3d>
+public class Point3dCollection : Collection<Point3d>, IDisposable
 {
+    public void Dispose()
+    {
+    }
 }
 
 public class IntegerCollection : Collection<int>
