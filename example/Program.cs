@@ -1,2 +1,17 @@
-// The start: it does AutoCAD's part and no more. The plug-in joins it as its parts come into the build.
-Console.WriteLine("GalbeTor host: the plug-in is not in the build yet.");
+// The start: it does AutoCAD's part and no more. It opens one empty drawing, lets the host go idle
+// a few times, sends each command named on the command line and answers their prompts from
+// standard input, one answer a line (when the input is redirected).
+// GalbeTorApplication (the plug-in's start) is not in the build yet, so it is not started here.
+using Autodesk.AutoCAD.ApplicationServices.Core;
+using Autodesk.AutoCAD.DatabaseServices;
+
+var document = Application.DocumentManager.Add(new Database(), "Drawing1.dwg");
+if (Console.IsInputRedirected)
+    for (string? line; (line = Console.In.ReadLine()) != null;) document.Editor.Answers.Enqueue(line);
+for (int i = 0; i < 3; i++) Application.RaiseIdle();
+foreach (string command in args)
+{
+    document.SendStringToExecute(command + " ", true, false, false);
+    Application.RaiseIdle();
+}
+Console.WriteLine();

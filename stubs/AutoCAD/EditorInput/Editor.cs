@@ -38,6 +38,9 @@ public sealed class Editor
 
     public void UpdateScreen() { }
 
+    /// <summary>Where a point shows on the screen: here one pixel is one drawing unit of the XY plane, at any resolution.</summary>
+    public Point2d PointToScreen(Point3d point, int dpi) => new(point.X, point.Y);
+
     public PromptPointResult GetPoint(string message) => GetPoint(new PromptPointOptions(message));
 
     public PromptPointResult GetPoint(PromptPointOptions options)

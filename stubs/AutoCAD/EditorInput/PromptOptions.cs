@@ -1,4 +1,6 @@
 // A stand-in for AutoCAD: only what the plug-in calls, written from its callers.
+using Autodesk.AutoCAD.Geometry;
+
 namespace Autodesk.AutoCAD.EditorInput;
 
 /// <summary>What every prompt has: its message and its keywords.</summary>
@@ -32,6 +34,10 @@ public sealed class KeywordCollection : IEnumerable<string>
 public sealed class PromptPointOptions : PromptOptions
 {
     public PromptPointOptions(string message) : base(message) { }
+
+    public Point3d BasePoint { get; set; }
+
+    public bool UseBasePoint { get; set; }
 }
 
 public sealed class PromptEntityOptions : PromptOptions
