@@ -48,7 +48,7 @@ public sealed class Editor
         Prompt(options);
         var (status, answer) = Next(options);
         if (status != PromptStatus.OK) return new PromptPointResult(status, answer as string);
-        return TryPoint(answer, out var point) ? new PromptPointResult(point) : new PromptPointResult(PromptStatus.Cancel, null);
+        return TryPoint(answer, out var point) ? new PromptPointResult(point) : new PromptPointResult(Invalid(), null);
     }
 
     public PromptEntityResult GetEntity(string message) => GetEntity(new PromptEntityOptions(message));
@@ -59,7 +59,7 @@ public sealed class Editor
         var (status, answer) = Next(options);
         if (status != PromptStatus.OK) return new PromptEntityResult(status, answer as string);
         var ids = Ids(answer);
-        return ids.Length == 1 ? new PromptEntityResult(ids[0]) : new PromptEntityResult(PromptStatus.Cancel, null);
+        return ids.Length == 1 ? new PromptEntityResult(ids[0]) : new PromptEntityResult(Invalid(), null);
     }
 
     public PromptSelectionResult GetSelection() => GetSelection(new PromptSelectionOptions(), null);
@@ -75,7 +75,7 @@ public sealed class Editor
         return new PromptSelectionResult(PromptStatus.OK, new SelectionSet(Ids(answer)));
     }
 
-    /// <summary>The implied selection (picked before the command); none gives Error... here None.</summary>
+    /// <summary>The selection made before the command, as last set; None when there is none.</summary>
     public PromptSelectionResult SelectImplied() =>
         _implied.Length == 0 ? new PromptSelectionResult(PromptStatus.None, null) : new PromptSelectionResult(PromptStatus.OK, new SelectionSet(_implied));
 
@@ -87,7 +87,7 @@ public sealed class Editor
         var (status, answer) = Next(options);
         if (status == PromptStatus.None && options.Keywords.Default != null) return new PromptResult(PromptStatus.OK, options.Keywords.Default);
         if (status == PromptStatus.Keyword) return new PromptResult(PromptStatus.OK, (string)answer!);
-        return new PromptResult(status == PromptStatus.OK ? PromptStatus.Cancel : status, null);
+        return new PromptResult(status == PromptStatus.OK ? Invalid() : status, null);
     }
 
     public PromptDoubleResult GetDouble(PromptDoubleOptions options)
@@ -96,7 +96,7 @@ public sealed class Editor
         var (status, answer) = Next(options);
         if (status != PromptStatus.OK) return new PromptDoubleResult(status, 0, answer as string);
         try { return new PromptDoubleResult(PromptStatus.OK, Convert.ToDouble(answer, CultureInfo.InvariantCulture), null); }
-        catch (FormatException) { return new PromptDoubleResult(PromptStatus.Cancel, 0, null); }
+        catch (FormatException) { return new PromptDoubleResult(Invalid(), 0, null); }
     }
 
     /// <summary>
@@ -109,7 +109,7 @@ public sealed class Editor
         var status = jig.Sampler(prompts);
         var result = prompts.LastResult ?? new PromptPointResult(PromptStatus.Cancel, null);
         if (result.Status != PromptStatus.OK) return result;
-        if (status == SamplerStatus.Cancel) return new PromptPointResult(PromptStatus.Cancel, null);
+        if (status == SamplerStatus.Cancel) return new PromptPointResult(Invalid(), null);
         jig.Refresh();
         return result;
     }
@@ -125,6 +125,13 @@ public sealed class Editor
         if (text.Length == 0) return (PromptStatus.None, null);
         var keyword = options?.Keywords.Find(text);
         return keyword != null ? (PromptStatus.Keyword, keyword) : (PromptStatus.OK, text);
+    }
+
+    /// <summary>An answer the prompt can't take ends it as Cancel.</summary>
+    internal PromptStatus Invalid()
+    {
+        Cancelled = true;
+        return PromptStatus.Cancel;
     }
 
     internal static bool TryPoint(object? answer, out Point3d point)
@@ -148,7 +155,7 @@ public sealed class Editor
         _ => Array.Empty<ObjectId>(),
     };
 
-    private void Prompt(PromptOptions options) => Prompt(options.Message);
+    internal void Prompt(PromptOptions options) => Prompt(options.Message);
 
     private void Prompt(string? message)
     {

@@ -25,9 +25,7 @@ public abstract class DrawJig : Jig
 /// <summary>A jig that drags one entity, updated after each sample.</summary>
 public abstract class EntityJig : Jig
 {
-    protected EntityJig(Entity entity) => Entity = entity;
-
-    public Entity Entity { get; }
+    protected EntityJig(Entity entity) { }
 
     protected internal abstract bool Update();
 
@@ -45,10 +43,11 @@ public sealed class JigPrompts
 
     public PromptPointResult AcquirePoint(JigPromptPointOptions options)
     {
+        _editor.Prompt(options);
         var (status, answer) = _editor.Next(options);
         LastResult = status != PromptStatus.OK ? new PromptPointResult(status, answer as string)
             : Editor.TryPoint(answer, out var point) ? new PromptPointResult(point)
-            : new PromptPointResult(PromptStatus.Cancel, null);
+            : new PromptPointResult(_editor.Invalid(), null);
         return LastResult;
     }
 }

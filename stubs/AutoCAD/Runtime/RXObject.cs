@@ -2,11 +2,9 @@
 namespace Autodesk.AutoCAD.Runtime;
 
 /// <summary>The root of the host's run-time classes; GetClass names the class of a .NET type.</summary>
-public abstract class RXObject : IDisposable
+public abstract class RXObject
 {
     public static RXClass GetClass(Type type) => RXClass.For(type);
-
-    public virtual void Dispose() { }
 }
 
 /// <summary>The run-time class of a type: one instance per type, so it can key a registry.</summary>
@@ -16,9 +14,7 @@ public sealed class RXClass
 
     private RXClass(Type type) => Type = type;
 
-    public Type Type { get; }
-
-    public string Name => Type.Name;
+    internal Type Type { get; }
 
     internal static RXClass For(Type type)
     {
@@ -30,5 +26,5 @@ public sealed class RXClass
     }
 
     /// <summary>True when an object of this class is also of <paramref name="other"/>.</summary>
-    public bool IsDerivedFrom(RXClass other) => other.Type.IsAssignableFrom(Type);
+    internal bool IsDerivedFrom(RXClass other) => other.Type.IsAssignableFrom(Type);
 }
