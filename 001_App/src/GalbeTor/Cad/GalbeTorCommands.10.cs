@@ -67,7 +67,7 @@ public sealed partial class GalbeTorCommands
             preview.Show(joined);
             PromptKeywordOptions options = new(
                 $"{Messages.JoinConfirm()}{joined.Mark}{Messages.QuantitySeparator()}{joined.Quantity}{Messages.JoinConfirmLength()}" +
-                $"{Core.Detailing.BarPathMeasurements.CenterlineLengthMm(joined).ToString(Messages.LengthFormat())}{Messages.JoinConfirmSuffix()}");
+                $"{Core.Detailing.BarPathMeasurements.CenterlineLengthMm(joined).ToString(Messages.LengthFormat)}{Messages.JoinConfirmSuffix()}");
             options.Keywords.Add(Messages.YesKeyword());
             options.Keywords.Add(Messages.NoKeyword());
             options.Keywords.Default = Messages.YesKeyword();

@@ -152,7 +152,7 @@ namespace GalbeTor.Cad
                 doc.Editor.Regen();
                 // The stock sheet count falls back to the panel count when the layout has no
                 // cutting plan.
-                doc.Editor.WriteMessage($"{global::Localization.Messages.Ey()}{layout.Panels.Count}{global::Localization.Messages.EZ()}{layout.CuttingPlan?.StockSheets ?? layout.Panels.Count}{global::Localization.Messages.Ez()}");
+                doc.Editor.WriteMessage($"{(global::Localization.Messages.Ey())}{layout.Panels.Count}{(global::Localization.Messages.EZ())}{layout.CuttingPlan?.StockSheets ?? layout.Panels.Count}{(global::Localization.Messages.Ez())}");
             }
             catch (global::System.Exception ex)
             {
@@ -319,7 +319,7 @@ namespace GalbeTor.Cad
                 {
                     // Each failure is recorded with the reference's handle, and the loop
                     // continues, so one bad mesh does not hide errors in the others.
-                    failures.Add($"{global::Localization.Messages.eD()}{meshReference.Handle}{global::Localization.Messages.Bs()}{ex.Message}");
+                    failures.Add($"{(global::Localization.Messages.eD())}{meshReference.Handle}{(global::Localization.Messages.Bs())}{ex.Message}");
                 }
             }
             if (failures.Count > 0) throw new global::System.ArgumentException(global::Localization.Messages.ed() + string.Join(global::Localization.Messages.ak(), failures));

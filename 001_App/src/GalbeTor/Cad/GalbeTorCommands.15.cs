@@ -279,7 +279,7 @@ public sealed partial class GalbeTorCommands
                 (request.Boundary.Outer.Max(point => point.X) / drawingUnitMm).ToString(Messages.DimensionFormat()) +
                 Messages.DimensionSeparator() +
                 (request.Boundary.Outer.Max(point => point.Y) / drawingUnitMm).ToString(Messages.DimensionFormat()) +
-                Messages.UnitSeparator() + DocumentStartup.ResolveLengthUnit(doc.Database, settings.LengthUnit) +
+                Messages.UnitSeparator + DocumentStartup.ResolveLengthUnit(doc.Database, settings.LengthUnit) +
                 Messages.MessageEnd());
         }
         catch (System.Exception ex)

@@ -145,7 +145,7 @@ public sealed partial class GalbeTorCommands
             (double width, double height) paper = options.PaperSize();
             string unit = model ? (xUnitRate == 1.0 ? Messages.Millimeters() : Messages.Inches()) : DocumentStartup.ResolveLengthUnit(document.Database, settings.LengthUnit);
             document.Editor.WriteMessage(
-                $"{Messages.DimensioningCreated()}{options.Format}{Messages.LabelPaperSize()}{(paper.width * scale).ToString(Messages.SizeFormat())}{Messages.CrossSymbol()}{(paper.height * scale).ToString(Messages.SizeFormat())}{Messages.UnitSeparator()}{unit}{Messages.CutFoldUnits()}");
+                $"{Messages.DimensioningCreated()}{options.Format}{Messages.LabelPaperSize()}{(paper.width * scale).ToString(Messages.SizeFormat())}{Messages.CrossSymbol()}{(paper.height * scale).ToString(Messages.SizeFormat())}{Messages.UnitSeparator}{unit}{Messages.CutFoldUnits()}");
             document.Editor.WriteMessage(Messages.HowToPickUp());
         }
         catch (Exception ex)
