@@ -12,7 +12,7 @@ public enum OpenMode
 /// An object that a database can hold. Objects are not copied when opened: every transaction hands
 /// out the one instance, and the open mode only sets <see cref="IsWriteEnabled"/>.
 /// </summary>
-public abstract class DBObject : Autodesk.AutoCAD.GraphicsInterface.Drawable
+public abstract class DBObject : Autodesk.AutoCAD.GraphicsInterface.Drawable, IDisposable
 {
     private List<TypedValue> _xdata = [];
 
@@ -104,6 +104,10 @@ public abstract class DBObject : Autodesk.AutoCAD.GraphicsInterface.Drawable
         copy.ExtensionDictionary = ObjectId.Null;
         copy._xdata = [.. _xdata];
         return copy;
+    }
+
+    public void Dispose()
+    {
     }
 
     /// <summary>Makes the object one the database holds, under the given owner.</summary>
