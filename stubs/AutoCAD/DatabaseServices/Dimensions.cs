@@ -91,6 +91,11 @@ public abstract class Dimension : Entity
 /// <summary>A linear dimension measured along the direction of its rotation.</summary>
 public sealed class RotatedDimension : Dimension
 {
+    public RotatedDimension()
+        : base(ObjectId.Null, string.Empty)
+    {
+    }
+
     public RotatedDimension(double rotation, Point3d line1Point, Point3d line2Point, Point3d dimensionLinePoint, string dimensionText, ObjectId dimensionStyle)
         : base(dimensionStyle, dimensionText)
     {

@@ -73,9 +73,12 @@ public abstract class Entity : DBObject
     }
 
     /// <summary>Sets the current layer (of the entity's database, else "0") and the by-layer properties.</summary>
-    public void SetDatabaseDefaults()
+    public void SetDatabaseDefaults() => SetDatabaseDefaults(Database);
+
+    /// <summary>Sets the current layer of the database (of none: "0") and the by-layer properties.</summary>
+    public void SetDatabaseDefaults(Database database)
     {
-        Layer = Database != null && Database.Clayer.Target is LayerTableRecord current ? current.Name : "0";
+        Layer = database?.Clayer.Target is LayerTableRecord current ? current.Name : "0";
         Color = Color.FromColorIndex(ColorMethod.ByLayer, 256);
         Linetype = "ByLayer";
         LineWeight = LineWeight.ByLayer;

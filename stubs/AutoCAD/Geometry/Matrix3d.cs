@@ -65,6 +65,14 @@ public readonly struct Matrix3d : IEquatable<Matrix3d>
     public CoordinateSystem3d CoordinateSystem3d =>
         new(Apply(Point3d.Origin), Apply(Vector3d.XAxis), Apply(Vector3d.YAxis), Apply(Vector3d.ZAxis));
 
+    /// <summary>The sixteen elements, row by row.</summary>
+    public double[] ToArray()
+    {
+        var values = new double[16];
+        for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) values[r * 4 + c] = this[r, c];
+        return values;
+    }
+
     public bool IsEqualTo(Matrix3d matrix) => IsEqualTo(matrix, Tolerance.Global);
 
     public bool IsEqualTo(Matrix3d matrix, Tolerance tolerance)
