@@ -24,11 +24,11 @@ public sealed class Color : IDisposable
 
     public short ColorIndex { get; }
 
-    public byte Red { get; }
+    private byte Red { get; }
 
-    public byte Green { get; }
+    private byte Green { get; }
 
-    public byte Blue { get; }
+    private byte Blue { get; }
 
     /// <summary>
     /// The colour as a system colour: RGB as given; index colours 1-7 as the named red, yellow,

@@ -9,15 +9,6 @@ namespace Autodesk.AutoCAD.DatabaseServices;
 /// </summary>
 public sealed class Arc : Curve
 {
-    public Arc()
-    {
-    }
-
-    public Arc(Point3d center, double radius, double startAngle, double endAngle)
-        : this(center, Vector3d.ZAxis, radius, startAngle, endAngle)
-    {
-    }
-
     public Arc(Point3d center, Vector3d normal, double radius, double startAngle, double endAngle)
     {
         Center = center;
@@ -38,7 +29,7 @@ public sealed class Arc : Curve
     public double EndAngle { get; set; }
 
     /// <summary>The sweep from start to end angle, in (0, 2π].</summary>
-    public double TotalAngle
+    internal double TotalAngle
     {
         get
         {
@@ -46,8 +37,6 @@ public sealed class Arc : Curve
             return sweep <= 0 ? sweep + 2 * Math.PI : sweep;
         }
     }
-
-    public double Length => Radius * TotalAngle;
 
     public override void TransformBy(Matrix3d transform)
     {

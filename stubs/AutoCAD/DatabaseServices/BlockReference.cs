@@ -25,16 +25,13 @@ public class BlockReference : Entity
 
     public ObjectId BlockTableRecord { get; set; }
 
-    public string Name => (BlockTableRecord.Target as BlockTableRecord)?.Name ?? string.Empty;
-
     public Matrix3d BlockTransform
     {
         get
         {
             var scale = new Matrix3d([ScaleFactors.X, 0, 0, 0, 0, ScaleFactors.Y, 0, 0, 0, 0, ScaleFactors.Z, 0, 0, 0, 0, 1]);
-            var origin = (BlockTableRecord.Target as BlockTableRecord)?.Origin ?? Point3d.Origin;
             return Matrix3d.Displacement(Position - Point3d.Origin) * Matrix3d.PlaneToWorld(Normal)
-                * Matrix3d.Rotation(Rotation, Vector3d.ZAxis, Point3d.Origin) * scale * Matrix3d.Displacement(Point3d.Origin - origin);
+                * Matrix3d.Rotation(Rotation, Vector3d.ZAxis, Point3d.Origin) * scale;
         }
     }
 
@@ -52,11 +49,10 @@ public class BlockReference : Entity
     public override void TransformBy(Matrix3d transform)
     {
         var before = BlockTransform;
-        var origin = (BlockTableRecord.Target as BlockTableRecord)?.Origin ?? Point3d.Origin;
         Vector3d x = Vector3d.XAxis.TransformBy(before).TransformBy(transform);
         Vector3d y = Vector3d.YAxis.TransformBy(before).TransformBy(transform);
         Vector3d z = Vector3d.ZAxis.TransformBy(before).TransformBy(transform);
-        Position = origin.TransformBy(before).TransformBy(transform);
+        Position = Point3d.Origin.TransformBy(before).TransformBy(transform);
         Normal = z / z.Length;
         bool mirrored = x.CrossProduct(y).DotProduct(z) < 0;
         var direction = (mirrored ? -x : x).TransformBy(Matrix3d.WorldToPlane(Normal));

@@ -1,6 +1,5 @@
 // A stand-in for AutoCAD: only what the plug-in calls, written from its callers.
 using System.Collections;
-using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.DatabaseServices;
 
@@ -18,8 +17,6 @@ public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
     public bool Explodable { get; set; } = true;
 
     public UnitsValue Units { get; set; }
-
-    public Point3d Origin { get; set; }
 
     public ObjectId AppendEntity(Entity entity)
     {

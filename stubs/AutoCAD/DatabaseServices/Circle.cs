@@ -6,10 +6,6 @@ namespace Autodesk.AutoCAD.DatabaseServices;
 /// <summary>A circle; its parameter is the angle in the plane of its normal, from 0 to 2π.</summary>
 public sealed class Circle : Curve
 {
-    public Circle()
-    {
-    }
-
     public Circle(Point3d center, Vector3d normal, double radius)
     {
         Center = center;
@@ -24,8 +20,6 @@ public sealed class Circle : Curve
     public double Radius { get; set; }
 
     public override bool Closed => true;
-
-    public double Area => Math.PI * Radius * Radius;
 
     public override void TransformBy(Matrix3d transform)
     {

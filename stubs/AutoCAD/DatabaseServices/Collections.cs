@@ -5,7 +5,7 @@ namespace Autodesk.AutoCAD.DatabaseServices;
 
 public sealed class ObjectIdCollection : Collection<ObjectId>, IDisposable
 {
-    public ObjectIdCollection()
+    internal ObjectIdCollection()
     {
     }
 
@@ -28,10 +28,6 @@ public sealed class DBObjectCollection : Collection<DBObject>, IDisposable
 
 public sealed class DoubleCollection : Collection<double>
 {
-    public DoubleCollection()
-    {
-    }
-
     public DoubleCollection(double[] values)
         : base(new List<double>(values))
     {

@@ -6,9 +6,6 @@ namespace Autodesk.AutoCAD.DatabaseServices;
 public enum Intersect
 {
     OnBothOperands,
-    ExtendThis,
-    ExtendArgument,
-    ExtendBoth,
 }
 
 /// <summary>
@@ -62,7 +59,7 @@ public abstract class Curve : Entity
         return distance;
     }
 
-    public double GetParameterAtDistance(double distance)
+    internal double GetParameterAtDistance(double distance)
     {
         var pieces = Pieces();
         foreach (var piece in pieces)
@@ -78,8 +75,6 @@ public abstract class Curve : Entity
     }
 
     public Point3d GetPointAtDist(double distance) => GetPointAtParameter(GetParameterAtDistance(distance));
-
-    public double GetDistAtPoint(Point3d point) => GetDistanceAtParameter(GetParameterAtPoint(point));
 
     /// <summary>The nearest point of the curve; with extend, of its first or last piece carried on.</summary>
     public Point3d GetClosestPointTo(Point3d point, bool extend)

@@ -5,7 +5,7 @@ namespace Autodesk.AutoCAD.DatabaseServices;
 
 public readonly struct DBDictionaryEntry
 {
-    public DBDictionaryEntry(string key, ObjectId value)
+    internal DBDictionaryEntry(string key, ObjectId value)
     {
         Key = key;
         Value = value;
@@ -21,15 +21,9 @@ public class DBDictionary : DBObject, IEnumerable<DBDictionaryEntry>
 {
     private readonly List<(string Key, DBObject Value)> _entries = [];
 
-    public int Count => Live.Count();
-
-    public ObjectId this[string key] => GetAt(key);
-
     private IEnumerable<(string Key, DBObject Value)> Live => _entries.Where(e => !e.Value.IsErased);
 
     public bool Contains(string key) => Live.Any(e => Same(e.Key, key));
-
-    public bool Contains(ObjectId id) => Live.Any(e => e.Value.ObjectId == id);
 
     public ObjectId GetAt(string key) =>
         Live.Where(e => Same(e.Key, key)).Select(e => e.Value.ObjectId).FirstOrDefault() is { IsNull: false } id ? id : throw Errors.KeyNotFound(key);
@@ -51,8 +45,6 @@ public class DBDictionary : DBObject, IEnumerable<DBDictionaryEntry>
     }
 
     public void Remove(string key) => _entries.RemoveAll(e => Same(e.Key, key));
-
-    public void Remove(ObjectId id) => _entries.RemoveAll(e => e.Value.ObjectId == id);
 
     public IEnumerator<DBDictionaryEntry> GetEnumerator() =>
         Live.Select(e => new DBDictionaryEntry(e.Key, e.Value.ObjectId)).ToList().GetEnumerator();
@@ -85,7 +77,6 @@ public enum PlotPaperUnit
 {
     Inches,
     Millimeters,
-    Pixels,
 }
 
 public class PlotSettings : DBObject
@@ -97,9 +88,4 @@ public class PlotSettings : DBObject
 
 public sealed class Layout : PlotSettings
 {
-    public string LayoutName { get; set; } = string.Empty;
-
-    public int TabOrder { get; set; }
-
-    public ObjectId BlockTableRecordId { get; set; }
 }

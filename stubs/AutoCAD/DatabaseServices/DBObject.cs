@@ -5,7 +5,6 @@ public enum OpenMode
 {
     ForRead = 0,
     ForWrite = 1,
-    ForNotify = 2,
 }
 
 /// <summary>
@@ -17,8 +16,6 @@ public abstract class DBObject : Autodesk.AutoCAD.GraphicsInterface.Drawable, ID
     private List<TypedValue> _xdata = [];
 
     public ObjectId ObjectId { get; private set; }
-
-    public ObjectId Id => ObjectId;
 
     public ObjectId OwnerId { get; internal set; }
 
@@ -80,15 +77,13 @@ public abstract class DBObject : Autodesk.AutoCAD.GraphicsInterface.Drawable, ID
         Database?.TransactionManager.TopTransaction?.Opened(this);
     }
 
-    public void DowngradeOpen() => IsWriteEnabled = false;
-
     public void Erase() => Erase(true);
 
     public void Erase(bool erasing)
     {
         if (IsErased == erasing) return;
         IsErased = erasing;
-        Database?.RaiseErased(this, erasing);
+        Database?.RaiseErased(this);
     }
 
     /// <summary>A copy that no database holds; subclasses copy what they keep in lists.</summary>

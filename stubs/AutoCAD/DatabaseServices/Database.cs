@@ -9,7 +9,7 @@ public delegate void ObjectErasedEventHandler(object sender, ObjectErasedEventAr
 
 public class ObjectEventArgs : EventArgs
 {
-    public ObjectEventArgs(DBObject dbObject)
+    internal ObjectEventArgs(DBObject dbObject)
     {
         DBObject = dbObject;
     }
@@ -19,13 +19,10 @@ public class ObjectEventArgs : EventArgs
 
 public sealed class ObjectErasedEventArgs : ObjectEventArgs
 {
-    public ObjectErasedEventArgs(DBObject dbObject, bool erased)
+    internal ObjectErasedEventArgs(DBObject dbObject)
         : base(dbObject)
     {
-        Erased = erased;
     }
-
-    public bool Erased { get; }
 }
 
 /// <summary>
@@ -53,14 +50,14 @@ public sealed class Database : IDisposable
         Table<LinetypeTable>(LinetypeTableId).Add(new LinetypeTableRecord { Name = "ByBlock" });
         Table<LinetypeTable>(LinetypeTableId).Add(new LinetypeTableRecord { Name = "ByLayer" });
         ContinuousLinetype = Table<LinetypeTable>(LinetypeTableId).Add(new LinetypeTableRecord { Name = "Continuous" });
-        Textstyle = Table<TextStyleTable>(TextStyleTableId).Add(new TextStyleTableRecord { Name = "Standard" });
+        Table<TextStyleTable>(TextStyleTableId).Add(new TextStyleTableRecord { Name = "Standard" });
         Dimstyle = Table<DimStyleTable>(DimStyleTableId).Add(new DimStyleTableRecord { Name = "Standard" });
         Table<RegAppTable>(RegAppTableId).Add(new RegAppTableRecord { Name = "ACAD" });
         var layouts = new DBDictionary();
         root.SetAt("ACAD_LAYOUT", layouts);
         LayoutDictionaryId = layouts.ObjectId;
-        CurrentSpaceId = AddSpace("*Model_Space", "Model", true, 0);
-        AddSpace("*Paper_Space", "Layout1", false, 1);
+        CurrentSpaceId = AddSpace("*Model_Space", "Model", true);
+        AddSpace("*Paper_Space", "Layout1", false);
     }
 
     public event ObjectEventHandler? ObjectAppended;
@@ -85,7 +82,7 @@ public sealed class Database : IDisposable
 
     public ObjectId NamedObjectsDictionaryId { get; }
 
-    public ObjectId LayoutDictionaryId { get; }
+    private ObjectId LayoutDictionaryId { get; }
 
     public ObjectId ContinuousLinetype { get; }
 
@@ -93,8 +90,6 @@ public sealed class Database : IDisposable
     public ObjectId CurrentSpaceId { get; set; }
 
     public ObjectId Clayer { get; set; }
-
-    public ObjectId Textstyle { get; set; }
 
     public ObjectId Dimstyle { get; set; }
 
@@ -121,7 +116,7 @@ public sealed class Database : IDisposable
 
     internal void RaiseModified(DBObject obj) => ObjectModified?.Invoke(this, new ObjectEventArgs(obj));
 
-    internal void RaiseErased(DBObject obj, bool erased) => ObjectErased?.Invoke(this, new ObjectErasedEventArgs(obj, erased));
+    internal void RaiseErased(DBObject obj) => ObjectErased?.Invoke(this, new ObjectErasedEventArgs(obj));
 
     private ObjectId AddTable(SymbolTable table)
     {
@@ -131,11 +126,11 @@ public sealed class Database : IDisposable
 
     private T Table<T>(ObjectId id) where T : SymbolTable => (T)id.Target!;
 
-    private ObjectId AddSpace(string name, string layoutName, bool model, int tabOrder)
+    private ObjectId AddSpace(string name, string layoutName, bool model)
     {
         var space = new BlockTableRecord { Name = name };
         Table<BlockTable>(BlockTableId).Add(space);
-        var layout = new Layout { LayoutName = layoutName, ModelType = model, TabOrder = tabOrder, BlockTableRecordId = space.ObjectId };
+        var layout = new Layout { ModelType = model };
         ((DBDictionary)LayoutDictionaryId.Target!).SetAt(layoutName, layout);
         space.LayoutId = layout.ObjectId;
         return space.ObjectId;

@@ -6,7 +6,6 @@ namespace Autodesk.AutoCAD.DatabaseServices;
 
 public enum AnnotativeStates
 {
-    NotApplicable,
     False,
     True,
 }

@@ -131,7 +131,7 @@ public sealed class RotatedDimension : Dimension
 /// <summary>A linear dimension measured along the line through its two points.</summary>
 public sealed class AlignedDimension : Dimension
 {
-    public AlignedDimension(Point3d line1Point, Point3d line2Point, Point3d dimensionLinePoint, string dimensionText, ObjectId dimensionStyle)
+    internal AlignedDimension(Point3d line1Point, Point3d line2Point, Point3d dimensionLinePoint, string dimensionText, ObjectId dimensionStyle)
         : base(dimensionStyle, dimensionText)
     {
         XLine1Point = line1Point;
@@ -166,15 +166,12 @@ public sealed class DiametricDimension : Dimension
     {
         ChordPoint = chordPoint;
         FarChordPoint = farChordPoint;
-        LeaderLength = leaderLength;
         TextPosition = chordPoint;
     }
 
     public Point3d ChordPoint { get; set; }
 
     public Point3d FarChordPoint { get; set; }
-
-    public double LeaderLength { get; set; }
 
     public override double Measurement => ChordPoint.DistanceTo(FarChordPoint) * Dimlfac;
 
@@ -184,27 +181,23 @@ public sealed class DiametricDimension : Dimension
     {
         ChordPoint = ChordPoint.TransformBy(transform);
         FarChordPoint = FarChordPoint.TransformBy(transform);
-        LeaderLength *= transform.UniformScale;
     }
 }
 
 /// <summary>A radius from the centre to a chord point.</summary>
 public sealed class RadialDimension : Dimension
 {
-    public RadialDimension(Point3d center, Point3d chordPoint, double leaderLength, string dimensionText, ObjectId dimensionStyle)
+    internal RadialDimension(Point3d center, Point3d chordPoint, string dimensionText, ObjectId dimensionStyle)
         : base(dimensionStyle, dimensionText)
     {
         Center = center;
         ChordPoint = chordPoint;
-        LeaderLength = leaderLength;
         TextPosition = chordPoint;
     }
 
     public Point3d Center { get; set; }
 
     public Point3d ChordPoint { get; set; }
-
-    public double LeaderLength { get; set; }
 
     public override double Measurement => Center.DistanceTo(ChordPoint) * Dimlfac;
 
@@ -214,78 +207,38 @@ public sealed class RadialDimension : Dimension
     {
         Center = Center.TransformBy(transform);
         ChordPoint = ChordPoint.TransformBy(transform);
-        LeaderLength *= transform.UniformScale;
     }
 }
 
-/// <summary>The angle between two lines.</summary>
+/// <summary>Angular dimensions, which the plug-in only recognises by type; nothing here makes them.</summary>
 public sealed class LineAngularDimension2 : Dimension
 {
-    public LineAngularDimension2(Point3d line1Start, Point3d line1End, Point3d line2Start, Point3d line2End, Point3d arcPoint, string dimensionText, ObjectId dimensionStyle)
-        : base(dimensionStyle, dimensionText)
+    internal LineAngularDimension2()
+        : base(ObjectId.Null, string.Empty)
     {
-        XLine1Start = line1Start;
-        XLine1End = line1End;
-        XLine2Start = line2Start;
-        XLine2End = line2End;
-        ArcPoint = arcPoint;
-        TextPosition = arcPoint;
     }
 
-    public Point3d XLine1Start { get; set; }
+    public override double Measurement => throw new NotSupportedException("The stand-in makes no angular dimensions.");
 
-    public Point3d XLine1End { get; set; }
-
-    public Point3d XLine2Start { get; set; }
-
-    public Point3d XLine2End { get; set; }
-
-    public Point3d ArcPoint { get; set; }
-
-    public override double Measurement => (XLine1End - XLine1Start).GetAngleTo(XLine2End - XLine2Start);
-
-    private protected override IEnumerable<Point3d> Points() => [XLine1Start, XLine1End, XLine2Start, XLine2End, ArcPoint];
+    private protected override IEnumerable<Point3d> Points() => [];
 
     private protected override void Move(Matrix3d transform)
     {
-        XLine1Start = XLine1Start.TransformBy(transform);
-        XLine1End = XLine1End.TransformBy(transform);
-        XLine2Start = XLine2Start.TransformBy(transform);
-        XLine2End = XLine2End.TransformBy(transform);
-        ArcPoint = ArcPoint.TransformBy(transform);
     }
 }
 
-/// <summary>The angle at a centre point between two points.</summary>
 public sealed class Point3AngularDimension : Dimension
 {
-    public Point3AngularDimension(Point3d centerPoint, Point3d line1Point, Point3d line2Point, Point3d arcPoint, string dimensionText, ObjectId dimensionStyle)
-        : base(dimensionStyle, dimensionText)
+    internal Point3AngularDimension()
+        : base(ObjectId.Null, string.Empty)
     {
-        CenterPoint = centerPoint;
-        XLine1Point = line1Point;
-        XLine2Point = line2Point;
-        ArcPoint = arcPoint;
-        TextPosition = arcPoint;
     }
 
-    public Point3d CenterPoint { get; set; }
+    public override double Measurement => throw new NotSupportedException("The stand-in makes no angular dimensions.");
 
-    public Point3d XLine1Point { get; set; }
-
-    public Point3d XLine2Point { get; set; }
-
-    public Point3d ArcPoint { get; set; }
-
-    public override double Measurement => (XLine1Point - CenterPoint).GetAngleTo(XLine2Point - CenterPoint);
-
-    private protected override IEnumerable<Point3d> Points() => [CenterPoint, XLine1Point, XLine2Point, ArcPoint];
+    private protected override IEnumerable<Point3d> Points() => [];
 
     private protected override void Move(Matrix3d transform)
     {
-        CenterPoint = CenterPoint.TransformBy(transform);
-        XLine1Point = XLine1Point.TransformBy(transform);
-        XLine2Point = XLine2Point.TransformBy(transform);
-        ArcPoint = ArcPoint.TransformBy(transform);
     }
 }

@@ -7,13 +7,11 @@ namespace Autodesk.AutoCAD.DatabaseServices;
 [Flags]
 public enum GetGripPointsFlags
 {
-    GripPointsOnly = 1,
 }
 
 [Flags]
 public enum MoveGripPointsFlags
 {
-    Polar = 1,
 }
 
 /// <summary>A grip: where it is, and whether it is drawn at the drag image.</summary>

@@ -6,22 +6,17 @@ namespace Autodesk.AutoCAD.DatabaseServices;
 
 public enum HatchPatternType
 {
-    UserDefined,
-    PreDefined,
-    CustomDefined,
+    PreDefined = 1,
 }
 
-[Flags]
 public enum HatchLoopTypes
 {
-    Default = 0,
     External = 1,
-    Polyline = 2,
 }
 
 public sealed class BulgeVertex
 {
-    public BulgeVertex(Point2d vertex, double bulge)
+    internal BulgeVertex(Point2d vertex, double bulge)
     {
         Vertex = vertex;
         Bulge = bulge;
@@ -45,7 +40,7 @@ public sealed class HatchLoop
         Polyline = polyline ?? [];
     }
 
-    public HatchLoopTypes LoopType { get; }
+    internal HatchLoopTypes LoopType { get; }
 
     public bool IsPolyline => Polyline.Count > 0;
 
@@ -57,7 +52,7 @@ public sealed class Hatch : Entity
 {
     private List<HatchLoop> _loops = [];
 
-    public HatchPatternType PatternType { get; private set; }
+    internal HatchPatternType PatternType { get; private set; }
 
     public string PatternName { get; private set; } = string.Empty;
 

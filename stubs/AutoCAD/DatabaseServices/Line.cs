@@ -6,10 +6,6 @@ namespace Autodesk.AutoCAD.DatabaseServices;
 /// <summary>A straight line; its parameter is the distance from the start.</summary>
 public sealed class Line : Curve
 {
-    public Line()
-    {
-    }
-
     public Line(Point3d start, Point3d end)
     {
         StartPoint = start;
@@ -20,15 +16,11 @@ public sealed class Line : Curve
 
     public new Point3d EndPoint { get; set; }
 
-    public double Length => StartPoint.DistanceTo(EndPoint);
-
-    public Vector3d Delta => EndPoint - StartPoint;
-
     public override void TransformBy(Matrix3d transform)
     {
         StartPoint = StartPoint.TransformBy(transform);
         EndPoint = EndPoint.TransformBy(transform);
     }
 
-    internal override IReadOnlyList<Piece> Pieces() => [Piece.Straight(StartPoint, EndPoint, 0, Length)];
+    internal override IReadOnlyList<Piece> Pieces() => [Piece.Straight(StartPoint, EndPoint, 0, StartPoint.DistanceTo(EndPoint))];
 }

@@ -49,26 +49,6 @@ public sealed class Polyline : Curve
 
     public double Length => TotalLength;
 
-    /// <summary>The area inside the closed outline, arcs included.</summary>
-    public double Area
-    {
-        get
-        {
-            double area = 0;
-            int count = Closed ? _vertices.Count : _vertices.Count - 1;
-            for (int i = 0; i < count; i++)
-            {
-                Point2d a = _vertices[i].Point, b = _vertices[(i + 1) % _vertices.Count].Point;
-                area += (a.X * b.Y - b.X * a.Y) / 2;
-                double bulge = _vertices[i].Bulge;
-                if (bulge == 0) continue;
-                double sweep = 4 * Math.Atan(bulge), chord = a.DistanceTo(b), radius = chord / (2 * Math.Sin(Math.Abs(sweep) / 2));
-                area += Math.Sign(sweep) * radius * radius * (Math.Abs(sweep) - Math.Sin(Math.Abs(sweep))) / 2;
-            }
-            return Math.Abs(area);
-        }
-    }
-
     public void AddVertexAt(int index, Point2d point, double bulge, double startWidth, double endWidth) =>
         _vertices.Insert(index, new Vertex(point, bulge, startWidth, endWidth));
 
@@ -103,7 +83,7 @@ public sealed class Polyline : Curve
     public CircularArc3d GetArcSegmentAt(int index)
     {
         var piece = Segment(index);
-        return new CircularArc3d(piece.Center, Normal, piece.Radius);
+        return new CircularArc3d(piece.Center);
     }
 
     public override void TransformBy(Matrix3d transform)

@@ -30,7 +30,7 @@ public sealed class ResultBuffer : IEnumerable<TypedValue>, IDisposable
 {
     private readonly List<TypedValue> _values = [];
 
-    public ResultBuffer()
+    internal ResultBuffer()
     {
     }
 

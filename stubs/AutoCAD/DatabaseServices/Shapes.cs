@@ -28,13 +28,12 @@ public sealed class Solid : Entity
     public override void TransformBy(Matrix3d transform) => _points = [.. _points.Select(p => p.TransformBy(transform))];
 }
 
+/// <summary>A point entity; the plug-in only recognises it by type.</summary>
 public sealed class DBPoint : Entity
 {
-    public Point3d Position { get; set; }
-
-    public override Extents3d GeometricExtents => new(Position, Position);
-
-    public override void TransformBy(Matrix3d transform) => Position = Position.TransformBy(transform);
+    internal DBPoint()
+    {
+    }
 }
 
 /// <summary>A leader line; its annotation is the object it points out.</summary>
@@ -47,10 +46,8 @@ public sealed class Leader : Entity
 
 public enum ContentType
 {
-    NoneContent,
-    BlockContent,
-    MTextContent,
-    ToleranceContent,
+    NoneContent = 0,
+    MTextContent = 2,
 }
 
 /// <summary>A multileader; its text content is handed out and taken back as a copy.</summary>
@@ -113,6 +110,9 @@ public sealed class Polyline3d : Curve
 /// <summary>A window of a paper-space layout onto model space.</summary>
 public sealed class Viewport : Entity
 {
+    internal Viewport()
+    {
+    }
 }
 
 /// <summary>A view: where it looks from and at, its twist, and the size of the window.</summary>

@@ -14,8 +14,6 @@ public abstract class SymbolTable : DBObject, IEnumerable<ObjectId>
 
     public bool Has(string name) => _records.Any(r => !r.IsErased && string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase));
 
-    public bool Has(ObjectId id) => _records.Any(r => !r.IsErased && r.ObjectId == id);
-
     public ObjectId Add(SymbolTableRecord record)
     {
         if (Has(record.Name)) throw Errors.DuplicateRecordName(record.Name);
@@ -77,8 +75,6 @@ public sealed class LayerTableRecord : SymbolTableRecord
     public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
 
     public Autodesk.AutoCAD.Colors.Color Color { get; set; } = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, 7);
-
-    public ObjectId LinetypeObjectId { get; set; }
 }
 
 /// <summary>A linetype: its description and its dashes (positive drawn, negative a gap, zero a dot).</summary>
@@ -117,8 +113,6 @@ public sealed class FontDescriptor
         TypeFace = typeFace;
         Bold = bold;
         Italic = italic;
-        CharacterSet = characterSet;
-        PitchAndFamily = pitchAndFamily;
     }
 
     public string TypeFace { get; }
@@ -126,17 +120,11 @@ public sealed class FontDescriptor
     public bool Bold { get; }
 
     public bool Italic { get; }
-
-    public int CharacterSet { get; }
-
-    public int PitchAndFamily { get; }
 }
 
 public sealed class TextStyleTableRecord : SymbolTableRecord
 {
     public FontDescriptor Font { get; set; } = new(string.Empty, false, false, 0, 0);
-
-    public string FileName { get; set; } = "txt";
 
     public double TextSize { get; set; }
 

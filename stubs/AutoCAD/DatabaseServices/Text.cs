@@ -7,29 +7,19 @@ public enum TextHorizontalMode
 {
     TextLeft = 0,
     TextCenter = 1,
-    TextRight = 2,
 }
 
 public enum TextVerticalMode
 {
     TextBase = 0,
-    TextBottom = 1,
     TextVerticalMid = 2,
     TextVertMid = TextVerticalMid,
-    TextTop = 3,
 }
 
 public enum AttachmentPoint
 {
     TopLeft = 1,
-    TopCenter = 2,
-    TopRight = 3,
-    MiddleLeft = 4,
     MiddleCenter = 5,
-    MiddleRight = 6,
-    BottomLeft = 7,
-    BottomCenter = 8,
-    BottomRight = 9,
 }
 
 /// <summary>How much room text takes here, where no font is drawn: a character is as wide as it is high.</summary>
@@ -100,13 +90,11 @@ public sealed class DBText : Entity
         double dx = HorizontalMode switch
         {
             TextHorizontalMode.TextCenter => width / 2,
-            TextHorizontalMode.TextRight => width,
             _ => 0,
         };
         double dy = VerticalMode switch
         {
             TextVerticalMode.TextVerticalMid => height / 2,
-            TextVerticalMode.TextTop => height,
             _ => 0,
         };
         var offset = new Vector3d(-dx * Math.Cos(Rotation) + dy * Math.Sin(Rotation), -dx * Math.Sin(Rotation) - dy * Math.Cos(Rotation), 0)
@@ -130,8 +118,6 @@ public sealed class MText : Entity
 {
     public string Contents { get; set; } = string.Empty;
 
-    public string Text => Contents;
-
     public Point3d Location { get; set; }
 
     public double TextHeight { get; set; }
@@ -140,7 +126,7 @@ public sealed class MText : Entity
 
     public double Rotation { get; set; }
 
-    public Vector3d Normal { get; set; } = Vector3d.ZAxis;
+    internal Vector3d Normal { get; set; } = Vector3d.ZAxis;
 
     public AttachmentPoint Attachment { get; set; } = AttachmentPoint.TopLeft;
 
@@ -150,7 +136,8 @@ public sealed class MText : Entity
 
     public bool UseBackgroundColor { get; set; }
 
-    /// <summary>The box of its lines (split at "\P" and new lines), each as TextBox sizes it.</summary>
+    /// <summary>The box of its lines (split at "\P" and new lines), each as TextBox sizes it; the
+    /// attachment (1-9: top, middle, bottom rows of left, centre, right) places the box.</summary>
     public override Extents3d GeometricExtents
     {
         get

@@ -19,8 +19,6 @@ public class Transaction : IDisposable
 
     public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false, false);
 
-    public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => GetObject(id, mode, openErased, false);
-
     public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)
     {
         var target = id.Target ?? throw Errors.NullObjectId();

@@ -3,18 +3,12 @@ namespace Autodesk.AutoCAD.Geometry;
 
 public sealed class CircularArc3d : IDisposable
 {
-    public CircularArc3d(Point3d center, Vector3d normal, double radius)
+    internal CircularArc3d(Point3d center)
     {
         Center = center;
-        Normal = normal;
-        Radius = radius;
     }
 
     public Point3d Center { get; }
-
-    public Vector3d Normal { get; }
-
-    public double Radius { get; }
 
     public void Dispose()
     {

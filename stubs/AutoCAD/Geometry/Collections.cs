@@ -5,10 +5,6 @@ namespace Autodesk.AutoCAD.Geometry;
 
 public class Point2dCollection : Collection<Point2d>
 {
-    public Point2dCollection()
-    {
-    }
-
     public Point2dCollection(Point2d[] points)
         : base(new List<Point2d>(points))
     {

@@ -3,19 +3,10 @@ namespace Autodesk.AutoCAD.Geometry;
 
 public readonly struct CoordinateSystem3d
 {
-    public CoordinateSystem3d(Point3d origin, Vector3d xAxis, Vector3d yAxis, Vector3d zAxis)
+    internal CoordinateSystem3d(Vector3d xAxis)
     {
-        Origin = origin;
         Xaxis = xAxis;
-        Yaxis = yAxis;
-        Zaxis = zAxis;
     }
 
-    public Point3d Origin { get; }
-
     public Vector3d Xaxis { get; }
-
-    public Vector3d Yaxis { get; }
-
-    public Vector3d Zaxis { get; }
 }

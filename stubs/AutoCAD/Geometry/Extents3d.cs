@@ -5,7 +5,7 @@ public struct Extents3d
 {
     private bool _set;
 
-    public Extents3d(Point3d min, Point3d max)
+    internal Extents3d(Point3d min, Point3d max)
     {
         MinPoint = min;
         MaxPoint = max;
@@ -16,7 +16,7 @@ public struct Extents3d
 
     public Point3d MaxPoint { get; private set; }
 
-    public void AddPoint(Point3d point)
+    internal void AddPoint(Point3d point)
     {
         if (!_set)
         {

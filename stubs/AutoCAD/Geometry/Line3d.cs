@@ -9,7 +9,7 @@ public sealed class Line3d
         Direction = point2 - point1;
     }
 
-    public Point3d PointOnLine { get; }
+    internal Point3d PointOnLine { get; }
 
-    public Vector3d Direction { get; }
+    internal Vector3d Direction { get; }
 }

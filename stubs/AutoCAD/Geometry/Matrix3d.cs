@@ -50,7 +50,7 @@ public readonly struct Matrix3d : IEquatable<Matrix3d>
     /// <summary>Maps a plane's coordinates (origin, axes from the arbitrary-axis rule on the normal) to world.</summary>
     public static Matrix3d PlaneToWorld(Vector3d normal) => PlaneToWorld(new Plane(Point3d.Origin, normal));
 
-    public static Matrix3d PlaneToWorld(Plane plane)
+    internal static Matrix3d PlaneToWorld(Plane plane)
     {
         var (x, y, z) = plane.Axes();
         var o = plane.PointOnPlane;
@@ -59,11 +59,9 @@ public readonly struct Matrix3d : IEquatable<Matrix3d>
 
     public static Matrix3d WorldToPlane(Vector3d normal) => PlaneToWorld(normal).Inverse();
 
-    public static Matrix3d WorldToPlane(Plane plane) => PlaneToWorld(plane).Inverse();
-
     /// <summary>Where the transform puts the world origin and axes.</summary>
     public CoordinateSystem3d CoordinateSystem3d =>
-        new(Apply(Point3d.Origin), Apply(Vector3d.XAxis), Apply(Vector3d.YAxis), Apply(Vector3d.ZAxis));
+        new(Apply(Vector3d.XAxis));
 
     /// <summary>The sixteen elements, row by row.</summary>
     public double[] ToArray()
@@ -73,11 +71,10 @@ public readonly struct Matrix3d : IEquatable<Matrix3d>
         return values;
     }
 
-    public bool IsEqualTo(Matrix3d matrix) => IsEqualTo(matrix, Tolerance.Global);
-
-    public bool IsEqualTo(Matrix3d matrix, Tolerance tolerance)
+    /// <summary>Equal within 1e-10 in every element.</summary>
+    public bool IsEqualTo(Matrix3d matrix)
     {
-        for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) if (Math.Abs(this[r, c] - matrix[r, c]) > tolerance.EqualVector) return false;
+        for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) if (Math.Abs(this[r, c] - matrix[r, c]) > 1e-10) return false;
         return true;
     }
 

@@ -1,22 +1,18 @@
 // A stand-in for AutoCAD: only what the plug-in calls, written from its callers.
 namespace Autodesk.AutoCAD.Geometry;
 
-public sealed class Plane
+/// <summary>A plane through a point; the stand-in's own, for the axes of a normal.</summary>
+internal sealed class Plane
 {
-    public Plane()
-        : this(Point3d.Origin, Vector3d.ZAxis)
-    {
-    }
-
-    public Plane(Point3d origin, Vector3d normal)
+    internal Plane(Point3d origin, Vector3d normal)
     {
         PointOnPlane = origin;
         Normal = normal / normal.Length;
     }
 
-    public Point3d PointOnPlane { get; }
+    internal Point3d PointOnPlane { get; }
 
-    public Vector3d Normal { get; }
+    internal Vector3d Normal { get; }
 
     /// <summary>The plane's axes: X by the arbitrary-axis rule on the normal, Y = Z x X.</summary>
     internal (Vector3d X, Vector3d Y, Vector3d Z) Axes()

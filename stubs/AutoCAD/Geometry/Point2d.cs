@@ -9,13 +9,11 @@ public readonly struct Point2d : IEquatable<Point2d>
         Y = y;
     }
 
-    public static Point2d Origin => default;
-
     public double X { get; }
 
     public double Y { get; }
 
-    public double DistanceTo(Point2d point) => Math.Sqrt((X - point.X) * (X - point.X) + (Y - point.Y) * (Y - point.Y));
+    internal double DistanceTo(Point2d point) => Math.Sqrt((X - point.X) * (X - point.X) + (Y - point.Y) * (Y - point.Y));
 
     public bool Equals(Point2d other) => X == other.X && Y == other.Y;
 

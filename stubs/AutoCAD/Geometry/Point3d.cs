@@ -26,18 +26,6 @@ public readonly struct Point3d : IEquatable<Point3d>
 
     public Point3d TransformBy(Matrix3d matrix) => matrix.Apply(this);
 
-    public Vector3d GetVectorTo(Point3d point) => point - this;
-
-    public bool IsEqualTo(Point3d point) => IsEqualTo(point, Tolerance.Global);
-
-    public bool IsEqualTo(Point3d point, Tolerance tolerance) => DistanceTo(point) <= tolerance.EqualPoint;
-
-    public Point2d Convert2d(Plane plane)
-    {
-        var local = TransformBy(Matrix3d.WorldToPlane(plane));
-        return new Point2d(local.X, local.Y);
-    }
-
     public bool Equals(Point3d other) => X == other.X && Y == other.Y && Z == other.Z;
 
     public override bool Equals(object? obj) => obj is Point3d other && Equals(other);

@@ -8,7 +8,7 @@ public readonly struct Scale3d : IEquatable<Scale3d>
     {
     }
 
-    public Scale3d(double x, double y, double z)
+    internal Scale3d(double x, double y, double z)
     {
         X = x;
         Y = y;

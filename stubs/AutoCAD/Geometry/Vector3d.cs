@@ -28,17 +28,9 @@ public readonly struct Vector3d : IEquatable<Vector3d>
 
     public double DotProduct(Vector3d v) => X * v.X + Y * v.Y + Z * v.Z;
 
-    public Vector3d CrossProduct(Vector3d v) => new(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
+    internal Vector3d CrossProduct(Vector3d v) => new(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
 
     public Vector3d TransformBy(Matrix3d matrix) => matrix.Apply(this);
-
-    public bool IsParallelTo(Vector3d v) => CrossProduct(v).Length <= Tolerance.Global.EqualVector * Length * v.Length;
-
-    public double GetAngleTo(Vector3d v)
-    {
-        double lengths = Length * v.Length;
-        return lengths == 0 ? 0 : Math.Acos(Math.Clamp(DotProduct(v) / lengths, -1, 1));
-    }
 
     public bool Equals(Vector3d other) => X == other.X && Y == other.Y && Z == other.Z;
 
