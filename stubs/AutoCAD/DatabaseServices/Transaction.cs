@@ -2,8 +2,9 @@
 namespace Autodesk.AutoCAD.DatabaseServices;
 
 /// <summary>
-/// Hands out the database's objects. Commit raises ObjectModified for what was opened for write;
-/// an abort (or a dispose without commit) forgets the objects added in it.
+/// Hands out the database's objects. Commit raises ObjectModified for what was opened for write,
+/// and hands what was added to the enclosing transaction, if any; an abort (or a dispose without
+/// commit) forgets the objects added in it.
 /// </summary>
 public class Transaction : IDisposable
 {
@@ -12,9 +13,12 @@ public class Transaction : IDisposable
     private readonly List<DBObject> _opened = [];
     private bool _ended;
 
+    private readonly Transaction? _parent;
+
     internal Transaction(TransactionManager manager)
     {
         _manager = manager;
+        _parent = manager.TopTransaction;
     }
 
     public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false, false);
@@ -42,6 +46,7 @@ public class Transaction : IDisposable
     {
         if (_ended) return;
         End();
+        if (_parent is { _ended: false }) _parent._added.AddRange(_added);
         foreach (var obj in _opened.Where(o => !o.IsErased && !_added.Contains(o))) obj.Database?.RaiseModified(obj);
     }
 
