@@ -12,9 +12,9 @@ public sealed record BarBendingScheduleRow(
     public string? ElementId { get; init; }
     public string? AnalyticalShapeKey { get; init; }
     public string? SlabRebarAreaId { get; init; }
-    public IReadOnlyList<Point2> SketchMm { get; init; } = Array.Empty<Point2>();
-    public IReadOnlyList<BarBendingDimension> Dimensions { get; init; } = Array.Empty<BarBendingDimension>();
-    public string CuttingStatus { get; init; } = "OK";
+    public IReadOnlyList<Point2> SketchMm { get; set; } = Array.Empty<Point2>();
+    public IReadOnlyList<BarBendingDimension> Dimensions { get; set; } = Array.Empty<BarBendingDimension>();
+    public string CuttingStatus { get; set; } = "OK";
     public double? VerifiedCutLengthMm { get; init; }
 }
 
@@ -98,11 +98,7 @@ public static class BarBendingSchedule
         double mass = total / 1000.0 * RegulationRules.Current.MassKgPerM(baseline.DiameterMm);
         rows.Add(new(baseline.Mark, baseline.ReinforcementRole, baseline.SteelGrade, baseline.DiameterMm,
             count, length, total, mass, baseline.ElementGroup,
-            // Without a shape recipe, stirrups are open links, a single line segment is straight
-            // and any other path is a custom path.
-            baseline.ShapeRecipeId ?? (baseline.ReinforcementRole == "Stirrup"
-                ? "OpenStirrup"
-                : baseline.Segments.Count == 1 && baseline.Segments[0].Kind == BarPathSegmentKinds.Line ? "Straight" : "CustomPath"))
+            ShapeCode(baseline))
         {
             ElementId = baseline.ElementId,
             AnalyticalShapeKey = AnalyticalShapeKey(baseline),
@@ -112,6 +108,13 @@ public static class BarBendingSchedule
             CuttingStatus = RegulationRules.ReviewStatus(baseline, length)
         });
     }
+
+    public static string ShapeCode(BarCurveDocument baseline) =>
+            // Without a shape recipe, stirrups are open links, a single line segment is straight
+            // and any other path is a custom path.
+            baseline.ShapeRecipeId ?? (baseline.ReinforcementRole == "Stirrup"
+                ? "OpenStirrup"
+                : baseline.Segments.Count == 1 && baseline.Segments[0].Kind == BarPathSegmentKinds.Line ? "Straight" : "CustomPath");
 
     // Describes the path in the local frame of its first segment, so the key does not
     // depend on the bar's position or rotation in the model.

@@ -1,5 +1,4 @@
 using System.Numerics;
-using GalbeTor.Core.Entities;
 using GalbeTor.Geometry;
 using DetailingPoint3 = GalbeTor.Geometry.Vector3;
 

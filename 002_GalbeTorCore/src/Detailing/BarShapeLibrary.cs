@@ -2,7 +2,7 @@ namespace GalbeTor.Core.Detailing;
 
 using GalbeTor.Core.Persistence;
 using GalbeTor.Geometry;
-public static class BarShapeLibrary{public const string ReferenceUrl="https://www.reinforcing-bar.com/"+"technology/rebar-shapes.html";
+public static class BarShapeLibrary{public const string DefaultBendType="B500B";public const string ReferenceUrl="https://www.reinforcing-bar.com/"+"technology/rebar-shapes.html";
 /// <summary>
 /// One default row per kind except the kind left out by the filter. The arc kind gets 120° and
 /// A=500, and every other kind gets 45° and A=1000.

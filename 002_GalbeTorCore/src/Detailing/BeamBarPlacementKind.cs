@@ -14,5 +14,6 @@ public enum BeamBarPlacementKind
     Coordinates,
     WholeBeam,
     OverSupport,
-    InSpan
+    InSpan,
+    Custom
 }

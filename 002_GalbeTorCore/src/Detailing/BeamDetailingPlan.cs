@@ -197,9 +197,9 @@ public sealed partial record BeamDetailingPlan
     /// support, and each span is followed by the support of index i+1. This relies on
     /// Supports.Count == Spans.Count + 1, which Validate enforces.
     /// </summary>
-    public IReadOnlyList<(double Start, double End)> ClearSpans()
+    public IReadOnlyList<(double StartMm, double EndMm)> ClearSpans()
     {
-        var result = new List<(double Start, double End)>();
+        var result = new List<(double StartMm, double EndMm)>();
         double x = Supports[0].WidthMm;
         for (int i = 0; i < Spans.Count; i++)
         {

@@ -3,6 +3,9 @@ namespace GalbeTor.Core.Detailing;
 /// <summary>Shared paper-size and scale controls for drawing output.</summary>
 public sealed record DrawingPresentationOptions
 {
+	/// <summary>A colour is written #RRGGBB.</summary>
+	public const string ColorPattern = "^#[0-9A-Fa-f]{6}$";
+
 	/// <summary>Denominator used for model-space text and size conversions.</summary>
 	public int ScaleDenominator { get; init; } = 100;
 

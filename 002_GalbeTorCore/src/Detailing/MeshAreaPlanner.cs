@@ -9,6 +9,8 @@ public static class MeshAreaPlanner
     private const int Precision = 3;
     /// <summary>Tolerance used when sizing the panel grid and checking installed coverage.</summary>
     public const double ClippingToleranceMm = 0.002;
+    /// <summary>Display modes of slab reinforcement: every bar, representative bars, or one representative bar.</summary>
+    public const string DisplayFullMesh = "FullMesh", DisplayRepresentative = "Representative", DisplayRepresentativeSingle = "RepresentativeSingle";
 
     /// <summary>Maximum panels per candidate grid; larger grids are skipped.</summary>
     public const int MaximumPanels = 2_500;

@@ -4,6 +4,7 @@ namespace GalbeTor.Core.Detailing;
 
 public static class RegulationRules
 {
+    public static int Version => Current.Version;
     private static ReinforcementRegulations _active = new();
     private static readonly System.Threading.AsyncLocal<ReinforcementRegulations?> Local = new();
     private static string? _configurationError;

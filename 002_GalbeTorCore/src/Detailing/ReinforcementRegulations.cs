@@ -8,6 +8,8 @@ public sealed record ReinforcementRegulations
 {
     public const int CurrentVersion = 2;
     public int Version { get; init; } = CurrentVersion;
+    /// <summary>Formats of the numbers that identify placements.</summary>
+    [System.Text.Json.Serialization.JsonIgnore] public EngineeringNumberFormat EngineeringIdentity { get; } = new("R");
 
     public ReinforcementRegulations UpgradeStoredVersion()
     {
@@ -96,3 +98,5 @@ public sealed record ReinforcementRegulations
         foreach (var stock in Cutting) { Steel(stock.Grade); if (Diameter(stock.DiameterMm) is null || !double.IsFinite(stock.MaximumLengthMm) || stock.MaximumLengthMm is < 500 or > 100000) throw new ArgumentException(xa.akx.RM()); }
     }
 }
+
+public sealed record EngineeringNumberFormat(string Invariant);

@@ -6,6 +6,7 @@ namespace GalbeTor.Core.Detailing;
 /// <summary>The authored local member and its projection along the support axis.</summary>
 public sealed record SlabBarSourcePlacement
 {
+    public const string ScalarTrim = DetailingVocabulary.ModeSeries;
     public required BarCurveDocument Template { get; init; }
     public required StirrupDistribution Layout { get; init; }
     public int Direction { get; init; } = 1;
@@ -142,7 +143,7 @@ public sealed record SlabBarSourcePlacement
         // Series placements use the contour series builder instead of fixed stations.
         if (source.PlacementMode == DetailingVocabulary.ModeSeries)
         {
-            return SlabContourSeries.Build(model);
+            return SlabContourSeries.Plan(model);
         }
 
         var length = BarPathMeasurements.CenterlineLengthMm(source.Template);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using GalbeTor.Core.Persistence;
 using GalbeTor.Geometry;
-using xa = GalbeTor.Localization.L.Text;
 
 namespace GalbeTor.Core.Detailing;
 
@@ -86,7 +85,7 @@ public static class SlabContourSeries
                 // body stretches.
                 var results = p.Template.Segments.Take(b.Index).Select(s => Move(s, body.StartMm, start))
                     .Concat([body with { StartMm = start, EndMm = end }]).Concat(p.Template.Segments.Skip(b.Index + 1).Select(s => Move(s, body.EndMm, end))).ToArray();
-                results = SlabBarRepresentative.A(results, b.Index, p.StartTrimMm, p.EndTrimMm);
+                results = SlabBarRepresentative.ShiftBaseSegment(results, b.Index, p.StartTrimMm, p.EndTrimMm);
                 double measuredLength = BarPathMeasurements.CenterlineLengthMm(p.Template with { Segments = results });
                 if (validate && measuredLength > Math.Min(model.MaximumStockLengthMm, RegulationRules.Current.StockLengthMm(p.Template.SteelGrade, p.Template.DiameterMm)) + 0.01) throw new ArgumentException(xa.akx.se());
                 var pts = SlabBarPlanProjection.Points(p, results);

@@ -5,6 +5,7 @@ namespace GalbeTor.Core.Detailing;
 
 public sealed record SlabRebarDisplayStyle
 {
+    public const string FullPath = MeshAreaPlanner.DisplayFullMesh;
     public string Mode { get; init; } = MeshAreaPlanner.DisplayFullMesh;
     public bool ShowExtent { get; init; } = true;
     public bool ShowDirectionArrows { get; init; } = true;

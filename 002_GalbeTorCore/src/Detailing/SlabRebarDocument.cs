@@ -17,8 +17,8 @@ public sealed record SlabRebarDocument {
     public double ContourToleranceMm { get; init; }
     public MeshBoundary Boundary { get; init; } = new();
     public SlabBarSourcePlacement? SourcePlacement { get; init; }
-    public SlabRebarDirection Direction1 { get; init; } = new();
-    public SlabRebarDirection Direction2 { get; init; } = new() { AngleDegrees = 90 };
+    public SlabRebarDirection Direction1 { get; set; } = new();
+    public SlabRebarDirection Direction2 { get; set; } = new() { AngleDegrees = 90 };
     public void Validate(){
         RegulationAuthority.RequireCover(CoverMm);
         if(Version is not (1 or 2) || !Guid.TryParse(Id,out _) || string.IsNullOrWhiteSpace(Name) || Name.Length>100 || Name.Any(char.IsControl))throw new ArgumentException("Invalid slab rebar identity.AştÂˇeşó");

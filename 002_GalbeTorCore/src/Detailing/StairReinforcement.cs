@@ -273,7 +273,7 @@ public static class StairReinforcement
             if (!bottom && family.Continuous)
             {
                 double anchorage = RegulationAuthority.Anchorage(diameter,
-                    plan.SteelGrade, top: true, tension: !top).RequiredLengthMm;
+                    plan.SteelGrade, goodBond: false, tension: !top).RequiredLengthMm;
                 // D bars anchor at their landing leg and T bars at their top leg. Others take the
                 // shorter of their two end legs.
                 double available = family.Slot.StartsWith("D")

@@ -12,6 +12,10 @@ public sealed record StirrupDistribution
     /// <summary>Hard ceiling on produced stations.</summary>
     public const int MaximumCount = 5000;
 
+    /// <summary>The modes as the slab series names them.</summary>
+    public const string FixedCountMode = StirrupDistributionModes.Count, ExactIntervalsMode = StirrupDistributionModes.MaximumSpacing,
+        EqualRatioMode = StirrupDistributionModes.Custom;
+
     /// <summary>Optional trapezoidal profile; it cannot be combined with a shared top/bottom override.</summary>
     public TrapezoidalProfile? Taper { get; init; }
     /// <summary>Orients each bar across the member axis.</summary>
@@ -45,6 +49,9 @@ public sealed record StirrupDistribution
     public double LengthMm => StartMm.DistanceTo(EndMm);
     /// <summary>Axis length between the start and end offsets.</summary>
     public double UsableLengthMm => LengthMm - StartOffsetMm - EndOffsetMm;
+
+    /// <summary>The plan point x along the axis and y to its left.</summary>
+    public Point2 At(double x, double y) => TrapezoidalProfile.At(this, x, y);
 
     /// <summary>
     /// Returns the axis stations, starting at the start offset.

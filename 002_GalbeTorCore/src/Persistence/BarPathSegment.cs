@@ -7,6 +7,9 @@ namespace GalbeTor.Core.Persistence;
 /// <summary>Authoritative geometry of one open-path segment.</summary>
 public sealed record BarPathSegment
 {
+    /// <summary>The two segment kinds; every holder of segment kinds refers to these.</summary>
+    public const string KindLine = "line", KindArc = "arc", Line = KindLine, Arc = KindArc;
+
     /// <summary>line or arc.</summary>
     public required string Kind { get; init; }
 

@@ -1,0 +1,7 @@
+namespace GalbeTor.Drawing;
+
+/// <summary>Shape kinds of the single-path bar record (BarEntityData.ShapeKind).</summary>
+public static class BarShapeKinds
+{
+    public const string Line = "straight-open";
+}
