@@ -11,8 +11,8 @@ namespace GalbeTor.Core.Detailing;
 /// </summary>
 public static class StirrupShapeFactory
 {
-    public const string Rectangular = "RectangularHoop";
-    public const string Circular = "Circular";
+    public const string Rectangular = StirrupShapeKinds.Rectangular;
+    public const string Circular = StirrupShapeKinds.CircularHoop;
 
     /// <summary>
     /// A rectangular body runs counter-clockwise from the top of the left leg round the section to
@@ -77,7 +77,7 @@ public static class StirrupShapeFactory
         foreach (var segment in path)
         {
             var points = new List<Point2> { segment.StartMm, segment.EndMm };
-            if (segment.Kind == "arc")
+            if (segment.Kind == BarPathSegment.KindArc)
             {
                 var centre = segment.CenterMm!.Value;
                 var radius = centre.DistanceTo(segment.StartMm);
@@ -107,7 +107,7 @@ public static class StirrupShapeFactory
         if (shape is null || body is null || body.Count == 0) return false;
         // The corner radius is read from the body's first arc, so a link bent on another mandrel
         // is still recognised.
-        var arc = body.FirstOrDefault(s => s.Kind == "arc" && s.CenterMm is not null);
+        var arc = body.FirstOrDefault(s => s.Kind == BarPathSegment.KindArc && s.CenterMm is not null);
         if (arc is null) return false;
         IReadOnlyList<BarPathSegment> reference;
         try { reference = Body(shape, diameterMm, arc.CenterMm!.Value.DistanceTo(arc.StartMm)); }
@@ -128,7 +128,7 @@ public static class StirrupShapeFactory
         {
             var (a, b) = (placed[i], body[i]);
             if (a.Kind != b.Kind || a.StartMm.DistanceTo(b.StartMm) > tolerance || a.EndMm.DistanceTo(b.EndMm) > tolerance) return false;
-            if (a.Kind == "arc" && (a.CounterClockwise != b.CounterClockwise || b.CenterMm is not { } centre || a.CenterMm!.Value.DistanceTo(centre) > tolerance)) return false;
+            if (a.Kind == BarPathSegment.KindArc && (a.CounterClockwise != b.CounterClockwise || b.CenterMm is not { } centre || a.CenterMm!.Value.DistanceTo(centre) > tolerance)) return false;
         }
         origin = by;
         rotation = turn;
@@ -180,14 +180,14 @@ public static class StirrupShapeFactory
             StartMm = Mirror(segment.StartMm),
             EndMm = Mirror(segment.EndMm),
             CenterMm = segment.CenterMm is { } m ? Mirror(m) : null,
-            CounterClockwise = reverse && segment.Kind == "arc" ? !segment.CounterClockwise : segment.CounterClockwise,
+            CounterClockwise = reverse && segment.Kind == BarPathSegment.KindArc ? !segment.CounterClockwise : segment.CounterClockwise,
         }).ToArray();
     }
 
-    static BarPathSegment Line(Point2 start, Point2 end) => new() { Kind = "line", StartMm = start, EndMm = end };
+    static BarPathSegment Line(Point2 start, Point2 end) => new() { Kind = BarPathSegment.KindLine, StartMm = start, EndMm = end };
 
     static BarPathSegment Arc(Point2 start, Point2 end, Point2 centre, bool counterClockwise) =>
-        new() { Kind = "arc", StartMm = start, EndMm = end, CenterMm = centre, CounterClockwise = counterClockwise };
+        new() { Kind = BarPathSegment.KindArc, StartMm = start, EndMm = end, CenterMm = centre, CounterClockwise = counterClockwise };
 
     /// <summary>Wraps an angle into [0, 2π).</summary>
     static double Positive(double angle)
