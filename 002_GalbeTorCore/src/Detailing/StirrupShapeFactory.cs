@@ -45,7 +45,7 @@ public static class StirrupShapeFactory
     }
 
     /// <summary>
-    /// The hook sides that open both hooks into the core. A finish hook opens to the left of the
+    /// The hook sides that open both hooks into the core. An unmirrored finish hook opens to the left of the
     /// travel and a start hook, built on the reversed first leg, to its right; a body runs
     /// counter-clockwise unless exactly one mirror reverses it.
     /// </summary>
