@@ -2,6 +2,7 @@ namespace GalbeTor.Core.Detailing;
 
 public sealed record ColumnFormwork
 {
+    public const string Round = ColumnFormworkShapes.Circular;
     public string? ElementId { get; init; }
     public string Mark { get; init; } = "C1";
     public string Shape { get; init; } = ColumnFormworkShapes.Rectangular;

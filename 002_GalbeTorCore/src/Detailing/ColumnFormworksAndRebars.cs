@@ -5,6 +5,8 @@ namespace GalbeTor.Core.Detailing;
 
 public sealed record ColumnFormworkView(ColumnFormwork Model, string Unit, double ElevationX = 0, double ElevationY = 0, string ColumnId = "", string ViewKind = "Both")
 {
+    /// <summary>The section is the column's plan view; the elevation its side view.</summary>
+    public const string Plan = ColumnFormworkViewKind.Section, Side = ColumnFormworkViewKind.Elevation;
     public void Validate()
     {
         ArgumentNullException.ThrowIfNull(Model);

@@ -10,6 +10,7 @@ public sealed record MeshDisplayStyle
     public string TextColor { get; init; }
     public string ContourColor { get; init; }
     public string GridColor { get; init; }
+    public string? SymbolFurtherCornerColor { get; init; }
     public bool ShowLabels { get; init; } = true;
     /// <summary>Text height in millimetres for this display mode.</summary>
     public double TextHeightMm { get; init; } = 40;

@@ -40,6 +40,7 @@ public sealed record SectionCalloutOptions
 
 public sealed record SectionCalloutStyle
 {
+    public const string BuiltInDashed = AnnotationDefaults.Linetype.Name;
     public AnnotationFont Font { get; init; } = new();
     public double TextHeightMm { get; init; } = 25.0;
     public double ArrowSizeMm { get; init; } = 20.0;

@@ -39,7 +39,7 @@ public sealed record BarCurveDocument
     public double DrawingUnitMm { get; init; } = 1;
     public string? Description { get; set; }
     public string? BarSetMark { get; init; }
-    public string? ReinforcementRole { get; init; }
+    public string ReinforcementRole { get; init; } = ReinforcementRoleMain;
     public string? HookDetailingRole { get; init; }
     public int? StartHookDegrees { get; set; }
     public int? FinishHookDegrees { get; set; }
@@ -56,7 +56,7 @@ public sealed record BarCurveDocument
     public IReadOnlyList<SectionBarSource> SectionBars { get; set; } = [];
     public string? SlabRebarAreaId { get; init; }
     public string? ElementId { get; init; }
-    public string? ElementGroup { get; init; }
+    public string ElementGroup { get; init; } = "";
 
     /// <summary>
     /// Checks run in this order and stop at the first failure; the schema version is checked before

@@ -12,7 +12,9 @@ public static class BarEntityCodec
     /// </summary>
     private static readonly JsonSerializerOptions Options = new()
     {
-        PropertyNameCaseInsensitive = false
+        PropertyNameCaseInsensitive = false,
+        // Written camel-cased, so the schemaVersion probe finds the version it wrote.
+        PropertyNamingPolicy = JsonNamingPolicy.CamelCase
     };
 
     public static string Serialize(BarEntityData bar)

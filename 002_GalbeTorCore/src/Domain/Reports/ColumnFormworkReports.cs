@@ -1,9 +1,9 @@
 namespace GalbeTor.Domain.Reports;
 
-/// <summary>Views of a column formwork sheet.</summary>
+/// <summary>Views of a column formwork sheet: both views together, or the elevation and the section apart.</summary>
 public static class ColumnFormworkViewKind
 {
-    public const string Single = "Single", Elevation = "Elevation", Section = "Section";
+    public const string Single = "Both", Elevation = "Elevation", Section = "Section";
 }
 
 /// <summary>Steel grades of NBR 7480.</summary>
