@@ -112,7 +112,7 @@ public static class BarBendingSchedule
     public static string ShapeCode(BarCurveDocument baseline) =>
             // Without a shape recipe, stirrups are open links, a single line segment is straight
             // and any other path is a custom path.
-            baseline.ShapeRecipeId ?? (baseline.ReinforcementRole == "Stirrup"
+            baseline.ShapeRecipeId ?? (baseline.ReinforcementRole == BarCurveDocument.TransverseRole
                 ? "OpenStirrup"
                 : baseline.Segments.Count == 1 && baseline.Segments[0].Kind == BarPathSegmentKinds.Line ? "Straight" : "CustomPath");
 

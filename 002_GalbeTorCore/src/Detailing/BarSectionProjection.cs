@@ -16,7 +16,7 @@ public sealed record BarSectionProjection(string SourceEntityId, string Mark, do
         source.Validate();
         // Only main-steel bars get a section symbol; other roles are refused after the document
         // itself validates.
-        if (source.ReinforcementRole != "MainSteel")
+        if (source.ReinforcementRole != BarCurveDocument.ReinforcementRoleMain)
             throw new ArgumentException(DetailingText.ProjectionRole);
         return new BarSectionProjection(source.EntityId, source.Mark, source.DiameterMm, source.DrawingUnitMm);
     }

@@ -20,7 +20,7 @@ public sealed record BeamPreviewScene(IReadOnlyList<BeamScenePath> Steel, IReadO
         }
         // Keeps every interval-th link in station order across all stirrup bars, so at most
         // maximumLinks are shown; e.g. 3500 links with a 1600 cap gives interval 3 and 1167 shown.
-        var stirrups=beam.BuildSources(1d).Where(s=>s.Document.ReinforcementRole=="Link").ToArray(); int total=stirrups.Sum(s=>s.StationsMm.Count), shown=0,index=0,interval=Math.Max(1,(int)Math.Ceiling(total/(double)maximumLinks));
+        var stirrups=beam.BuildSources(1d).Where(s=>s.Document.ReinforcementRole==ReinforcementRoles.Stirrup).ToArray(); int total=stirrups.Sum(s=>s.StationsMm.Count), shown=0,index=0,interval=Math.Max(1,(int)Math.Ceiling(total/(double)maximumLinks));
         foreach(var bar in stirrups){var local=BarCurvePreviewSampler.Sample(bar.Document,12);foreach(var x in bar.StationsMm){if(index++%interval!=0)continue;steel.Add(new(bar.Slot,bar.Document.Mark,bar.Document.DiameterMm,true,local.Select(p=>new BeamScenePoint(x,p.X,p.Y)).ToArray()));shown++;}}
         // Closes each end outline by repeating its first point, at x = 0 and at the beam length.
         var outline=beam.SectionOutline(); var concrete=new List<IReadOnlyList<BeamScenePoint>>{outline.Append(outline[0]).Select(p=>new BeamScenePoint(0,p.X,p.Y)).ToArray(),outline.Append(outline[0]).Select(p=>new BeamScenePoint(beam.LengthMm,p.X,p.Y)).ToArray()};

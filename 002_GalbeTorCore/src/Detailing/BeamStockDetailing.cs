@@ -83,10 +83,10 @@ public static class BeamStockDetailing
                 d0.SteelGrade, d0.DiameterMm)) - o.AllowanceMm;
             // Bars that are not in the Stirrup role are never split, so their whole length must
             // fit a single stock cut.
-            if (d0.ReinforcementRole != "Stirrup" && BarPathMeasurements.CenterlineLengthMm(d0) > maximumStockCut + 1e-7)
+            if (d0.ReinforcementRole != BarCurveDocument.TransverseRole && BarPathMeasurements.CenterlineLengthMm(d0) > maximumStockCut + 1e-7)
                 throw new ArgumentException($"{d0.Mark} {GalbeTorText.Tr("boyu çubuk payı yönetmelik sınırlarını aşıyor.", "is outside the stock-length regulation.")}");
             // Bars that fit a single cut are kept whole, taking every lane from 0 with batch -1.
-            if (d0.ReinforcementRole != "Stirrup" || BarPathMeasurements.CenterlineLengthMm(d0) <= maximumStockCut + 1e-7)
+            if (d0.ReinforcementRole != BarCurveDocument.TransverseRole || BarPathMeasurements.CenterlineLengthMm(d0) <= maximumStockCut + 1e-7)
                 parts.Add(new BeamStockPart(source, source.Slot, 0, d0.Quantity, -1));
             else
             {

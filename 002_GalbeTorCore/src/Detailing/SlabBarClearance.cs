@@ -22,7 +22,7 @@ public static class SlabBarClearance
         var bar=source.PlacementMode=="template"?source.Template with {Segments=source.Member(0)}:source.Template;
         // The longest straight segment is taken as the bar's run direction; hooks and bends are
         // ignored.
-        var main=BarEndHookEditor.Read(bar).Body.Where(s=>s.Kind=="straight").OrderByDescending(s=>s.StartMm.DistanceTo(s.EndMm)).FirstOrDefault() ?? throw new System.ArgumentException("slab bar has no main straight segment");
+        var main=BarEndHookEditor.Read(bar).Body.Where(s=>s.Kind=="line").OrderByDescending(s=>s.StartMm.DistanceTo(s.EndMm)).FirstOrDefault() ?? throw new System.ArgumentException("slab bar has no main straight segment");
         var vecX=main.EndMm.X-main.StartMm.X; var vecY=main.EndMm.Y-main.StartMm.Y;
         var layout=source.Layout; var dirX=(layout.EndMm.X-layout.StartMm.X)/layout.LengthMm; var dirY=(layout.EndMm.Y-layout.StartMm.Y)/layout.LengthMm;
         // This is the sine of the angle between the bar and the layout line, so station gaps

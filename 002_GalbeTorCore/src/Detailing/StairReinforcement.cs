@@ -230,7 +230,7 @@ public static class StairReinforcement
 
             var segments = BarAutomaticBends.Apply(markMid.Zip(markMid.Skip(1)).Select(pair => new GalbeTor.Core.Persistence.BarPathSegment
             {
-                Kind = "straight", StartMm = pair.First, EndMm = pair.Second
+                Kind = "line", StartMm = pair.First, EndMm = pair.Second
             }).ToArray(), diameter);
             // Segments are built unmirrored and then reflected. A reflection reverses the turning
             // sense, so arc direction is flipped too.

@@ -7,7 +7,7 @@ public static class StirrupPlacement
     public static Point2 AnchorMm(BarCurveDocument model)
     {
         model.Validate();
-        if (model.ReinforcementRole != "Beam") throw new ArgumentException("Only beam stirrups can be placed in a section.");
+        if (model.ReinforcementRole != BarCurveDocument.TransverseRole) throw new ArgumentException("Only beam stirrups can be placed in a section.");
         // The envelope is built with the outline shown and a 25 mm cover when none is set, so an
         // anchor exists even for a bare model.
         var envelope = StirrupBeamEnvelope.Create(model with { ShowBeamOutline = true, NominalCoverMm = model.NominalCoverMm ?? 25 });

@@ -58,7 +58,7 @@ public sealed record StirrupSectionGuides
     public IReadOnlyList<Point2> Points(BarCurveDocument stirrup, double barDiameterMm)
     {
         stirrup.Validate();
-        if (stirrup.ReinforcementRole != "Beam" || stirrup.StirrupShape?.Shape is not (StirrupShapeKinds.Rectangular or StirrupShapeKinds.LateralCore or StirrupShapeKinds.CircularHoop))
+        if (stirrup.ReinforcementRole != BarCurveDocument.TransverseRole || stirrup.StirrupShape?.Shape is not (StirrupShapeKinds.Rectangular or StirrupShapeKinds.LateralCore or StirrupShapeKinds.CircularHoop))
             throw new ArgumentException("Concentric bars require a beam U, lateral-core or circular hoop stirrup.");
         // The upper limits keep the checked inputs within a controlled range; zero or negative
         // values are rejected.

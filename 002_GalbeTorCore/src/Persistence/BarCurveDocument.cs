@@ -36,7 +36,7 @@ public sealed record BarCurveDocument
     public string? StandardJurisdiction { get; init; }
     public string? RegulationsRevision { get; init; }
     public double? NominalCoverMm { get; init; }
-    public double DrawingUnitMm { get; init; } = 1;
+    public double DrawingUnitMm { get; set; } = 1;
     public string? Description { get; set; }
     public string? BarSetMark { get; init; }
     public string ReinforcementRole { get; init; } = ReinforcementRoleMain;
