@@ -6,7 +6,7 @@ namespace GalbeTor.Core.Persistence;
 public static class BarCurveCodec
 {
     /// <summary>Dictionary key of a bar's pending snapshot, kept apart from its record.</summary>
-    public const string SnapshotKey = "GALBETOR_BAR_SNAPSHOT";
+    public const string SnapshotKey = "VELLAVIA_GALBETOR_BAR_SNAPSHOT";
 
     /// <summary>Names are camel-cased and bound with their exact casing.</summary>
     private static readonly JsonSerializerOptions Options = new()
