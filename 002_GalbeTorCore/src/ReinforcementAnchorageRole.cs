@@ -2,9 +2,9 @@ using GalbeTor.Core.Persistence;
 
 namespace GalbeTor.Core;
 
-/// <summary>Roles of a bar's anchorage: the bar's own reinforcement role, and the link role its hooks are detailed by.</summary>
+/// <summary>Anchorage roles of a bar: a main bar or a link (the reinforcement roles).</summary>
 public static class ReinforcementAnchorageRole
 {
     public const string Reinforcement = BarCurveDocument.ReinforcementRoleMain;
-    public const string StirrupLink = "Link";
+    public const string StirrupLink = BarCurveDocument.TransverseRole;
 }

@@ -56,7 +56,7 @@ public static class BeamLapProposal
         // and the regulation stock for its grade and diameter, less the allowance. For example,
         // 12000 and 11000 stock with a 100 allowance gives a 10900 threshold.
         var longBars = beam.BuildSources()
-            .Where(s => s.Document.ReinforcementRole == "Longitudinal" &&
+            .Where(s => s.Document.ReinforcementRole == ReinforcementRoles.LongitudinalBar &&
                 BarPathMeasurements.CenterlineLengthMm(s.Document) >
                     Math.Min(beam.Stock.StockLengthMm,
                         RegulationRules.Current.StockLengthMm(s.Document.SteelGrade, s.Document.DiameterMm)) -

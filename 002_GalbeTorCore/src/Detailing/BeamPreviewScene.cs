@@ -13,7 +13,7 @@ public sealed record BeamPreviewScene(IReadOnlyList<BeamScenePath> Steel, IReadO
         // Fallback parts cover every lane of a slot, from lane 0 across the document quantity, so
         // each bar still gets drawn.
         var parts=stock?.Parts ?? beam.BuildSources(1d).Select(s=>new BeamStockPart(s,s.Slot,0,s.Document.Quantity,-1)).ToArray();
-        var steel=new List<BeamScenePath>(); foreach (var part in parts.Where(p=>p.Source.Document.ReinforcementRole=="Longitudinal")) {
+        var steel=new List<BeamScenePath>(); foreach (var part in parts.Where(p=>p.Source.Document.ReinforcementRole==ReinforcementRoles.LongitudinalBar)) {
             // The sampled curve's X runs along the beam and its Y becomes height, while the lane
             // sets the across-beam position, so Y comes from BarX.
             var row=beam.Bars.First(b=>b.Id==part.ParentSlot); var curve=BarCurvePreviewSampler.Sample(part.Source.Document,16); for (int lane=part.FirstLane;lane<part.FirstLane+part.LaneCount;lane++) steel.Add(new(row.Id,part.Source.Document.Mark,row.DiameterMm,false,curve.Select(p=>new BeamScenePoint(p.X,beam.BarX(row,lane),p.Y)).ToArray()));

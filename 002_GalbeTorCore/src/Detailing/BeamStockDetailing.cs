@@ -162,7 +162,7 @@ public static class BeamStockDetailing
                             i == batchLaps.Count ? hooks.FinishDegrees : 0,
                             hooks.MirrorStart,
                             hooks.MirrorFinish,
-                            "Stirrup",
+                            ReinforcementAnchorageRole.StirrupLink,
                             d0.StartHookTailMm,
                             d0.FinishHookTailMm);
                         var child = d0 with {

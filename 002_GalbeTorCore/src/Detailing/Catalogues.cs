@@ -4,8 +4,8 @@ namespace GalbeTor.Core.Detailing;
 
 public static class AreaCatalog
 {
-    /// <summary>The steel grades the regulations carry, in order.</summary>
-    public static IEnumerable<string> SupportedSteelGrades { get; } = ["B500A", "B500B", "B500C"];
+    /// <summary>The steel grades the regulations carry, in order: the 500 MPa grades the beam, bar and slab defaults name.</summary>
+    public static IEnumerable<string> SupportedSteelGrades { get; } = ["275/500", "B500B", "Fe 500"];
 }
 
 public static class ValidationStates

@@ -2,8 +2,8 @@ using GalbeTor.Core.Persistence;
 
 namespace GalbeTor.Core.Detailing;
 
-// Holders of the reinforcement role; BarCurveDocument defines its values. Hook-detailing roles
-// are the rule roles of Ec2EndHookRules2004 ("Rebar", "Link"), held by ReinforcementAnchorageRole.
+// Holders of the reinforcement role, which is also the hook-detailing role; BarCurveDocument
+// defines the values.
 
 public static class ReinforcementRole
 {
@@ -27,10 +27,10 @@ public static class BarModelRole
 
 public static class HookDetailingRoles
 {
-    public const string Default = ReinforcementAnchorageRole.StirrupLink;
+    public const string Default = BarCurveDocument.TransverseRole;
 }
 
 public static class BarHookDetailingRoles
 {
-    public const string Body = ReinforcementAnchorageRole.StirrupLink;
+    public const string Body = BarCurveDocument.TransverseRole;
 }

@@ -2,9 +2,10 @@ namespace GalbeTor.Core.Detailing;
 
 // Defaults and names of drawing styles.
 
+/// <summary>Anchor symbols of a mark leader, as BarMarkStyle names them ("filled", "open", "tick", "dot").</summary>
 public static class OverallDimensionStyle
 {
-    public const string AnchorNone = "None", AnchorDot = "Dot", AnchorArrow = "Arrow", AnchorSlash = "Slash";
+    public const string AnchorNone = "none", AnchorDot = "dot", AnchorArrow = "filled", AnchorSlash = "tick";
 }
 
 public static class AnchorSymbolOption

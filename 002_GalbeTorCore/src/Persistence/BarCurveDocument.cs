@@ -12,10 +12,14 @@ public sealed record BarCurveDocument
     /// <summary>Payloads with any other version are rejected by Validate and by the codec probe.</summary>
     public const int CurrentSchemaVersion = 2;
 
-    /// <summary>Reinforcement roles: an ordinary main bar, a beam's longitudinal bar, a stirrup or link.</summary>
-    public const string ReinforcementRoleMain = "Main";
-    public const string LongitudinalRole = "Longitudinal";
-    public const string TransverseRole = "TransverseReinforcement";
+    /// <summary>
+    /// Reinforcement roles: a main (longitudinal) bar or a link. They are the roles the hook rules
+    /// take (Ec2EndHookRules2004), since a bar without its own hook-detailing role is detailed by
+    /// its reinforcement role.
+    /// </summary>
+    public const string ReinforcementRoleMain = "Rebar";
+    public const string LongitudinalRole = ReinforcementRoleMain;
+    public const string TransverseRole = "Link";
 
     public const string SegmentLine = BarPathSegment.KindLine;
     public const string SegmentArc = BarPathSegment.KindArc;
