@@ -70,3 +70,21 @@ public class BarModelTests
         Assert.Equal(row.EstimatedMassKg * 3, total.EstimatedMassKg, 6);
     }
 }
+
+public class BeamSourceTests
+{
+    [Fact]
+    public void BeamSourcesGiveHookedMainBarsAndStirrupsAtZoneStations()
+    {
+        var plan = new BeamDetailingPlan();
+        plan = plan with { Zones = [plan.Zones[0] with { Mark = "S1" }], Bars = [plan.Bars[0] with { StartHook = 90, EndHook = 90 }, plan.Bars[1]] };
+        plan.Validate();
+        var sources = plan.BuildSources();
+        var main = sources.Where(s => s.Document.ReinforcementRole == BarCurveDocument.ReinforcementRoleMain).ToArray();
+        Assert.Equal(2, main.Length);
+        Assert.Equal(90, main[0].Document.StartHookDegrees);
+        var stirrups = Assert.Single(sources, s => s.Document.ReinforcementRole == BarCurveDocument.TransverseRole);
+        // Zone 34..5566 at 200 mm: 28 intervals, 29 stirrups.
+        Assert.Equal(29, stirrups.StationsMm.Count);
+    }
+}
