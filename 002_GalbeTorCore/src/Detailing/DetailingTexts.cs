@@ -17,11 +17,11 @@ public static class AppText
     public const string BeamBarLaneRegion = "does not fit its lane in region ";
     public const string BeamBarLaneSuffix = " mm";
     public const string BeamBarOutsideRegion = "lies outside region ";
-    public const string BeamBarOutsideRegionSuffix = " beam bar outside region";
+    public const string BeamBarOutsideRegionSuffix = ".";
     public const string BeamBarRangeError = "Beam bar range error";
     public const string BeamCoverError = "Beam cover error";
     public const string BeamCutError = "Beam cut error";
-    public const string BeamDescriptionSuffix = " beam description";
+    public const string BeamDescriptionSuffix = " beam";
     public const string BeamDimensionRangeError = "Beam dimension range error";
     public const string BeamDimensionsError = "Beam dimensions error";
     public const string BeamEffectiveFlangeRequired = "Beam effective flange required";
@@ -38,8 +38,8 @@ public static class AppText
     public const string BeamNumberError = "Beam number error";
     public const string BeamOverlappingStirrups = "Beam overlapping stirrups";
     public const string BeamSchemeSpanMismatch = "Beam scheme span mismatch";
-    public const string BeamSectionClearanceSuffix = " beam section clearance";
-    public const string BeamSectionCoverSuffix = " beam section cover";
+    public const string BeamSectionClearanceSuffix = " mm: clearance";
+    public const string BeamSectionCoverSuffix = " mm: cover";
     public const string BeamSectionError = "Beam section error";
     public const string BeamSectionLayoutError = "Beam section layout error";
     public const string BeamSectionPointOutside = "Beam section point outside";
@@ -49,7 +49,7 @@ public static class AppText
     public const string BeamSpanLayoutError = "Beam span layout error";
     public const string BeamStandardEdition = "EN 1992-1-1:2004";
     public const string BeamStirrupClashError = "clashes with stirrup ";
-    public const string BeamStirrupClashSuffix = " beam stirrup clash";
+    public const string BeamStirrupClashSuffix = ".";
     public const string BeamStirrupCountError = "Beam stirrup count error";
     public const string BeamStructuredInputRequired = "Beam structured input required";
     public const string BeamSupportError = "Beam support error";
