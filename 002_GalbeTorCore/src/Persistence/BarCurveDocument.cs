@@ -12,10 +12,14 @@ public sealed record BarCurveDocument
     /// <summary>Payloads with any other version are rejected by Validate and by the codec probe.</summary>
     public const int CurrentSchemaVersion = 2;
 
-    /// <summary>Reinforcement roles: an ordinary main bar, a beam's longitudinal bar, a stirrup or link.</summary>
-    public const string ReinforcementRoleMain = "Main";
-    public const string LongitudinalRole = "Longitudinal";
-    public const string TransverseRole = "TransverseReinforcement";
+    /// <summary>
+    /// Reinforcement roles: a main (longitudinal) bar or a link. They are the roles the hook rules
+    /// take (Ec2EndHookRules2004), since a bar without its own hook-detailing role is detailed by
+    /// its reinforcement role.
+    /// </summary>
+    public const string ReinforcementRoleMain = "Rebar";
+    public const string LongitudinalRole = ReinforcementRoleMain;
+    public const string TransverseRole = "Link";
 
     public const string SegmentLine = BarPathSegment.KindLine;
     public const string SegmentArc = BarPathSegment.KindArc;
@@ -36,10 +40,10 @@ public sealed record BarCurveDocument
     public string? StandardJurisdiction { get; init; }
     public string? RegulationsRevision { get; init; }
     public double? NominalCoverMm { get; init; }
-    public double DrawingUnitMm { get; init; } = 1;
+    public double DrawingUnitMm { get; set; } = 1;
     public string? Description { get; set; }
     public string? BarSetMark { get; init; }
-    public string? ReinforcementRole { get; init; }
+    public string ReinforcementRole { get; init; } = ReinforcementRoleMain;
     public string? HookDetailingRole { get; init; }
     public int? StartHookDegrees { get; set; }
     public int? FinishHookDegrees { get; set; }
@@ -56,7 +60,7 @@ public sealed record BarCurveDocument
     public IReadOnlyList<SectionBarSource> SectionBars { get; set; } = [];
     public string? SlabRebarAreaId { get; init; }
     public string? ElementId { get; init; }
-    public string? ElementGroup { get; init; }
+    public string ElementGroup { get; init; } = "";
 
     /// <summary>
     /// Checks run in this order and stop at the first failure; the schema version is checked before
