@@ -9,6 +9,14 @@ namespace Catalog;
 internal static class SourceCatalog
 {
     /// <summary>
+    /// Id (and name) of the manufacturer of the reference products, the edition of their source,
+    /// and the prefix of every imported product's key.
+    /// </summary>
+    internal const string ManufacturerId = "Sidenor";
+    internal const string Edition = "reference";
+    internal const string ImportPrefix = "custom:";
+
+    /// <summary>
     /// Length and Width default to 6000 and 2150, the values most rows use, but every row passes
     /// them explicitly. A null Mass means no mass is given.
     /// </summary>

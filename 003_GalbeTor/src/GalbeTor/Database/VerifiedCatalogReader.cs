@@ -34,14 +34,20 @@ public sealed class VerifiedCatalogReader(string databasePath)
         var builder = new SqliteConnectionStringBuilder
         {
             DataSource = Path.GetFullPath(databasePath),
-            Mode = SqliteOpenMode.ReadOnly
+            Mode = SqliteOpenMode.ReadOnly,
+            // Unpooled, so the schemas attached below leave with the connection.
+            Pooling = false
         };
         using var connection = new SqliteConnection(builder.ToString());
         connection.Open();
+        // The given file is attached under the schema name the query uses, and sqlean_is_url is
+        // registered here: it accepts an absolute http or https URL.
+        connection.CreateFunction("sqlean_is_url", (string? url) => Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.Scheme is "http" or "https");
         using var command = connection.CreateCommand();
-        // Schema names are interpolated, so scope must stay a fixed internal name; only the kind
-        // is bound as a parameter.
+        // Schema names are interpolated, so scope must stay a fixed internal name; the kind and
+        // the attached path are bound as parameters.
         command.CommandText = $"""
+ATTACH DATABASE $path AS {scope};
 SELECT m.id, m.designation, m.source_id, s.publisher, s.title, s.edition, s.url, s.verified_utc
   FROM {scope}.materials AS m
   JOIN {scope}.sources AS s ON s.id=m.source_id
@@ -52,6 +58,7 @@ SELECT m.id, m.designation, m.source_id, s.publisher, s.title, s.edition, s.url,
         kind.ParameterName = "$kind";
         kind.Value = designationKind;
         command.Parameters.Add(kind);
+        command.Parameters.AddWithValue("$path", builder.DataSource);
         var entries = new List<VerifiedCatalogEntry>();
         using var reader = command.ExecuteReader();
         // Every column except the URL is read as non-null text, so a null in any of them throws

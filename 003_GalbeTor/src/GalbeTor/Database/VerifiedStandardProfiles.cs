@@ -72,13 +72,19 @@ public sealed class VerifiedStandardProfiles(string databasePath)
         var builder = new SqliteConnectionStringBuilder
         {
             DataSource = Path.GetFullPath(databasePath),
-            Mode = SqliteOpenMode.ReadOnly
+            Mode = SqliteOpenMode.ReadOnly,
+            // Unpooled, so the schemas attached below leave with the connection.
+            Pooling = false
         };
         using var connection = new SqliteConnection(builder.ToString());
         connection.Open();
+        // As in VerifiedCatalogReader: the given file is attached under both schema names the
+        // query uses, and sqlean_is_url is registered.
+        connection.CreateFunction("sqlean_is_url", (string? url) => Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.Scheme is "http" or "https");
         using var command = connection.CreateCommand();
         // Unlike material sources, an adoption source with a null or empty URL is excluded here.
         command.CommandText = """
+ATTACH DATABASE $path AS StandardProfiles; ATTACH DATABASE $path AS Sources;
 SELECT p.id, p.jurisdiction, p.standard_code, p.edition, p.national_annex, p.annex_reference,
        p.standard_source_id, p.adoption_source_id, adoption.publisher, adoption.title,
        adoption.edition, p.effective_from, p.effective_to
@@ -89,6 +95,7 @@ SELECT p.id, p.jurisdiction, p.standard_code, p.edition, p.national_annex, p.ann
  ORDER BY p.standard_code;
 """;
         command.Parameters.AddWithValue("$jurisdiction", jurisdiction);
+        command.Parameters.AddWithValue("$path", builder.DataSource);
         var profiles = new List<VerifiedStandardProfile>();
         using var reader = command.ExecuteReader();
         while (reader.Read())
