@@ -1,3 +1,4 @@
+using System.IO;
 using GalbeTor.Core.Detailing;
 using GalbeTor.Core.Persistence;
 
