@@ -1,5 +1,6 @@
 using GalbeTor.Core.Detailing;
-using GalbeTor.UI.Forms;
+using GalbeTor.Core.Bars;
+using GalbeTor.Core.Persistence;
 
 namespace GalbeTor.UI.Settings;
 
@@ -39,7 +40,7 @@ public sealed class GalbeTorSettings
     /// Transverse reinforcement has a category of its own; every other role is drawn as a
     /// reinforcement bar.
     /// </summary>
-    public static string CategoryForRole(string role) => role == "TransverseReinforcement" ? role : "reinforcementBar";
+    public static string CategoryForRole(string role) => role == BarCurveDocument.TransverseRole ? role : "reinforcementBar";
 
     /// <summary>The category's colour, or null when it has none.</summary>
     public string? ColorFor(string category) => CategoryColors.TryGetValue(category, out var colour) ? colour : null;
