@@ -26,7 +26,7 @@ internal static class DialogLayout
     internal static T Row<T>(TableLayoutPanel table, string label, T control) where T : Control
     {
         table.Controls.Add(new System.Windows.Forms.Label { Text = label, AutoSize = true, Anchor = AnchorStyles.Left });
-        if (!control.AutoSize) control.Width = 220;
+        if (control is TextBoxBase or ListControl or UpDownBase) control.Width = 220;
         table.Controls.Add(control);
         return control;
     }

@@ -37,7 +37,7 @@ public sealed class StirrupForm : Form
         SteelGrade = BarShapeLibrary.DefaultBendType,
         Quantity = 1,
         Segments = [],
-        ReinforcementRole = global::Localization.Messages.StirrupRole(),
+        ReinforcementRole = BarCurveDocument.TransverseRole,
         StirrupShape = new StirrupShapeParameters(),
         StartHookDegrees = 135,
         NominalCoverMm = 25,
