@@ -85,7 +85,7 @@ internal static class Messages
     public static string Inches() => "in";
     public static string InformationPrefix => "\nInformation: ";
     public static string Initialized() => "Initialized.";
-    public static string InitialReferenceSide() => "Centered"; // StirrupDistribution's default side
+    public static string InitialReferenceSide() => GalbeTor.Core.Detailing.PartReferenceSide.Centered;
     public static string InstallingMenu() => "Installing the menu.";
     public static string InstallingRibbon() => "Installing the ribbon.";
     public static string InvalidRecord() => "The bar record is invalid.";
@@ -119,9 +119,9 @@ internal static class Messages
     public static string LengthFormat => "0.##";
     public static string LengthSuffix => "(length)";
     public static string LineEnd => ".";
-    public static string LineKeyword() => "line"; // BarPathSegment's straight kind
+    public static string LineKeyword() => GalbeTor.Core.Persistence.BarPathSegment.KindLine;
     public static string LinePrompt() => "\nNext point";
-    public static string LineSegmentKind() => "line"; // BarPathSegment's straight kind
+    public static string LineSegmentKind() => GalbeTor.Core.Persistence.BarPathSegment.KindLine;
     public static string LinkKeyPrefix() => "PNZ_GALBETOR_";
     public static string LoadedModuleVersion() => "Loaded module version ";
     public static string LoadEntityArgument() => "entity";
@@ -176,7 +176,7 @@ internal static class Messages
     public static string QuantitySeparator() => " x ";
     public static string Ready() => "\nGalbeTor is ready.";
     public static string RectangleOppositeMm() => "\nOpposite corner (mm): ";
-    public static string RectangularShape() => "RectangularHoop"; // StirrupShapeParameters' rectangular shape
+    public static string RectangularShape() => GalbeTor.Core.Detailing.StirrupShapeKinds.Rectangular;
     public static string RegulationRulesError() => "\nThe regulation rules could not be loaded: ";
     public static string ReinforcementDetailsMode() => "ReinforcementDetails";
     public static string ReinforcementLayer() => "Reinforcement";
@@ -232,7 +232,7 @@ internal static class Messages
     public static string SplitDistanceOption => CloseKeyword(); // the BarCurveJig keyword PromptBarEdit reads back
     public static string SplitOption => "split";
     public static string StandardShapeFailure() => "\nThe standard shapes could not be drawn: ";
-    public static string StirrupRole() => "Beam"; // the role StirrupSectionGuides requires
+    public static string StirrupRole() => GalbeTor.Core.Persistence.BarCurveDocument.TransverseRole;
     public static string StirrupSidePrompt() => "\nPick the side of the stirrups: ";
     public static string Terminated() => "Terminated.";
     public static string TerminateDetachFailed() => "Detaching on terminate failed.";
@@ -243,7 +243,7 @@ internal static class Messages
     public static string ToEditNativeGrips() => "\nEdit the selected entity with its grips.";
     public static string TransactionArgument() => "transaction";
     public static string TypeLengthToTheRightClickDraw => ": type a length, or click to draw.";
-    public static string TypicalRebarRole() => "MainSteel"; // the role BarSectionProjection requires
+    public static string TypicalRebarRole() => GalbeTor.Core.Persistence.BarCurveDocument.ReinforcementRoleMain;
     public static string UndoKeyword() => "Undo";
     public static string UnitSeparator => " ";
     public static string UnsupportedEntity() => "The entity is not supported.";

@@ -5,7 +5,6 @@ internal static class BeamPlanDrawing
 {
     internal const string DetailColour = "#808080";
     internal const string LabelColour = "#FFFFFF";
-    // The roles the beam preview (BeamPreviewScene) gives the same beam sources.
-    internal const string LongitudinalRole = "Longitudinal";
-    internal const string ShearRole = "Link";
+    internal const string LongitudinalRole = GalbeTor.Core.Persistence.BarCurveDocument.LongitudinalRole;
+    internal const string ShearRole = GalbeTor.Core.Persistence.BarCurveDocument.TransverseRole;
 }

@@ -3,5 +3,5 @@ namespace GalbeTor.UI.Settings;
 /// <summary>The metric drawing unit, whose dimensions show three decimals.</summary>
 internal static class DdsPreferences
 {
-    internal const string Metric = "m";
+    internal const string Metric = GalbeTor.Core.Detailing.DrawingUnit.Metre;
 }
