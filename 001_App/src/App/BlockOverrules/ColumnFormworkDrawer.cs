@@ -232,7 +232,7 @@ namespace App.BlockOverrules
             ObjectId dimensionStyle = DimStyleManager.EnsureDimStyle(
                 database, transaction, appearance, false, 1.0);
             double dimScale = appearance.Dimensions.OverallScale(
-                appearance.DrawingPresentation, unitFactor, metric: false);
+                appearance.DrawingPresentation, unitFactor, paperSpace: false);
             // The text height is set in paper millimetres and scaled to model size; callout
             // offsets are six text heights away from the outline.
             double textHeight =
