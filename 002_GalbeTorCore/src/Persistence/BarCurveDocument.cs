@@ -1,5 +1,4 @@
 using GalbeTor.Core.Detailing;
-using GalbeTor.Geometry;
 
 namespace GalbeTor.Core.Persistence;
 
