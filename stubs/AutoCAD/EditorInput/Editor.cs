@@ -17,6 +17,7 @@ public sealed class Editor
 {
     private readonly Document _document;
     private ObjectId[] _implied = Array.Empty<ObjectId>();
+    private ViewTableRecord _view = new();
 
     internal Editor(Document document) => _document = document;
 
@@ -37,6 +38,21 @@ public sealed class Editor
     public void Regen() { }
 
     public void UpdateScreen() { }
+
+    /// <summary>A copy of the current view; it starts as a new view record is.</summary>
+    public ViewTableRecord GetCurrentView() => Copy(_view);
+
+    public void SetCurrentView(ViewTableRecord value) => _view = Copy(value);
+
+    private static ViewTableRecord Copy(ViewTableRecord view) => new()
+    {
+        CenterPoint = view.CenterPoint,
+        Height = view.Height,
+        Width = view.Width,
+        ViewDirection = view.ViewDirection,
+        Target = view.Target,
+        ViewTwist = view.ViewTwist,
+    };
 
     /// <summary>Where a point shows on the screen: here one pixel is one drawing unit of the XY plane, at any resolution.</summary>
     public Point2d PointToScreen(Point3d point, int dpi) => new(point.X, point.Y);
