@@ -9,8 +9,8 @@ namespace GalbeTor.UI.Forms;
 /// <summary>
 /// Chooses, edits and saves the regulation profiles: laps and general limits, anchoring, and mesh
 /// laps, one page each, opened on the page of the category asked. The built-in rules are only
-/// shown; saving the shown rules as a new profile under the name given makes an editable copy. OK saves the chosen profile, makes
-/// it the active one and activates its rules.
+/// shown; saving the shown rules as a new profile under the name given makes an editable copy.
+/// OK saves the chosen profile, makes it the active one and activates its rules.
 /// </summary>
 public sealed class RegulationsForm : Form
 {
