@@ -12,8 +12,6 @@ public sealed class DocumentCollection
 
     public Document? MdiActiveDocument { get; private set; }
 
-    public int Count => _documents.Count;
-
     public event EventHandler<DocumentCollectionEventArgs>? DocumentCreated;
     public event EventHandler<DocumentCollectionEventArgs>? DocumentActivated;
     public event EventHandler<DocumentCollectionEventArgs>? DocumentToBeDeactivated;

@@ -78,8 +78,6 @@ public sealed class Editor
         return ids.Length == 1 ? new PromptEntityResult(ids[0]) : new PromptEntityResult(Invalid(), null);
     }
 
-    public PromptSelectionResult GetSelection() => GetSelection(new PromptSelectionOptions(), null);
-
     public PromptSelectionResult GetSelection(PromptSelectionOptions options) => GetSelection(options, null);
 
     /// <summary>The filter is not applied: the answer is the selection as given.</summary>

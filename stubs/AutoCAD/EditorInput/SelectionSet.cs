@@ -10,15 +10,11 @@ public sealed class SelectionSet
 
     internal SelectionSet(ObjectId[] ids) => _ids = ids;
 
-    public int Count => _ids.Length;
-
     public ObjectId[] GetObjectIds() => _ids.ToArray();
 }
 
-/// <summary>The filter a selection prompt is given, kept as its typed values.</summary>
+/// <summary>The filter a selection prompt is given; the stand-in takes the answer as given and does not apply it.</summary>
 public sealed class SelectionFilter
 {
-    public SelectionFilter(TypedValue[] value) => Value = value;
-
-    public TypedValue[] Value { get; }
+    public SelectionFilter(TypedValue[] value) { }
 }
