@@ -14,13 +14,8 @@ public class Exception : System.Exception
 /// <summary>The statuses the stand-in reports.</summary>
 public enum ErrorStatus
 {
-    OK = 0,
-    InvalidInput,
     KeyNotFound,
     DuplicateKey,
     WasErased,
     NullObjectId,
-    NotApplicable,
-    InvalidExtents,
-    NotOpenForWrite,
 }
