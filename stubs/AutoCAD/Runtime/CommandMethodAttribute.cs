@@ -5,22 +5,17 @@ namespace Autodesk.AutoCAD.Runtime;
 [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
 public sealed class CommandMethodAttribute : Attribute
 {
-    public CommandMethodAttribute(string globalName) : this(globalName, CommandFlags.Modal) { }
+    public CommandMethodAttribute(string globalName) => GlobalName = globalName;
 
-    public CommandMethodAttribute(string globalName, CommandFlags flags)
-    {
-        GlobalName = globalName;
-        Flags = flags;
-    }
+    /// <summary>The flags say how the host runs the command; the stand-in runs every command alike.</summary>
+    public CommandMethodAttribute(string globalName, CommandFlags flags) => GlobalName = globalName;
 
     public string GlobalName { get; }
-    public CommandFlags Flags { get; }
 }
 
 [Flags]
 public enum CommandFlags
 {
-    Modal = 0,
     Redraw = 1,
     UsePickSet = 2,
 }
