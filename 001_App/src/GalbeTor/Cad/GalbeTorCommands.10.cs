@@ -14,6 +14,7 @@ using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 using Messages = Localization.Messages;
 
 namespace GalbeTor.Cad;
+using Database = Autodesk.AutoCAD.DatabaseServices.Database;
 
 public sealed partial class GalbeTorCommands
 {

@@ -18,6 +18,7 @@ using GalbeTor.UI.Settings;
 using B = System.Runtime.CompilerServices;
 
 namespace GalbeTor.Cad;
+using Database = Autodesk.AutoCAD.DatabaseServices.Database;
 
 public sealed partial class GalbeTorCommands
 {

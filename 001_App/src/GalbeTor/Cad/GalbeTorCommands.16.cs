@@ -16,6 +16,7 @@ using GalbeTor.Geometry;
 using GalbeTor.UI.Forms;
 
 namespace GalbeTor.Cad;
+using Database = Autodesk.AutoCAD.DatabaseServices.Database;
 
 public sealed partial class GalbeTorCommands
 {

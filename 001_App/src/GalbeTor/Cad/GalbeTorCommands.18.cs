@@ -19,6 +19,7 @@ using GalbeTor.UI.Settings;
 using Polyline = Autodesk.AutoCAD.DatabaseServices.Polyline;
 
 namespace GalbeTor.Cad;
+using Database = Autodesk.AutoCAD.DatabaseServices.Database;
 
 public sealed partial class GalbeTorCommands
 {

@@ -14,6 +14,7 @@ using GalbeTor.Core.Persistence;
 using GalbeTor.UI.Forms;
 
 namespace GalbeTor.Cad;
+using Database = Autodesk.AutoCAD.DatabaseServices.Database;
 
 public sealed partial class GalbeTorCommands
 {

@@ -22,6 +22,7 @@ using Exception = System.Exception;
 using Messages = Localization.Messages;
 
 namespace GalbeTor.Cad;
+using Database = Autodesk.AutoCAD.DatabaseServices.Database;
 
 public sealed partial class GalbeTorCommands
 {

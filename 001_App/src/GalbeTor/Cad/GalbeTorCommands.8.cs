@@ -15,6 +15,7 @@ using GalbeTor.UI.Settings;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace GalbeTor.Cad;
+using Database = Autodesk.AutoCAD.DatabaseServices.Database;
 
 /// <summary>
 /// AutoCAD command entry points for GalbeTor.

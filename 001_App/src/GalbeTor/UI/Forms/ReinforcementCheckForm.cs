@@ -1,3 +1,5 @@
+using System.Drawing;
+using System.Windows.Forms;
 using App.BeamOutlines;
 
 namespace GalbeTor.UI.Forms;

@@ -1,3 +1,5 @@
+using System.Drawing;
+using System.Windows.Forms;
 namespace GalbeTor.UI.Forms;
 
 /// <summary>Chooses the bar whose section circles are placed next.</summary>

@@ -1,3 +1,5 @@
+using System.Drawing;
+using System.Windows.Forms;
 using GalbeTor.Core.Detailing;
 
 namespace GalbeTor.UI.Forms;
