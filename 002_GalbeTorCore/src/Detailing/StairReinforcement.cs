@@ -230,7 +230,7 @@ public static class StairReinforcement
 
             var segments = BarAutomaticBends.Apply(markMid.Zip(markMid.Skip(1)).Select(pair => new GalbeTor.Core.Persistence.BarPathSegment
             {
-                Kind = "straight", StartMm = pair.First, EndMm = pair.Second
+                Kind = "line", StartMm = pair.First, EndMm = pair.Second
             }).ToArray(), diameter);
             // Segments are built unmirrored and then reflected. A reflection reverses the turning
             // sense, so arc direction is flipped too.
@@ -273,7 +273,7 @@ public static class StairReinforcement
             if (!bottom && family.Continuous)
             {
                 double anchorage = RegulationAuthority.Anchorage(diameter,
-                    plan.SteelGrade, top: true, tension: !top).RequiredLengthMm;
+                    plan.SteelGrade, goodBond: false, tension: !top).RequiredLengthMm;
                 // D bars anchor at their landing leg and T bars at their top leg. Others take the
                 // shorter of their two end legs.
                 double available = family.Slot.StartsWith("D")
