@@ -27,7 +27,7 @@ public abstract class Entity : DBObject
     public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByLayer, 256);
 
     /// <summary>256 is by layer, 0 by block, 1-255 an index colour.</summary>
-    public short ColorIndex
+    public int ColorIndex
     {
         get => Color.ColorMethod switch
         {
@@ -39,7 +39,7 @@ public abstract class Entity : DBObject
         {
             256 => Color.FromColorIndex(ColorMethod.ByLayer, 256),
             0 => Color.FromColorIndex(ColorMethod.ByBlock, 0),
-            _ => Color.FromColorIndex(ColorMethod.ByAci, value),
+            _ => Color.FromColorIndex(ColorMethod.ByAci, (short)value),
         };
     }
 
