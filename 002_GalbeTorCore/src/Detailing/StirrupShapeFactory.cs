@@ -66,8 +66,6 @@ public static class StirrupShapeFactory
         ArgumentNullException.ThrowIfNull(shape);
         ArgumentNullException.ThrowIfNull(path);
         shape.Validate();
-        if ((mirrorStart, mirrorEnd) != DefaultMirrors(shape))
-            throw new ArgumentException("The link hooks must open into the core of the section.");
         if (shape.Shape == Circular)
         {
             CircularLinkGeometry.ValidateEnvelope(shape, diameterMm, path);
