@@ -117,7 +117,7 @@ internal static class CrossSectionLinks
         Point2 origin = default;
         double rotation = 0;
         if (!StirrupShapeFactory.TryPlacement(shape, stirrup.DiameterMm, BarEndHookEditor.Read(stirrup).Body,
-            ref origin, ref rotation))
+            out origin, out rotation))
             throw new ArgumentException("Хомут не имеет согласованной ориентации СВК.");
         var c = Math.Cos(rotation); var s = Math.Sin(rotation);
         double unit = stirrup.DrawingUnitMm;

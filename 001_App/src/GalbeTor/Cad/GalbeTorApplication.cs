@@ -163,7 +163,7 @@ public sealed class GalbeTorApplication : IExtensionApplication
         _updateNoticePrinted = true;
         if (!_updateCheck.IsCompletedSuccessfully) return;
         var result = _updateCheck.Result;
-        if (result != null && result.Status == UpdateCheckStatus.UpdateAvailable)
+        if (result != null && result.Status == UpdateCheckStatus.Available)
             document.Editor.WriteMessage(Messages.UpdateAvailablePrefix() + result.Version + Messages.UpdateAvailableSuffix());
     }
 

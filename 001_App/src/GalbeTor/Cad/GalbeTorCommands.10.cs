@@ -28,10 +28,11 @@ public sealed partial class GalbeTorCommands
             return;
         try
         {
-            ObjectId firstId = PickPolyline(doc, Messages.JoinFirstSelect());
+            DocumentContext context = new() { doc = doc };
+            ObjectId firstId = PickPolyline(Messages.JoinFirstSelect(), ref context);
             if (firstId.IsNull)
                 return;
-            ObjectId secondId = PickPolyline(doc, Messages.JoinSecondSelect());
+            ObjectId secondId = PickPolyline(Messages.JoinSecondSelect(), ref context);
             if (secondId.IsNull)
                 return;
             GalbeTor.Core.Persistence.BarCurveDocument first;

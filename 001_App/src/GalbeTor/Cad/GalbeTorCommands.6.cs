@@ -110,7 +110,7 @@ public sealed partial class GalbeTorCommands
         }
         catch (Exception ex)
         {
-            editor.WriteMessage("GALBETOR_BAR failed: " + ex.Message);
+            editor.WriteMessage("GALBETOR_NEWBAR failed: " + ex.Message);
             System.Windows.Forms.MessageBox.Show(ex.Message, "GalbeTor", MessageBoxButtons.OK, MessageBoxIcon.Error);
             return;
         }
@@ -247,6 +247,7 @@ public sealed partial class GalbeTorCommands
     /// Prints three system variables, then reports whether a picked polyline carries bar data and
     /// how many vertices it has, or otherwise the picked entity's type name.
     /// </summary>
+    [Autodesk.AutoCAD.Runtime.CommandMethod("GALBETOR_GRIPCHECK")]
     public void GripCheck()
     {
         Document document = Application.DocumentManager.MdiActiveDocument;
@@ -462,7 +463,7 @@ public sealed partial class GalbeTorCommands
                 {
                     throw new InvalidOperationException("Selected tag is not linked to a bending-schedule row or canonical GalbeTor bar.");
                 }
-                original = BarCurveStorage.ReadDocument(polyline, transaction, readOnly: false) ?? throw new InvalidOperationException("GalbeTor_BARDETAIL requires a valid GalbeTor curved bar.");
+                original = BarCurveStorage.ReadDocument(polyline, transaction, readOnly: false) ?? throw new InvalidOperationException("GalbeTor_EDITBAR requires a valid GalbeTor curved bar.");
                 // When validation rejects the stored geometry, typically after native grip edits,
                 // the document is reconciled to the actual vertices and saved before the dialog
                 // opens.

@@ -22,6 +22,16 @@ using Database = Autodesk.AutoCAD.DatabaseServices.Database;
 /// </summary>
 public sealed partial class GalbeTorCommands
 {
+    [Autodesk.AutoCAD.Runtime.CommandMethod("GALBETOR_DRAWINGFRAME")]
+    public void DrawingFrame()
+    {
+        if (!LicenseGuard.EnsureLicensed())
+        {
+            return;
+        }
+        CreateDrawingFrame();
+    }
+
     /// <summary>
     /// Creates a drawing frame block and starts block placement.
     /// </summary>
@@ -94,13 +104,14 @@ public sealed partial class GalbeTorCommands
                 // The outer rectangle is the cut line at full paper size; the inner one is the
                 // fold frame inset by the margins, e.g. 210 wide with left 20 and right 5 gives
                 // 185.
-                DrawRectangleBar(0.0, 0.0, cutWidth, cutHeight, cutLayer, scale, transaction, definition);
+                (ScaleContext scaleContext, TransactionHolder holder, BlockDefinitionHolder block) = (new() { factor = scale }, new() { tr = transaction }, new() { definition = definition });
+                DrawRectangleBar(0.0, 0.0, cutWidth, cutHeight, cutLayer, ref scaleContext, ref holder, ref block);
                 DrawRectangleBar(
                     options.LeftMm,
                     options.BottomMm,
                     cutWidth - options.LeftMm - options.RightMm,
                     cutHeight - options.TopMm - options.BottomMm,
-                    foldLayer, scale, transaction, definition);
+                    foldLayer, ref scaleContext, ref holder, ref block);
                 foreach (GalbeTor.Core.Detailing.FrameStroke stroke in options.FoldStrokes())
                 {
                     var line = new Line(
