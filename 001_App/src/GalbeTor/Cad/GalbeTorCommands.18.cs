@@ -336,7 +336,7 @@ public sealed partial class GalbeTorCommands
         {
             // The preview is shown with DrawingUnitMm replaced by factor; preview errors go to the
             // command line instead of ending the command.
-            try { draft.Show(model == null ? null : model.Value with { DrawingUnitMm = factor }); }
+            try { draft.Show(model == null ? null : model with { DrawingUnitMm = factor }); }
             catch (System.Exception ag) { doc.Editor.WriteMessage(Localization.Messages.oD() + ag.Message); }
         }
     }
