@@ -299,10 +299,10 @@ internal sealed class ReinforcementCheckSession : IDisposable
         if (ids.Length != 1)
             throw new InvalidOperationException(@"Select one target and use F2 to rename a reinforcement area.");
         ClearHighlights();
-        // The implied selection hands the target to RCRENAME. The queued command runs after this
-        // action returns and the document lock is released.
+        // The implied selection hands the target to GALBETOR_EDITBAR. The queued command runs after
+        // this action returns and the document lock is released.
         _document.Editor.SetImpliedSelection(ids);
-        _document.SendStringToExecute("RCRENAME ", true, false, false);
+        _document.SendStringToExecute("GALBETOR_EDITBAR ", true, false, false);
     }
 
     private void ClearHighlights()

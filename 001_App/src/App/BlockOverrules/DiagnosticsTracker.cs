@@ -1,6 +1,7 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using GalbeTor.Core.Diagnostics;
 using System.Diagnostics;
+using System.IO;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Windows.Threading;
@@ -73,13 +74,13 @@ internal static class DiagnosticsTracker
                 dispatcher = Dispatcher.CurrentDispatcher;
                 dispatcher.UnhandledException += DispatcherException;
             }
-            Session?.Write("document.activated", "Active document registered.", data: Documents[value]);
+            Session?.Write("info", "document.activated", message: "Active document registered: " + Documents[value]);
         }
         catch (Exception exception)
         {
             // Rolls back any partial subscription so a failed document leaves no handlers behind.
             UntrackDocument(value);
-            Session?.Write("diagnostics.document.attach_failed", "Document diagnostics could not be attached; diagnostics remain active without that document.", exception);
+            Session?.Write("warn", "diagnostics.document.attach_failed", exception, "Document diagnostics could not be attached; diagnostics remain active without that document.");
         }
     }
 
@@ -97,8 +98,8 @@ internal static class DiagnosticsTracker
             value.CommandCancelled -= CommandCancelled;
             value.CommandFailed -= CommandFailed;
         }
-        catch (Exception exception) { Session?.Write("diagnostics.document.attach_failed", "A document diagnostic handler was already unavailable during disposal.", exception); }
-        Session?.Write("document.activated", "Document diagnostics detached.", data: id);
+        catch (Exception exception) { Session?.Write("warn", "diagnostics.document.attach_failed", exception, "A document diagnostic handler was already unavailable during disposal."); }
+        Session?.Write("info", "document.activated", message: "Document diagnostics detached: " + id);
     }
 
     private static void Command(object sender, CommandEventArgs e, string event_)
@@ -109,7 +110,7 @@ internal static class DiagnosticsTracker
         catch (Exception) { }
     }
 
-    private static void CommandStarted(object sender, CommandEventArgs e) => Command(sender, e, "started");
+    private static void CommandStarted(object sender, CommandEventArgs e) => Command(sender, e, "starting");
     private static void CommandSucceeded(object sender, CommandEventArgs e) => Command(sender, e, "completed");
     private static void CommandCancelled(object sender, CommandEventArgs e) => Command(sender, e, "cancelled");
     private static void CommandFailed(object sender, CommandEventArgs e) => Command(sender, e, "failed");
@@ -142,11 +143,11 @@ internal static class DiagnosticsTracker
     /// <summary>
     /// A terminating exception also closes the session, as no exit handler may follow.
     /// </summary>
-    private static void Exception(object? sender, UnhandledExceptionEventArgs e) { Session?.Write("managed.exception", "An unhandled managed exception was recorded.", e.ExceptionObject as Exception, "terminating=" + e.IsTerminating); if (e.IsTerminating) Session?.Close("Managed process ended after an unhandled exception.", graceful: false); }
-    private static void TaskException(object? sender, UnobservedTaskExceptionEventArgs e) => Session?.Write("task.unobserved_exception", "An unobserved task exception was detected.", e.Exception);
-    private static void DispatcherException(object? sender, DispatcherUnhandledExceptionEventArgs e) => Session?.Write("task.unobserved_exception", "An unhandled dispatcher exception was recorded.", e.Exception, "source=dispatcher");
-    private static void Exit(object? sender, EventArgs e) => Session?.Close("Managed process exited.", graceful: false);
-    internal static void Log(string text, Exception? error = null) => Session?.Write(error == null ? "document.activated" : "task.unobserved_exception", error == null ? "Diagnostic breadcrumb recorded." : "A diagnostics support operation raised an exception.", error, text);
+    private static void Exception(object? sender, UnhandledExceptionEventArgs e) { Session?.Write("error", "managed.exception", e.ExceptionObject as Exception, "An unhandled managed exception was recorded. terminating=" + e.IsTerminating); if (e.IsTerminating) Session?.Close("Managed process ended after an unhandled exception.", clean: false); }
+    private static void TaskException(object? sender, UnobservedTaskExceptionEventArgs e) => Session?.Write("error", "task.unobserved_exception", e.Exception, "An unobserved task exception was detected.");
+    private static void DispatcherException(object? sender, DispatcherUnhandledExceptionEventArgs e) => Session?.Write("error", "task.unobserved_exception", e.Exception, "An unhandled dispatcher exception was recorded. source=dispatcher");
+    private static void Exit(object? sender, EventArgs e) => Session?.Close("Managed process exited.", clean: false);
+    internal static void Log(string text, Exception? error = null) => Session?.Write(error == null ? "info" : "error", error == null ? "document.activated" : "task.unobserved_exception", error, (error == null ? "Diagnostic breadcrumb recorded: " : "A diagnostics support operation raised an exception: ") + text);
 
     internal static void Stop()
     {
@@ -172,6 +173,6 @@ internal static class DiagnosticsTracker
         TaskScheduler.UnobservedTaskException -= TaskException;
         attached = false;
         // Closed after all handlers are removed so no event writes into a closed session.
-        Session?.Close("AutoCAD module unloaded.", graceful: true);
+        Session?.Close("AutoCAD module unloaded.", clean: true);
     }
 }

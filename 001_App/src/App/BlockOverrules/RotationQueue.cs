@@ -36,7 +36,7 @@ internal static class RotationQueue
         _pending = new Request(document, id, start, degrees, flip);
         // The pending request is set before the command string is sent, so the command can find it
         // when it runs.
-        document.SendStringToExecute("_.BARENDPOINTHOOK ", true, false, false);
+        document.SendStringToExecute("_.GALBETOR_ENDHOOK ", true, false, false);
     }
 
     internal static Request? TakePending()
