@@ -139,7 +139,7 @@ internal sealed class ScaledPreview : IDisposable
             // block's layer, and ByBlock colour and lineweight take the block's values, as they
             // display in the drawing.
             y.LayerId = parent is not null && t.Layer == Messages.GN() ? parent.LayerId : t.LayerId;
-            y.Color = t.Color.ColorMethod == ColorMethod.ByBlock && parent is not null ? parent.Color : t.Color;
+            y.Color = t.Color.ColorMethod == Autodesk.AutoCAD.Colors.ColorMethod.ByBlock && parent is not null ? parent.Color : t.Color;
             y.LineWeight = t.LineWeight == LineWeight.ByBlock && parent is not null ? parent.LineWeight : t.LineWeight;
             y.LinetypeId = t.LinetypeId; y.LinetypeScale = t.LinetypeScale;
             if (y is DBText dt && t is DBText source) dt.TextStyleId = source.TextStyleId;

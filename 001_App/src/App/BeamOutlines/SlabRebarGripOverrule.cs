@@ -120,7 +120,7 @@ internal sealed class SlabRebarGripOverrule : GripOverrule
                 // In this mode the vertex and edge-middle grips (1 to 2n) are dropped. The centre
                 // grip 0 is kept and is moved onto the midpoint of the longest matching member
                 // segment below.
-                all.RemoveAll(p => p.Index is > 0 and <= 2 * n);
+                all.RemoveAll(p => p.Index > 0 && p.Index <= 2 * n);
                 var member = source.Member(
                     (source.Layout.StartOffsetMm + source.Layout.LengthMm - source.Layout.EndOffsetMm) / 2);
                 var segment = member.Where(s => s.Kind == Messages.i())

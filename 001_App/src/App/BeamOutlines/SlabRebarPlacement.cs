@@ -520,6 +520,9 @@ internal static class SlabRebarPlacement
         return data?.AsArray() is [{ Value: int legacy }, { Value: double x }, { Value: double y }] ? (legacy, x, y) : null;
     }
 
+    /// <summary>The grip edit waiting to be applied to a slab display, as its preview shows it.</summary>
+    internal static (int Slot, double Dx, double Dy)? ReadGripOffset(BlockReference reference, Transaction tr) => PendingGrip(reference, tr);
+
     private static void Restore(BlockReference reference, Transaction tr)
     {
         if (!reference.IsWriteEnabled) reference.UpgradeOpen();

@@ -422,7 +422,7 @@ internal static class SlabRebarStore
     /// existing bars fail the identity check.
     /// </summary>
     private static string Description(SlabRebarDocument plan, SlabRebarMember member)
-        => FormattableString.Invariant(
+        => string.Create(System.Globalization.CultureInfo.InvariantCulture,
             $"nominal underside slab {plan.Name} (segment {plan.Location}); " +
             $"straight bar, direction {member.Direction} deg, " +
             $"level {member.LevelMm:0.###} mm");

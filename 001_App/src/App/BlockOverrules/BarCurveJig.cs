@@ -45,7 +45,7 @@ internal sealed class BarCurveJig : DrawJig, IDisposable
         _style = style;
         // Cached in millimetres; every jig point is converted from drawing units by multiplying by
         // DrawingUnitMm.
-        _anchor = BarBodyOperations.End(source, start).Point;
+        _anchor = BarBodyOperations.End(source, start).Start;
         // Builds an initial preview so WorldDraw has something to draw before the first sample.
         Update(source);
     }

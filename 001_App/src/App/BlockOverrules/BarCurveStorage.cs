@@ -52,7 +52,7 @@ internal static class BarCurveStorage
         // The regulations check and the revision stamp run on the catalogue-resolved document, so
         // what is written is what was checked.
         document = CatalogueStore.LoadCatalogue(polyline.Database, transaction).Resolve(document);
-        RegulationAuthority.RequireBar(document, designChange: true); document = document with
+        RegulationAuthority.RequireBar(document, stock: true); document = document with
         {
             RegulationsRevision = RegulationRules.Current.Fingerprint()
         };
@@ -93,7 +93,7 @@ internal static class BarCurveStorage
             // design-changing document, so edits that are not design changes keep their stamp.
             if (previous is null || RegulationAuthority.IsDesignChange(previous, document))
             {
-                RegulationAuthority.RequireBar(document, designChange: true);
+                RegulationAuthority.RequireBar(document, stock: true);
                 document = document with { RegulationsRevision = RegulationRules.Current.Fingerprint() };
             }
         }

@@ -117,7 +117,7 @@ internal static class CrossSectionLinks
         Point2 origin = default;
         double rotation = 0;
         if (!StirrupShapeFactory.TryPlacement(shape, stirrup.DiameterMm, BarEndHookEditor.Read(stirrup).Body,
-            ref origin, ref rotation))
+            out origin, out rotation))
             throw new ArgumentException("Хомут не имеет согласованной ориентации СВК.");
         var c = Math.Cos(rotation); var s = Math.Sin(rotation);
         double unit = stirrup.DrawingUnitMm;
@@ -166,6 +166,9 @@ internal static class CrossSectionLinks
         // The clearance is the larger of two arrow sizes and one and a half text heights.
         return Math.Max(style.ArrowSizeMm * 2, style.TextHeightMm * 1.5);
     }
+    /// <summary>The link, bars, cut and options a cross-section view was built from, for editing it.</summary>
+    internal static (BarCurveDocument Stirrup, BarCurveDocument[] Bars, Point2 Start, Point2 End, CrossSectionOptions Options, ObjectId LinkId, ObjectId[] BarIds) Load(BlockReference view, Transaction tr, Record r) =>
+        PrepareCrossSection(view, tr, r);
     internal static (BarCurveDocument Stirrup, BarCurveDocument[] Bars, Point2 Start, Point2 End, CrossSectionOptions Options, ObjectId LinkId, ObjectId[] BarIds) PrepareCrossSection(BlockReference view, Transaction tr, Record r)
     {
         var cut = BeamOutlineHelper.GetLinkedId(view, tr, CutKey);
@@ -346,7 +349,7 @@ internal static class CrossSectionLinks
             // loop.
             fill.EvaluateHatch(true);
         }
-        var markStyle = settings.DrawingPresentation.Marks(settings.SectionMarks, true, false) with { AnchorSymbol = false };
+        var markStyle = settings.DrawingPresentation.Marks(settings.SectionMarks, true, false) with { AnchorSymbol = OverallDimensionStyle.AnchorNone };
         double textHeight = markStyle.TextHeightMm / factor;
         double h = result.Stirrup.StirrupShape!.HeightMm;
         int sideUp = 0, sideDown = 0, sideMiddle = 0;

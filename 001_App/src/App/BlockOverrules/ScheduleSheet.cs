@@ -16,6 +16,9 @@ namespace App.BlockOverrules;
 /// </summary>
 internal static class ScheduleSheet
 {
+    /// <summary>The opening of the alert a schedule block shows when it could not be refreshed.</summary>
+    internal const string ELine = "The schedule could not be refreshed.";
+
     internal static BlockReference InsertScheduleBlock(
         Database db, Transaction tr, DrawingSchedule report, Point3d point, Matrix3d ucs, double textScale)
     {

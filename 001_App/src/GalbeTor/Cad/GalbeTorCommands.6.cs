@@ -462,7 +462,7 @@ public sealed partial class GalbeTorCommands
                 {
                     throw new InvalidOperationException("Selected tag is not linked to a bending-schedule row or canonical GalbeTor bar.");
                 }
-                original = BarCurveStorage.ReadDocument(polyline, transaction, readOnly: false) ?? throw new InvalidOperationException("GalbeTor_BARDETAIL requires a valid GalbeTor curved bar.");
+                original = BarCurveStorage.ReadDocument(polyline, transaction, transform: false) ?? throw new InvalidOperationException("GalbeTor_BARDETAIL requires a valid GalbeTor curved bar.");
                 // When validation rejects the stored geometry, typically after native grip edits,
                 // the document is reconciled to the actual vertices and saved before the dialog
                 // opens.
@@ -474,7 +474,7 @@ public sealed partial class GalbeTorCommands
                 {
                     original = BarCurveNativeEditReconciler.ReconcileGeometry(original, PolylineConverter.ReadVertices(polyline, original.DrawingUnitMm));
                     polyline.UpgradeOpen();
-                    BarCurveStorage.SaveDocument(polyline, transaction, original, writeGeometry: true, refreshPresentation: true);
+                    BarCurveStorage.SaveDocument(polyline, transaction, original, refreshGeometry: true, allowSnapshotRepair: true);
                 }
                 // Only links get their section bars merged into the editable copy; other bars edit
                 // the stored document directly.
@@ -519,7 +519,7 @@ public sealed partial class GalbeTorCommands
             using (Transaction transaction = mdiActiveDocument.Database.TransactionManager.StartTransaction())
             {
                 Polyline polyline = transaction.GetObject(sourceId, OpenMode.ForWrite) as Polyline ?? throw new InvalidOperationException("Bar was erased before the edit could be committed.");
-                BarCurveDocument stored = BarCurveStorage.ReadDocument(polyline, transaction, readOnly: true) ?? throw new InvalidOperationException("Bar Edit source is no longer a valid GalbeTor bar.");
+                BarCurveDocument stored = BarCurveStorage.ReadDocument(polyline, transaction, transform: true) ?? throw new InvalidOperationException("Bar Edit source is no longer a valid GalbeTor bar.");
                 BarCurveDocument expected = CatalogueStore.LoadCatalogue(mdiActiveDocument.Database, transaction).Resolve(original);
                 // The edit is aborted when the stored bar no longer matches the catalogue's
                 // resolved copy by entity id and by serialised content, for example after a change
@@ -545,7 +545,7 @@ public sealed partial class GalbeTorCommands
                     }
                     if (transaction.GetObject(id, OpenMode.ForRead) is Polyline otherPolyline && BarCurveStorage.HasDocument(otherPolyline, transaction))
                     {
-                        BarCurveDocument otherDocument = BarCurveStorage.ReadDocument(otherPolyline, transaction, readOnly: false);
+                        BarCurveDocument otherDocument = BarCurveStorage.ReadDocument(otherPolyline, transaction, transform: false);
                         if (otherDocument != null)
                         {
                             if (string.Equals(otherDocument.EntityId, stored.EntityId, StringComparison.OrdinalIgnoreCase))
@@ -568,7 +568,7 @@ public sealed partial class GalbeTorCommands
                 // Width is recomputed from the document's own unit, overriding the settings-based
                 // width set by ApplyBarStyle.
                 polyline.ConstantWidth = galbeTorSettings.DisplayWidth(GalbeTorSettings.CategoryForRole(updated.ReinforcementRole), updated.DrawingUnitMm);
-                BarCurveStorage.SaveDocument(polyline, transaction, updated, writeGeometry: true, refreshPresentation: true);
+                BarCurveStorage.SaveDocument(polyline, transaction, updated, refreshGeometry: true, allowSnapshotRepair: true);
                 // A linked slab rebar outline, if any, is rebuilt from the updated source before
                 // the shared refresh chain runs.
                 ObjectId rebarId = SlabRebarStore.GetOrCreateRecordId(polyline, transaction);
