@@ -159,7 +159,7 @@ namespace GalbeTor.Cad
                     var source = (BlockReference)tr.GetObject(idBlock, OpenMode.ForRead);
                     // The returned record carries the link and source ids that Load uses to
                     // rebuild the bars, the cut and the options stored with this block.
-                    record = CrossSectionLinks.GetStirrupColorHex(source, tr);
+                    record = CrossSectionLinks.Read(source, tr)!;
                     (link, bars, start, end, old, _, _) = CrossSectionLinks.Load(source, tr, record);
                 }
                 using var form = new CrossSectionForm(link, bars, start, end, old);
@@ -172,7 +172,7 @@ namespace GalbeTor.Cad
                 string[] sourceIds = bars.Select(bar => bar.EntityId).ToArray();
                 // The source ids are rebuilt from the bars loaded now, so bars that no longer
                 // resolve are dropped from the stored list.
-                CrossSectionLinks.PrepareCrossSection(block, transaction, record with { Options = form.Result, SourceIds = sourceIds, FollowCover = link.NominalCoverMm is double c && Math.Abs(c - form.Result.CoverMm) < 0.001, Fingerprint = Localization.Messages.CK() });
+                CrossSectionLinks.Write(block, transaction, record with { Options = form.Result, SourceIds = sourceIds, FollowCover = link.NominalCoverMm is double c && Math.Abs(c - form.Result.CoverMm) < 0.001, Fingerprint = Localization.Messages.CK() });
                 var calloutResult = form.Result;
                 ObjectId calloutId = BeamOutlineHelper.GetLinkedId(block, transaction, Localization.Messages.Cm());
                 var calloutPoly = (Polyline)transaction.GetObject(calloutId, OpenMode.ForRead);

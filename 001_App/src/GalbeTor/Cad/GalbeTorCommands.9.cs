@@ -12,6 +12,7 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 
 using GalbeTor.Core.Detailing;
+using GalbeTor.Core.Models;
 using GalbeTor.Core.Persistence;
 using GalbeTor.UI;
 using GalbeTor.UI.Forms;
