@@ -14,6 +14,12 @@ public static class Application
         remove => Core.Application.Idle -= value;
     }
 
+    public static event EventHandler<BeginDoubleClickEventArgs>? BeginDoubleClick
+    {
+        add => Core.Application.BeginDoubleClick += value;
+        remove => Core.Application.BeginDoubleClick -= value;
+    }
+
     public static object? GetSystemVariable(string name) => Core.Application.GetSystemVariable(name);
 
     public static DialogResult ShowModalDialog(Form formToShow) => Core.Application.ShowModalDialog(formToShow);
@@ -26,8 +32,8 @@ public static class Application
     /// <summary>The host's preferences, read late-bound: the display's background colours as OLE colours (black).</summary>
     public static object Preferences { get; } = new HostPreferences();
 
-    /// <summary>The host's automation object, read late-bound; it has no members here.</summary>
-    public static object AcadApplication { get; } = new();
+    /// <summary>The host's automation object, read late-bound: here its menu groups and menu bar.</summary>
+    public static object AcadApplication { get; } = new AcadApplication();
 
     private sealed class HostPreferences
     {

@@ -16,12 +16,29 @@ public enum MoveGripPointsFlags
     Polar = 1,
 }
 
+/// <summary>What the host does after a grip was clicked.</summary>
+public enum ReturnValue
+{
+    Ok,
+    GetNewGripPoints,
+}
+
+/// <summary>How a grip was clicked.</summary>
+[Flags]
+public enum Context
+{
+    None = 0,
+}
+
 /// <summary>A grip: where it is, and whether it is drawn at the drag image.</summary>
 public class GripData
 {
     public Point3d GripPoint { get; set; }
 
     public bool DrawAtDragImageGripPoint { get; set; }
+
+    /// <summary>Called by the host when the user clicks the grip; a plain grip then drags as usual.</summary>
+    public virtual ReturnValue OnHotGrip(ObjectId entityId, Context contextFlags) => ReturnValue.Ok;
 }
 
 public sealed class GripDataCollection : Collection<GripData>

@@ -29,6 +29,7 @@ internal static class DocumentCommandTracker
         ErrorLogger.Log(Messages.iA(), null);
         SlabRebarGripOverrule.Install();
         ErrorLogger.Log(Messages.ia(), null);
+        BarEndHookGripOverrule.Install();
         // Handlers are removed before being added so that attaching the same document twice leaves
         // exactly one subscription per event.
         document.CommandWillStart -= OnCommandWillStart;
