@@ -7,13 +7,11 @@ namespace Autodesk.AutoCAD.DatabaseServices;
 [Flags]
 public enum GetGripPointsFlags
 {
-    GripPointsOnly = 1,
 }
 
 [Flags]
 public enum MoveGripPointsFlags
 {
-    Polar = 1,
 }
 
 /// <summary>What the host does after a grip was clicked.</summary>
