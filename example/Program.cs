@@ -1,11 +1,13 @@
-// The start: it does AutoCAD's part and no more. It opens one empty drawing, lets the host go idle
-// a few times, sends each command named on the command line and answers their prompts from
-// standard input, one answer a line (when the input is redirected).
-// GalbeTorApplication (the plug-in's start) is not in the build yet, so it is not started here.
+// The start: it does AutoCAD's part and no more. It opens one empty drawing, starts the plug-in,
+// lets the host go idle a few times, sends each command named on the command line and answers
+// their prompts from standard input, one answer a line (when the input is redirected), then ends
+// the plug-in.
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
 
 var document = Application.DocumentManager.Add(new Database(), "Drawing1.dwg");
+var plugin = new GalbeTor.Cad.GalbeTorApplication();
+plugin.Initialize();
 if (Console.IsInputRedirected)
     for (string? line; (line = Console.In.ReadLine()) != null;) document.Editor.Answers.Enqueue(line);
 for (int i = 0; i < 3; i++) Application.RaiseIdle();
@@ -14,4 +16,5 @@ foreach (string command in args)
     document.SendStringToExecute(command + " ", true, false, false);
     Application.RaiseIdle();
 }
+plugin.Terminate();
 Console.WriteLine();
