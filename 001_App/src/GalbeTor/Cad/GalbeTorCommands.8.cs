@@ -292,9 +292,9 @@ public sealed partial class GalbeTorCommands
                     id = linkedId;
                 }
                 var reference = transactionRead.GetObject(id, OpenMode.ForRead) as BlockReference;
-                // A block reference counts as a cross section only when it has a stirrup colour
-                // link.
-                isCrossSection = reference is not null && CrossSectionLinks.GetStirrupColorHex(reference, transactionRead) is not null;
+                // A block reference counts as a cross section only when it carries a cross-section
+                // record.
+                isCrossSection = reference is not null && CrossSectionLinks.Read(reference, transactionRead) is not null;
             }
 
             if (isCrossSection)
