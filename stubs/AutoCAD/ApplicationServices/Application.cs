@@ -35,12 +35,13 @@ public static class Application
     /// <summary>The host's automation object, read late-bound: here its menu groups and menu bar.</summary>
     public static object AcadApplication { get; } = new AcadApplication();
 
-    private sealed class HostPreferences
+    // Public: a late-bound read binds only to members of a type the caller can see.
+    public sealed class HostPreferences
     {
         public DisplayPreferences Display { get; } = new();
     }
 
-    private sealed class DisplayPreferences
+    public sealed class DisplayPreferences
     {
         public int ColorBackground { get; set; }
         public int ColorBackground2D { get; set; }

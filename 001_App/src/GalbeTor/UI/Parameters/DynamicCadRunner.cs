@@ -1,5 +1,6 @@
 using System.Reflection;
 using Autodesk.AutoCAD.Runtime;
+using GalbeTor.Cad;
 
 namespace GalbeTor.UI.Parameters;
 
@@ -18,8 +19,7 @@ public static class DynamicCadRunner
         for (int i = 0; i < menuBar.Count; i++)
             if (menuBar.Item(i).Name == MenuName) return;
         dynamic menu = application.MenuGroups.Item(0).Menus.Add(MenuName);
-        var commands = typeof(DynamicCadRunner).Assembly.GetTypes()
-            .SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly))
+        var commands = typeof(GalbeTorCommands).GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static)
             .SelectMany(m => m.GetCustomAttributes<CommandMethodAttribute>())
             .Select(a => a.GlobalName).Distinct().Order(StringComparer.Ordinal);
         // Each macro cancels a running command first, as a menu pick does.
