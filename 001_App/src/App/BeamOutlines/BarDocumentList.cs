@@ -2,5 +2,5 @@ using System.Collections.ObjectModel;
 
 namespace App.BeamOutlines;
 
-/// <summary>A read-only list over the given items.</summary>
-internal sealed class BarDocumentList<T>(IList<T> items) : ReadOnlyCollection<T>(items);
+/// <summary>A read-only list of the given items.</summary>
+internal sealed class BarDocumentList<T>(IEnumerable<T> items) : ReadOnlyCollection<T>(items.ToList());
