@@ -1,0 +1,69 @@
+using App.BeamOutlines;
+using App.BlockOverrules;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using GalbeTor.Core.Detailing;
+using GalbeTor.Core.Models;
+
+namespace GalbeTor.Tests.App;
+
+using Database = Autodesk.AutoCAD.DatabaseServices.Database;
+
+/// <summary>What the plug-in keeps in a drawing, written and read back through its own stores.</summary>
+public class StorageTests
+{
+    private static WeldedMeshProduct Product => new()
+    {
+        Id = "Q188", Designation = "Q188A", Manufacturer = "Test", Country = "CH", SteelGrade = "B500A", DiameterX = 6, DiameterY = 6,
+        SpacingX = 150, SpacingY = 150, LengthMm = 6000, WidthMm = 2300, SourceId = "s", SourceUrl = "local", SourceEdition = "1",
+    };
+
+    [Fact]
+    public void CatalogueRenameReachesTheBarsAndMeshesOfItsElement()
+    {
+        using var db = new Database();
+        using var tr = db.TransactionManager.StartTransaction();
+        var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
+        var catalogue = new ElementCatalogue().Add("P1", StructuralElementKind.Plan);
+        string id = catalogue.Elements[0].Id;
+        CatalogueStore.SaveCatalogue(db, tr, catalogue);
+        var bar = BarDrawingTests.Draw(space, tr, catalogue.Assign(BarDrawingTests.Bar(), id));
+        var table = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForWrite);
+        var definition = new BlockTableRecord { Name = "Sheet" };
+        table.Add(definition);
+        tr.AddNewlyCreatedDBObject(definition, true);
+        var mesh = new BlockReference(Point3d.Origin, definition.ObjectId);
+        space.AppendEntity(mesh);
+        tr.AddNewlyCreatedDBObject(mesh, true);
+        var sheet = MeshSingleSheet.Create(Product, 1) with { ElementId = id, ElementName = "P1" };
+        MeshAreaStorage.SaveDocument(mesh, tr, sheet);
+        Assert.Equal(sheet.Serialize(), MeshAreaStorage.LoadDocument(mesh, tr)!.Serialize());
+
+        CatalogueStore.SaveCatalogue(db, tr, catalogue.Rename(id, "P2", StructuralElementKind.Plan));
+
+        Assert.Equal("P2", CatalogueStore.LoadCatalogue(db, tr).Find(id)!.Name);
+        Assert.Equal("P2", BarCurveStorage.ReadDocument(bar, tr)!.ElementGroup);
+        Assert.Equal("P2", MeshAreaStorage.LoadDocument(mesh, tr)!.ElementName);
+        // An element the drawing still uses cannot be dropped from the catalogue.
+        Assert.Throws<ArgumentException>(() => CatalogueStore.SaveCatalogue(db, tr, new ElementCatalogue()));
+    }
+
+    [Fact]
+    public void SectionBlockKeepsItsBarAndIsRewrittenWhenTheBarChanges()
+    {
+        using var db = new Database();
+        using var tr = db.TransactionManager.StartTransaction();
+        var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
+        var bar = BarDrawingTests.Draw(space, tr, BarDrawingTests.Bar());
+        var id = BarSectionDrawing.InsertBarSectionAt(space, tr, bar, BarSectionProjection.FromBar(BarCurveStorage.ReadDocument(bar, tr)!), new Point3d(0, 500, 0), 10);
+        var block = (BlockReference)tr.GetObject(id, OpenMode.ForRead);
+
+        Assert.Equal(bar.ObjectId, BarSectionDrawing.ResolvePlacementId(block, tr));
+        Assert.Equal(new Point3d(0, 500, 0), Assert.Single(BarSectionDrawing.CollectCircleCentres(block, tr)));
+        Assert.Equal(0, BarSectionDrawing.RefreshSectionBlocks(db, tr));
+
+        BarCurveStorage.SaveDocument(bar, tr, BarCurveStorage.ReadDocument(bar, tr)! with { Mark = "A5" });
+        Assert.Equal(1, BarSectionDrawing.RefreshSectionBlocks(db, tr));
+        Assert.Equal(0, BarSectionDrawing.RefreshSectionBlocks(db, tr));
+    }
+}
