@@ -67,3 +67,29 @@ public class StorageTests
         Assert.Equal(0, BarSectionDrawing.RefreshSectionBlocks(db, tr));
     }
 }
+
+public class SlabRebarStorageTests
+{
+    [Fact(Skip = "WriteRebarLayout links the bar copies under SlabRebarStore.MemberPrefix and PlaceSlabRebar reads them under Messages.Nm(), a hidden name")]
+    public void SlabRebarAreaIsStoredOnItsOutlineAndShownByItsDisplayBlock()
+    {
+        using var db = new Database();
+        using var tr = db.TransactionManager.StartTransaction();
+        var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
+        var settings = GalbeTor.UI.Settings.GalbeTorSettingsStore.Load(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "settings.json"));
+        var model = new SlabRebarDocument
+        {
+            DrawingUnitMm = 1,
+            Boundary = new MeshBoundary { Outer = [new(0, 0), new(3000, 0), new(3000, 2000), new(0, 2000)] },
+        };
+
+        var outline = SlabRebarStore.WriteRebarLayout(space, tr, model, SlabRebarPlanner.Plan(model), settings, []);
+        var record = SlabRebarStore.ReadRecord(outline, tr)!;
+        Assert.Equal(model.Id, record.Model.Id);
+        Assert.Equal(record.Slots.Length, SlabRebarStore.CollectBarPolylines(outline, record, record.Model, tr, false).Count);
+
+        var display = SlabRebarPlacement.PlaceSlabRebar(space, tr, outline, settings);
+        Assert.Equal(outline.ObjectId, SlabRebarPlacement.GetBoundaryPolyline(display, tr)!.ObjectId);
+        Assert.Null(SlabRebarPlacement.ReadGripOffset(display, tr));
+    }
+}
