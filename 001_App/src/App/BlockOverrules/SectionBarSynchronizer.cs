@@ -96,7 +96,11 @@ internal static class SectionBarSynchronizer
                 BarCurveStorage.SaveDocument(polyline, transaction2, updated, refreshGeometry: false);
                 changed = true;
             }
-            IReadOnlyList<SectionBarCircle> wanted = updated.SectionBars.Count == 0 ? [] : LongitudinalSectionLayout.Create(updated);
+            IReadOnlyList<SectionBarCircle> wanted;
+            // A link that can no longer hold its bars keeps the circles it has; the bar editor
+            // refuses such an edit through RebuildSectionLayout.
+            try { wanted = updated.SectionBars.Count == 0 ? [] : LongitudinalSectionLayout.Create(updated); }
+            catch (ArgumentException) { if (changed) modified++; continue; }
             var owned = circles.Where(c => FindOwnerId(c, transaction2) == polyline.ObjectId).ToList();
             double unit = updated.DrawingUnitMm;
             // The circles stand when each wanted circle has one at its centre and size.
