@@ -35,7 +35,7 @@ public static class Application
     /// <summary>The host's automation object, read late-bound: here its menu groups and menu bar.</summary>
     public static object AcadApplication { get; } = new AcadApplication();
 
-    // Public: a late-bound read binds only to members of a type the caller can see.
+    /// <summary>Public, as a late-bound reader can only reach the members of a public type.</summary>
     public sealed class HostPreferences
     {
         public DisplayPreferences Display { get; } = new();
