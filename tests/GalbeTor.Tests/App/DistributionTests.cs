@@ -67,3 +67,24 @@ public class DistributionTests
         Assert.ThrowsAny<ArgumentException>(() => SectionBarSynchronizer.RebuildSectionLayout(db, wide));
     }
 }
+
+public class SectionCalloutTests
+{
+    [Fact]
+    public void CalloutEndsFollowTheCutAndItsLabelStays()
+    {
+        using var db = new Database();
+        using var tr = db.TransactionManager.StartTransaction();
+        var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
+        var id = SectionCalloutFactory.CreateCallout(space, tr, [new Point2(0, 0), new Point2(1000, 0)], new Point3d(500, 200, 0), new SectionCalloutOptions(), new SectionCalloutStyle(), 1);
+        BlockReference[] Parts() => space.Cast<ObjectId>().Select(p => tr.GetObject(p, OpenMode.ForRead)).OfType<BlockReference>().ToArray();
+        Assert.Equal(3, Parts().Length);
+        Assert.All(Parts(), p => Assert.Equal(id, SectionCalloutFactory.GetCalloutId(p, tr)));
+        Assert.Equal(0, SectionCalloutFactory.RefreshCallouts(db, tr));
+
+        ((Polyline)tr.GetObject(id, OpenMode.ForWrite)).SetPointAt(1, new Point2d(1000, 500));
+        Assert.Equal(2, SectionCalloutFactory.RefreshCallouts(db, tr));
+        Assert.Contains(Parts(), p => p.Position == new Point3d(1000, 500, 0));
+        Assert.Contains(Parts(), p => p.Position == new Point3d(500, 200, 0));
+    }
+}

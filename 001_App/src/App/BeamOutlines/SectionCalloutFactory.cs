@@ -129,7 +129,7 @@ internal static partial class SectionCalloutFactory
     private static ObjectId Blocks(Database database, Transaction transaction, System.Collections.Generic.IEnumerable<Entity> entities, AnnotationFont font = null)
     {
         var table = (BlockTable)transaction.GetObject(database.BlockTableId, OpenMode.ForWrite);
-        var record = new BlockTableRecord { Name = "GalbeTor.SectionCalloutPart" };
+        var record = new BlockTableRecord { Name = "GalbeTor.SectionCalloutPart" + Guid.NewGuid().ToString("N") };
         table.Add(record); transaction.AddNewlyCreatedDBObject(record, true);
         foreach (var source in entities)
         {
