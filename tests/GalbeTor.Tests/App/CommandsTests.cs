@@ -67,8 +67,8 @@ public class CommandsTests
         finally
         {
             Console.SetOut(console);
-            plugin.Terminate();
-            Host.DocumentManager.Close(document);
+            try { plugin.Terminate(); }
+            finally { Host.DocumentManager.Close(document); }
         }
     }
 }
