@@ -42,6 +42,8 @@ public class CommandsTests
         database.ObjectAppended += (_, _) => changes++;
         database.ObjectModified += (_, _) => changes++;
         database.ObjectErased += (_, _) => changes++;
+        int Overrules() => Overrule.For<Overrule>(typeof(Autodesk.AutoCAD.DatabaseServices.BlockReference)).Count;
+        int overrules = Overrules();
         var plugin = new GalbeTorApplication();
         Console.SetOut(output);
         try
@@ -51,7 +53,7 @@ public class CommandsTests
             // Past the idle gate, without the licence the start only tries the ribbon, which is
             // absent here: nothing is attached and no overrule is turned on.
             Assert.Null(Autodesk.Windows.ComponentManager.Ribbon);
-            Assert.False(Overrule.Overruling);
+            Assert.Equal(overrules, Overrules());
             string[] guarded = [.. Commands.Select(c => c.Name).Except(Unguarded)];
             foreach (string name in guarded)
             {
