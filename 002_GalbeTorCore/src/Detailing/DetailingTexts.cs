@@ -184,7 +184,7 @@ public static class GalbeTorStrings
     public const string SketchRole = BarCurveDocument.ReinforcementRoleMain;
     public const string SplitIntoNewBarPosition = "Split";
     public const string SplitSetMustBeSeparate = "Split set must be separate";
-    public const string SwapBarPositions = "Swap";
+    public const string SwapBarPositions = "MoveSelected"; // the value GALBETOR_BARPOSITION compares to rewrite the geometry
     public const string TargetBarPositionUnchanged = "Target bar position unchanged";
     public const string UnsupportedBarPositionAction = "Unsupported bar position action";
 }
