@@ -15,7 +15,11 @@ namespace App.BlockOverrules;
 internal static class DiagnosticsTracker
 {
     private static readonly Dictionary<Document, string> Documents = [];
-    private static Dispatcher? dispatcher;
+    /// <summary>
+    /// The hooked Dispatcher, held as an object and reached only in HookDispatcher and
+    /// UnhookDispatcher, so the methods here compile on a host without WPF.
+    /// </summary>
+    private static object? dispatcher;
     private static bool attached;
     private static int nextDocument;
     /// <summary>
@@ -71,8 +75,7 @@ internal static class DiagnosticsTracker
             {
                 // The dispatcher hook is taken from the thread that first tracks a document and
                 // subscribed once.
-                dispatcher = Dispatcher.CurrentDispatcher;
-                dispatcher.UnhandledException += DispatcherException;
+                HookDispatcher();
             }
             Session?.Write("info", "document.activated", message: "Active document registered: " + Documents[value]);
         }
@@ -145,6 +148,10 @@ internal static class DiagnosticsTracker
     /// </summary>
     private static void Exception(object? sender, UnhandledExceptionEventArgs e) { Session?.Write("error", "managed.exception", e.ExceptionObject as Exception, "An unhandled managed exception was recorded. terminating=" + e.IsTerminating); if (e.IsTerminating) Session?.Close("Managed process ended after an unhandled exception.", clean: false); }
     private static void TaskException(object? sender, UnobservedTaskExceptionEventArgs e) => Session?.Write("error", "task.unobserved_exception", e.Exception, "An unobserved task exception was detected.");
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static void HookDispatcher() { var current = Dispatcher.CurrentDispatcher; current.UnhandledException += DispatcherException; dispatcher = current; }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static void UnhookDispatcher() { ((Dispatcher)dispatcher!).UnhandledException -= DispatcherException; dispatcher = null; }
     private static void DispatcherException(object? sender, DispatcherUnhandledExceptionEventArgs e) => Session?.Write("error", "task.unobserved_exception", e.Exception, "An unhandled dispatcher exception was recorded. source=dispatcher");
     private static void Exit(object? sender, EventArgs e) => Session?.Close("Managed process exited.", clean: false);
     internal static void Log(string text, Exception? error = null) => Session?.Write(error == null ? "info" : "error", error == null ? "document.activated" : "task.unobserved_exception", error, (error == null ? "Diagnostic breadcrumb recorded: " : "A diagnostics support operation raised an exception: ") + text);
@@ -164,8 +171,7 @@ internal static class DiagnosticsTracker
         Documents.Clear();
         if (dispatcher != null)
         {
-            dispatcher.UnhandledException -= DispatcherException;
-            dispatcher = null;
+            UnhookDispatcher();
         }
         AppDomain.CurrentDomain.FirstChanceException -= FirstChance;
         AppDomain.CurrentDomain.UnhandledException -= Exception;
