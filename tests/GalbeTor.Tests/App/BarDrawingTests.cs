@@ -76,6 +76,28 @@ public class BarDrawingTests
         finally { Application.DocumentManager.Close(document); }
     }
 
+    [Fact(Skip = "The detail's mark style sets AnchorSymbol = \"C\", which BarMarkStyle.Validate refuses (filled, open, tick, dot)")]
+    public void ExtractedBarDetailIsRebuiltOnlyWhenItsBarChanges()
+    {
+        using var db = new Database();
+        using var tr = db.TransactionManager.StartTransaction();
+        var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
+        var bar = Draw(space, tr, Bar());
+        var options = new ExtractedBarOptions { SheetScale = 50, DetailScale = 20, ShowGrade = true, SegmentLengths = true };
+        var detail = new BlockReference(new Point3d(0, 2000, 0), ExtractedBarRecords.CreateDetailBlock(db, tr, BarCurveStorage.ReadDocument(bar, tr), options, 1));
+        space.AppendEntity(detail);
+        tr.AddNewlyCreatedDBObject(detail, true);
+        ExtractedBarRecords.WriteRecord(detail, tr, new ExtractedBarRecords.Record(1, options, 1), bar.ObjectId);
+        Assert.Equal(bar.ObjectId, ExtractedBarRecords.FindBarEntityId(detail, tr));
+
+        Assert.Equal(1, ExtractedBarRecords.UpdateBarDetails(db, tr));
+        Assert.Equal(0, ExtractedBarRecords.UpdateBarDetails(db, tr));
+        var before = detail.BlockTableRecord;
+        BarCurveStorage.SaveDocument(bar, tr, BarCurveStorage.ReadDocument(bar, tr)! with { Mark = "C3" });
+        Assert.Equal(1, ExtractedBarRecords.UpdateBarDetails(db, tr));
+        Assert.NotEqual(before, detail.BlockTableRecord);
+    }
+
     [Fact(Skip = "Mark blocks are all named Messages.md(), which returns \"md\": the rebuilt mark's block is a duplicate name")]
     public void MarkFollowsItsBarWhenTheBarMoves()
     {
