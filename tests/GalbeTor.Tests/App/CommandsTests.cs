@@ -44,6 +44,9 @@ public class CommandsTests
         database.ObjectErased += (_, _) => changes++;
         int Overrules() => Overrule.For<Overrule>(typeof(Autodesk.AutoCAD.DatabaseServices.BlockReference)).Count;
         int overrules = Overrules();
+        // The start records a regulation error process-wide (no regulation profile validates yet);
+        // it is put back for the other tests.
+        string? regulationError = GalbeTor.Core.Detailing.RegulationRules.ConfigurationError;
         var plugin = new GalbeTorApplication();
         Console.SetOut(output);
         try
@@ -70,7 +73,11 @@ public class CommandsTests
         {
             Console.SetOut(console);
             try { plugin.Terminate(); }
-            finally { Host.DocumentManager.Close(document); }
+            finally
+            {
+                Host.DocumentManager.Close(document);
+                GalbeTor.Core.Detailing.RegulationRules.MarkUnavailable(regulationError!);
+            }
         }
     }
 }
