@@ -47,6 +47,34 @@ public class RuntimeTests
     }
 
     [Fact]
+    public void AHookGripQueuesItsRequestForTheCommandItSends()
+    {
+        var document = Application.DocumentManager.Add(new Database(), "Hooks.dwg");
+        try
+        {
+            var id = Append(document.Database, new Polyline());
+            var ran = new List<string>();
+            document.CommandEnded += (_, e) => ran.Add(e.GlobalCommandName);
+
+            new BarEndHookGripOverrule.HookGrip(true, 135).OnHotGrip(id, Context.None);
+
+            Assert.Equal(["GALBETOR_ENDHOOK"], ran);
+            // The licence stops the command before it takes the request, so the request is still queued.
+            var request = RotationQueue.TakePending();
+            Assert.Equal((document, id, true, 135, false), (request!.Document, request.Source, request.Start, request.Degrees, request.Flip));
+            Assert.Null(RotationQueue.TakePending());
+        }
+        finally { Application.DocumentManager.Close(document); }
+    }
+}
+
+/// <summary>
+/// These need the regulations in force, which the start and the settings tests can mark unavailable
+/// for the process: they run with the parallel tests, before those.
+/// </summary>
+public class RuntimeDrawingTests
+{
+    [Fact]
     public void AuditReportsABrokenBarAnUnreadableHostAndAMissingStirrup()
     {
         using var db = new Database();
@@ -104,26 +132,5 @@ public class RuntimeTests
         }
         // 1200 mm gives 7 bars.
         Assert.Equal(14, Assert.Single(ConstructiveRebarDimensioner.GetRebarTotals(db)).NetLengthM, 9);
-    }
-
-    [Fact]
-    public void AHookGripQueuesItsRequestForTheCommandItSends()
-    {
-        var document = Application.DocumentManager.Add(new Database(), "Hooks.dwg");
-        try
-        {
-            var id = Append(document.Database, new Polyline());
-            var ran = new List<string>();
-            document.CommandEnded += (_, e) => ran.Add(e.GlobalCommandName);
-
-            new BarEndHookGripOverrule.HookGrip(true, 135).OnHotGrip(id, Context.None);
-
-            Assert.Equal(["GALBETOR_ENDHOOK"], ran);
-            // The licence stops the command before it takes the request, so the request is still queued.
-            var request = RotationQueue.TakePending();
-            Assert.Equal((document, id, true, 135, false), (request!.Document, request.Source, request.Start, request.Degrees, request.Flip));
-            Assert.Null(RotationQueue.TakePending());
-        }
-        finally { Application.DocumentManager.Close(document); }
     }
 }
