@@ -261,8 +261,8 @@ namespace GalbeTor.Cad
                         PromptResult result = rubberBand.RunDrag(state.editor);
                         // One mode finishes the path at once; Enter finishes it only once at least
                         // one segment exists, so an empty path can never be accepted.
-                        if (rubberBand.RequestedMode == Localization.Messages.CloseKeyword() || (rubberBand.FinishedByEnter && path.Count > 0)) break;
-                        if (rubberBand.RequestedMode == Localization.Messages.ArcKeyword())
+                        if (rubberBand.RequestedMode == Localization.Messages.j() || (rubberBand.FinishedByEnter && path.Count > 0)) break;
+                        if (rubberBand.RequestedMode == Localization.Messages.J())
                         {
                             // Every segment path is capped at 10000 segments; reaching the cap
                             // abandons the whole bar instead of truncating it.

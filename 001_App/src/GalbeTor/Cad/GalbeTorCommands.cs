@@ -219,14 +219,14 @@ public sealed partial class GalbeTorCommands
                     var jigResult = jig.RunDrag(editor);
                     // Enter or the reverse option both end the session; a bar with no drawn
                     // segments yields null, which the caller treats as cancel.
-                    if (jig.FinishedByEnter || jig.RequestedMode == Messages.ReverseSplitOption)
+                    if (jig.FinishedByEnter || jig.RequestedMode == Messages.RevertKeyword())
                     {
                         committed = jig.HasSegments ? jig.CommittedModel : null;
                         break;
                     }
-                    if (jig.RequestedMode == Messages.NewSplitOption) { jig.RestartWithLine(); continue; }
-                    if (jig.RequestedMode == Messages.ReturnToPreviousSplitOption) { jig.RestartWithArcVia(); continue; }
-                    if (jig.RequestedMode == Messages.SplitDistanceOption)
+                    if (jig.RequestedMode == Messages.LineKeyword()) { jig.RestartWithLine(); continue; }
+                    if (jig.RequestedMode == Messages.ArcKeyword()) { jig.RestartWithArcVia(); continue; }
+                    if (jig.RequestedMode == Messages.CloseKeyword())
                     {
                         // Negative values are allowed although the prompt says positive; the typed
                         // length is in drawing units and is scaled by the unit factor to
