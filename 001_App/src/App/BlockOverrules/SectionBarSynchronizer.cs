@@ -25,8 +25,10 @@ internal static class SectionBarSynchronizer
     /// </summary>
     internal static BarCurveDocument WithSectionBars(Polyline polyline, Transaction transaction, BarCurveDocument original)
     {
-        var live = ReferencingBars((BlockTableRecord)transaction.GetObject(polyline.OwnerId, OpenMode.ForRead), transaction, original.EntityId)
-            .ToDictionary(b => b.Document.EntityId, b => b.Document, StringComparer.OrdinalIgnoreCase);
+        var live = new Dictionary<string, BarCurveDocument>(StringComparer.OrdinalIgnoreCase);
+        // A native copy carries its source's id until it is reconciled; the first holder counts.
+        foreach (var (_, bar) in ReferencingBars((BlockTableRecord)transaction.GetObject(polyline.OwnerId, OpenMode.ForRead), transaction, original.EntityId))
+            live.TryAdd(bar.EntityId, bar);
         if (live.Count == 0) return original;
         var bars = original.SectionBars
             .Select(s => live.TryGetValue(s.EntityId, out var bar) ? s with { Mark = bar.Mark, DiameterMm = bar.DiameterMm, Row = bar.SectionReference!.Row } : s)
