@@ -1,7 +1,9 @@
 using System.Reflection;
 using App.BeamOutlines;
 using App.BlockOverrules;
+using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using GalbeTor.Cad;
 using GalbeTor.Core.Detailing;
@@ -185,5 +187,62 @@ public class MeshSlabJobsTests
         // A mesh picked as the outline is not an opening marker.
         Assert.Throws<ArgumentException>(() => OpeningBlocks.ResolveBoundaryPolyline(mesh, tr));
         Assert.Equal(block, mesh.BlockTableRecord);
+    }
+    [Fact]
+    public void SingleMeshIsDraggedIntoPlaceThenTurnedToThePickedDirection()
+    {
+        var document = Application.DocumentManager.Add(new Database(), "sheet.dwg");
+        try
+        {
+            var db = document.Database;
+            using var tr = db.TransactionManager.StartTransaction();
+            var sheet = MeshSingleSheet.Create(Product, 1);
+            using var reference = new BlockReference(Point3d.Origin, MeshAreaStorage.BuildMeshBlock(db, tr, sheet, MeshAreaPlanner.Plan(sheet.Boundary, sheet.Product, sheet.Options)));
+            var jig = new BlockRotationJig(reference);
+            document.Editor.Answers.Enqueue(new Point3d(3000, 2000, 0));
+            document.Editor.Answers.Enqueue(new Point3d(3000, 2500, 0));
+            Assert.Equal(PromptStatus.OK, document.Editor.Drag(jig).Status);
+            jig.BeginDirectionPhase();
+            Assert.Equal(PromptStatus.OK, document.Editor.Drag(jig).Status);
+            Assert.True(jig.HasDirection);
+            ((BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite)).AppendEntity(reference);
+            tr.AddNewlyCreatedDBObject(reference, true);
+            MeshAreaStorage.ApplyLayerSettings(reference, tr, Settings);
+            Call("ApplyMeshRegulations", reference, tr, sheet);
+            MeshAreaStorage.SaveDisplayStyle(reference, tr, LayoutUnits.GetMeshStyle(Settings, db, db.CurrentSpaceId, tr));
+
+            Assert.Equal((new Point3d(3000, 2000, 0), Math.PI / 2), (reference.Position, reference.Rotation));
+            Assert.True(MeshAreaStorage.LoadDocument(reference, tr)!.Options.SingleSheet);
+        }
+        finally { Application.DocumentManager.Close(document); }
+    }
+
+    [Fact]
+    public void ParametersRebuildMeshesAndRestyleBarsAfterTheSettingsChange()
+    {
+        using var db = new Database();
+        using var tr = db.TransactionManager.StartTransaction();
+        var mesh = Place(db, tr, Area(8000, 5000));
+        var bar = BarDrawingTests.Draw((BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite), tr, BarDrawingTests.Bar());
+        var settings = new GalbeTorSettings { LineweightHundredthsMm = 50, ReinforcementWidths = { ["reinforcementBar"] = 10 }, DrawingPresentation = new() { ScaleDenominator = 50 } };
+        Assert.NotEqual(Settings.DrawingPresentation.Mesh(Settings.MeshDisplay, false), settings.DrawingPresentation.Mesh(settings.MeshDisplay, false));
+
+        double[] Labels() => [.. ((BlockTableRecord)tr.GetObject(mesh.BlockTableRecord, OpenMode.ForRead)).Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<DBText>().Select(t => Math.Round(t.Height, 6))];
+        var before = Labels();
+        var area = MeshAreaStorage.LoadDocument(mesh, tr)!;
+        MeshAreaStorage.ValidateDrawingUnits(mesh, tr, area, 1);
+        var style = LayoutUnits.GetMeshStyle(settings, db, db.CurrentSpaceId, tr);
+        mesh.BlockTableRecord = MeshAreaStorage.BuildMeshBlock(db, tr, area, MeshAreaPlanner.Plan(area.Boundary, area.Product, area.Options), style);
+        MeshAreaStorage.SaveDisplayStyle(mesh, tr, style);
+        MeshAreaStorage.ApplyLayerSettings(mesh, tr, settings);
+        var model = BarCurveStorage.ReadDocument(bar, tr, false)!;
+        GalbeTorCommands.ApplyBarStyle(bar, settings, false, model.ReinforcementRole);
+        bar.ConstantWidth = settings.DisplayWidth(GalbeTorSettings.CategoryForRole(model.ReinforcementRole), model.DrawingUnitMm);
+
+        // The block is rebuilt: its sheet labels follow the new scale.
+        Assert.NotEqual(before, Labels());
+        Assert.Equal((LineWeight)50, mesh.LineWeight);
+        Assert.Equal(10, bar.ConstantWidth, 9);
+        MeshAreaStorage.ValidateDrawingUnits(mesh, tr, area, 1);
     }
 }
