@@ -45,9 +45,12 @@ public abstract class Entity : DBObject
 
     public string Layer { get; set; } = "0";
 
+    /// <summary>The database whose defaults an entity not yet added took: its layer and linetype ids resolve there.</summary>
+    private Database? _defaults;
+
     public ObjectId LayerId
     {
-        get => Lookup(Database?.LayerTableId, Layer);
+        get => Lookup((Database ?? _defaults)?.LayerTableId, Layer);
         set => Layer = ((SymbolTableRecord)value.Target!).Name;
     }
 
@@ -55,7 +58,7 @@ public abstract class Entity : DBObject
 
     public ObjectId LinetypeId
     {
-        get => Lookup(Database?.LinetypeTableId, Linetype);
+        get => Lookup((Database ?? _defaults)?.LinetypeTableId, Linetype);
         set => Linetype = ((SymbolTableRecord)value.Target!).Name;
     }
 
@@ -78,6 +81,7 @@ public abstract class Entity : DBObject
     /// <summary>Sets the current layer of the database (of none: "0") and the by-layer properties.</summary>
     public void SetDatabaseDefaults(Database database)
     {
+        _defaults = database;
         Layer = database?.Clayer.Target is LayerTableRecord current ? current.Name : "0";
         Color = Color.FromColorIndex(ColorMethod.ByLayer, 256);
         Linetype = "ByLayer";

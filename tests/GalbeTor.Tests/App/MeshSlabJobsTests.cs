@@ -21,16 +21,16 @@ using Database = Autodesk.AutoCAD.DatabaseServices.Database;
 /// </summary>
 public class MeshSlabJobsTests
 {
-    private static readonly GalbeTorSettings Settings = new();
+    internal static readonly GalbeTorSettings Settings = new();
 
-    private static WeldedMeshProduct Product => new()
+    internal static WeldedMeshProduct Product => new()
     {
         Id = "Q188", Designation = "Q188A", Manufacturer = "Test", Country = "CH", SteelGrade = "B500B", DiameterX = 6, DiameterY = 6,
         SpacingX = 150, SpacingY = 150, LengthMm = 6000, WidthMm = 2300, SourceId = "s", SourceUrl = "local", SourceEdition = "1",
     };
 
     /// <summary>A private helper of the commands; it has no licence check of its own.</summary>
-    private static object? Call(string name, params object?[] args) =>
+    internal static object? Call(string name, params object?[] args) =>
         typeof(GalbeTorCommands).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args);
 
     private static Polyline Outline(double x0, double y0, double x1, double y1, bool closed = true)
@@ -41,11 +41,11 @@ public class MeshSlabJobsTests
         return outline;
     }
 
-    private static MeshAreaDocument Area(double x, double y) =>
+    internal static MeshAreaDocument Area(double x, double y) =>
         new() { Product = Product, DrawingUnitMm = 1, Boundary = new() { Outer = [new(0, 0), new(x, 0), new(x, y), new(0, y)] }, Options = new() { LapXmm = 500, LapYmm = 500 } };
 
     /// <summary>What NEWMESH writes once its dialog gives the area and its layout.</summary>
-    private static BlockReference Place(Database db, Transaction tr, MeshAreaDocument area, Point3d at = default)
+    internal static BlockReference Place(Database db, Transaction tr, MeshAreaDocument area, Point3d at = default)
     {
         var style = LayoutUnits.GetMeshStyle(Settings, db, db.CurrentSpaceId, tr);
         var reference = new BlockReference(at, MeshAreaStorage.BuildMeshBlock(db, tr, area, MeshAreaPlanner.Plan(area.Boundary, area.Product, area.Options), style));
