@@ -67,6 +67,19 @@ public class SlabElementJobsTests
     {
         using var db = new Database();
         using var tr = db.TransactionManager.StartTransaction();
+        var (space, template, parameters, layout, host) = NewSlabRebar(db, tr);
+        MarkPlacement.RefreshMarks(space, tr, null);
+
+        Assert.Equal(parameters.Id, SlabRebarStore.ReadRecord(host, tr)!.Model.Id);
+        Assert.Equal(21, layout.Members.Count);
+        var display = Assert.Single(space.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<BlockReference>());
+        Assert.Equal(host.ObjectId, SlabRebarPlacement.GetBoundaryPolyline(display, tr)!.ObjectId);
+        Assert.Equal(parameters.Id, BarCurveStorage.ReadDocument(template, tr)!.SlabRebarAreaId);
+    }
+
+    /// <summary>What NEWSLABREBAR writes in its rectangle mode once the dialog gives the area.</summary>
+    private static (BlockTableRecord, Polyline, SlabRebarDocument, SlabRebarLayout, Polyline) NewSlabRebar(Database db, Transaction tr)
+    {
         var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
         var template = BarDrawingTests.Draw(space, tr, BarDrawingTests.Bar() with { SteelGrade = "Fe 500" });
         var existing = RebarSourceOps.ResetForTemplate(BarCurveStorage.ReadDocument(template, tr, true)!);
@@ -78,12 +91,21 @@ public class SlabElementJobsTests
         var marks = (HashSet<string>)Call("CollectUsedMarks", db, space, tr, new HashSet<ObjectId> { template.ObjectId })!;
         var host = SlabRebarStore.WriteRebarLayout(space, tr, parameters, layout, Settings, marks, null, null, null, null, template.ObjectId);
         Assert.False(parameters.SourcePlacement!.Presentation(Settings.SlabBars).ShowTags);
-        MarkPlacement.RefreshMarks(space, tr, null);
+        return (space, template, parameters, layout, host);
+    }
 
-        Assert.Equal(parameters.Id, SlabRebarStore.ReadRecord(host, tr)!.Model.Id);
-        Assert.Equal(21, layout.Members.Count);
-        var display = Assert.Single(space.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<BlockReference>());
-        Assert.Equal(host.ObjectId, SlabRebarPlacement.GetBoundaryPolyline(display, tr)!.ObjectId);
-        Assert.Equal(parameters.Id, BarCurveStorage.ReadDocument(template, tr)!.SlabRebarAreaId);
+    [Fact]
+    public void EditSlabRebarOpensOnTheStoredAreaOfItsOutline()
+    {
+        using var db = new Database();
+        using var tr = db.TransactionManager.StartTransaction();
+        var (_, _, parameters, _, outline) = NewSlabRebar(db, tr);
+
+        // (The display block links to its outline under Messages.Nn(), which this lookup doesn't read.)
+        Assert.Equal(outline.ObjectId, SlabRebarStore.GetOrCreateRecordId(outline, tr));
+        var record = SlabRebarStore.ReadRecord(outline, tr)!;
+        Assert.Equal(parameters.Id, RebarSourceOps.ReadRebarDocument(outline, record, tr).Id);
+        // The bar copies carry the template's role, which CollectBarPolylines refuses (it wants "S").
+        Assert.Equal("Slab rebar bar identity changed.", Assert.Throws<ArgumentException>(() => SlabRebarStore.CollectBarPolylines(outline, record, record.Model, tr, false)).Message);
     }
 }
