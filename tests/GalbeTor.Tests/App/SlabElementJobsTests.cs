@@ -108,4 +108,27 @@ public class SlabElementJobsTests
         // The bar copies carry the template's role, which CollectBarPolylines refuses (it wants "S").
         Assert.Equal("Slab rebar bar identity changed.", Assert.Throws<ArgumentException>(() => SlabRebarStore.CollectBarPolylines(outline, record, record.Model, tr, false)).Message);
     }
+
+    [Fact]
+    public void DistributionGripStretchesTheBarSetWhenItsDragIsCommitted()
+    {
+        using var db = new Database();
+        using var tr = db.TransactionManager.StartTransaction();
+        var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
+        var plan = new StirrupDistribution { StartMm = new Point2(0, 0), EndMm = new Point2(0, 1000), MaximumSpacingMm = 500 };
+        var bar = BarDrawingTests.Draw(space, tr, BarDrawingTests.Bar() with { BarDistribution = plan, Quantity = plan.StationsMm().Count });
+        BarDistributionOps.UpdateBarDistributions(space, tr);
+        var set = space.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<BlockReference>()
+            .First(r => BarDistributionOps.FindBarCurveOwner(r, tr) == bar.ObjectId);
+
+        // The grip at the far end dragged 500 mm along the set, as the overrule records the drag.
+        set.UpgradeOpen();
+        set.XData = new ResultBuffer(new TypedValue(1001, Localization.Messages.ht()), new TypedValue(1070, (short)DistributionGripKind.Right), new TypedValue(1040, 0.0), new TypedValue(1040, 500.0));
+        Assert.True(BarDistributionOps.UpdateBarDistributions(space, tr) > 0);
+
+        var stored = BarCurveStorage.ReadDocument(bar, tr)!;
+        Assert.Equal(new Point2(0, 1500), stored.BarDistribution!.EndMm);
+        Assert.Equal(stored.BarDistribution.StationsMm().Count, stored.Quantity);
+        Assert.Equal(0, BarDistributionOps.UpdateBarDistributions(space, tr));
+    }
 }

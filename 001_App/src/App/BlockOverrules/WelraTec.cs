@@ -9,7 +9,7 @@ internal static class WelraTec
             internal static class GalbeTorPalette
             {
                 // The role the settings restyle gives a distribution owned by a bar curve.
-                internal const string BarDistributionRole = "Main";
+                internal const string BarDistributionRole = GalbeTor.Core.Persistence.BarCurveDocument.ReinforcementRoleMain;
             }
         }
     }
