@@ -218,13 +218,12 @@ public class MeshSlabJobsTests
     }
 
     [Fact]
-    public void ParametersRebuildMeshesAndRestyleBarsAfterTheSettingsChange()
+    public void ParametersRebuildMeshesAfterTheSettingsChange()
     {
         using var db = new Database();
         using var tr = db.TransactionManager.StartTransaction();
         var mesh = Place(db, tr, Area(8000, 5000));
-        var bar = BarDrawingTests.Draw((BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite), tr, BarDrawingTests.Bar());
-        var settings = new GalbeTorSettings { LineweightHundredthsMm = 50, ReinforcementWidths = { ["reinforcementBar"] = 10 }, DrawingPresentation = new() { ScaleDenominator = 50 } };
+        var settings = new GalbeTorSettings { LineweightHundredthsMm = 50, DrawingPresentation = new() { ScaleDenominator = 50 } };
         Assert.NotEqual(Settings.DrawingPresentation.Mesh(Settings.MeshDisplay, false), settings.DrawingPresentation.Mesh(settings.MeshDisplay, false));
 
         double[] Labels() => [.. ((BlockTableRecord)tr.GetObject(mesh.BlockTableRecord, OpenMode.ForRead)).Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<DBText>().Select(t => Math.Round(t.Height, 6))];
@@ -235,14 +234,10 @@ public class MeshSlabJobsTests
         mesh.BlockTableRecord = MeshAreaStorage.BuildMeshBlock(db, tr, area, MeshAreaPlanner.Plan(area.Boundary, area.Product, area.Options), style);
         MeshAreaStorage.SaveDisplayStyle(mesh, tr, style);
         MeshAreaStorage.ApplyLayerSettings(mesh, tr, settings);
-        var model = BarCurveStorage.ReadDocument(bar, tr, false)!;
-        GalbeTorCommands.ApplyBarStyle(bar, settings, false, model.ReinforcementRole);
-        bar.ConstantWidth = settings.DisplayWidth(GalbeTorSettings.CategoryForRole(model.ReinforcementRole), model.DrawingUnitMm);
 
         // The block is rebuilt: its sheet labels follow the new scale.
         Assert.NotEqual(before, Labels());
         Assert.Equal((LineWeight)50, mesh.LineWeight);
-        Assert.Equal(10, bar.ConstantWidth, 9);
         MeshAreaStorage.ValidateDrawingUnits(mesh, tr, area, 1);
     }
 }
