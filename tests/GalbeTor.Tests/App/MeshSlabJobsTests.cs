@@ -16,8 +16,8 @@ namespace GalbeTor.Tests.App;
 using Database = Autodesk.AutoCAD.DatabaseServices.Database;
 
 /// <summary>
-/// The mesh, opening and element jobs, from their input drawing to what their commands write after
-/// the dialog. They need the regulations in force, so they run with the parallel tests.
+/// The mesh and opening jobs, from their input drawing to what their commands write after the
+/// dialog. They need the regulations in force, so they run with the parallel tests.
 /// </summary>
 public class MeshSlabJobsTests
 {
@@ -58,7 +58,7 @@ public class MeshSlabJobsTests
     }
 
     [Fact]
-    public void NewMeshTakesItsOutlineAndTheOpeningMarkersAndIsStoredUnderTheRules()
+    public void NewMeshTakesItsOutlineAndTheSelectedOpeningsAndIsStoredUnderTheRules()
     {
         using var db = new Database();
         using var tr = db.TransactionManager.StartTransaction();
@@ -188,6 +188,7 @@ public class MeshSlabJobsTests
         Assert.Throws<ArgumentException>(() => OpeningBlocks.ResolveBoundaryPolyline(mesh, tr));
         Assert.Equal(block, mesh.BlockTableRecord);
     }
+
     [Fact]
     public void SingleMeshIsDraggedIntoPlaceThenTurnedToThePickedDirection()
     {
