@@ -171,7 +171,98 @@ public class MarkScheduleJobsTests
             Assert.All(t.schedule.Rows, row => Assert.Contains(row.Cells[0], texts));
         });
     }
+
+    [Fact]
+    public void DrawingDimensioningLabelsEveryLegOfTheBarOutsideItsSketch()
+    {
+        // The labels the sketch block gets; the block itself is named with Guid.ToString(Messages.t()),
+        // which the hidden string stops.
+        var row = BarBendingSchedule.Build([BarDrawingTests.Bar() with { Quantity = 1 }])[0];
+        using var sketch = PolylineConverter.CreatePolyline(BarDrawingTests.Bar() with { DrawingUnitMm = 1 });
+
+        var labels = ReinforcementDrawingLayout.Labels(row, 2.5 * 2.5, DrawingUnit.Millimetre);
+
+        // The two legs by their length, the bend by its radius.
+        Assert.Equal(row.Dimensions.Count, labels.Count);
+        Assert.All(labels.Zip(row.Dimensions), p => Assert.StartsWith(p.Second.Label + (p.Second.Kind == BarBendingDimensionKinds.Arc
+            ? ": R 30mm" : $" = {p.Second.LengthMm:0.###}mm"), p.First.Text));
+        // Each label stands off the sketch, outside its extents.
+        var extents = sketch.GeometricExtents;
+        Assert.All(labels, l => Assert.False(l.PositionMm.X > extents.MinPoint.X && l.PositionMm.X < extents.MaxPoint.X
+            && l.PositionMm.Y > extents.MinPoint.Y && l.PositionMm.Y < extents.MaxPoint.Y, l.Text));
+    }
+
+    [Fact]
+    public void ScalePutsLooseGeometryIntoADetailBlockAndRescalesItLater()
+    {
+        using var db = new Database();
+        using var tr = db.TransactionManager.StartTransaction();
+        var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
+        var line = new Line(new Point3d(10, 0, 0), new Point3d(110, 0, 0));
+        space.AppendEntity(line);
+        tr.AddNewlyCreatedDBObject(line, true);
+        var settings = GalbeTorSettingsStore.Load();
+        var plan = new DetailScalePlan { SheetScale = settings.DrawingPresentation.ScaleDenominator, DetailScale = 50 };
+
+        var ids = DetailScaleHelper.CollectRelatedIds([line.ObjectId], space, tr);
+        var detail = DetailScaleHelper.CreateDetailBlock(space, tr, ids, plan, Point3d.Origin, settings, 1, true);
+
+        // In place: the detail stands over the line, which it hides.
+        Assert.False(line.Visible);
+        Assert.Equal(plan, DetailScaleHelper.ReadScaleRecord(detail, tr).Plan);
+        Assert.Equal([line.ObjectId], DetailScaleHelper.GetSourceIds(detail, tr));
+        // Picked again with another scale, the detail is synced to it; the same scale changes nothing.
+        var larger = plan with { DetailScale = 20 };
+        Assert.True(DetailScaleHelper.SyncDetailBlock(detail, tr, larger, settings));
+        Assert.False(DetailScaleHelper.SyncDetailBlock(detail, tr, larger, settings));
+        Assert.Equal(larger, DetailScaleHelper.ReadScaleRecord(detail, tr).Plan);
+    }
+
+    [Fact]
+    public void DrawingFrameTakesTheSheetScaleAndFoldsAtTheFoldWidth()
+    {
+        var settings = new GalbeTorSettings();
+        var options = settings.DrawingPresentation.Frame(settings.DrawingFrame) with { Format = "A1", FoldMarks = true };
+
+        options.Validate();
+
+        Assert.Equal((841, 594), options.PaperSize());
+        // Model space in millimetres takes the sheet scale; paper space in inches is 1:1 in inches.
+        Assert.Equal(settings.DrawingPresentation.ScaleDenominator, options.PlacementFactor(1));
+        Assert.Equal(1 / 25.4, options.PlacementFactor(25.4, true), 12);
+        // Folds every 210 mm from the right edge and at 297 mm up: four upright, one across, each marked twice.
+        var strokes = options.FoldStrokes();
+        Assert.Equal([631d, 421, 211, 1], strokes.Where(s => s.X1 == s.X2).Select(s => s.X1).Distinct());
+        Assert.Equal([297d], strokes.Where(s => s.Y1 == s.Y2).Select(s => s.Y1).Distinct());
+        Assert.Equal(10, strokes.Count);
+    }
+
+    [Fact]
+    public void PicksThatAreNotBarsOrSectionsAreRefusedBeforeAnythingIsDrawn()
+    {
+        using var db = new Database();
+        using var tr = db.TransactionManager.StartTransaction();
+        var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
+        var bar = BarDrawingTests.Draw(space, tr, BarDrawingTests.Bar());
+        var plain = new Polyline();
+        plain.AddVertexAt(0, new Point2d(0, 500), 0, 0, 0);
+        plain.AddVertexAt(1, new Point2d(800, 500), 0, 0, 0);
+        space.AppendEntity(plain);
+        tr.AddNewlyCreatedDBObject(plain, true);
+        int count = space.Cast<ObjectId>().Count();
+
+        // EXTRACTBAR and SECTIONMARKS find no bar behind a plain polyline.
+        Assert.True(ExtractedBarRecords.FindBarEntityId(plain, tr).IsNull);
+        Assert.True(BarSectionDrawing.ResolvePlacementId(plain, tr).IsNull);
+        // A section mark over a selection with no section of the bar, and a bracket mark on a bar with no distribution.
+        var document = BarCurveStorage.ReadDocument(bar, tr)!;
+        Assert.Throws<ArgumentException>(() => MarkPlacement.InsertSectionedMark(space, tr, bar.ObjectId, document, [plain.ObjectId], Point3d.Origin, new Point3d(1, 0, 0), 1));
+        Assert.Throws<ArgumentException>(() => MarkPlacement.InsertBracketMark(space, tr, bar.ObjectId, document, Point3d.Origin, Style(db, distribution: true), 1));
+        Assert.Equal(count, space.Cast<ObjectId>().Count());
+    }
 }
+
+
 
 /// <summary>The schedule refresh runs once at a time for the whole process, so it runs apart from other tests.</summary>
 [Collection(nameof(RuntimeTests))]
