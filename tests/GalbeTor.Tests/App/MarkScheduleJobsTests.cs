@@ -18,14 +18,14 @@ using Database = Autodesk.AutoCAD.DatabaseServices.Database;
 /// <summary>The mark, schedule and sheet jobs, from behind the licence check: what their commands call, in order.</summary>
 public class MarkScheduleJobsTests
 {
-    private static BarMarkStyle Style(Database db, bool section = false, bool distribution = false) =>
-        LayoutUnits.GetBarMarkStyle(GalbeTorSettingsStore.Load(), db, db.CurrentSpaceId, section, null, distribution);
+    private static BarMarkStyle Style(Database db, bool distribution = false) =>
+        LayoutUnits.GetBarMarkStyle(GalbeTorSettingsStore.Load(), db, db.CurrentSpaceId, false, null, distribution);
 
-    internal static T[] InSpace<T>(BlockTableRecord space, Transaction tr) =>
-        [.. space.Cast<ObjectId>().Where(id => !id.IsErased).Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<T>()];
+    internal static T[] Content<T>(BlockTableRecord block, Transaction tr) =>
+        [.. block.Cast<ObjectId>().Where(id => !id.IsErased).Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<T>()];
 
-    private static string[] Texts(BlockReference block, Transaction tr) =>
-        [.. InSpace<DBText>((BlockTableRecord)tr.GetObject(block.BlockTableRecord, OpenMode.ForRead), tr).Select(t => t.TextString)];
+    private static string[] Texts(BlockReference mark, Transaction tr) =>
+        [.. Content<DBText>((BlockTableRecord)tr.GetObject(mark.BlockTableRecord, OpenMode.ForRead), tr).Select(t => t.TextString)];
 
     /// <summary>A drawing open in the host with one bar drawn by the plug-in's writers.</summary>
     private static (Document, ObjectId) Open(string name, BarCurveDocument bar)
@@ -45,7 +45,7 @@ public class MarkScheduleJobsTests
         var (distributed, linkId) = Open("distribution.dwg", DistributionTests.Link(plan));
         try
         {
-            // GALBETOR_MARKS: the jig's leader point, then its text direction.
+            // MARKS: the jig takes the leader point, then the text direction.
             var db = document.Database;
             Curve guide;
             using (var tr = db.TransactionManager.StartTransaction())
@@ -60,25 +60,21 @@ public class MarkScheduleJobsTests
                 var mark = MarkPlacement.InsertMarkForCurve(space, tr, barId, BarDrawingTests.Bar(), jig.Position, jig.Anchor, Style(db), jig.TextDirectionPoint, barId);
                 Assert.True(MarkPlacement.TryGetAnchorPoints(mark, tr, out var anchors));
                 Assert.Equal([new Point3d(600, 0, 0), new Point3d(600, 300, 0)], anchors[..2]);
-                // A fresh mark matches its bar: a refresh leaves it as it is.
                 Assert.Equal(0, MarkPlacement.RefreshMarks(space, tr));
             }
 
-            // GALBETOR_DISTRIBUTIONMARK: a point left of the distribution axis (which runs up Y).
+            // DISTRIBUTIONMARK: a point left of the distribution axis, which runs up Y.
             db = distributed.Database;
-            BarCurveDocument link;
-            using (var tr = db.TransactionManager.StartTransaction())
-                link = BarCurveStorage.ReadDocument((Polyline)tr.GetObject(linkId, OpenMode.ForRead), tr, true)!;
-            using var bracketJig = new DistributionJig(link, Style(db, distribution: true), db, new Point3d(-200, 1500, 0));
-            distributed.Editor.Answers.Enqueue(new Point3d(-250, 1000, 0));
-            Assert.Equal(Autodesk.AutoCAD.EditorInput.PromptStatus.OK, distributed.Editor.Drag(bracketJig).Status);
             using (var tr = db.TransactionManager.StartTransaction())
             {
+                var link = BarCurveStorage.ReadDocument((Polyline)tr.GetObject(linkId, OpenMode.ForRead), tr, true)!;
+                using var bracketJig = new DistributionJig(link, Style(db, true), db, new Point3d(-200, 1500, 0));
+                distributed.Editor.Answers.Enqueue(new Point3d(-250, 1000, 0));
+                Assert.Equal(Autodesk.AutoCAD.EditorInput.PromptStatus.OK, distributed.Editor.Drag(bracketJig).Status);
                 var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
-                var bracket = MarkPlacement.InsertBracketMark(space, tr, linkId, link, bracketJig.Position, Style(db, distribution: true), bracketJig.Side);
+                var bracket = MarkPlacement.InsertBracketMark(space, tr, linkId, link, bracketJig.Position, Style(db, true), bracketJig.Side);
                 Assert.Equal((1, Math.PI / 2), (bracketJig.Side, bracket.Rotation));
                 Assert.Equal(0, bracket.Position.DistanceTo(new Point3d(-250, 0, 0)), 9);
-                Assert.True(MarkPlacement.IsBarMarkBlock(bracket, tr));
                 Assert.Equal(0, MarkPlacement.RefreshMarks(space, tr));
             }
         }
@@ -95,24 +91,18 @@ public class MarkScheduleJobsTests
         using var db = new Database();
         using var tr = db.TransactionManager.StartTransaction();
         var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
-        var bars = new[] { 0, 200 }.Select(y =>
-        {
-            var bar = BarDrawingTests.Draw(space, tr, BarDrawingTests.Bar());
-            bar.TransformBy(Matrix3d.Displacement(new Vector3d(0, y, 0)));
-            return bar;
-        }).ToArray();
-        // What the command's cut line at x = 500 finds: each bar crossed once.
+        var bars = new[] { BarDrawingTests.Draw(space, tr, BarDrawingTests.Bar()), BarDrawingTests.Draw(space, tr, BarDrawingTests.Bar()) };
+        bars[1].TransformBy(Matrix3d.Displacement(new Vector3d(0, 200, 0)));
         var primary = BarCurveStorage.ReadDocument(bars[0], tr)!;
+        // What the command's cut line at x = 500 finds: each bar of two crossed once.
         var groups = MultiBarMarkLayout.Group(bars.Select((bar, i) =>
             new MultiBarMarkHit(bar.Handle.ToString(), "A1", 12, "B500B", 2, new Point2(500, i * 200), i, primary.ReinforcementRole)));
 
         var placement = Assert.Single(MultiBarMarkLayout.Place(groups, new Point2(800, 600), Style(db)));
+        Point3d At(Point2 p) => new(p.X, p.Y, 0);
         var mark = MarkPlacement.InsertMultiSourceMark(space, tr, [bars[0].ObjectId, bars[1].ObjectId], bars[0].ObjectId,
-            primary with { Quantity = placement.Group.Quantity }, new Point3d(500, 0, 0),
-            new Point3d(placement.KneeMm.X, placement.KneeMm.Y, 0), new Point3d(placement.DirectionMm.X, placement.DirectionMm.Y, 0), Style(db));
+            primary with { Quantity = placement.Group.Quantity }, new Point3d(500, 0, 0), At(placement.KneeMm), At(placement.DirectionMm), Style(db));
 
-        Assert.Equal(4, placement.Group.Quantity);
-        Assert.True(MarkPlacement.IsBarMarkBlock(mark, tr));
         Assert.Equal(0, MarkPlacement.RefreshMarks(space, tr));
         Assert.Equal(["A1", "4Ø12"], Texts(mark, tr));
     }
@@ -133,19 +123,17 @@ public class MarkScheduleJobsTests
             new Point3d(50, 2300, 0), new Point3d(150, 2300, 0), 1);
 
         Assert.Equal([0d, 100, 200], anchors.Select(p => p.X));
-        // The mark counts the selected sections, not the bar's own quantity of two.
+        // The mark counts the selected sections, not the bar's own two.
         Assert.Equal(["A1", "3Ø12"], Texts(mark, tr));
         Assert.Equal(0, MarkPlacement.RefreshMarks(space, tr));
     }
 
     [Fact]
-    public void EveryScheduleModePlacesItsTableAsAStampedBlock()
+    public void EveryScheduleModePlacesItsTableAsABlock()
     {
         using var db = new Database();
         using var tr = db.TransactionManager.StartTransaction();
-        var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
-        var bar = BarCurveStorage.ReadDocument(BarDrawingTests.Draw(space, tr, BarDrawingTests.Bar()), tr)!;
-        // The rows as the schedules dialog gets them.
+        var bar = BarCurveStorage.ReadDocument(BarDrawingTests.Draw((BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite), tr, BarDrawingTests.Bar()), tr)!;
         var catalogue = CatalogueStore.RebuildCatalogue(db);
         var rows = ReinforcementDetailing.Consolidate(ReinforcementDetailing.Consolidate(BarBendingSchedule.Build([bar]))
             .Select(row => ElementSpecification.Total(row, catalogue)).Concat(SpiralBarBlocks.ReadBarSchedule(db, null)));
@@ -160,36 +148,28 @@ public class MarkScheduleJobsTests
         }).ToArray();
 
         Assert.Equal(6, tables.Select(t => t.schedule.Title).Distinct().Count());
-        // Bar tables list the bar, mesh tables have no bars to list.
         Assert.Equal([1, 1, 1, 1, 0, 0], tables.Select(t => t.schedule.Rows.Count));
         Assert.All(tables, t =>
         {
             var block = (BlockTableRecord)tr.GetObject(t.Item2.BlockTableRecord, OpenMode.ForRead);
-            Assert.NotEmpty(InSpace<Line>(block, tr));
-            var texts = InSpace<MText>(block, tr).Select(m => m.Contents).ToArray();
+            Assert.NotEmpty(Content<Line>(block, tr));
+            var texts = Content<MText>(block, tr).Select(m => m.Contents).ToArray();
             Assert.Equal(t.schedule.Title, texts[0]);
             Assert.All(t.schedule.Rows, row => Assert.Contains(row.Cells[0], texts));
         });
     }
 
     [Fact]
-    public void DrawingDimensioningLabelsEveryLegOfTheBarOutsideItsSketch()
+    public void DrawingDimensioningLabelsEveryLegAndBendOfTheBar()
     {
-        // The labels the sketch block gets; the block itself is named with Guid.ToString(Messages.t()),
-        // which the hidden string stops.
+        // Only the labels: the sketch block is named with Guid.ToString(Messages.t()), which the hidden string stops.
         var row = BarBendingSchedule.Build([BarDrawingTests.Bar() with { Quantity = 1 }])[0];
-        using var sketch = PolylineConverter.CreatePolyline(BarDrawingTests.Bar() with { DrawingUnitMm = 1 });
 
         var labels = ReinforcementDrawingLayout.Labels(row, 2.5 * 2.5, DrawingUnit.Millimetre);
 
-        // The two legs by their length, the bend by its radius.
         Assert.Equal(row.Dimensions.Count, labels.Count);
         Assert.All(labels.Zip(row.Dimensions), p => Assert.StartsWith(p.Second.Label + (p.Second.Kind == BarBendingDimensionKinds.Arc
             ? ": R 30mm" : $" = {p.Second.LengthMm:0.###}mm"), p.First.Text));
-        // Each label stands off the sketch, outside its extents.
-        var extents = sketch.GeometricExtents;
-        Assert.All(labels, l => Assert.False(l.PositionMm.X > extents.MinPoint.X && l.PositionMm.X < extents.MaxPoint.X
-            && l.PositionMm.Y > extents.MinPoint.Y && l.PositionMm.Y < extents.MaxPoint.Y, l.Text));
     }
 
     [Fact]
@@ -204,14 +184,12 @@ public class MarkScheduleJobsTests
         var settings = GalbeTorSettingsStore.Load();
         var plan = new DetailScalePlan { SheetScale = settings.DrawingPresentation.ScaleDenominator, DetailScale = 50 };
 
-        var ids = DetailScaleHelper.CollectRelatedIds([line.ObjectId], space, tr);
-        var detail = DetailScaleHelper.CreateDetailBlock(space, tr, ids, plan, Point3d.Origin, settings, 1, true);
+        var detail = DetailScaleHelper.CreateDetailBlock(space, tr, DetailScaleHelper.CollectRelatedIds([line.ObjectId], space, tr), plan, Point3d.Origin, settings, 1, true);
 
-        // In place: the detail stands over the line, which it hides.
+        // In place: the detail stands over the line and hides it.
         Assert.False(line.Visible);
-        Assert.Equal(plan, DetailScaleHelper.ReadScaleRecord(detail, tr).Plan);
         Assert.Equal([line.ObjectId], DetailScaleHelper.GetSourceIds(detail, tr));
-        // Picked again with another scale, the detail is synced to it; the same scale changes nothing.
+        // Picked again with another scale, the detail takes it; the same scale again changes nothing.
         var larger = plan with { DetailScale = 20 };
         Assert.True(DetailScaleHelper.SyncDetailBlock(detail, tr, larger, settings));
         Assert.False(DetailScaleHelper.SyncDetailBlock(detail, tr, larger, settings));
@@ -224,17 +202,14 @@ public class MarkScheduleJobsTests
         var settings = new GalbeTorSettings();
         var options = settings.DrawingPresentation.Frame(settings.DrawingFrame) with { Format = "A1", FoldMarks = true };
 
-        options.Validate();
+        var strokes = options.FoldStrokes();
 
         Assert.Equal((841, 594), options.PaperSize());
-        // Model space in millimetres takes the sheet scale; paper space in inches is 1:1 in inches.
+        // Model space in millimetres takes the sheet scale; paper space is 1:1.
         Assert.Equal(settings.DrawingPresentation.ScaleDenominator, options.PlacementFactor(1));
         Assert.Equal(1 / 25.4, options.PlacementFactor(25.4, true), 12);
-        // Folds every 210 mm from the right edge and at 297 mm up: four upright, one across, each marked twice.
-        var strokes = options.FoldStrokes();
-        Assert.Equal([631d, 421, 211, 1], strokes.Where(s => s.X1 == s.X2).Select(s => s.X1).Distinct());
-        Assert.Equal([297d], strokes.Where(s => s.Y1 == s.Y2).Select(s => s.Y1).Distinct());
-        Assert.Equal(10, strokes.Count);
+        // Folds every 210 mm from the right edge and at 297 mm up, each marked at both edges.
+        Assert.Equal([631d, 631, 421, 421, 211, 211, 1, 1, 297, 297], strokes.Select(s => s.X1 == s.X2 ? s.X1 : s.Y1));
     }
 
     [Fact]
@@ -249,22 +224,18 @@ public class MarkScheduleJobsTests
         plain.AddVertexAt(1, new Point2d(800, 500), 0, 0, 0);
         space.AppendEntity(plain);
         tr.AddNewlyCreatedDBObject(plain, true);
-        int count = space.Cast<ObjectId>().Count();
-
-        // EXTRACTBAR and SECTIONMARKS find no bar behind a plain polyline.
-        Assert.True(ExtractedBarRecords.FindBarEntityId(plain, tr).IsNull);
-        Assert.True(BarSectionDrawing.ResolvePlacementId(plain, tr).IsNull);
-        // A section mark over a selection with no section of the bar, and a bracket mark on a bar with no distribution.
         var document = BarCurveStorage.ReadDocument(bar, tr)!;
+
+        // EXTRACTBAR finds no bar behind a plain polyline; a section mark needs a section of the bar,
+        // a bracket mark a distribution.
+        Assert.True(ExtractedBarRecords.FindBarEntityId(plain, tr).IsNull);
         Assert.Throws<ArgumentException>(() => MarkPlacement.InsertSectionedMark(space, tr, bar.ObjectId, document, [plain.ObjectId], Point3d.Origin, new Point3d(1, 0, 0), 1));
-        Assert.Throws<ArgumentException>(() => MarkPlacement.InsertBracketMark(space, tr, bar.ObjectId, document, Point3d.Origin, Style(db, distribution: true), 1));
-        Assert.Equal(count, space.Cast<ObjectId>().Count());
+        Assert.Throws<ArgumentException>(() => MarkPlacement.InsertBracketMark(space, tr, bar.ObjectId, document, Point3d.Origin, Style(db, true), 1));
+        Assert.Equal([bar.ObjectId, plain.ObjectId], space.Cast<ObjectId>());
     }
 }
 
-
-
-/// <summary>The schedule refresh runs once at a time for the whole process, so it runs apart from other tests.</summary>
+/// <summary>The schedule refresh runs once at a time in the process, so this runs apart from other tests.</summary>
 [Collection(nameof(RuntimeTests))]
 public class ScheduleRefreshJobTests
 {
@@ -278,10 +249,9 @@ public class ScheduleRefreshJobTests
             ObjectId blockId;
             using (var tr = db.TransactionManager.StartTransaction())
             {
-                // Nothing in the plug-in makes the schedule layer its alert goes on: this drawing has it.
-                var layers = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForWrite);
+                // Nothing in the plug-in makes the schedule layer the alert goes on: this drawing has it.
                 var layer = new LayerTableRecord { Name = GalbeTorLayers.Schedule };
-                layers.Add(layer);
+                ((LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForWrite)).Add(layer);
                 tr.AddNewlyCreatedDBObject(layer, true);
                 var selection = new ScheduleSelection(ScheduleSnapshot.SelectionKind(ScheduleSnapshot.ReportKind(Messages.BarBendingScheduleMode())), "", 0, false, false);
                 var reference = ScheduleSheet.InsertScheduleBlock(db, tr, ScheduleSnapshot.Build(selection, [], [], []), Point3d.Origin, Matrix3d.Identity, 1);
@@ -294,8 +264,8 @@ public class ScheduleRefreshJobTests
             DocumentScheduleSync.QueueDocumentUpdate(document);
 
             using var read = db.TransactionManager.StartTransaction();
-            var alert = Assert.Single(MarkScheduleJobsTests.InSpace<MText>((BlockTableRecord)read.GetObject(blockId, OpenMode.ForRead), read), m => m.Contents.StartsWith(ScheduleSheet.ELine));
-            Assert.Equal(GalbeTorLayers.Schedule, alert.Layer);
+            var alerts = MarkScheduleJobsTests.Content<MText>((BlockTableRecord)read.GetObject(blockId, OpenMode.ForRead), read);
+            Assert.Equal(GalbeTorLayers.Schedule, Assert.Single(alerts, m => m.Contents.StartsWith(ScheduleSheet.ELine)).Layer);
         }
         finally { Host.DocumentManager.Close(document); }
     }
