@@ -1,6 +1,8 @@
 using App.BeamOutlines;
 using App.BlockOverrules;
+using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using GalbeTor.Cad;
 using GalbeTor.Core.Detailing;
@@ -30,10 +32,8 @@ public class BarJobsTests
         GalbeTorCommands.ApplyBarStyle(polyline, Settings, true, bar.ReinforcementRole);
         BarCurveStorage.WriteDocument(polyline, tr, bar);
         BeamOutlineHelper.UpsertOutline(polyline, tr, bar);
-        SectionBarSynchronizer.SyncSectionBars(space, tr);
-        BarSectionDrawing.RefreshSectionBlocks(db, tr);
-        StirrupDistributor.DistributeStirrups(space, tr);
-        BarDistributionOps.UpdateBarDistributions(space, tr, null);
+        SectionBarSynchronizer.SyncSectionBars(space, tr); BarSectionDrawing.RefreshSectionBlocks(db, tr);
+        StirrupDistributor.DistributeStirrups(space, tr); BarDistributionOps.UpdateBarDistributions(space, tr, null);
         MarkPlacement.RefreshMarks(space, tr, null);
         tr.Commit();
         return polyline.ObjectId;
@@ -57,10 +57,10 @@ public class BarJobsTests
 
     private static double Length(Database db, ObjectId id) => BarPathMeasurements.CenterlineLengthMm(Read(db, id));
 
-    private static T Drag<T>(Autodesk.AutoCAD.ApplicationServices.Document document, T jig, double x, double y) where T : Autodesk.AutoCAD.EditorInput.Jig
+    private static T Drag<T>(Document document, T jig, double x, double y) where T : Jig
     {
         document.Editor.Answers.Enqueue(new Point3d(x, y, 0));
-        Assert.Equal(Autodesk.AutoCAD.EditorInput.PromptStatus.OK, document.Editor.Drag(jig).Status);
+        Assert.Equal(PromptStatus.OK, document.Editor.Drag(jig).Status);
         return jig;
     }
 
@@ -105,7 +105,7 @@ public class BarJobsTests
             var jig = Drag(document, new StirrupPlacementJig2(PolylineConverter.CreatePolyline(link), new Point3d(anchor.X, anchor.Y, 0), BeamOutlineHelper.CreateOutlinePolyline(link)), 0, 1500);
             var stirrupId = Place(db, StirrupPlacement.PlaceAt(link, new Point2(jig.Position.X, jig.Position.Y)));
 
-            Assert.Equal(3, Read(db, plainId).Segments.Count);
+            Assert.Equal(BarPathMeasurements.CenterlineLengthMm(BarDrawingTests.Bar()), Length(db, plainId), 6);
             Assert.Equal(new Point2(2000, 500), Read(db, shapeId).Segments[0].StartMm);
             Assert.Equal(new Point2(0, 1500), StirrupPlacement.AnchorMm(Read(db, stirrupId)));
             using var check = db.TransactionManager.StartTransaction();
