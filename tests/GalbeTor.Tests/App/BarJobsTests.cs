@@ -136,7 +136,7 @@ public class BarJobsTests
                 return [pieces.First, pieces.Second];
             }, _ => { }, null);
             Assert.Null(Drag(document, split, -300, 0).Candidates);
-            Assert.NotNull(split.Error);
+            Assert.Equal(BarEditingText.SplitInvalid, split.Error);
             var second = Drag(document, split, 500, 0).Candidates![1];
             Rewrite(db, barId, split.Candidates[0]);
             ObjectId secondId;
