@@ -14,7 +14,11 @@ namespace GalbeTor.Tests.App;
 
 using Database = Autodesk.AutoCAD.DatabaseServices.Database;
 
-/// <summary>The bar commands behind the licence check: their helpers called in the commands' order.</summary>
+/// <summary>
+/// The bar commands behind the licence check: their helpers called in the commands' order. The jigs
+/// need a drawing in the host's process-wide document manager, so these run apart.
+/// </summary>
+[Collection(nameof(RuntimeTests))]
 public class BarJobsTests
 {
     private static readonly GalbeTor.UI.Settings.GalbeTorSettings Settings = new();
