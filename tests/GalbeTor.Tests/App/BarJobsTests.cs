@@ -190,7 +190,10 @@ public class BarJobsTests
             var polyline = (Polyline)tr.GetObject(barId, OpenMode.ForWrite);
             polyline.Layer = "0";
             polyline.SetPointAt(polyline.NumberOfVertices - 1, new Point2d(1030, 630));
-            // EDIT/EDITBAR: the stretch is taken into the data before the dialog opens...
+            // EDIT/EDITBAR: the picked bar is routed to the bar editor, which takes the stretch
+            // into the data before the dialog opens...
+            var (features, _, target) = GalbeTorCommands.ClassifyEntity(polyline, tr);
+            Assert.Equal((ElementFeatures.Bar, barId), (TypeFlagResolver.ResolveKind(features), target));
             original = BarCurveStorage.ReadDocument(polyline, tr, false)!;
             Assert.Throws<InvalidOperationException>(() => PolylineConverter.ValidatePolyline(polyline, original));
             original = BarCurveNativeEditReconciler.ReconcileGeometry(original, PolylineConverter.ReadVertices(polyline, original.DrawingUnitMm));
