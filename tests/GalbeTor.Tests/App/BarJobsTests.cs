@@ -248,7 +248,7 @@ public class BarJobsTests
     }
 
     [Fact]
-    public void APolylineThatIsNotABarIsNoBarAndOneWithATooTightBendIsNotConverted()
+    public void APlainPolylineHasNoBarDataAndOneBentTooTightIsNotConverted()
     {
         using var db = new Database();
         using var tr = db.TransactionManager.StartTransaction();
