@@ -89,7 +89,7 @@ public static class RebarCrossSection
             {
                 var a = segment.StartMm;
                 var b = segment.EndMm;
-                if (segment.Kind == "Line")
+                if (segment.Kind == BarPathSegment.KindLine)
                 {
                     var ex = b.X - a.X;
                     var ey = b.Y - a.Y;

@@ -2,10 +2,10 @@ namespace GalbeTor.Core.Detailing;
 
 // Defaults and names of drawing styles.
 
-/// <summary>Anchor symbols of a mark leader, as BarMarkStyle names them ("filled", "open", "tick", "dot").</summary>
+/// <summary>Anchor symbols of a mark leader, as BarMarkStyle names them ("filled", "open", "tick", "dot"); an open leader end has no symbol.</summary>
 public static class OverallDimensionStyle
 {
-    public const string AnchorNone = "none", AnchorDot = "dot", AnchorArrow = "filled", AnchorSlash = "tick";
+    public const string AnchorNone = "open", AnchorDot = "dot", AnchorArrow = "filled", AnchorSlash = "tick";
 }
 
 public static class AnchorSymbolOption

@@ -8,8 +8,8 @@ internal static class WelraTec
         {
             internal static class GalbeTorPalette
             {
-                // The role the settings restyle gives a distribution owned by a bar curve.
-                internal const string BarDistributionRole = "Main";
+                // The role of the bars whose distributions are drawn and restyled.
+                internal const string BarDistributionRole = GalbeTor.Core.Persistence.BarCurveDocument.ReinforcementRoleMain;
             }
         }
     }
