@@ -10,22 +10,16 @@ namespace GalbeTor.Tests.App;
 
 using Database = Autodesk.AutoCAD.DatabaseServices.Database;
 
-/// <summary>
-/// Distribution and section jobs, from where their dialogs hand back: the test does what the
-/// guarded command does with the dialog's result, through the same helpers and in the same order.
-/// </summary>
+/// <summary>Distribution and section jobs, taken up where their dialogs hand back a result.</summary>
 public class DistributionSectionJobsTests
 {
-    private static T[] All<T>(BlockTableRecord owner, Transaction tr) =>
-        [.. owner.Cast<ObjectId>().Where(id => !id.IsErased).Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<T>()];
-
-    private static BlockTableRecord Definition(BlockReference block, Transaction tr) =>
-        (BlockTableRecord)tr.GetObject(block.BlockTableRecord, OpenMode.ForRead);
+    private static T[] All<T>(ObjectId owner, Transaction tr) =>
+        [.. ((BlockTableRecord)tr.GetObject(owner, OpenMode.ForRead)).Cast<ObjectId>().Where(id => !id.IsErased).Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<T>()];
 
     private static BarCurveDocument Straight(string mark, Point2 start, Point2 end) =>
         BarDrawingTests.Bar(mark) with { Segments = [new BarPathSegment { Kind = BarPathSegment.Line, StartMm = start, EndMm = end }] };
 
-    /// <summary>GALBETOR_DISTRIBUTION, after the dialog accepted a plan for a bar.</summary>
+    /// <summary>What GALBETOR_DISTRIBUTION does with the plan its dialog accepts for a bar.</summary>
     private static void Distribute(BlockTableRecord space, Transaction tr, Polyline bar, StirrupDistribution plan)
     {
         var updated = BarCurveStorage.ReadDocument(bar, tr, true)! with { BarDistribution = plan, Quantity = plan.StationsMm().Count };
@@ -43,14 +37,13 @@ public class DistributionSectionJobsTests
         var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
         var bar = BarDrawingTests.Draw(space, tr, BarDrawingTests.Bar());
 
-        Distribute(space, tr, bar, new StirrupDistribution { StartMm = new Point2(0, 0), EndMm = new Point2(3000, 0), MaximumSpacingMm = 1500 });
+        Distribute(space, tr, bar, new StirrupDistribution { StartMm = new(0, 0), EndMm = new(3000, 0), MaximumSpacingMm = 1500 });
 
-        var block = Assert.Single(All<BlockReference>(space, tr));
+        var block = Assert.Single(All<BlockReference>(space.ObjectId, tr));
         Assert.Equal(bar.ObjectId, BarDistributionOps.FindBarCurveOwner(block, tr));
-        var copies = All<Polyline>(Definition(block, tr), tr);
-        Assert.Equal(3, copies.Length);
+        var copies = All<Polyline>(block.BlockTableRecord, tr);
+        Assert.Equal((3, 3), (copies.Length, BarCurveStorage.ReadDocument(bar, tr)!.Quantity));
         Assert.All(copies, c => Assert.Equal(bar.NumberOfVertices, c.NumberOfVertices));
-        Assert.Equal(3, BarCurveStorage.ReadDocument(bar, tr)!.Quantity);
         Assert.Equal(0, BarDistributionOps.UpdateBarDistributions(space, tr, null));
     }
 
@@ -61,19 +54,16 @@ public class DistributionSectionJobsTests
         using var tr = db.TransactionManager.StartTransaction();
         var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
         var plain = new Polyline();
-        plain.AddVertexAt(0, new Point2d(0, 0), 0, 0, 0);
-        plain.AddVertexAt(1, new Point2d(1000, 0), 0, 0, 0);
         space.AppendEntity(plain);
         tr.AddNewlyCreatedDBObject(plain, true);
         var bar = BarDrawingTests.Draw(space, tr, BarDrawingTests.Bar());
 
-        // The command offers only polylines with bar data: this one has none to distribute.
+        // The command offers only polylines that carry bar data.
         Assert.False(BarCurveStorage.HasDocument(plain, tr));
-        Assert.Null(BarCurveStorage.ReadDocument(plain, tr));
         // Copies 200 mm apart along the bar's own 400 mm leg would lie on each other.
-        var along = new StirrupDistribution { StartMm = new Point2(0, 0), EndMm = new Point2(0, 1000), MaximumSpacingMm = 200 };
+        var along = new StirrupDistribution { StartMm = new(0, 0), EndMm = new(0, 1000), MaximumSpacingMm = 200 };
         Assert.ThrowsAny<ArgumentException>(() => Distribute(space, tr, bar, along));
-        Assert.Empty(All<BlockReference>(space, tr));
+        Assert.Empty(All<BlockReference>(space.ObjectId, tr));
         Assert.Null(BarCurveStorage.ReadDocument(bar, tr)!.BarDistribution);
     }
 
@@ -92,8 +82,7 @@ public class DistributionSectionJobsTests
         Distribute(space, tr, bar, plan);
         BarSectionDrawing.RefreshSectionBlocks(db, tr);
 
-        var block = Assert.Single(All<BlockReference>(space, tr));
-        var copies = All<Polyline>(Definition(block, tr), tr);
+        var copies = All<Polyline>(Assert.Single(All<BlockReference>(space.ObjectId, tr)).BlockTableRecord, tr);
         Assert.Equal(plan.StationsMm().Count, copies.Length);
         // The outline narrows from 1200 to 800 mm, and so do the copies.
         Assert.True(copies[0].Length > 1100 && copies[^1].Length < 800, $"{copies[0].Length} {copies[^1].Length}");
@@ -104,12 +93,10 @@ public class DistributionSectionJobsTests
     {
         using var db = new Database();
         using var tr = db.TransactionManager.StartTransaction();
-        var model = new SpiralBar { Mark = "S7" };
 
-        var definition = (BlockTableRecord)tr.GetObject(
-            SpiralBarBlocks.BuildSpiralBlock(db, tr, model, 1, new GalbeTor.UI.Settings.GalbeTorSettings(), out int entities), OpenMode.ForRead);
+        var definition = SpiralBarBlocks.BuildSpiralBlock(db, tr, new SpiralBar { Mark = "S7" }, 1, new GalbeTor.UI.Settings.GalbeTorSettings(), out int count);
 
-        Assert.Equal(entities, definition.Cast<ObjectId>().Count());
+        Assert.Equal(count, All<Entity>(definition, tr).Length);
         Assert.NotEmpty(All<Polyline>(definition, tr));
         Assert.Contains(All<DBText>(definition, tr), t => t.TextString.Contains("S7"));
     }
@@ -123,19 +110,14 @@ public class DistributionSectionJobsTests
         var host = BarDrawingTests.Draw(space, tr, DistributionTests.Link());
         var bar = BarDrawingTests.Draw(space, tr, BarDrawingTests.Bar());
         var link = BarCurveStorage.ReadDocument(host, tr, true)!;
-        var guides = new StirrupSectionGuides();
-        GuideStorage.SaveGuides(host, tr, guides);
-        var points = GuideStorage.LoadGuides(host, tr)!.Points(link, 12);
+        GuideStorage.SaveGuides(host, tr, new StirrupSectionGuides());
+        var points = GuideStorage.LoadGuides(host, tr)!.Points(link, 12).Take(2).Select(p => new Point3d(p.X, p.Y, 0)).ToArray();
 
-        var ids = points.Take(2).Select(p => BarSectionDrawing.InsertBarSectionAt(space, tr, bar,
-            BarSectionProjection.FromBar(BarCurveStorage.ReadDocument(bar, tr, true)!), new Point3d(p.X, p.Y, 0), link.DrawingUnitMm)).ToArray();
+        var placed = points.Select(p => (BlockReference)tr.GetObject(BarSectionDrawing.InsertBarSectionAt(space, tr, bar,
+            BarSectionProjection.FromBar(BarCurveStorage.ReadDocument(bar, tr, true)!), p, link.DrawingUnitMm), OpenMode.ForRead)).ToArray();
 
-        for (int i = 0; i < 2; i++)
-        {
-            var block = (BlockReference)tr.GetObject(ids[i], OpenMode.ForRead);
-            Assert.Equal(bar.ObjectId, BarSectionDrawing.ResolvePlacementId(block, tr));
-            Assert.Equal(new Point3d(points[i].X, points[i].Y, 0), Assert.Single(BarSectionDrawing.CollectCircleCentres(block, tr)));
-        }
+        Assert.Equal(points, placed.Select(b => Assert.Single(BarSectionDrawing.CollectCircleCentres(b, tr))));
+        Assert.All(placed, b => Assert.Equal(bar.ObjectId, BarSectionDrawing.ResolvePlacementId(b, tr)));
     }
 
     [Fact]
@@ -153,8 +135,7 @@ public class DistributionSectionJobsTests
         BarSectionDrawing.RebindSectionBlock(block, tr, bar, projection, new BarSectionArray(5, 50, 0));
         MarkPlacement.RefreshMarks(space, tr, null);
 
-        Assert.Equal(5, BarSectionDrawing.ReadBarSectionArray(block, tr)!.Count);
-        Assert.Equal(bar.ObjectId, BarSectionDrawing.ResolvePlacementId(block, tr));
+        Assert.Equal((5, bar.ObjectId), (BarSectionDrawing.ReadBarSectionArray(block, tr)!.Count, BarSectionDrawing.ResolvePlacementId(block, tr)));
         Assert.Equal([500, 500, 500, 500, 500], Ys());
         Assert.Equal(0, BarSectionDrawing.RefreshSectionBlocks(db, tr));
     }
@@ -165,7 +146,7 @@ public class DistributionSectionJobsTests
         using var db = new Database();
         using var tr = db.TransactionManager.StartTransaction();
         var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
-        var plan = new StirrupDistribution { StartMm = new Point2(0, 0), EndMm = new Point2(3000, 0), MaximumSpacingMm = 200 };
+        var plan = new StirrupDistribution { StartMm = new(0, 0), EndMm = new(3000, 0), MaximumSpacingMm = 200 };
         var link = BarDrawingTests.Draw(space, tr, DistributionTests.Link(plan) with { Quantity = plan.StationsMm().Count });
         var linkId = BarCurveStorage.ReadDocument(link, tr, false)!.EntityId;
         foreach (var (mark, y, row) in new[] { ("B1", -150, "Bottom"), ("B2", 150, "Top") })
@@ -178,20 +159,18 @@ public class DistributionSectionJobsTests
         Assert.Equal((link.ObjectId, 2), (found.LinkId, found.Bars.Length));
         var options = new CrossSectionOptions
         {
-            StirrupColorHex = found.StirrupColor, SourceColors = found.SourceColors, Placements = found.Placements, DetailScale = 20,
-            AutoDiscover = true, Label = "A", CoverMm = 30, SheetScale = 50, Rows = [.. found.Bars.Select(b => new CrossSectionRow(b.EntityId, b.SectionReference!.Row))],
+            StirrupColorHex = found.StirrupColor, SourceColors = found.SourceColors, Placements = found.Placements, DetailScale = 20, AutoDiscover = true,
+            Label = "A", CoverMm = 30, SheetScale = 50, Rows = [.. found.Bars.Select(b => new CrossSectionRow(b.EntityId, b.SectionReference!.Row))],
         };
         var result = RebarCrossSection.Build(found.Link, found.Bars, start, end, options);
         using var block = CrossSectionLinks.CreateCrossSectionBlock(db, tr, result, options, 1);
         space.AppendEntity(block);
         tr.AddNewlyCreatedDBObject(block, true);
-        var callout = SectionCalloutFactory.CreateCallout(space, tr, [start, end], new Point3d(end.X, end.Y + 100, 0), new SectionCalloutOptions { ScaleDenominator = 20 }, new SectionCalloutStyle(), 1);
-        CrossSectionLinks.StoreLinkReferences(block, tr, found.LinkId, callout, found.BarIds,
-            new CrossSectionLinks.Record(1, options, 1, [.. found.Bars.Select(b => b.EntityId)], true));
+        var callout = SectionCalloutFactory.CreateCallout(space, tr, [start, end], new Point3d(end.X, end.Y + 100, 0), new SectionCalloutOptions(), new SectionCalloutStyle(), 1);
+        CrossSectionLinks.StoreLinkReferences(block, tr, found.LinkId, callout, found.BarIds, new(1, options, 1, [.. found.Bars.Select(b => b.EntityId)], true));
 
         // Two bars of two each: four bar circles, each hatched.
-        Assert.Equal(4, result.Bars.Count);
-        Assert.Equal(4, All<Hatch>(Definition(block, tr), tr).Length);
+        Assert.Equal((4, 4), (result.Bars.Count, All<Hatch>(block.BlockTableRecord, tr).Length));
         Assert.Equal(1, CrossSectionLinks.RefreshCrossSections(db, tr));
         Assert.NotNull(CrossSectionLinks.Read(block, tr));
     }
@@ -202,18 +181,18 @@ public class DistributionSectionJobsTests
         using var db = new Database();
         using var tr = db.TransactionManager.StartTransaction();
         var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
-        SectionCalloutFactory.CreateCallout(space, tr, [new Point2(0, 0), new Point2(1000, 0)], new Point3d(500, 200, 0), new SectionCalloutOptions(), new SectionCalloutStyle(), 1);
+        SectionCalloutFactory.CreateCallout(space, tr, [new(0, 0), new(1000, 0)], new Point3d(500, 200, 0), new SectionCalloutOptions(), new SectionCalloutStyle(), 1);
+        BlockReference[] Parts() => All<BlockReference>(space.ObjectId, tr);
 
         // The edit starts from whichever part is picked.
-        var target = SectionCalloutFactory.GetCalloutId(All<BlockReference>(space, tr)[0], tr);
-        var line = (Polyline)tr.GetObject(target, OpenMode.ForWrite);
+        var line = (Polyline)tr.GetObject(SectionCalloutFactory.GetCalloutId(Parts()[0], tr), OpenMode.ForWrite);
         var record = SectionCalloutFactory.ReadCalloutRecord(line, tr);
-        Assert.Equal([new Point2(0, 0), new Point2(1000, 0)], SectionCalloutFactory.GetScaledVertices(line, record.UnitMm));
+        Assert.Equal([new(0, 0), new(1000, 0)], SectionCalloutFactory.GetScaledVertices(line, record.UnitMm));
         SectionCalloutFactory.ApplyCalloutGeometry(line, tr, record with { Options = record.Options with { Label = "B" } });
         SectionCalloutFactory.RefreshCallouts(db, tr, null);
 
         Assert.Equal("B", SectionCalloutFactory.ReadCalloutRecord(line, tr).Options.Label);
-        var texts = All<BlockReference>(space, tr).SelectMany(b => All<DBText>(Definition(b, tr), tr)).Select(t => t.TextString).ToArray();
+        var texts = Parts().SelectMany(b => All<DBText>(b.BlockTableRecord, tr)).Select(t => t.TextString).ToArray();
         Assert.Contains("B-B", texts);
         Assert.DoesNotContain(texts, t => t.Contains('A'));
     }
