@@ -8,7 +8,7 @@ internal static class WelraTec
         {
             internal static class GalbeTorPalette
             {
-                // The role the settings restyle gives a distribution owned by a bar curve.
+                // The role of the bars whose distributions are drawn and restyled.
                 internal const string BarDistributionRole = GalbeTor.Core.Persistence.BarCurveDocument.ReinforcementRoleMain;
             }
         }
