@@ -412,7 +412,7 @@ public sealed partial class GalbeTorCommands
                 settings.ColorFor(ReinforcementCategories.Anchoring),
                 StringComparison.OrdinalIgnoreCase);
             var changedBarColors = new HashSet<string>(StringComparer.Ordinal);
-            foreach (var role in new[] { "Main", "TransverseReinforcement" })
+            foreach (var role in new[] { BarCurveDocument.ReinforcementRoleMain, BarCurveDocument.TransverseRole })
             {
                 var category = GalbeTorSettings.CategoryForRole(role);
                 // A role is restyled when the shared display changed, when its category colour
@@ -546,11 +546,11 @@ public sealed partial class GalbeTorCommands
                             if (ownerId.IsNull)
                             {
                                 ownerId = BarDistributionOps.FindBarCurveOwner(distributionReference, transaction);
-                                reinforcementRole = !ownerId.IsNull ? "Main" : null;
+                                reinforcementRole = !ownerId.IsNull ? BarCurveDocument.ReinforcementRoleMain : null;
                             }
                             else
                             {
-                                reinforcementRole = "TransverseReinforcement";
+                                reinforcementRole = BarCurveDocument.TransverseRole;
                             }
 
                             if (reinforcementRole is not null
@@ -577,8 +577,8 @@ public sealed partial class GalbeTorCommands
                         }
 
                         // Section placements and owned circles show main bars, so only a change to
-                        // the "Main" colour restyles them; they are counted as circles.
-                        if (entity is Entity sectionEntity && changedBarColors.Contains("Main")
+                        // the main bars' colour restyles them; they are counted as circles.
+                        if (entity is Entity sectionEntity && changedBarColors.Contains(BarCurveDocument.ReinforcementRoleMain)
                             && BarSectionDrawing.HasPlacement(sectionEntity, transaction))
                         {
                             if (((LayerTableRecord)transaction.GetObject(sectionEntity.LayerId, OpenMode.ForRead)).IsLocked)
@@ -588,12 +588,12 @@ public sealed partial class GalbeTorCommands
                             else
                             {
                                 sectionEntity.UpgradeOpen();
-                                ApplyBarColor(sectionEntity, settings, "Main");
+                                ApplyBarColor(sectionEntity, settings, BarCurveDocument.ReinforcementRoleMain);
                                 sectionEntity.LineWeight = (LineWeight)settings.LineweightHundredthsMm;
                                 circlesUpdated++;
                             }
                         }
-                        else if (entity is Circle circle && changedBarColors.Contains("Main")
+                        else if (entity is Circle circle && changedBarColors.Contains(BarCurveDocument.ReinforcementRoleMain)
                             && SectionBarSynchronizer.HasOwner(circle, transaction))
                         {
                             if (((LayerTableRecord)transaction.GetObject(circle.LayerId, OpenMode.ForRead)).IsLocked)
@@ -603,7 +603,7 @@ public sealed partial class GalbeTorCommands
                             else
                             {
                                 circle.UpgradeOpen();
-                                ApplyBarColor(circle, settings, "Main");
+                                ApplyBarColor(circle, settings, BarCurveDocument.ReinforcementRoleMain);
                                 circle.LineWeight = (LineWeight)settings.LineweightHundredthsMm;
                                 circlesUpdated++;
                             }
