@@ -4,7 +4,7 @@ using GalbeTor.Geometry;
 namespace GalbeTor.Core.Detailing;
 
 /// <summary>A committed centreline segment's bending reference: its label, kind, endpoints, length (arc length for a rounded bend), and—for a rounded bend—its centreline radius and positive sweep.</summary>
-public sealed record BarBendingDimension(string Label, string Kind, Point2 StartMm, Point2 EndMm, double LengthMm, double? RadiusMm, double? SweepDegrees);
+public sealed record BarBendingDimension(string Label, string Kind, Point2 StartMm, Point2 EndMm, double LengthMm, double? RadiusMm = null, double? SweepDegrees = null);
 
 /// <summary>Extracts the non-persisted bending references of a committed centreline: one immutable record per segment, labelled A, B, …, AA, …, with radius/sweep populated only for a rounded bend.</summary>
 public static class BarBendingDimensions

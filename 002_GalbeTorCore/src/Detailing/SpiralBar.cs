@@ -205,16 +205,16 @@ public sealed record SpiralBar
             .Select(p => new Point2(p.X + CentrelineDiameterMm / 2, p.Z)).ToArray();
         var dimensions = new List<BarBendingDimension>
         {
-            new BarBendingDimension("D", "mm", new(0,0), new(OutsideDiameterMm,0), OutsideDiameterMm, null, null),
-            new BarBendingDimension("Înălțime ", "mm", new(0,0), new(0,HeightMm), HeightMm, null, null)
+            new BarBendingDimension("D", "mm", new(0,0), new(OutsideDiameterMm,0), OutsideDiameterMm),
+            new BarBendingDimension("Înălțime ", "mm", new(0,0), new(0,HeightMm), HeightMm)
         };
         foreach (var (run, i) in Runs().Select((r,i) => (r,i)))
         {
-            dimensions.Add(new BarBendingDimension($"Pas {i + 1}", "mm", new(OutsideDiameterMm, run.StartMm), new(OutsideDiameterMm, run.StartMm + run.PitchMm), run.PitchMm, null, null));
-            dimensions.Add(new BarBendingDimension($"Înălțime {i + 1}", "mm", new(0, run.StartMm), new(0, run.StartMm + run.HeightMm), run.HeightMm, null, null));
+            dimensions.Add(new BarBendingDimension($"Pas {i + 1}", "mm", new(OutsideDiameterMm, run.StartMm), new(OutsideDiameterMm, run.StartMm + run.PitchMm), run.PitchMm));
+            dimensions.Add(new BarBendingDimension($"Înălțime {i + 1}", "mm", new(0, run.StartMm), new(0, run.StartMm + run.HeightMm), run.HeightMm));
         }
-        dimensions.Add(new BarBendingDimension($"Carlig inceput {StartHook}°; ture {StartExtraTurns}", "mm", new(0,0), new(HookTailMm(StartHook),0), HookTailMm(StartHook), null, null));
-        dimensions.Add(new BarBendingDimension($"Carlig sfarsit {EndHook}°; ture {EndExtraTurns}", "mm", new(0,HeightMm), new(HookTailMm(EndHook),HeightMm), HookTailMm(EndHook), null, null));
+        dimensions.Add(new BarBendingDimension($"Carlig inceput {StartHook}°; ture {StartExtraTurns}", "mm", new(0,0), new(HookTailMm(StartHook),0), HookTailMm(StartHook)));
+        dimensions.Add(new BarBendingDimension($"Carlig sfarsit {EndHook}°; ture {EndExtraTurns}", "mm", new(0,HeightMm), new(HookTailMm(EndHook),HeightMm), HookTailMm(EndHook)));
         // Zero-length dimensions are dropped, such as the tail of a 0° hook.
         result.Dimensions = dimensions.Where(d => d.LengthMm > 0).ToArray();
         result.CuttingStatus = RegulationAuthority.SpiralStatus(this);
