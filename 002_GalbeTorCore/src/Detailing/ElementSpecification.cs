@@ -3,9 +3,9 @@ namespace GalbeTor.Core.Detailing;
 /// <summary>Schedule rows multiplied by the number of identical elements the catalogue lists.</summary>
 public static class ElementSpecification
 {
-    public static BarBendingScheduleRow Total(BarBendingScheduleRow row, ElementCatalogue catalogue, string? elementId = null)
+    public static BarBendingScheduleRow Total(BarBendingScheduleRow row, ElementCatalogue catalogue)
     {
-        int count = catalogue.Find(elementId ?? row.ElementId, row.ElementGroup)?.Count ?? 1;
+        int count = catalogue.Find(row.ElementId, row.ElementGroup)?.Count ?? 1;
         return row with { Quantity = row.Quantity * count, TotalLengthMm = row.TotalLengthMm * count, EstimatedMassKg = row.EstimatedMassKg * count };
     }
 

@@ -65,7 +65,7 @@ public class BarModelTests
         Assert.Equal(row.CenterlineLengthMm * 6, row.TotalLengthMm, 6);
         var catalogue = new ElementCatalogue().Add("Slab S1", StructuralElementKind.Plan);
         catalogue = catalogue with { Elements = [catalogue.Elements[0] with { Count = 3 }] };
-        var total = ElementSpecification.Total(row, catalogue, catalogue.Elements[0].Id);
+        var total = ElementSpecification.Total(row with { ElementId = catalogue.Elements[0].Id }, catalogue);
         Assert.Equal(18, total.Quantity);
         Assert.Equal(row.EstimatedMassKg * 3, total.EstimatedMassKg, 6);
     }
