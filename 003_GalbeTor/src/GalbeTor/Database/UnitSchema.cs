@@ -57,7 +57,7 @@ INSERT INTO MeshSource(Id, Manufacturer_Id, Edition, Url) VALUES($id, $id, $edit
     ON CONFLICT(Id) DO UPDATE SET Edition=excluded.Edition, Url=excluded.Url;
 """;
 
-    /// <summary>Grade of the reference products, from the reference source (sidenor.gr).</summary>
+    /// <summary>Grade of the reference products, from the reference source.</summary>
     internal const string UpsertMeshSteelGrade = """
 INSERT INTO MeshSteelGrade(Id, Name, Country, Manufacturer_Id) VALUES($mid || ':grade', 'B500C', 'GR', $mid)
     ON CONFLICT(Id) DO UPDATE SET Name=excluded.Name, Country=excluded.Country;
