@@ -98,5 +98,3 @@ public sealed record ReinforcementRegulations
         foreach (var stock in Cutting) { Steel(stock.Grade); if (Diameter(stock.DiameterMm) is null || !double.IsFinite(stock.MaximumLengthMm) || stock.MaximumLengthMm is < 500 or > 100000) throw new ArgumentException(xa.akx.RM()); }
     }
 }
-
-public sealed record EngineeringNumberFormat(string Invariant);
