@@ -149,7 +149,6 @@ internal static class Messages
     public static string Millimeters() => "mm";
     public static string MillimeterUnit => "mm";
     public static string NativeRejected() => "AutoCAD rejected the polyline.";
-    public static string NewSplitOption => "New";
     public static string NextPointEnterMm() => "\nNext point of the ";
     public static string NoBarForSection() => "\nThere is no bar to section.";
     public static string NoKeyword() => "No";
@@ -183,8 +182,6 @@ internal static class Messages
     public static string RepeatedSave() => "The bar is already saved.";
     public static string ReportBlockPrefix => "GALBETOR_REPORT_";
     public static string ReportTableTooLarge => "The report table is too large.";
-    public static string ReturnToPreviousSplitOption => "Previous";
-    public static string ReverseSplitOption => "Reverse";
     public static string RevertKeyword() => "Revert";
     public static string RibbonInstalled() => "Ribbon installed.";
     public static string RightBarEndpoint => "right end";
@@ -229,7 +226,6 @@ internal static class Messages
     public static string SourceOwnedByOtherArea() => "The source is owned by another area.";
     public static string SourcePartKey() => "source";
     public static string SourceSlotPrefix() => "PNZ_GALBETOR_SLAB_MEMBER_"; // SlabRebarStore's owner key and member prefix
-    public static string SplitDistanceOption => "Distance";
     public static string SplitOption => "split";
     public static string StandardShapeFailure() => "\nThe standard shapes could not be drawn: ";
     public static string StirrupRole() => GalbeTor.Core.Persistence.BarCurveDocument.TransverseRole;
