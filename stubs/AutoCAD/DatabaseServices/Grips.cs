@@ -25,7 +25,6 @@ public enum ReturnValue
 [Flags]
 public enum Context
 {
-    None = 0,
 }
 
 /// <summary>A grip: where it is, and whether it is drawn at the drag image.</summary>

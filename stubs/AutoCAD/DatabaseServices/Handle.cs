@@ -20,8 +20,4 @@ public readonly struct Handle : IEquatable<Handle>
     public override int GetHashCode() => Value.GetHashCode();
 
     public override string ToString() => Value.ToString("X", CultureInfo.InvariantCulture);
-
-    public static bool operator ==(Handle a, Handle b) => a.Equals(b);
-
-    public static bool operator !=(Handle a, Handle b) => !a.Equals(b);
 }

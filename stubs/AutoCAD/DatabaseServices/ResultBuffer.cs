@@ -20,10 +20,6 @@ public readonly struct TypedValue : IEquatable<TypedValue>
     public override bool Equals(object? obj) => obj is TypedValue other && Equals(other);
 
     public override int GetHashCode() => HashCode.Combine(TypeCode, Value);
-
-    public static bool operator ==(TypedValue a, TypedValue b) => a.Equals(b);
-
-    public static bool operator !=(TypedValue a, TypedValue b) => !a.Equals(b);
 }
 
 public sealed class ResultBuffer : IEnumerable<TypedValue>, IDisposable
@@ -38,8 +34,6 @@ public sealed class ResultBuffer : IEnumerable<TypedValue>, IDisposable
     {
         _values.AddRange(values);
     }
-
-    public void Add(TypedValue value) => _values.Add(value);
 
     public TypedValue[] AsArray() => [.. _values];
 

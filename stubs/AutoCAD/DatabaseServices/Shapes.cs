@@ -46,7 +46,6 @@ public sealed class Leader : Entity
 
 public enum ContentType
 {
-    NoneContent = 0,
     MTextContent = 2,
 }
 

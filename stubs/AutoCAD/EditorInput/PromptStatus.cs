@@ -21,6 +21,5 @@ public enum UserInputControls
 {
     GovernedByOrthoMode = 1,
     NullResponseAccepted = 2,
-    Accept = 4,
     Accept3dCoordinates = 8,
 }

@@ -144,8 +144,4 @@ public readonly struct Matrix3d : IEquatable<Matrix3d>
     public override bool Equals(object? obj) => obj is Matrix3d other && Equals(other);
 
     public override int GetHashCode() => HashCode.Combine(this[0, 0], this[0, 3], this[1, 3], this[2, 3]);
-
-    public static bool operator ==(Matrix3d a, Matrix3d b) => a.Equals(b);
-
-    public static bool operator !=(Matrix3d a, Matrix3d b) => !a.Equals(b);
 }

@@ -34,10 +34,6 @@ public readonly struct Point3d : IEquatable<Point3d>
 
     public override string ToString() => $"({X},{Y},{Z})";
 
-    public static bool operator ==(Point3d a, Point3d b) => a.Equals(b);
-
-    public static bool operator !=(Point3d a, Point3d b) => !a.Equals(b);
-
     public static Point3d operator +(Point3d p, Vector3d v) => new(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
 
     public static Point3d operator -(Point3d p, Vector3d v) => new(p.X - v.X, p.Y - v.Y, p.Z - v.Z);

@@ -26,8 +26,4 @@ public readonly struct Scale3d : IEquatable<Scale3d>
     public override bool Equals(object? obj) => obj is Scale3d other && Equals(other);
 
     public override int GetHashCode() => HashCode.Combine(X, Y, Z);
-
-    public static bool operator ==(Scale3d a, Scale3d b) => a.Equals(b);
-
-    public static bool operator !=(Scale3d a, Scale3d b) => !a.Equals(b);
 }

@@ -40,19 +40,11 @@ public readonly struct Vector3d : IEquatable<Vector3d>
 
     public override string ToString() => $"({X},{Y},{Z})";
 
-    public static bool operator ==(Vector3d a, Vector3d b) => a.Equals(b);
-
-    public static bool operator !=(Vector3d a, Vector3d b) => !a.Equals(b);
-
-    public static Vector3d operator +(Vector3d a, Vector3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-
     public static Vector3d operator -(Vector3d a, Vector3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
 
     public static Vector3d operator -(Vector3d a) => new(-a.X, -a.Y, -a.Z);
 
     public static Vector3d operator *(Vector3d a, double s) => new(a.X * s, a.Y * s, a.Z * s);
-
-    public static Vector3d operator *(double s, Vector3d a) => a * s;
 
     public static Vector3d operator /(Vector3d a, double s) => new(a.X / s, a.Y / s, a.Z / s);
 }

@@ -23,11 +23,6 @@ public abstract class Overrule : RXObject
         }
     }
 
-    public static void RemoveOverrule(RXClass targetClass, Overrule overrule)
-    {
-        lock (Registry) Registry.Remove((targetClass, overrule));
-    }
-
     public void SetExtensionDictionaryEntryFilter(string entryName) => ExtensionDictionaryEntryFilter = entryName;
 
     /// <summary>

@@ -84,7 +84,7 @@ public class SectionCalloutTests
 
         ((Polyline)tr.GetObject(id, OpenMode.ForWrite)).SetPointAt(1, new Point2d(1000, 500));
         Assert.Equal(2, SectionCalloutFactory.RefreshCallouts(db, tr));
-        Assert.Contains(Parts(), p => p.Position == new Point3d(1000, 500, 0));
-        Assert.Contains(Parts(), p => p.Position == new Point3d(500, 200, 0));
+        Assert.Contains(Parts(), p => p.Position.Equals(new Point3d(1000, 500, 0)));
+        Assert.Contains(Parts(), p => p.Position.Equals(new Point3d(500, 200, 0)));
     }
 }

@@ -56,7 +56,7 @@ public class RuntimeTests
             var ran = new List<string>();
             document.CommandEnded += (_, e) => ran.Add(e.GlobalCommandName);
 
-            new BarEndHookGripOverrule.HookGrip(true, 135).OnHotGrip(id, Context.None);
+            new BarEndHookGripOverrule.HookGrip(true, 135).OnHotGrip(id, default);
 
             Assert.Equal(["GALBETOR_ENDHOOK"], ran);
             // The licence stops the command before it takes the request, so the request is still queued.

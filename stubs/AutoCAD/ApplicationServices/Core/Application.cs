@@ -22,9 +22,6 @@ public static class Application
     /// <summary>Raised by the host when the user double-clicks in the drawing, before it edits what was clicked.</summary>
     public static event EventHandler<BeginDoubleClickEventArgs>? BeginDoubleClick;
 
-    public static void RaiseBeginDoubleClick(Autodesk.AutoCAD.Geometry.Point3d location) =>
-        BeginDoubleClick?.Invoke(null, new BeginDoubleClickEventArgs(location));
-
     public static object? GetSystemVariable(string name) => SystemVariables.TryGetValue(name, out var value) ? value : null;
 
     public static DialogResult ShowModalDialog(Form formToShow) => DialogResult.Cancel;
