@@ -41,7 +41,7 @@ internal static class Messages
     public static string CutFoldUnits() => "; cut and fold lines drawn.";
     public static string DiameterFormat() => "0.#";
     public static string DimensionFormat() => "0.##";
-    public static string DimensioningCreated() => "\nDrawing frame created: ";
+    public static string DimensioningCreated() => "\nDimensioning created: ";
     public static string DimensionSeparator() => " x ";
     public static string DirectionRequired() => "\nA direction is required.";
     public static string DistBarsOnly() => "Only bars can be distributed.";

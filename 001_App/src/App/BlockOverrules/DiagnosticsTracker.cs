@@ -17,7 +17,7 @@ internal static class DiagnosticsTracker
     private static readonly Dictionary<Document, string> Documents = [];
     /// <summary>
     /// The hooked Dispatcher, held as an object and reached only in HookDispatcher and
-    /// UnhookDispatcher, so the methods here compile on a host without WPF.
+    /// UnhookDispatcher, so the methods here run on a host without WPF.
     /// </summary>
     private static object? dispatcher;
     private static bool attached;
