@@ -131,13 +131,9 @@ public sealed class RotatedDimension : Dimension
 /// <summary>A linear dimension measured along the line through its two points.</summary>
 public sealed class AlignedDimension : Dimension
 {
-    internal AlignedDimension(Point3d line1Point, Point3d line2Point, Point3d dimensionLinePoint, string dimensionText, ObjectId dimensionStyle)
-        : base(dimensionStyle, dimensionText)
+    internal AlignedDimension()
+        : base(ObjectId.Null, string.Empty)
     {
-        XLine1Point = line1Point;
-        XLine2Point = line2Point;
-        DimLinePoint = dimensionLinePoint;
-        TextPosition = dimensionLinePoint;
     }
 
     public Point3d XLine1Point { get; set; }
@@ -187,12 +183,9 @@ public sealed class DiametricDimension : Dimension
 /// <summary>A radius from the centre to a chord point.</summary>
 public sealed class RadialDimension : Dimension
 {
-    internal RadialDimension(Point3d center, Point3d chordPoint, string dimensionText, ObjectId dimensionStyle)
-        : base(dimensionStyle, dimensionText)
+    internal RadialDimension()
+        : base(ObjectId.Null, string.Empty)
     {
-        Center = center;
-        ChordPoint = chordPoint;
-        TextPosition = chordPoint;
     }
 
     public Point3d Center { get; set; }
