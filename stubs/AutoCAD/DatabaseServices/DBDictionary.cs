@@ -5,15 +5,9 @@ namespace Autodesk.AutoCAD.DatabaseServices;
 
 public readonly struct DBDictionaryEntry
 {
-    internal DBDictionaryEntry(string key, ObjectId value)
-    {
-        Key = key;
-        Value = value;
-    }
+    internal DBDictionaryEntry(string key) => Key = key;
 
     public string Key { get; }
-
-    public ObjectId Value { get; }
 }
 
 /// <summary>Named entries that own their objects; keys compare without regard to case.</summary>
@@ -47,7 +41,7 @@ public class DBDictionary : DBObject, IEnumerable<DBDictionaryEntry>
     public void Remove(string key) => _entries.RemoveAll(e => Same(e.Key, key));
 
     public IEnumerator<DBDictionaryEntry> GetEnumerator() =>
-        Live.Select(e => new DBDictionaryEntry(e.Key, e.Value.ObjectId)).ToList().GetEnumerator();
+        Live.Select(e => new DBDictionaryEntry(e.Key)).ToList().GetEnumerator();
 
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 

@@ -77,12 +77,10 @@ public abstract class DBObject : Autodesk.AutoCAD.GraphicsInterface.Drawable, ID
         Database?.TransactionManager.TopTransaction?.Opened(this);
     }
 
-    public void Erase() => Erase(true);
-
-    public void Erase(bool erasing)
+    public void Erase()
     {
-        if (IsErased == erasing) return;
-        IsErased = erasing;
+        if (IsErased) return;
+        IsErased = true;
         Database?.RaiseErased(this);
     }
 
