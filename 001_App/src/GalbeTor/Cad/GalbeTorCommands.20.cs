@@ -24,6 +24,11 @@ public sealed partial class GalbeTorCommands
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void ShowSettings()
     {
+        if (!LicenseGuard.EnsureLicensed())
+        {
+            return;
+        }
+
         using var form = new SettingsForm(OnExportDiagnosticsClicked, OnOpenDiagnosticsClicked);
         Application.ShowModalDialog(form);
     }
