@@ -27,7 +27,7 @@ public static class BeamDistributionEditing
                BeamDetailingPlan.SamePositionShape(sources[ordered[selected].Id], sources[ordered[end + 1].Id])) end++;
         // The range end is exclusive, so start 2 and end 4 return the three zones at indices 2, 3
         // and 4.
-        return ordered[start..(end + 1)];
+        return ordered.AsSpan(start, end + 1 - start).ToArray();
     }
 
     public static StirrupDistribution Distribution(BeamDetailingPlan beam, string selectedId) // justified: one repeated zone becomes one ordered distribution in its own mm/None vocabulary

@@ -56,7 +56,7 @@ public static class BeamStockDetailing
     private static string ChildEntityId(string entityId, int batch, int index)
     {
         var h = SHA256.HashData(Encoding.UTF8.GetBytes($"{entityId}:{batch}:{index}"));
-        return new Guid(h.AsSpan(0, 16)).ToString("D");
+        return new Guid(h.AsSpan(0, 16).ToArray()).ToString("D");
     }
 
     /// <summary>Generates stock bars and lap placements at the requested unit scale.</summary>

@@ -401,7 +401,7 @@ public static class RebarCrossSection
                     // Row ids are hashed from the bar id and row height, so they are stable across
                     // rebuilds for the same geometry.
                     var rowId = new Guid(SHA256.HashData(Encoding.UTF8.GetBytes(
-                        bar.EntityId + "|" + rowGroup.Key.ToString(CultureInfo.InvariantCulture)))[..16]).ToString("D");
+                        bar.EntityId + "|" + rowGroup.Key.ToString(CultureInfo.InvariantCulture))).AsSpan(0, 16).ToArray()).ToString("D");
                     var rowCount = rowGroup.Sum(h => h.Count);
                     // In Auto mode an intermediate row of one or two hits becomes a mirrored pair of side bars.
                     if (row == "Auto" && rowCount <= 2 &&
@@ -410,7 +410,7 @@ public static class RebarCrossSection
                     {
                         foreach (var restoredRow in new[] { BeamSectionCornerMask.Left, BeamSectionCornerMask.Right })
                         {
-                            var mirroredId = new Guid(SHA256.HashData(Encoding.UTF8.GetBytes(rowId + restoredRow))[..16]).ToString("D");
+                            var mirroredId = new Guid(SHA256.HashData(Encoding.UTF8.GetBytes(rowId + restoredRow)).AsSpan(0, 16).ToArray()).ToString("D");
                             placements.Add(new SectionBarSource(mirroredId, bar.Mark, bar.DiameterMm, 1, restoredRow));
                             rowLows[mirroredId] = rowGroup.Key;
                             originalIds[mirroredId] = bar.EntityId;

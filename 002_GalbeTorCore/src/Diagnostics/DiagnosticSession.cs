@@ -66,7 +66,7 @@ public sealed class DiagnosticSession : IDisposable
                 ProcessStartUtcTicks = process.StartTime.ToUniversalTime().Ticks,
                 StartedUtc = started,
                 HeartbeatUtc = started,
-                Environment = new Dictionary<string, string>(environment ?? new Dictionary<string, string>())
+                Environment = environment?.ToDictionary(p => p.Key, p => p.Value) ?? []
             };
             // TryAdd keeps any value the caller supplied for these keys.
             State.Environment.TryAdd("os", RuntimeInformation.OSDescription);

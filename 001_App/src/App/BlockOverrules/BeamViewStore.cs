@@ -377,7 +377,7 @@ internal static class BeamViewStore
                 "section-owned-copy:" + ownerHandle + "\n" + sourceIdentity));
         // The first 16 bytes of the SHA-256 hash form the GUID, so the same handle and source
         // identity always give the same id.
-        return new Guid(hash.AsSpan(0, 16)).ToString("D", CultureInfo.InvariantCulture);
+        return new Guid(hash.AsSpan(0, 16).ToArray()).ToString("D", CultureInfo.InvariantCulture);
     }
 
     private static Color ColorFor(GalbeTorSettings settings, string role)

@@ -5,7 +5,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core;
 
 /// <summary>
 /// The host application: one document manager, the Idle event the host raises, and the system
-/// variables the host has set. Dialogs can't show here: a modal dialog answers Cancel.
+/// variables the host has set. A modal dialog shows as the host shows it, and answers its result.
 /// </summary>
 public static class Application
 {
@@ -24,5 +24,5 @@ public static class Application
 
     public static object? GetSystemVariable(string name) => SystemVariables.TryGetValue(name, out var value) ? value : null;
 
-    public static DialogResult ShowModalDialog(Form formToShow) => DialogResult.Cancel;
+    public static DialogResult ShowModalDialog(Form formToShow) => formToShow.ShowDialog();
 }
