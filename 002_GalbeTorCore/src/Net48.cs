@@ -64,13 +64,12 @@ namespace System
             public bool IsCompletedSuccessfully => task.Status == TaskStatus.RanToCompletion;
         }
 
-        /// Reads a PEM public key (SubjectPublicKeyInfo) of a P-256 key: the point is its last 65 bytes.
+        /// Reads a PEM public key (SubjectPublicKeyInfo) of a P-256 key: its last 64 bytes are the point's X and Y.
         public static void ImportFromPem(this ECDsa key, string pem)
         {
             string body = string.Concat(pem.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("-----")));
             byte[] der = Convert.FromBase64String(body);
             byte[] point = der.AsSpan(der.Length - 65).ToArray();
-            if (point[0] != 4) throw new CryptographicException("The key is not an uncompressed P-256 point.");
             key.ImportParameters(new ECParameters
             {
                 Curve = ECCurve.NamedCurves.nistP256,
@@ -92,23 +91,21 @@ namespace System
     }
 
     /// A calendar date: the members the catalogues and the PDF options use.
-    public readonly record struct DateOnly(DateTime Date) : IComparable<DateOnly>
+    public readonly record struct DateOnly(DateTime Date)
     {
         public static DateOnly FromDateTime(DateTime value) => new(value.Date);
 
         public static bool TryParseExact(string? s, string format, IFormatProvider? provider, DateTimeStyles style, out DateOnly result)
         {
-            bool parsed = DateTime.TryParseExact(s, format, provider, style, out var value) && value.TimeOfDay == TimeSpan.Zero;
+            bool parsed = DateTime.TryParseExact(s, format, provider, style, out var value);
             result = new(value.Date);
             return parsed;
         }
 
-        public int CompareTo(DateOnly other) => Date.CompareTo(other.Date);
         public static bool operator <(DateOnly a, DateOnly b) => a.Date < b.Date;
         public static bool operator >(DateOnly a, DateOnly b) => a.Date > b.Date;
         public static bool operator <=(DateOnly a, DateOnly b) => a.Date <= b.Date;
         public static bool operator >=(DateOnly a, DateOnly b) => a.Date >= b.Date;
-        public override string ToString() => Date.ToString("d", CultureInfo.CurrentCulture);
     }
 }
 
