@@ -87,4 +87,18 @@ public class SectionCalloutTests
         Assert.Contains(Parts(), p => p.Position.Equals(new Point3d(1000, 500, 0)));
         Assert.Contains(Parts(), p => p.Position.Equals(new Point3d(500, 200, 0)));
     }
+
+    [Fact]
+    public void NextCalloutLabelFollowsTheStyleSequence()
+    {
+        using var db = new Database();
+        Assert.Equal("1", SectionCalloutFactory.NextSectionLabel(db));
+        using (var tr = db.TransactionManager.StartTransaction())
+        {
+            SectionCalloutFactory.CreateCallout((BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite), tr, [new Point2(0, 0), new Point2(1000, 0)], new Point3d(500, 200, 0), new SectionCalloutOptions(), new SectionCalloutStyle(), 1);
+            tr.Commit();
+        }
+        // The settings' sequence, as SECTIONCALLOUT passes it: "AZ" (the default) and "ZA" both go on from A.
+        Assert.Equal(["B", "B"], new[] { new SectionCalloutStyle().LabelSequence, "ZA" }.Select(s => SectionCalloutFactory.NextSectionLabel(db, s)));
+    }
 }

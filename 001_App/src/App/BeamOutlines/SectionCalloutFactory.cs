@@ -23,7 +23,7 @@ internal static partial class SectionCalloutFactory
         // Only layout blocks are scanned, and external references are skipped. Every existing
         // label, in model space and paper space alike, counts toward the next free one.
         foreach (ObjectId layoutId in (BlockTable)transaction.GetObject(database.BlockTableId, OpenMode.ForRead)) { var layout = (BlockTableRecord)transaction.GetObject(layoutId, OpenMode.ForRead); if (layout.IsLayout && !layout.IsFromExternalReference) foreach (ObjectId id in layout) { if (!id.IsErased && transaction.GetObject(id, OpenMode.ForRead) is Polyline polyline && ReadCalloutRecord(polyline, transaction) is Record record) labels.Add(record.Options.Label); } }
-        return SectionLabelSequence.Next(labels, scheme);
+        return SectionLabelSequence.Next(labels, scheme is "AZ" or "ZA" ? "alphabetic" : scheme == "Numbers" ? "numeric" : scheme);
     }
     internal static Record ReadCalloutRecord(Polyline polyline, Transaction transaction)
     {
