@@ -76,7 +76,7 @@ public class BarDrawingTests
         finally { Application.DocumentManager.Close(document); }
     }
 
-    [Fact(Skip = "The detail's mark style sets AnchorSymbol = \"C\", which BarMarkStyle.Validate refuses (filled, open, tick, dot)")]
+    [Fact(Skip = "The detail's mark anchor is a dot, which MarkPlacement matches against the hidden Messages.gV(), so it is drawn as a tick from its one point")]
     public void ExtractedBarDetailIsRebuiltOnlyWhenItsBarChanges()
     {
         using var db = new Database();

@@ -104,7 +104,7 @@ internal static class ExtractedBarRecords
         bt.Add(def); tr.AddNewlyCreatedDBObject(def, true);
         var settings = GalbeTorSettingsStore.Load();
         var style = settings.DrawingPresentation.Marks(settings.BarMarks, false, false)
-            with { ShowQuantity = false, ShowDiameter = true, AnchorSymbol = "C" };
+            with { ShowQuantity = false, ShowDiameter = true, AnchorSymbol = OverallDimensionStyle.AnchorDot };
         void AddToBlock(Entity entity)
         {
             // Ordinary block geometry is not an annotation scale member and should
