@@ -249,10 +249,6 @@ public class ScheduleRefreshJobTests
             ObjectId blockId;
             using (var tr = db.TransactionManager.StartTransaction())
             {
-                // Nothing in the plug-in makes the schedule layer the alert goes on: this drawing has it.
-                var layer = new LayerTableRecord { Name = GalbeTorLayers.Schedule };
-                ((LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForWrite)).Add(layer);
-                tr.AddNewlyCreatedDBObject(layer, true);
                 var selection = new ScheduleSelection(ScheduleSnapshot.SelectionKind(ScheduleSnapshot.ReportKind(Messages.BarBendingScheduleMode())), "", 0, false, false);
                 var reference = ScheduleSheet.InsertScheduleBlock(db, tr, ScheduleSnapshot.Build(selection, [], [], []), Point3d.Origin, Matrix3d.Identity, 1);
                 ((LayerTableRecord)tr.GetObject(reference.LayerId, OpenMode.ForWrite)).IsLocked = true;

@@ -166,7 +166,7 @@ public sealed partial class GalbeTorCommands
         }
     }
 
-    private static ObjectId EnsureLayer(Database database, Transaction transaction, string name, bool plottable,
+    internal static ObjectId EnsureLayer(Database database, Transaction transaction, string name, bool plottable,
         LineWeight lineWeight)
     {
         var layers = (LayerTable)transaction.GetObject(database.LayerTableId, OpenMode.ForRead);
