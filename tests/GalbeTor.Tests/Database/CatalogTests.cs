@@ -15,6 +15,8 @@ public class CatalogTests
         Assert.Equal(50 + 25 + 25 + 17, products.Count);
         Assert.Equal(products.Count, catalog.Read().Count);
         Assert.All(products.Take(50), p => Assert.Equal("Sidenor", p.Manufacturer));
+        // NEWMESH asks the regulations for the first product's laps: the reference grade is one they carry.
+        Assert.All(products.Take(50), p => MeshLapRules2004.Calculate(p, RegulationAuthority.MeshInput(p)));
 
         var custom = products[0] with { Manufacturer = "Local mill", Designation = "LM-150", SheetMassKg = 30 };
         Assert.Equal(1, catalog.ImportCustom([custom]));

@@ -59,7 +59,7 @@ INSERT INTO MeshSource(Id, Manufacturer_Id, Edition, Url) VALUES($id, $id, $edit
 
     /// <summary>Grade of the reference products, from the reference source.</summary>
     internal const string UpsertMeshSteelGrade = """
-INSERT INTO MeshSteelGrade(Id, Name, Country, Manufacturer_Id) VALUES($mid || ':grade', 'B500C', 'GR', $mid)
+INSERT INTO MeshSteelGrade(Id, Name, Country, Manufacturer_Id) VALUES($mid || ':grade', 'B500B', 'GR', $mid)
     ON CONFLICT(Id) DO UPDATE SET Name=excluded.Name, Country=excluded.Country;
 """;
 
