@@ -76,6 +76,34 @@ public class BarDrawingTests
         finally { Application.DocumentManager.Close(document); }
     }
 
+    [Fact]
+    public void NativeMoveOfABarIsReconciledAndNativeCopyKeepsItsIdentity()
+    {
+        var (document, id) = MarkScheduleJobsTests.Open("native.dwg", Bar());
+        var db = document.Database;
+        try
+        {
+            var started = new List<string>();
+            document.CommandWillStart += (_, e) => started.Add(e.GlobalCommandName);
+            var snapshot = BarCurveSync.CaptureSnapshot(db);
+            // What GALBETOR_MOVEBAR sends, answered with the bar and two points; then GALBETOR_COPY over the pick-first bar.
+            foreach (var answer in new object[] { id, Point3d.Origin, new Point3d(100, 0, 0), Point3d.Origin, new Point3d(0, 500, 0) }) document.Editor.Answers.Enqueue(answer);
+            document.SendStringToExecute("_.MOVE ", true, false, false);
+            Assert.Equal((1, 0), BarCurveSync.ReconcileDocument(document, snapshot));
+            document.Editor.SetImpliedSelection([id]);
+            document.SendStringToExecute("_.COPY ", true, false, false);
+
+            Assert.Equal(["MOVE", "COPY"], started);
+            using var read = db.TransactionManager.StartTransaction();
+            var bars = ((BlockTableRecord)read.GetObject(db.CurrentSpaceId, OpenMode.ForRead)).Cast<ObjectId>().Select(b => (Polyline)read.GetObject(b, OpenMode.ForRead)).ToArray();
+            Assert.Equal(100, BarCurveStorage.ReadDocument(bars[0], read)!.Segments[0].StartMm.X - Bar().Segments[0].StartMm.X, 6);
+            Assert.Equal(500, bars[1].StartPoint.Y - bars[0].StartPoint.Y, 6);
+            // BARREPAIR's identity check finds the copy: both carry the bar's id.
+            Assert.Single(bars.Select(b => BarCurveStorage.ReadDocument(b, read, false)!.EntityId).Distinct());
+        }
+        finally { Application.DocumentManager.Close(document); }
+    }
+
     [Fact(Skip = "The detail's mark anchor is a dot, which MarkPlacement matches against the hidden Messages.gV(), so it is drawn as a tick from its one point")]
     public void ExtractedBarDetailIsRebuiltOnlyWhenItsBarChanges()
     {

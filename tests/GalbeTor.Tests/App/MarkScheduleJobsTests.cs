@@ -28,7 +28,7 @@ public class MarkScheduleJobsTests
         [.. Content<DBText>((BlockTableRecord)tr.GetObject(mark.BlockTableRecord, OpenMode.ForRead), tr).Select(t => t.TextString)];
 
     /// <summary>A drawing open in the host with one bar drawn by the plug-in's writers.</summary>
-    private static (Document, ObjectId) Open(string name, BarCurveDocument bar)
+    internal static (Document, ObjectId) Open(string name, BarCurveDocument bar)
     {
         var db = new Database();
         using var tr = db.TransactionManager.StartTransaction();
