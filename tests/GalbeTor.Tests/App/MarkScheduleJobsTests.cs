@@ -179,12 +179,19 @@ public class MarkScheduleJobsTests
         using var tr = db.TransactionManager.StartTransaction();
         var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
         var line = new Line(new Point3d(10, 0, 0), new Point3d(110, 0, 0));
-        space.AppendEntity(line);
-        tr.AddNewlyCreatedDBObject(line, true);
+        var circle = new Circle(new Point3d(500, 500, 0), Vector3d.ZAxis, 120);
+        Entity[] picks = [line, circle];
+        foreach (var entity in picks)
+        {
+            space.AppendEntity(entity);
+            tr.AddNewlyCreatedDBObject(entity, true);
+        }
         var settings = GalbeTorSettingsStore.Load();
-        var plan = new DetailScalePlan { SheetScale = settings.DrawingPresentation.ScaleDenominator, DetailScale = 50 };
+        var plan = new DetailScalePlan { SheetScale = settings.DrawingPresentation.ScaleDenominator, DetailScale = 10 };
 
-        var detail = DetailScaleHelper.CreateDetailBlock(space, tr, DetailScaleHelper.CollectRelatedIds([line.ObjectId], space, tr), plan, Point3d.Origin, settings, 1, true);
+        // Picked together, each loose object makes its own detail, as SCALE groups them.
+        var details = picks.Select(e => DetailScaleHelper.CreateDetailBlock(space, tr, DetailScaleHelper.CollectRelatedIds([e.ObjectId], space, tr), plan, Point3d.Origin, settings, 1, true)).ToArray();
+        var detail = details[0];
 
         // In place: the detail stands over the line and hides it.
         Assert.False(line.Visible);
@@ -194,6 +201,8 @@ public class MarkScheduleJobsTests
         Assert.True(DetailScaleHelper.SyncDetailBlock(detail, tr, larger, settings));
         Assert.False(DetailScaleHelper.SyncDetailBlock(detail, tr, larger, settings));
         Assert.Equal(larger, DetailScaleHelper.ReadScaleRecord(detail, tr).Plan);
+        Assert.True(DetailScaleHelper.SyncDetailBlock(details[1], tr, larger, settings));
+        Assert.Equal([typeof(Line), typeof(Circle)], details.Select(d => Content<Entity>((BlockTableRecord)tr.GetObject(d.BlockTableRecord, OpenMode.ForRead), tr).Single().GetType()));
     }
 
     [Fact]
