@@ -36,6 +36,8 @@ internal static class DialogLayout
     /// <summary>Adds a control across both columns.</summary>
     internal static T Wide<T>(TableLayoutPanel table, T control) where T : Control
     {
+        // Mono's table leaves spanning controls out of its column widths: a fixed-size one keeps the table as wide as itself.
+        if (!control.AutoSize) table.MinimumSize = new Size(Math.Max(table.MinimumSize.Width, control.Width + control.Margin.Horizontal + table.Padding.Horizontal), 0);
         table.Controls.Add(control);
         table.SetColumnSpan(control, 2);
         return control;
