@@ -26,7 +26,7 @@ public static class Application
 
     public static DialogResult ShowModalDialog(IntPtr owner, Form formToShow, bool persistSizeAndPosition) => Core.Application.ShowModalDialog(formToShow);
 
-    /// <summary>A modeless dialog can't show here either; it is left as it is.</summary>
+    /// <summary>A modeless dialog is left as it is: the start runs no message loop that would keep it open.</summary>
     public static void ShowModelessDialog(Form formToShow) { }
 
     /// <summary>The host's preferences, read late-bound: the display's background colours as OLE colours (black).</summary>
