@@ -227,8 +227,7 @@ internal static class DocumentScheduleSync
                             // The colour is set again because SetDatabaseDefaults overwrites the
                             // colour given in the initializer.
                             alert.ColorIndex = 1;
-                            GalbeTorCommands.EnsureLayer(document.Database, tr, GalbeTorLayers.Schedule, true, LineWeight.ByLineWeightDefault);
-                            alert.LayerId = ((LayerTable)tr.GetObject(document.Database.LayerTableId, OpenMode.ForRead))[GalbeTorLayers.Schedule];
+                            alert.LayerId = GalbeTorCommands.EnsureLayer(document.Database, tr, GalbeTorLayers.Schedule, true, LineWeight.ByLineWeightDefault);
                             owner.AppendEntity(alert); tr.AddNewlyCreatedDBObject(alert, true); changes++;
                         }
                         // The failure is stored only when a record was read; a reference whose
