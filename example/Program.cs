@@ -1,7 +1,7 @@
 // The start: it does AutoCAD's part and no more. It opens one empty drawing, starts the plug-in,
 // lets the host go idle a few times, sends each command named on the command line and answers
-// their prompts from standard input, one answer a line (when the input is redirected), then ends
-// the plug-in.
+// their prompts from standard input, one answer a line (when the input is redirected), keeps its
+// message loop running while a modeless dialog is open, then ends the plug-in.
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
 
@@ -16,5 +16,6 @@ foreach (string command in args)
     document.SendStringToExecute(command + " ", true, false, false);
     Application.RaiseIdle();
 }
+Application.RunMessageLoop();
 plugin.Terminate();
 Console.WriteLine();

@@ -26,8 +26,8 @@ public static class Application
 
     public static DialogResult ShowModalDialog(IntPtr owner, Form formToShow, bool persistSizeAndPosition) => Core.Application.ShowModalDialog(formToShow);
 
-    /// <summary>A modeless dialog is left as it is: the start runs no message loop that would keep it open.</summary>
-    public static void ShowModelessDialog(Form formToShow) { }
+    /// <summary>Shows the dialog without waiting for it, as AutoCAD does.</summary>
+    public static void ShowModelessDialog(Form formToShow) => Core.Application.ShowModelessDialog(formToShow);
 
     /// <summary>The host's preferences, read late-bound: the display's background colours as OLE colours (black).</summary>
     public static object Preferences { get; } = new HostPreferences();
