@@ -96,9 +96,9 @@ internal static class BeamOutlineHelper
             // place. This keeps the same entity and ObjectId, so the stored links still resolve.
             if (i >= polyline.NumberOfVertices)
                 polyline.AddVertexAt(i, point,
-                    environment.IsCircular ? Math.Tan(Math.PI / environment.Corners.Count) : 0, 0, 0);
+                    environment.IsCircular ? Math.Tan(Math.PI / (2 * environment.Corners.Count)) : 0, 0, 0);
             else { polyline.SetPointAt(i, point);
-                polyline.SetBulgeAt(i, environment.IsCircular ? Math.Tan(Math.PI / environment.Corners.Count) : 0); }
+                polyline.SetBulgeAt(i, environment.IsCircular ? Math.Tan(Math.PI / (2 * environment.Corners.Count)) : 0); }
         }
         // The outline is forced flat in the world XY plane and closed, which matches the Z check
         // in the jig.
