@@ -269,7 +269,7 @@ internal static class DetailScaleHelper
     {
         BlockTable table = (BlockTable)tr.GetObject(database.BlockTableId, OpenMode.ForWrite);
         // Explodable is off so the detail cannot be broken apart into loose entities.
-        BlockTableRecord definition = new() { Name = "'*U" + Guid.NewGuid().ToString("N"), Explodable = false };
+        BlockTableRecord definition = new() { Name = "*U" + Guid.NewGuid().ToString("N"), Explodable = false };
         _ = table.Add(definition);
         tr.AddNewlyCreatedDBObject(definition, true);
         foreach (Entity entity in copyBlock.Entities)
