@@ -31,10 +31,12 @@ internal static class DimensionRealigner
         bool curved = false)
     {
         // This is a cheap rejection using the block's extents before walking its definition. The
-        // 1e-5 margin matches the point tolerance used below.
+        // 1e-5 margin matches the point tolerance used below. A curved lookup skips it, since an
+        // arc's centre may lie outside the drawn extents.
         Extents3d extents = block.GeometricExtents;
-        if (point.X < extents.MinPoint.X - 1e-5 || point.X > extents.MaxPoint.X + 1e-5
-            || point.Y < extents.MinPoint.Y - 1e-5 || point.Y > extents.MaxPoint.Y + 1e-5)
+        if (!curved
+            && (point.X < extents.MinPoint.X - 1e-5 || point.X > extents.MaxPoint.X + 1e-5
+            || point.Y < extents.MinPoint.Y - 1e-5 || point.Y > extents.MaxPoint.Y + 1e-5))
         {
             return null;
         }
