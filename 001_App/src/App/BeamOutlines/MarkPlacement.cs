@@ -558,7 +558,7 @@ internal static class MarkPlacement
                 // other references never share a definition that gets changed.
                 var newBlock = CreateMarkBlockDefinition(attachment.Database, tr);
                 WriteBarMarkBlock(newBlock, tr, document, layout, style2);
-                reference.UpgradeOpen();
+                if (!reference.IsWriteEnabled) reference.UpgradeOpen();
                 reference.BlockTableRecord = newBlock.ObjectId;
                 WriteLayout(reference, tr, layout);
                 value++;
