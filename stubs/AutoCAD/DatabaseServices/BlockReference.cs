@@ -25,6 +25,8 @@ public class BlockReference : Entity
 
     public ObjectId BlockTableRecord { get; set; }
 
+    public AttributeCollection AttributeCollection { get; } = new();
+
     public Matrix3d BlockTransform
     {
         get

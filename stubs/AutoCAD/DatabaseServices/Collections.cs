@@ -26,6 +26,10 @@ public sealed class DBObjectCollection : Collection<DBObject>, IDisposable
     }
 }
 
+public sealed class AttributeCollection : Collection<ObjectId>
+{
+}
+
 public sealed class DoubleCollection : Collection<double>
 {
     public DoubleCollection(double[] values)

@@ -51,7 +51,7 @@ internal static class TextBox
 /// One line of text. Left and base aligned text stands at its position; otherwise
 /// <see cref="AdjustAlignment"/> places it from its alignment point.
 /// </summary>
-public sealed class DBText : Entity
+public class DBText : Entity
 {
     public string TextString { get; set; } = string.Empty;
 
@@ -111,6 +111,17 @@ public sealed class DBText : Entity
         Normal = normal / normal.Length;
         Height *= transform.UniformScale;
     }
+}
+
+/// <summary>An attribute's definition in a block; an insert of the block doesn't show it.</summary>
+public sealed class AttributeDefinition : DBText
+{
+}
+
+/// <summary>An attribute's value on an insert, placed in the insert's own space.</summary>
+public sealed class AttributeReference : DBText
+{
+    public bool Invisible { get; set; }
 }
 
 /// <summary>Paragraph text at a location, attached there by its attachment point.</summary>

@@ -95,8 +95,12 @@ internal sealed class ScaledPreview : IDisposable
             if (Math.Abs(x.ScaleFactors.X - x.ScaleFactors.Y) > 1e-8 || Math.Abs(x.Normal.Z - 1) > 1e-8)
                 throw new ArgumentException(Messages.ms());
             foreach (ObjectId id in (BlockTableRecord)u.GetObject(x.BlockTableRecord, OpenMode.ForRead))
-                if (u.GetObject(id, OpenMode.ForRead) is Entity e)
+                if (u.GetObject(id, OpenMode.ForRead) is Entity e && e is not AttributeDefinition)
                     AddEntity(e, u, v * x.BlockTransform, w + 1, x);
+            // Attribute values of the insert are already placed in the insert's own space.
+            foreach (ObjectId id in x.AttributeCollection)
+                if (u.GetObject(id, OpenMode.ForRead) is AttributeReference ar && !ar.Invisible)
+                    AddEntity(ar, u, v, w + 1, x);
             return;
         }
 
