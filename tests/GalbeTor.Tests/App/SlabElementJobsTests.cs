@@ -105,8 +105,7 @@ public class SlabElementJobsTests
         Assert.Equal(outline.ObjectId, SlabRebarStore.GetOrCreateRecordId(outline, tr));
         var record = SlabRebarStore.ReadRecord(outline, tr)!;
         Assert.Equal(parameters.Id, RebarSourceOps.ReadRebarDocument(outline, record, tr).Id);
-        // The bar copies carry the template's role, which CollectBarPolylines refuses (it wants "S").
-        Assert.Equal("Slab rebar bar identity changed.", Assert.Throws<ArgumentException>(() => SlabRebarStore.CollectBarPolylines(outline, record, record.Model, tr, false)).Message);
+        Assert.Equal(record.Slots.Length, SlabRebarStore.CollectBarPolylines(outline, record, record.Model, tr, false).Count);
     }
 
     [Fact]

@@ -92,4 +92,25 @@ public class SlabRebarStorageTests
         Assert.Equal(outline.ObjectId, SlabRebarPlacement.GetBoundaryPolyline(display, tr)!.ObjectId);
         Assert.Null(SlabRebarPlacement.ReadGripOffset(display, tr));
     }
+
+    [Fact]
+    public void AnOrdinarySlabAreasStraightBarsAreFoundOnItsOutline()
+    {
+        using var db = new Database();
+        using var tr = db.TransactionManager.StartTransaction();
+        var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
+        var settings = GalbeTor.UI.Settings.GalbeTorSettingsStore.Load(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "settings.json"));
+        var model = new SlabRebarDocument
+        {
+            DrawingUnitMm = 1,
+            Boundary = new MeshBoundary { Outer = [new(0, 0), new(3000, 0), new(3000, 2000), new(0, 2000)] },
+        };
+
+        // The layout is stored before PlaceSlabRebar, which stops on the hidden Messages.Nm() (see the test above).
+        try { SlabRebarStore.WriteRebarLayout(space, tr, model, SlabRebarPlanner.Plan(model), settings, []); } catch (ArgumentException) { }
+        var outline = space.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<Polyline>().Single(p => SlabRebarStore.ReadRecord(p, tr) is not null);
+        var record = SlabRebarStore.ReadRecord(outline, tr)!;
+        Assert.NotEmpty(record.Slots);
+        Assert.Equal(record.Slots.Length, SlabRebarStore.CollectBarPolylines(outline, record, record.Model, tr, false).Count);
+    }
 }

@@ -195,10 +195,11 @@ internal static class SlabRebarStore
                 actual.Description != Description(reframed, planned) ||
                 actual.Quantity != 1 ||
                 actual.SteelGrade != reframed.SteelGrade ||
-                actual.ReinforcementRole != "S" || actual.Distribution is not null ||
+                actual.ReinforcementRole != (reframed.SourcePlacement?.PlacementMode == "PerpendicularCopies" ? reframed.SourcePlacement.Template.ReinforcementRole : BarCurveDocument.ReinforcementRoleMain) ||
+                actual.Distribution is not null ||
                 actual.BarDistribution is not null ||
                 (reframed.SourcePlacement?.PlacementMode != "PerpendicularCopies" &&
-                (actual.Segments.Count != 1 || actual.Segments[0].Kind != "arc")) ||
+                (actual.Segments.Count != 1 || actual.Segments[0].Kind == "arc")) ||
                 actual.ElementId != reframed.ElementId)
                 throw new ArgumentException(
                     "Slab rebar bar identity changed.");
