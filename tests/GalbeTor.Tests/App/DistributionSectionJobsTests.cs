@@ -99,6 +99,8 @@ public class DistributionSectionJobsTests
         Assert.Equal(count, All<Entity>(definition, tr).Length);
         Assert.NotEmpty(All<Polyline>(definition, tr));
         Assert.Contains(All<DBText>(definition, tr), t => t.TextString.Contains("S7"));
+        // AutoCAD takes the name as a C string, so a control character would cut it short.
+        Assert.DoesNotContain(((BlockTableRecord)tr.GetObject(definition, OpenMode.ForRead)).Name, char.IsControl);
     }
 
     [Fact]

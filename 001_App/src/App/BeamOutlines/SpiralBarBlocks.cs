@@ -76,9 +76,9 @@ internal static class SpiralBarBlocks
     {
         var frames = model.Sample(48);
         var blockTable = (BlockTable)tr.GetObject(database.BlockTableId, OpenMode.ForWrite);
-        // The leading null character and a fresh GUID give every build its own definition, so
+        // A fresh GUID in the name gives every build its own definition, so
         // reassigning a bar never alters the geometry of other insertions.
-        var definition = new BlockTableRecord { Name = $"\0GalbeTor-Spiral-{Guid.NewGuid()}" };
+        var definition = new BlockTableRecord { Name = $"GalbeTor-Spiral-{Guid.NewGuid()}" };
         blockTable.Add(definition);
         tr.AddNewlyCreatedDBObject(definition, true);
 
