@@ -104,6 +104,7 @@ internal static class StairRebarDrawing
         ObjectId bar=default,ObjectId role=default)
     {
         entity.SetDatabaseDefaults(space.Database);
+        if(!space.IsWriteEnabled)space.UpgradeOpen();
         space.AppendEntity(entity);
         tr.AddNewlyCreatedDBObject(entity,true);
         if(!bar.IsNull)BeamOutlineHelper.SetLinkedId(entity,tr,Source,bar);
