@@ -38,7 +38,7 @@ internal static class BarSectionDrawing
         if (blocks.Has(blockName))
             return blocks[blockName];
 
-        blocks.UpgradeOpen();
+        if (!blocks.IsWriteEnabled) blocks.UpgradeOpen();
         using var definition = new BlockTableRecord { Name = blockName, Explodable = false };
         blocks.Add(definition);
         transaction.AddNewlyCreatedDBObject(definition, true);
