@@ -44,6 +44,7 @@ internal static class DistributionStyler
             if (tr.GetObject(id, OpenMode.ForRead) is not Entity glyph) continue;
             if (glyph is Polyline glyphLine)
             {
+                if (!glyphLine.IsWriteEnabled && ((LayerTableRecord)tr.GetObject(glyphLine.LayerId, OpenMode.ForRead)).IsLocked) continue;
                 // For example, the first unit scales the width by 1000, the second by 10, and any
                 // other by 1.
                 double unitScale = settings.LengthUnit == Messages.ag() ? 1000 : settings.LengthUnit == Messages.aH() ? 10 : 1;
