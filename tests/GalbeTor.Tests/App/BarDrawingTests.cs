@@ -126,6 +126,26 @@ public class BarDrawingTests
         Assert.NotEqual(before, detail.BlockTableRecord);
     }
 
+    [Fact]
+    public void ExtractedBarRecordWithALongFingerprintIsKeptInTextValuesOfAtMost255Characters()
+    {
+        using var db = new Database();
+        using var tr = db.TransactionManager.StartTransaction();
+        var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
+        var detail = new BlockReference(Point3d.Origin, space.ObjectId);
+        space.AppendEntity(detail);
+        tr.AddNewlyCreatedDBObject(detail, true);
+        var record = new ExtractedBarRecords.Record(1, new ExtractedBarOptions { SheetScale = 50, DetailScale = 20 }, 1, new string('f', 3000));
+
+        ExtractedBarRecords.WriteRecord(detail, tr, record);
+
+        var ext = (DBDictionary)tr.GetObject(detail.ExtensionDictionary, OpenMode.ForRead);
+        var values = ((Xrecord)tr.GetObject(ext.GetAt("VELLAVIA_GALBETOR_EXTRACTED_BAR"), OpenMode.ForRead)).Data.AsArray();
+        Assert.True(values.Length > 1);
+        Assert.All(values, v => Assert.InRange(((string)v.Value).Length, 1, 255));
+        Assert.Equal(record.Fingerprint, ExtractedBarRecords.ReadRecord(detail, tr)!.Fingerprint);
+    }
+
     [Fact(Skip = "Mark blocks are all named Messages.md(), which returns \"md\": the rebuilt mark's block is a duplicate name")]
     public void MarkFollowsItsBarWhenTheBarMoves()
     {

@@ -64,7 +64,9 @@ internal static class ExtractedBarRecords
         if (b.ExtensionDictionary.IsNull) b.CreateExtensionDictionary();
         var ext = (DBDictionary)tr.GetObject(b.ExtensionDictionary, OpenMode.ForWrite);
         var json = JsonSerializer.Serialize(record);
-        var data = new ResultBuffer(new TypedValue((int)DxfCode.Text, json));
+        var data = new ResultBuffer(Enumerable.Range(0, (json.Length + 254) / 255)
+            .Select(i => new TypedValue((int)DxfCode.Text,
+                json.Substring(i * 255, Math.Min(255, json.Length - i * 255)))).ToArray());
         try
         {
             if (ext.Contains(Key))
