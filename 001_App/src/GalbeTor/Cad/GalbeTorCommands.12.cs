@@ -219,15 +219,17 @@ public sealed partial class GalbeTorCommands
             context.last = document.Editor.GetPoint(new PromptPointOptions(Strings.Get("prompt_pick_cut_line_second"))
             { BasePoint = context.first.Value, UseBasePoint = true });
             if (context.last.Status != PromptStatus.OK) return;
+            var firstWorld = context.first.Value.TransformBy(document.Editor.CurrentUserCoordinateSystem);
+            var lastWorld = context.last.Value.TransformBy(document.Editor.CurrentUserCoordinateSystem);
             var settings = GalbeTor.UI.Settings.GalbeTorSettingsStore.Load();
             context.unit = DocumentStartup.GetUnitFactor(document.Database, settings.LengthUnit);
             // The cut line must lie in the XY plane within 0.01 mm and be at least 1 mm long, both
             // measured in millimetres after the unit factor.
-            if (Math.Abs(context.first.Value.Z * context.unit) > 0.01
-                || Math.Abs(context.last.Value.Z * context.unit) > 0.01
-                || context.first.Value.DistanceTo(context.last.Value) * context.unit < 1.0)
+            if (Math.Abs(firstWorld.Z * context.unit) > 0.01
+                || Math.Abs(lastWorld.Z * context.unit) > 0.01
+                || firstWorld.DistanceTo(lastWorld) * context.unit < 1.0)
                 throw new ArgumentException(Strings.Get("error_cut_line_xy_one_mm"));
-            using var cut = context.cutLine = new Line(context.first.Value, context.last.Value);
+            using var cut = context.cutLine = new Line(firstWorld, lastWorld);
             context.hits = new List<MultiBarMarkHit>();
             context.sources = new Dictionary<string, MultiMarkSource>();
             using (var tr = document.Database.TransactionManager.StartTransaction())
@@ -293,8 +295,8 @@ public sealed partial class GalbeTorCommands
                         if (ownerModel.Distribution is not null)
                         {
                             var envelope = MultiMarkCrossing.StirrupEnvelope(
-                                new Point2(context.first.Value.X * context.unit, context.first.Value.Y * context.unit),
-                                new Point2(context.last.Value.X * context.unit, context.last.Value.Y * context.unit),
+                                new Point2(firstWorld.X * context.unit, firstWorld.Y * context.unit),
+                                new Point2(lastWorld.X * context.unit, lastWorld.Y * context.unit),
                                 legEnds);
                             // An envelope crossing is added as a hit along the cut line, its
                             // millimetre point converted back to drawing units.
@@ -322,7 +324,7 @@ public sealed partial class GalbeTorCommands
                 $"{g.Primary.Mark} (×{g.Quantity}) Ø{g.Primary.DiameterMm.ToString(CoordinateFormat)}")));
             var placementStyle = LayoutUnits.GetBarMarkStyle(settings, document.Database, document.Database.CurrentSpaceId, false, null, false);
             using var drag = new BarMarkJig(groups, context.sources.ToDictionary(p => p.Key, p => p.Value.Model),
-                placementStyle, document.Database, context.unit, context.last.Value);
+                placementStyle, document.Database, context.unit, lastWorld);
             if (document.Editor.Drag(drag).Status != PromptStatus.OK) return;
             using var transaction = document.Database.TransactionManager.StartTransaction();
             var space = (BlockTableRecord)transaction.GetObject(document.Database.CurrentSpaceId, OpenMode.ForWrite);

@@ -252,7 +252,7 @@ public sealed partial class GalbeTorCommands
                         // Coordinates are multiplied by unit to get millimetres. With unit 10, a
                         // drawing point (5,2) becomes (50,20) mm, and the result is divided back
                         // by unit.
-                        var crossing = MultiMarkCrossing.Segment(new Point2(first!.Value.X * unit, first.Value.Y * unit), new Point2(last!.Value.X * unit, last.Value.Y * unit), new Point2(start.X * unit, start.Y * unit), new Point2(end.X * unit, end.Y * unit));
+                        var crossing = MultiMarkCrossing.Segment(new Point2(cutLine.StartPoint.X * unit, cutLine.StartPoint.Y * unit), new Point2(cutLine.EndPoint.X * unit, cutLine.EndPoint.Y * unit), new Point2(start.X * unit, start.Y * unit), new Point2(end.X * unit, end.Y * unit));
                         if (crossing.HasValue)
                         {
                             var point = crossing.GetValueOrDefault();
@@ -263,9 +263,9 @@ public sealed partial class GalbeTorCommands
             }
 
             var key = sourceId.Handle.ToString();
-            var length = first!.Value.DistanceTo(last!.Value);
-            // first, last and length are read before this early return, so first and last must be
-            // set even when there are no crossings.
+            var length = cutLine.StartPoint.DistanceTo(cutLine.EndPoint);
+            // The cut line is read in world coordinates (cutLine), not from the picks in first and
+            // last, which are in the user's; length is read before this early return.
             if (points.Count == 0) return;
             if (sources.TryGetValue(key, out var current))
             {
@@ -293,7 +293,7 @@ public sealed partial class GalbeTorCommands
                 // The station is the fraction of the way along the cut line. For example, a hit
                 // 300 from first on a 1200 line gives 0.25. A zero-length cut line gives a
                 // division by zero here.
-                hits.Add(new MultiBarMarkHit(key, model.Mark, model.DiameterMm, model.SteelGrade, quantity, new Point2(point.X * unit, point.Y * unit), first.Value.DistanceTo(point) / length, model.ReinforcementRole));
+                hits.Add(new MultiBarMarkHit(key, model.Mark, model.DiameterMm, model.SteelGrade, quantity, new Point2(point.X * unit, point.Y * unit), cutLine.StartPoint.DistanceTo(point) / length, model.ReinforcementRole));
                 if (!sources.ContainsKey(key) || target != sourceId) sources[key] = new(sourceId, target, model);
             }
         }
