@@ -153,11 +153,11 @@ public class MeshSlabJobsTests
         var near = Place(db, tr, Area(8000, 5000));
         var far = Place(db, tr, Area(8000, 5000), new Point3d(20000, 0, 0));
 
-        // OPENING: two passes before the marker block (which Messages.t() stops); the second finds nothing left to cut.
+        // OPENING: two passes before the marker block (which Messages.t() stops), the meshes and then the slab rebar areas, of which there are none.
         using (var opening = Outline(1000, 1000, 2000, 2000))
         {
             Assert.Equal(1, Call("ApplyOpeningToBlocks", db, tr, opening, 1.0, Settings, null));
-            Assert.Equal(0, Call("ApplyOpeningToBlocks", db, tr, opening, 1.0, Settings, null));
+            Assert.Equal(0, Call("ApplyOpeningToSlabs", db, tr, opening, 1.0, Settings));
         }
         Assert.Single(MeshAreaStorage.LoadDocument(near, tr)!.Boundary.Holes);
         Assert.Empty(MeshAreaStorage.LoadDocument(far, tr)!.Boundary.Holes);

@@ -58,10 +58,10 @@ public sealed partial class GalbeTorCommands
                 // Both passes run before the opening block is created, so that new block is never
                 // among the references scanned here.
                 var detachedWindows = ApplyOpeningToBlocks(doc.Database, transaction, template, factor, settings);
-                // ApplyOpeningToBlocks runs twice against the same current space. Each pass counts
-                // only the blocks whose boundary it changed, and the two counts are reported
-                // separately.
-                var windows = ApplyOpeningToBlocks(doc.Database, transaction, template, factor, settings);
+                // The opening is cut into the mesh blocks, then into the slab rebar areas of the
+                // current space. Each pass counts only what it changed, and the two counts are
+                // reported separately.
+                var windows = ApplyOpeningToSlabs(doc.Database, transaction, template, factor, settings);
                 OpeningBlocks.CreateOpeningBlock(doc.Database, transaction, template, factor, settings);
                 // A picked source polyline is erased only once the opening has been applied, in
                 // the same transaction. The erase is therefore undone along with everything else
