@@ -58,7 +58,7 @@ public sealed partial class GalbeTorCommands
         }
         // When opened for one bar, only that bar is offered. Otherwise every eligible curve found
         // above is offered.
-        IReadOnlyList<TrapezoidalBarChoice> offered = selectedKey != null ? choices.Where(c => c.Key == selectedKey).ToArray() : choices;
+        IReadOnlyList<TrapezoidalBarChoice> offered = selectedKey != null ? choices.Where(c => string.Equals(c.Key, selectedKey, StringComparison.OrdinalIgnoreCase)).ToArray() : choices;
         using var form = new TrapezoidalDistributionForm(offered, distribution, GalbeTorSettingsStore.Load().LengthUnit, selectedKey);
         form.SourceEditor = model =>
         {
@@ -263,16 +263,16 @@ public sealed partial class GalbeTorCommands
             var targeted = false;
             if (_targets.Length > 0)
             {
-                // Screen projection is done at the output DPI, so the pixel radius stays
-                // consistent on scaled displays.
-                var dpi = Convert.ToInt32(GalbeTorApp.GetSystemVariable("DPIOUTPUT"));
-                var cursor = _editor.PointToScreen(point, dpi);
+                // Screen projection is done in the current viewport, so the pixel radius matches
+                // what the user sees.
+                var viewport = Convert.ToInt32(GalbeTorApp.GetSystemVariable("CVPORT"));
+                var cursor = _editor.PointToScreen(point, viewport);
                 // The snap radius is held as a squared screen distance: 144 means 12 pixels. The
                 // nearest target inside it wins.
                 var best = 144d;
                 foreach (var target in _targets)
                 {
-                    var candidate = _editor.PointToScreen(target, dpi);
+                    var candidate = _editor.PointToScreen(target, viewport);
                     var distance = Math.Pow(candidate.X - cursor.X, 2) + Math.Pow(candidate.Y - cursor.Y, 2);
                     if (distance < best)
                     {
