@@ -226,8 +226,7 @@ public sealed partial class GalbeTorCommands
                 // detail follows the bar nearest the pick. Every other pick is reduced to a single
                 // bar with no distribution.
                 var pattern = context.model.BarDistribution?.Taper;
-                if (pattern != null)
-                    if (selected is BlockReference && !DetailScaleHelper.HasScaleRecord(selected, inspect))
+                if (pattern != null && selected is BlockReference && !DetailScaleHelper.HasScaleRecord(selected, inspect))
                     {
                         using (var line = MarkPlacement.CloneNearestCurve(inspect, result.ObjectId, result.PickedPoint))
                         {
@@ -252,7 +251,7 @@ public sealed partial class GalbeTorCommands
                         }
                     }
                     else
-                        context.model = context.model with { BarDistribution = null, Quantity = 1 };
+                        context.model = context.model with { Distribution = null, BarDistribution = null, Quantity = 1 };
             }
             var unit = GalbeTor.UI.Settings.GalbeTorSettingsStore.Load().LengthUnit;
             // Builds the schedule row for the single model, so the form and the labels show the
