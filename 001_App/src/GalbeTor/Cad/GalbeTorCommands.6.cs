@@ -43,8 +43,9 @@ public sealed partial class GalbeTorCommands
                 BlockTableRecord space = (BlockTableRecord)transaction.GetObject(database.CurrentSpaceId, OpenMode.ForWrite);
                 // The mark check runs before anything is created, so a duplicate mark aborts the
                 // whole placement with no layer or polyline added. On a re-place of an existing
-                // bar its own mark is also found, so this throws unless the mark changed.
-                if (MarkInUse(space, transaction, document.Mark))
+                // bar the check runs only when the mark changed.
+                if ((existingId.IsNull || !string.Equals(GetBarMark((Autodesk.AutoCAD.DatabaseServices.Entity)transaction.GetObject(existingId, OpenMode.ForRead), transaction), document.Mark, StringComparison.OrdinalIgnoreCase))
+                    && MarkInUse(space, transaction, document.Mark))
                 {
                     throw new InvalidOperationException("A reinforcement path with this Drawing Mark already exists.");
                 }
