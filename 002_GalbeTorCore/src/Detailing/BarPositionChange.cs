@@ -43,14 +43,15 @@ public static class BarPositionChange {
 			return [.. bars.Select(b => Eq(b.Mark, current) ? b with { Mark = next } : b)];
 		}
 		if (Eq(current, next)) throw new ArgumentException(GalbeTorStrings.TargetBarPositionUnchanged);
-		if (target.Length == 0) throw new ArgumentException(GalbeTorStrings.MergeTargetMustExist);
+		if (action == GalbeTorStrings.SplitIntoNewBarPosition && target.Length > 0) throw new ArgumentException(GalbeTorStrings.BarPositionAlreadyExists);
+		if (action != GalbeTorStrings.SplitIntoNewBarPosition && target.Length == 0) throw new ArgumentException(GalbeTorStrings.MergeTargetMustExist);
 		if (action == GalbeTorStrings.MergeIntoExistingBarPosition) {
 			// Every bar involved is checked against the first target, so the target group must
 			// also agree with itself.
 			if (retained.Concat(target).Any(b => !Compatible(target[0], b))) throw new ArgumentException(GalbeTorStrings.MergeCannotCombineProfiles);
 			// Only current bars sharing the target's set mark and description move, so a merge can
 			// leave some current bars behind.
-			return [.. bars.Select(b => Eq(b.Mark, current) && Eq(b.BarSetMark, target[0].BarSetMark) && Eq(b.Description, target[0].Description) ? b with { Mark = next } : b)];
+			return [.. bars.Select(b => Eq(b.Mark, current) && (sourceIds is null || sourceIds.Contains(b.EntityId)) && Eq(b.BarSetMark, target[0].BarSetMark) && Eq(b.Description, target[0].Description) ? b with { Mark = next } : b)];
 		}
 		// A split needs the selection to cover every bar of the current mark; a partial selection
 		// is refused.

@@ -216,6 +216,19 @@ public class BarJobsTests
     }
 
     [Fact]
+    public void BarPositionSplitsIntoANewMarkAndMergeMovesOnlyTheSelectedBars()
+    {
+        var split = BarPositionChange.Manage([BarDrawingTests.Bar(), BarDrawingTests.Bar("B2")], "A1", "C3", GalbeTorStrings.SplitIntoNewBarPosition);
+        Assert.Equal(("C3", "B2"), (split[0].Mark, split[1].Mark));
+
+        var picked = BarDrawingTests.Bar();
+        var other = BarDrawingTests.Bar() with { EntityId = Guid.NewGuid().ToString() };
+        var target = BarDrawingTests.Bar("B2") with { EntityId = Guid.NewGuid().ToString() };
+        var merged = BarPositionChange.Manage([picked, other, target], "A1", "B2", GalbeTorStrings.MergeIntoExistingBarPosition, new HashSet<string> { picked.EntityId });
+        Assert.Equal(("B2", "A1", "B2"), (merged[0].Mark, merged[1].Mark, merged[2].Mark));
+    }
+
+    [Fact]
     public void BarInfoReadsTheStoredBarAndFlagsABendTighterThanTheMandrel()
     {
         using var db = new Database();
