@@ -28,7 +28,7 @@ public sealed record BeamPreviewScene(IReadOnlyList<BeamScenePath> Steel, IReadO
         foreach(var p in outline)concrete.Add(new[]{new BeamScenePoint(0,p.X,p.Y),new BeamScenePoint(beam.LengthMm,p.X,p.Y)});
         return new BeamPreviewScene(steel,concrete,total,shown,note);
     }
-    public static (double Yaw,double Pitch) Camera(BeamViewDirection direction)=>direction switch{BeamViewDirection.Front=>(0,0),BeamViewDirection.Top=>(0,-Math.PI/2),BeamViewDirection.Bottom=>(0,Math.PI/2),BeamViewDirection.Left=>(Math.PI/2,0),BeamViewDirection.Right=>(-Math.PI/2,0),BeamViewDirection.Isometric=>(-.42,.38),_=>throw new ArgumentOutOfRangeException(nameof(direction))};
+    public static (double Yaw,double Pitch) Camera(BeamViewDirection direction)=>direction switch{BeamViewDirection.Front=>(0,0),BeamViewDirection.Back=>(Math.PI,0),BeamViewDirection.Top=>(0,-Math.PI/2),BeamViewDirection.Bottom=>(0,Math.PI/2),BeamViewDirection.Left=>(Math.PI/2,0),BeamViewDirection.Right=>(-Math.PI/2,0),BeamViewDirection.Isometric=>(-.42,.38),_=>throw new ArgumentOutOfRangeException(nameof(direction))};
     /// <summary>
     /// Turns by yaw about the vertical, then tilts by pitch; the returned Y is screen-down, so Z is
     /// negated when the pitch is zero.
