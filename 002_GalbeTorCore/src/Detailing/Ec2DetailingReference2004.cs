@@ -65,8 +65,8 @@ public static class Ec2DetailingReference2004
     public const double AllBarsLappedPercent = 100.0;
     public const double MeshMainLappedPercent = 100.0;
     /// <summary>
-    /// The divisor is squared after dividing the diameter. For example, 12 mm gives (12 / 162)² ≈
-    /// 0.0055.
+    /// The diameter is squared before dividing by the divisor. For example, 12 mm gives 12² / 162 ≈
+    /// 0.889.
     /// </summary>
     public const double NominalMassDivisor = 162.0;
     public const double DefaultStockLengthMm = 12000.0;
@@ -216,7 +216,7 @@ public static class Ec2DetailingReference2004
         new(
             "Reinforcement mass",
             "Unit mass",
-            $"nominal mass kg/m² = (nominal diameter mm / {NominalMassDivisor})²",
+            $"nominal mass kg/m = (nominal diameter mm)² / {NominalMassDivisor}",
             "BS 4449:2005 amended 2009, Annex C"),
         new(
             "Cut length",
