@@ -111,9 +111,9 @@ public static class MeshCutList
             var layout = row.CuttingLayout ?? throw new ArgumentException(
                 $"{row.Handle} has no exact placement source.");
             var plan = layout.CuttingPlan ?? MeshCuttingPlanner.Plan(layout, source.Product);
-            // Integer division, so with 10 sheets over a 3-sheet plan each stock sheet repeats 3
-            // times; a plan with no stock sheets counts once.
-            int repetitions = plan.StockSheets == 0 ? 1 : row.Sheets / plan.StockSheets;
+            // The row's sheets are the layout's own (its plan's stock sheets, else its panels) times
+            // the element count, so this gives that count; a plan with no stock sheets counts once.
+            int repetitions = plan.StockSheets == 0 ? 1 : row.Sheets / (layout.CuttingPlan?.StockSheets ?? layout.Panels.Count);
             // Sheet numbers are 1-based and match MeshCutPiece.SheetNumber.
             for (int i = 1; i <= plan.StockSheets; i++)
                 entries.Add(new MeshCutListEntry(row, layout, plan, i, repetitions));

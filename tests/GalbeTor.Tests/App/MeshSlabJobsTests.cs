@@ -146,6 +146,17 @@ public class MeshSlabJobsTests
     }
 
     [Fact]
+    public void CutListRepeatsEachSheetOncePerElement()
+    {
+        foreach (var (x, y) in new[] { (3000.0, 3000.0), (6500.0, 2500.0) })
+        {
+            var area = Area(x, y);
+            var row = MeshScheduleRow.From("1F", area, MeshAreaPlanner.Plan(area.Boundary, area.Product, area.Options, default));
+            Assert.All(MeshCutList.Build([row]), e => Assert.Equal(1, e.Repetitions));
+        }
+    }
+
+    [Fact]
     public void OpeningCutsTheMeshesItCrossesOnceAndCutMeshOnlyTheSelectedOnes()
     {
         using var db = new Database();
