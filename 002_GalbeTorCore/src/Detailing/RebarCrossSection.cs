@@ -381,8 +381,8 @@ public static class RebarCrossSection
             if (totalCount == 0) continue;
             var rows = options.Rows.Where(r => r.SourceId == bar.EntityId).ToArray();
             // A single row instruction wins. Otherwise the bar falls back to Auto when discovering
-            // and to Side when not.
-            var row = rows.Length == 1 ? rows[0].Row : options.AutoDiscover ? "Auto" : "Side";
+            // and to Sides when not.
+            var row = rows.Length == 1 ? rows[0].Row : options.AutoDiscover ? "Auto" : "Sides";
             if (row is "Auto" or "Sides")
             {
                 // Hits are grouped into rows by their height above the bottom of the steel range,
