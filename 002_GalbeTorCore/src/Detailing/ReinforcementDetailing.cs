@@ -81,11 +81,15 @@ public static class ReinforcementDetailing
             direction.X - origin.X);
         var cos = Math.Cos(angle);
         var sin = Math.Sin(angle);
-        // Uses the "R" format with the invariant culture so the key text round-trips and does not
-        // depend on the current culture.
-        return string.Join(";", a.SketchMm.Select(p => FormattableString.Invariant(
-            $"{(p.X - origin.X) * cos + (p.Y - origin.Y) * sin:R},{-(p.X - origin.X) * sin + (p.Y - origin.Y) * cos:R}")));
+        // Rounds to 3 decimals with the invariant culture so the key text ignores floating-point
+        // noise and does not depend on the current culture.
+        return string.Join(";", a.SketchMm.Select(p =>
+            SignatureNum((p.X - origin.X) * cos + (p.Y - origin.Y) * sin) + ","
+            + SignatureNum(-(p.X - origin.X) * sin + (p.Y - origin.Y) * cos)));
     }
+
+    private static string SignatureNum(double v)
+        => (Math.Round(v, 3) + 0.0).ToString("0.###", CultureInfo.InvariantCulture);
 
     public static string ScheduleCsv(IEnumerable<BarBendingScheduleRow> rows,
         bool shapesOnly = false)
