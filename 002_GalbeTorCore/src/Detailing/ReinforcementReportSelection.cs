@@ -56,9 +56,9 @@ public static class ReinforcementReportSelection
             or ReinforcementPdfKinds.BarAssembly or ReinforcementPdfKinds.MeshOrder
             or ReinforcementPdfKinds.MeshRecap))
             throw new ArgumentException("Type de rapport PDF inconnu.", nameof(kind));
-        // Only the mesh order kind takes the mesh path; schedule and recap mesh kinds fall through
-        // to the bar path and get empty mesh rows.
-        if (kind.StartsWith(ReinforcementPdfKinds.MeshOrder, StringComparison.Ordinal))
+        // The mesh schedule, order and recap kinds take the mesh path.
+        if (kind is ReinforcementPdfKinds.MeshSchedule or ReinforcementPdfKinds.MeshOrder
+            or ReinforcementPdfKinds.MeshRecap)
             return new ReinforcementPdfReport(kind, Array.Empty<BarBendingScheduleRow>(),
                 mesh.Where(r => elementKey is null || "family:" + r.Element == elementKey)
                     .OrderBy(r => r.Element, StringComparer.OrdinalIgnoreCase)

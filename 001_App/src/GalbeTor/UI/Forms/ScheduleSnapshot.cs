@@ -56,10 +56,9 @@ internal static class ScheduleSnapshot
     {
         string kind = ReportKind(selection.Kind);
         string? element = string.IsNullOrEmpty(selection.ElementKey) ? null : selection.ElementKey;
-        // The Core scopes mesh rows on its mesh order kind only, so every mesh table is scoped with it.
         ReinforcementPdfReport report = kind == Kinds.Construction
             ? new ReinforcementPdfReport(kind, [], []) { Constructive = totals }
-            : ReinforcementReportSelection.Select(IsMesh(kind) ? Kinds.MeshOrder : kind, bars, meshes, element, selection.Group != 0, selection.Dimensions, selection.Recap);
+            : ReinforcementReportSelection.Select(kind, bars, meshes, element, selection.Group != 0, selection.Dimensions, selection.Recap);
         DrawingSchedule table = kind switch
         {
             Kinds.BarSchedule or Kinds.BarStatement or Kinds.BarAssembly => BarTable(kind, report.Bars),
