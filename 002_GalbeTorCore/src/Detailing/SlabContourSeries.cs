@@ -97,8 +97,8 @@ public static class SlabContourSeries
         }
         if (members.Count == 0) throw new ArgumentException(xa.akx.sH());
         // The spacing reported is the largest gap between stations. A layout with only one station
-        // has no gaps, and Max then throws.
-        double pitch = stations.Zip(stations.Skip(1), (a, c) => c - a).Max();
+        // has no gaps, and the spacing is then 0.
+        double pitch = stations.Zip(stations.Skip(1), (a, c) => c - a).DefaultIfEmpty().Max();
         return new(members, p.Direction == 1 ? pitch : 0, p.Direction == 2 ? pitch : 0);
     }
 
