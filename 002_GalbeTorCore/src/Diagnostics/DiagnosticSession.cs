@@ -417,6 +417,7 @@ public sealed class DiagnosticSession : IDisposable
                     Path.GetFileName(p).StartsWith("dgnoda.", StringComparison.Ordinal) && p.EndsWith(".json"))
                     .Where(p => !string.Equals(Path.GetFullPath(p), destination, StringComparison.OrdinalIgnoreCase))
                     .OrderByDescending(File.GetLastWriteTimeUtc).Take(90).ToList();
+                if (additionalFiles is not null) files.AddRange(additionalFiles);
                 using (var archive = ZipFile.Open(temp, ZipArchiveMode.Create))
                 {
                     using (var info = new StreamWriter(archive.CreateEntry("diagnostics.txt").Open()))
