@@ -46,7 +46,7 @@ internal static class SourceCatalog
                 new(GetString39(), GetString39(), 7, 5, 100, 250, 6000, 2150, 47.81),
                 new(GetString40(), GetString40(), 9, 6, 150, 250, 6000, 2150, 56.37),
                 new(GetString42(), GetString42(), 8, 5, 100, 250, 6000, 2150, 60.09),
-                new(GetString43(), GetString43(), 10, 6, 150, 250, 6000, 2150, 68.99),
+                new(GetString43(), GetString43(), 10, 6, 150, 250, 6000, 2150, 66.99),
                 new(GetString114(), GetString114(), 9, 6, 100, 250, 6000, 2150, 77.32),
                 new(GetString45(), GetString45(), 10, 7, 100, 250, 6000, 2150, 97.03),
                 new(GetString50(), GetString50(), 5, 5, 150, 150, 6000, 2150, 27.1),
