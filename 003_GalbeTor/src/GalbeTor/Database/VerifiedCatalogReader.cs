@@ -51,7 +51,7 @@ ATTACH DATABASE $path AS {scope};
 SELECT m.id, m.designation, m.source_id, s.publisher, s.title, s.edition, s.url, s.verified_utc
   FROM {scope}.materials AS m
   JOIN {scope}.sources AS s ON s.id=m.source_id
- WHERE m.designation_kind=$kind AND m.source_bound=1 AND (s.url IS NULL OR s.url='' OR sqlean_is_url(s.url)=1)
+ WHERE m.designation_kind=$kind AND m.source_bound=1 AND s.verified_utc IS NOT NULL AND (s.url IS NULL OR s.url='' OR sqlean_is_url(s.url)=1)
  ORDER BY m.designation;
 """;
         var kind = command.CreateParameter();
