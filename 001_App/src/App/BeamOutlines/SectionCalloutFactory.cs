@@ -109,7 +109,7 @@ internal static partial class SectionCalloutFactory
             name = GalbeTor.Cad.Commands.SectionViewPrototype.CalloutLinetypePrefix + BitConverter.DoubleToInt64Bits(dash).ToString(CultureInfo.InvariantCulture) + "_" + BitConverter.DoubleToInt64Bits(gap).ToString(CultureInfo.InvariantCulture);
             if (!linetypes.Has(name))
             {
-                linetypes.UpgradeOpen();
+                if (!linetypes.IsWriteEnabled) linetypes.UpgradeOpen();
                 using var dashed = new LinetypeTableRecord { Name = name, AsciiDescription = GalbeTor.Cad.Commands.SectionViewPrototype.BuiltInCalloutLinetypeDescription, PatternLength = dash + gap, NumDashes = 2 };
                 // A negative length makes the second element a gap, giving one dash and one gap
                 // per pattern length of dash + gap.

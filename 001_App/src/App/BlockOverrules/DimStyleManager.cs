@@ -77,7 +77,7 @@ internal static class DimStyleManager
         {
             var created = new DimStyleTableRecord { Name = name };
             style = created;
-            table.UpgradeOpen();
+            if (!table.IsWriteEnabled) table.UpgradeOpen();
             table.Add(style);
             tr.AddNewlyCreatedDBObject(style, true);
         }

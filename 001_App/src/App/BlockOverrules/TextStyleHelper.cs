@@ -21,7 +21,7 @@ internal static class TextStyleHelper
         {
             return table[name];
         }
-        table.UpgradeOpen();
+        if (!table.IsWriteEnabled) table.UpgradeOpen();
         // Text size 0 leaves the height variable, so the dimension style's text height applies.
         using var record = new TextStyleTableRecord { Name = name, TextSize = 0, XScale = 1, Font = new FontDescriptor(font.Family, font.Bold, font.Italic, 0, 0) };
         var id = table.Add(record);

@@ -183,7 +183,7 @@ public sealed partial class GalbeTorCommands
             return existingLayer.ObjectId;
         }
 
-        layers.UpgradeOpen();
+        if (!layers.IsWriteEnabled) layers.UpgradeOpen();
         var layer = new LayerTableRecord { Name = name, IsPlottable = plottable, LineWeight = lineWeight };
         layers.Add(layer);
         transaction.AddNewlyCreatedDBObject(layer, true);
