@@ -146,6 +146,17 @@ public class MeshSlabJobsTests
     }
 
     [Fact]
+    public void CutListRepeatsEachSheetOncePerElement()
+    {
+        foreach (var (x, y) in new[] { (3000.0, 3000.0), (6500.0, 2500.0) })
+        {
+            var area = Area(x, y);
+            var row = MeshScheduleRow.From("1F", area, MeshAreaPlanner.Plan(area.Boundary, area.Product, area.Options, default));
+            Assert.All(MeshCutList.Build([row]), e => Assert.Equal(1, e.Repetitions));
+        }
+    }
+
+    [Fact]
     public void OpeningCutsTheMeshesItCrossesOnceAndCutMeshOnlyTheSelectedOnes()
     {
         using var db = new Database();
@@ -153,11 +164,11 @@ public class MeshSlabJobsTests
         var near = Place(db, tr, Area(8000, 5000));
         var far = Place(db, tr, Area(8000, 5000), new Point3d(20000, 0, 0));
 
-        // OPENING: two passes before the marker block (which Messages.t() stops); the second finds nothing left to cut.
+        // OPENING: two passes before the marker block (which Messages.t() stops), the meshes and then the slab rebar areas, of which there are none.
         using (var opening = Outline(1000, 1000, 2000, 2000))
         {
             Assert.Equal(1, Call("ApplyOpeningToBlocks", db, tr, opening, 1.0, Settings, null));
-            Assert.Equal(0, Call("ApplyOpeningToBlocks", db, tr, opening, 1.0, Settings, null));
+            Assert.Equal(0, Call("ApplyOpeningToSlabs", db, tr, opening, 1.0, Settings));
         }
         Assert.Single(MeshAreaStorage.LoadDocument(near, tr)!.Boundary.Holes);
         Assert.Empty(MeshAreaStorage.LoadDocument(far, tr)!.Boundary.Holes);
