@@ -23,169 +23,169 @@ internal sealed class ScaledPreview : IDisposable
     private readonly Dictionary<Dimension, DimensionSnapshot> _dimensions = [];
     private readonly Dictionary<Entity, Extents3d> _previewBounds = [];
 
-    internal static ScaledPreview Create(IReadOnlyList<Entity> t, Transaction u,
-        DetailScalePlan v, GalbeTorSettings w, bool x = true)
+    internal static ScaledPreview Create(IReadOnlyList<Entity> entities, Transaction tr,
+        DetailScalePlan plan, GalbeTorSettings settings, bool withCaption = true)
     {
-        var tr = u; v.Validate(); ScaledPreview z = new() { _factor = v.Factor };
+        plan.Validate(); ScaledPreview preview = new() { _factor = plan.Factor };
         try
         {
             // Empty selections and more than 500 entities are rejected before any entity is
             // created.
-            if (t.Count == 0 || t.Count > 500) throw new ArgumentException(Messages.mR());
-            Entity[] aa = [.. t.Where(e => BeamOutlineHelper.GetLinkedId(e, tr, Messages.bA()).IsNull)];
+            if (entities.Count == 0 || entities.Count > 500) throw new ArgumentException(Messages.mR());
+            Entity[] unlinked = [.. entities.Where(e => BeamOutlineHelper.GetLinkedId(e, tr, Messages.bA()).IsNull)];
             // Base point comes only from unlinked entities, falling back to the whole selection
-            // when every entity is linked, so ab is never empty and Min never throws.
-            Extents3d[] ab = [.. (aa.Length != 0 ? aa : t.ToArray()).Select(e => e.GeometricExtents)];
-            z.SourceBase = new(ab.Min(b => b.MinPoint.X), ab.Min(b => b.MinPoint.Y), 0);
+            // when every entity is linked, so extents is never empty and Min never throws.
+            Extents3d[] extents = [.. (unlinked.Length != 0 ? unlinked : entities.ToArray()).Select(e => e.GeometricExtents)];
+            preview.SourceBase = new(extents.Min(b => b.MinPoint.X), extents.Min(b => b.MinPoint.Y), 0);
             // Moves the lower-left corner of the unlinked selection to the origin, then scales
             // about it; a point at SourceBase + (100, 50) with factor 0.5 ends at (50, 25).
-            Matrix3d ac = Matrix3d.Scaling(v.Factor, Point3d.Origin) * Matrix3d.Displacement(Point3d.Origin - z.SourceBase);
-            foreach (var af in aa)
+            Matrix3d transform = Matrix3d.Scaling(plan.Factor, Point3d.Origin) * Matrix3d.Displacement(Point3d.Origin - preview.SourceBase);
+            foreach (var entity in unlinked)
             {
-                Matrix3d ag;
+                Matrix3d entityTransform;
                 // Blocks carrying a slab boundary are already scaled by their own detail matrix;
                 // multiplying by its inverse undoes that so the plan factor is not applied twice.
-                if (af is BlockReference bi && SlabRebarPlacement.GetBoundaryPolyline(bi, u) is not null)
-                    ag = ac * DetailScaling.GetScaleMatrix(bi, u).Inverse();
+                if (entity is BlockReference block && SlabRebarPlacement.GetBoundaryPolyline(block, tr) is not null)
+                    entityTransform = transform * DetailScaling.GetScaleMatrix(block, tr).Inverse();
                 else
-                    ag = ac;
-                z.AddEntity(af, u, ag, 0, null);
+                    entityTransform = transform;
+                preview.AddEntity(entity, tr, entityTransform, 0, null);
             }
             // Linked blocks are not flattened here; they are rebuilt through MarkPlacement with
             // the same base transform.
-            foreach (var al in t.OfType<BlockReference>().Where(e => !BeamOutlineHelper.GetLinkedId(e, tr, Messages.bA()).IsNull))
-                z.Entities.AddRange(MarkPlacement.BuildEntitiesForBlock(al, tr, ac, w));
+            foreach (var linked in entities.OfType<BlockReference>().Where(e => !BeamOutlineHelper.GetLinkedId(e, tr, Messages.bA()).IsNull))
+                preview.Entities.AddRange(MarkPlacement.BuildEntitiesForBlock(linked, tr, transform, settings));
             // GeometryCount is taken before the caption is added, so outlines and other consumers
             // of the first GeometryCount entries exclude the caption.
-            z.GeometryCount = z.Entities.Count;
-            foreach (var bi in z.Entities) bi.Visible = true;
-            if (x)
+            preview.GeometryCount = preview.Entities.Count;
+            foreach (var entity in preview.Entities) entity.Visible = true;
+            if (withCaption)
             {
-                double an = DocumentStartup.GetUnitFactor(t[0].Database, w.LengthUnit);
-                double ao = w.DrawingPresentation.ModelSize(w.DrawingPresentation.BarMarkHeightPaperMm, false) / an;
+                double unitFactor = DocumentStartup.GetUnitFactor(entities[0].Database, settings.LengthUnit);
+                double textHeight = settings.DrawingPresentation.ModelSize(settings.DrawingPresentation.BarMarkHeightPaperMm, false) / unitFactor;
                 // The caption sits two and a half text heights below the origin, i.e. below the
-                // detail's lower-left corner after the shift to SourceBase; with ao = 3 it lands
-                // at y = -7.5.
-                var ap = new DBText { TextString = v.Caption, Position = new Point3d(0, -ao * 2.5, 0), Height = ao,
-                    TextStyleId = TextStyleHelper.GetOrCreateTextStyle(t[0].Database, tr, w.BarMarks.Font), ColorIndex = 7 };
-                ap.SetDatabaseDefaults(t[0].Database); ap.ColorIndex = 7; ap.Layer = Messages.GN(); ap.TextStyleId = TextStyleHelper.GetOrCreateTextStyle(t[0].Database, tr, w.BarMarks.Font);
-                z.Entities.Add(ap);
+                // detail's lower-left corner after the shift to SourceBase; with textHeight = 3 it
+                // lands at y = -7.5.
+                var caption = new DBText { TextString = plan.Caption, Position = new Point3d(0, -textHeight * 2.5, 0), Height = textHeight,
+                    TextStyleId = TextStyleHelper.GetOrCreateTextStyle(entities[0].Database, tr, settings.BarMarks.Font), ColorIndex = 7 };
+                caption.SetDatabaseDefaults(entities[0].Database); caption.ColorIndex = 7; caption.Layer = Messages.GN(); caption.TextStyleId = TextStyleHelper.GetOrCreateTextStyle(entities[0].Database, tr, settings.BarMarks.Font);
+                preview.Entities.Add(caption);
             }
-            z.Fingerprint = z.ComputeFingerprint(v);
-            return z;
+            preview.Fingerprint = preview.ComputeFingerprint(plan);
+            return preview;
         }
-        catch { z.Dispose(); throw; }
+        catch { preview.Dispose(); throw; }
     }
 
     sealed record DimensionSnapshot(DimStyleTableRecord Style, double LinearFactor, double ParentFactor,
         double Measurement, string Text, Point3d TextPosition);
     /// <summary>
-    /// w is the block nesting depth and parent the block reference that contained t, or null at the
-    /// top level.
+    /// depth is the block nesting depth and parent the block reference that contained entity, or
+    /// null at the top level.
     /// </summary>
-    void AddEntity(Entity t, Transaction u, Matrix3d v, int w, Entity? parent)
+    void AddEntity(Entity entity, Transaction tr, Matrix3d transform, int depth, Entity? parent)
     {
         // Nesting deeper than 8 or more than 20000 entities in total aborts the whole preview.
-        if (w > 8 || Entities.Count >= 20000) throw new ArgumentException(Messages.mr());
-        if (t is BlockReference x)
+        if (depth > 8 || Entities.Count >= 20000) throw new ArgumentException(Messages.mr());
+        if (entity is BlockReference block)
         {
-            if (DetailScaleHelper.HasScaleRecord(x, u)) throw new ArgumentException(Messages.mS());
+            if (DetailScaleHelper.HasScaleRecord(block, tr)) throw new ArgumentException(Messages.mS());
             // Only uniformly scaled blocks in the XY plane are accepted, so the combined transform
             // stays a similarity and circles stay circles.
-            if (Math.Abs(x.ScaleFactors.X - x.ScaleFactors.Y) > 1e-8 || Math.Abs(x.Normal.Z - 1) > 1e-8)
+            if (Math.Abs(block.ScaleFactors.X - block.ScaleFactors.Y) > 1e-8 || Math.Abs(block.Normal.Z - 1) > 1e-8)
                 throw new ArgumentException(Messages.ms());
-            foreach (ObjectId id in (BlockTableRecord)u.GetObject(x.BlockTableRecord, OpenMode.ForRead))
-                if (u.GetObject(id, OpenMode.ForRead) is Entity e && e is not AttributeDefinition)
-                    AddEntity(e, u, v * x.BlockTransform, w + 1, x);
+            foreach (ObjectId id in (BlockTableRecord)tr.GetObject(block.BlockTableRecord, OpenMode.ForRead))
+                if (tr.GetObject(id, OpenMode.ForRead) is Entity e && e is not AttributeDefinition)
+                    AddEntity(e, tr, transform * block.BlockTransform, depth + 1, block);
             // Attribute values of the insert are already placed in the insert's own space.
-            foreach (ObjectId id in x.AttributeCollection)
-                if (u.GetObject(id, OpenMode.ForRead) is AttributeReference ar && !ar.Invisible)
-                    AddEntity(ar, u, v, w + 1, x);
+            foreach (ObjectId id in block.AttributeCollection)
+                if (tr.GetObject(id, OpenMode.ForRead) is AttributeReference ar && !ar.Invisible)
+                    AddEntity(ar, tr, transform, depth + 1, block);
             return;
         }
 
-        Entity y;
-        if (t is Polyline p)
+        Entity copy;
+        if (entity is Polyline p)
         {
             if (Math.Abs(p.Elevation) > .001 || Math.Abs(p.Normal.Z - 1) > 1e-8)
                 throw new ArgumentException(Messages.mT());
-            var q = new Polyline(p.NumberOfVertices) { Closed = p.Closed };
+            var copied = new Polyline(p.NumberOfVertices) { Closed = p.Closed };
             for (int i = 0; i < p.NumberOfVertices; i++)
-                q.AddVertexAt(i, p.GetPoint2dAt(i), p.GetBulgeAt(i), p.GetStartWidthAt(i),
+                copied.AddVertexAt(i, p.GetPoint2dAt(i), p.GetBulgeAt(i), p.GetStartWidthAt(i),
                     p.GetEndWidthAt(i));
-            y = q;
+            copy = copied;
         }
-        else if (t is Line l)
+        else if (entity is Line l)
         {
             if (Math.Abs(l.StartPoint.Z) > .001 || Math.Abs(l.EndPoint.Z) > .001)
                 throw new ArgumentException(Messages.mt());
-            y = new Line(l.StartPoint, l.EndPoint);
+            copy = new Line(l.StartPoint, l.EndPoint);
         }
-        else if (t is Arc ar)
+        else if (entity is Arc ar)
         {
             if (Math.Abs(ar.Center.Z) > .001 || Math.Abs(ar.Normal.Z - 1) > 1e-8)
                 throw new ArgumentException(Messages.mU());
-            y = new Arc(ar.Center, ar.Normal, ar.Radius, ar.StartAngle, ar.EndAngle);
+            copy = new Arc(ar.Center, ar.Normal, ar.Radius, ar.StartAngle, ar.EndAngle);
         }
-        else if (t is Circle ci)
+        else if (entity is Circle ci)
         {
             if (Math.Abs(ci.Center.Z) > .001 || Math.Abs(ci.Normal.Z - 1) > 1e-8)
                 throw new ArgumentException(Messages.mu());
-            y = new Circle(ci.Center, ci.Normal, ci.Radius);
+            copy = new Circle(ci.Center, ci.Normal, ci.Radius);
         }
-        else if (t is Dimension || t is DBText || t is MText || t is MLeader || t is Leader or Solid or Hatch or Ellipse or Spline or DBPoint or Polyline2d or Polyline3d)
-            y = (Entity)t.Clone();
-        else throw new ArgumentException(t.GetType().Name + Messages.mV());
+        else if (entity is Dimension || entity is DBText || entity is MText || entity is MLeader || entity is Leader or Solid or Hatch or Ellipse or Spline or DBPoint or Polyline2d or Polyline3d)
+            copy = (Entity)entity.Clone();
+        else throw new ArgumentException(entity.GetType().Name + Messages.mV());
         try
         {
-            y.SetDatabaseDefaults(t.Database);
+            copy.SetDatabaseDefaults(entity.Database);
             // Content on the layer named by Messages.GN() inside a block takes the containing
             // block's layer, and ByBlock colour and lineweight take the block's values, as they
             // display in the drawing.
-            y.LayerId = parent is not null && t.Layer == Messages.GN() ? parent.LayerId : t.LayerId;
-            y.Color = t.Color.ColorMethod == Autodesk.AutoCAD.Colors.ColorMethod.ByBlock && parent is not null ? parent.Color : t.Color;
-            y.LineWeight = t.LineWeight == LineWeight.ByBlock && parent is not null ? parent.LineWeight : t.LineWeight;
-            y.LinetypeId = t.LinetypeId; y.LinetypeScale = t.LinetypeScale;
-            if (y is DBText dt && t is DBText source) dt.TextStyleId = source.TextStyleId;
-            if (y is MText mt && t is MText source2) mt.TextStyleId = source2.TextStyleId;
-            // Bounds are taken from the source and transformed by v, so they are in detail
+            copy.LayerId = parent is not null && entity.Layer == Messages.GN() ? parent.LayerId : entity.LayerId;
+            copy.Color = entity.Color.ColorMethod == Autodesk.AutoCAD.Colors.ColorMethod.ByBlock && parent is not null ? parent.Color : entity.Color;
+            copy.LineWeight = entity.LineWeight == LineWeight.ByBlock && parent is not null ? parent.LineWeight : entity.LineWeight;
+            copy.LinetypeId = entity.LinetypeId; copy.LinetypeScale = entity.LinetypeScale;
+            if (copy is DBText dt && entity is DBText source) dt.TextStyleId = source.TextStyleId;
+            if (copy is MText mt && entity is MText source2) mt.TextStyleId = source2.TextStyleId;
+            // Bounds are taken from the source and transformed by the transform, so they are in detail
             // coordinates even for entities whose own extents change after cloning.
-            var bounds = t.GeometricExtents; bounds.TransformBy(v); _previewBounds[y] = bounds;
-            // xf is the total scale of v, including nested block scales; with factor 0.5 inside a
-            // block scaled 2, xf is 1.
-            double xf = v.CoordinateSystem3d.Xaxis.Length;
-            if (y is Dimension d && t is Dimension sd)
-                _dimensions[d] = new(sd.GetDimstyleData(), sd.Dimlfac / xf,
-                    xf / _factor, sd.Measurement, sd.DimensionText, sd.TextPosition.TransformBy(v));
-            y.TransformBy(v);
+            var bounds = entity.GeometricExtents; bounds.TransformBy(transform); _previewBounds[copy] = bounds;
+            // totalScale is the total scale of the transform, including nested block scales; with
+            // factor 0.5 inside a block scaled 2, totalScale is 1.
+            double totalScale = transform.CoordinateSystem3d.Xaxis.Length;
+            if (copy is Dimension d && entity is Dimension sd)
+                _dimensions[d] = new(sd.GetDimstyleData(), sd.Dimlfac / totalScale,
+                    totalScale / _factor, sd.Measurement, sd.DimensionText, sd.TextPosition.TransformBy(transform));
+            copy.TransformBy(transform);
             // Text heights are divided back by the plan factor after the transform, so annotation
             // keeps its source size while geometry shrinks.
-            if (y is DBText z) z.Height /= _factor;
-            if (y is MText zm) { zm.TextHeight /= _factor; zm.Width /= _factor; }
-            if (y is MLeader ml && t is MLeader mlOld)
+            if (copy is DBText scaledText) scaledText.Height /= _factor;
+            if (copy is MText scaledMText) { scaledMText.TextHeight /= _factor; scaledMText.Width /= _factor; }
+            if (copy is MLeader ml && entity is MLeader mlOld)
             {
-                ml.MLeaderStyle = mlOld.MLeaderStyle; ml.TextHeight = mlOld.TextHeight * xf / _factor;
-                ml.ArrowSize = mlOld.ArrowSize * xf / _factor;
+                ml.MLeaderStyle = mlOld.MLeaderStyle; ml.TextHeight = mlOld.TextHeight * totalScale / _factor;
+                ml.ArrowSize = mlOld.ArrowSize * totalScale / _factor;
                 if (ml.ContentType == ContentType.MTextContent)
                     using (var mcontents = ml.MText) { mcontents.Width /= _factor; ml.MText = mcontents; }
             }
-            if (y is Leader ld && t is Leader ldOld)
-                ld.Dimscale = ldOld.Dimscale * xf / _factor;
+            if (copy is Leader ld && entity is Leader ldOld)
+                ld.Dimscale = ldOld.Dimscale * totalScale / _factor;
             // Checked after the transform so entities that reach a non-zero Z only through nesting
             // are also rejected.
             if (Math.Abs(bounds.MinPoint.Z) > .001 || Math.Abs(bounds.MaxPoint.Z) > .001) throw new ArgumentException(Messages.mv());
-            Entities.Add(y);
+            Entities.Add(copy);
         }
-        catch { y.Dispose(); throw; }
+        catch { copy.Dispose(); throw; }
     }
 
     /// <summary>
     /// Call after the dimension is in a database with an open transaction; it gives the dimension a
     /// new anonymous block and reapplies the captured style before regenerating.
     /// </summary>
-    internal void PrepareForSave(Entity t)
+    internal void PrepareForSave(Entity entity)
     {
-        if (t is Dimension d && _dimensions.TryGetValue(d, out var snapshot))
+        if (entity is Dimension d && _dimensions.TryGetValue(d, out var snapshot))
         {
             Transaction tr = d.Database.TransactionManager.TopTransaction ?? throw new InvalidOperationException(Messages.mW());
             var table = (BlockTable)tr.GetObject(d.Database.BlockTableId, OpenMode.ForWrite);
@@ -202,19 +202,19 @@ internal sealed class ScaledPreview : IDisposable
 
         // Associativity and annotation links point at source objects, so they are cut before the
         // copy is saved.
-        if (t is Hatch h && h.Associative) h.Associative = false;
-        if (t is Leader ld && !ld.Annotation.IsNull) ld.Annotation = ObjectId.Null;
+        if (entity is Hatch h && h.Associative) h.Associative = false;
+        if (entity is Leader ld && !ld.Annotation.IsNull) ld.Annotation = ObjectId.Null;
     }
 
     /// <summary>
     /// The fingerprint covers the plan scales and each entity's display properties and geometry;
     /// any change gives a different SHA-256 hex string.
     /// </summary>
-    string ComputeFingerprint(DetailScalePlan t)
+    string ComputeFingerprint(DetailScalePlan plan)
     {
         FingerprintBuffer buffer;
         buffer.text = new StringBuilder(Messages.mX());
-        buffer.text.Append(t.SheetScale).Append('|').Append(t.DetailScale);
+        buffer.text.Append(plan.SheetScale).Append('|').Append(plan.DetailScale);
         foreach (var e in Entities)
         {
             buffer.text.Append('|').Append(e.GetType().Name).Append('|').Append(e.LayerId)
@@ -306,34 +306,34 @@ internal sealed class ScaledPreview : IDisposable
     /// Invariant culture keeps the decimal separator the same on every machine, so the fingerprint
     /// does not change with locale.
     /// </summary>
-    private static void AppendValue(double t, ref FingerprintBuffer u)
-        => u.text.Append('|').Append(t.ToString(Messages.Hw(), CultureInfo.InvariantCulture));
+    private static void AppendValue(double value, ref FingerprintBuffer buffer)
+        => buffer.text.Append('|').Append(value.ToString(Messages.Hw(), CultureInfo.InvariantCulture));
 
-    private static void AppendValue(Point3d t, ref FingerprintBuffer u)
+    private static void AppendValue(Point3d value, ref FingerprintBuffer buffer)
     {
-        AppendValue(t.X, ref u); AppendValue(t.Y, ref u); AppendValue(t.Z, ref u);
+        AppendValue(value.X, ref buffer); AppendValue(value.Y, ref buffer); AppendValue(value.Z, ref buffer);
     }
     [StructLayout(LayoutKind.Auto)]
     private struct FingerprintBuffer { public StringBuilder text; }
 
     internal IReadOnlyList<IReadOnlyList<Point2>> GetOutlines()
     {
-        List<IReadOnlyList<Point2>> t = [];
+        List<IReadOnlyList<Point2>> outlines = [];
         // At most 300 entities are outlined, taken from the geometry part only.
-        foreach (var v in Entities.Take(GeometryCount).Take(300))
-            if (v is Curve curve)
+        foreach (var entity in Entities.Take(GeometryCount).Take(300))
+            if (entity is Curve curve)
             {
                 // A line needs only its two end points; other curves get 48 segments.
                 int count = curve is Line ? 1 : 48;
-                Point2[] w = [.. Enumerable.Range(0, count + 1).Select(i => curve.GetPointAtParameter(curve.StartParam + (curve.EndParam - curve.StartParam) * i / count)).Select(p => new Point2(p.X, p.Y))];
-                t.Add(w);
+                Point2[] points = [.. Enumerable.Range(0, count + 1).Select(i => curve.GetPointAtParameter(curve.StartParam + (curve.EndParam - curve.StartParam) * i / count)).Select(p => new Point2(p.X, p.Y))];
+                outlines.Add(points);
             }
-            else if (_previewBounds.TryGetValue(v, out var box))
+            else if (_previewBounds.TryGetValue(entity, out var box))
             {
                 double x=box.MinPoint.X, y=box.MinPoint.Y, x1=box.MaxPoint.X, y1=box.MaxPoint.Y;
-                t.Add(new BarDocumentList<Point2>(new Point2[] { new(x,y),new(x1,y),new(x1,y1),new(x,y1),new(x,y) }));
+                outlines.Add(new BarDocumentList<Point2>(new Point2[] { new(x,y),new(x1,y),new(x1,y1),new(x,y1),new(x,y) }));
             }
-        return t;
+        return outlines;
     }
 
     public void Dispose()
