@@ -25,69 +25,68 @@ public sealed partial class GalbeTorCommands
 {
     sealed partial class CalloutPointJig : DrawJig, IDisposable
     {
-        SamplerStatus SamplePoint(JigPrompts ag)
+        SamplerStatus SamplePoint(JigPrompts prompts)
         {
-            var an = new JigPromptPointOptions(Localization.Messages.oa()) { BasePoint = _points[_points.Count - 1], UseBasePoint = true, UserInputControls = UserInputControls.Accept3dCoordinates | UserInputControls.NullResponseAccepted | UserInputControls.GovernedByOrthoMode };
-            var ah = an;
-            ah.Keywords.Add(Localization.Messages.j());
-            ah.Keywords.Add(Localization.Messages.FM());
-            var ai = ag.AcquirePoint(ah);
+            var options = new JigPromptPointOptions(Localization.Messages.oa()) { BasePoint = _points[_points.Count - 1], UseBasePoint = true, UserInputControls = UserInputControls.Accept3dCoordinates | UserInputControls.NullResponseAccepted | UserInputControls.GovernedByOrthoMode };
+            options.Keywords.Add(Localization.Messages.j());
+            options.Keywords.Add(Localization.Messages.FM());
+            var result = prompts.AcquirePoint(options);
             // A keyword ends the jig with Cancel; the caller reads Keyword to tell this apart from
             // a real cancel.
-            if (ai.Status == PromptStatus.Keyword)
+            if (result.Status == PromptStatus.Keyword)
             {
-                Keyword = ai.StringResult;
+                Keyword = result.StringResult;
                 return SamplerStatus.Cancel;
             }
 
             // An empty Enter sets Finished and ends the jig, so the caller can accept the points
             // picked so far.
-            if (ai.Status == PromptStatus.None)
+            if (result.Status == PromptStatus.None)
             {
                 Finished = true;
                 return SamplerStatus.Cancel;
             }
 
-            if (ai.Status != PromptStatus.OK) return SamplerStatus.Cancel;
+            if (result.Status != PromptStatus.OK) return SamplerStatus.Cancel;
 
             // Repeating the last sampled point returns NoChange, so the preview is not rebuilt and
             // the jig does not redraw.
-            if (End.DistanceTo(ai.Value) < 1e-9) return SamplerStatus.NoChange;
+            if (End.DistanceTo(result.Value) < 1e-9) return SamplerStatus.NoChange;
 
             // A cursor within 1e-7 of the last fixed vertex adds no vertex, so the preview never
             // has a zero-length closing segment.
-            var aj = ai.Value.DistanceTo(_points[_points.Count - 1]) > 1e-7 ? _points.Append(ai.Value).ToArray() : _points.ToArray();
-            Polyline? ak = null;
+            var points = result.Value.DistanceTo(_points[_points.Count - 1]) > 1e-7 ? _points.Append(result.Value).ToArray() : _points.ToArray();
+            Polyline? preview = null;
             try
             {
                 // With fewer than two points there is no polyline, and the preview is set to null,
                 // which clears it from the screen.
-                if (aj.Length >= 2)
+                if (points.Length >= 2)
                 {
-                    ak = new Polyline(aj.Length);
-                    ak.SetDatabaseDefaults();
-                    for (var am = 0; am < aj.Length; am++) ak.AddVertexAt(am, new Point2d(aj[am].X, aj[am].Y), 0d, 0d, 0d);
+                    preview = new Polyline(points.Length);
+                    preview.SetDatabaseDefaults();
+                    for (var i = 0; i < points.Length; i++) preview.AddVertexAt(i, new Point2d(points[i].X, points[i].Y), 0d, 0d, 0d);
                 }
             }
             catch
             {
-                ak?.Dispose();
+                preview?.Dispose();
                 throw;
             }
 
             // The new preview is swapped in before the old one is disposed, so _preview never
             // refers to a disposed entity.
-            var at = _preview;
-            _preview = ak;
-            End = ai.Value;
-            at?.Dispose();
+            var previous = _preview;
+            _preview = preview;
+            End = result.Value;
+            previous?.Dispose();
             return SamplerStatus.OK;
         }
 
         protected override bool WorldDraw(WorldDraw draw)
         {
             try { if (_preview != null) draw.Geometry.Draw(_preview); }
-            catch (System.Exception ag) { Error = Localization.Messages.oB() + ag.Message; }
+            catch (System.Exception ex) { Error = Localization.Messages.oB() + ex.Message; }
             return true;
         }
 
@@ -109,78 +108,77 @@ public sealed partial class GalbeTorCommands
         /// Builds the cut-line and title entities once. Only the title entities follow the cursor;
         /// the cut entities stay where the picked path put them.
         /// </summary>
-        internal CalloutPlacementJig(SectionCalloutOptions ag, SectionCalloutStyle ah, double ai, Point3d aj, Point2[] ak, Database al)
+        internal CalloutPlacementJig(SectionCalloutOptions options, SectionCalloutStyle style, double unit, Point3d position, Point2[] path, Database database)
         {
-            cutEntities = SectionCalloutFactory.BuildCalloutEntities(ak, ag, ah, ai, true);
-            _entities = SectionCalloutFactory.BuildTitleEntities(ag, ah, ai);
-            Position = aj;
-            var an = Matrix3d.Displacement(aj - Point3d.Origin);
-            foreach (var ao in _entities) ao.TransformBy(an);
-            foreach (var ap in _entities.Concat(cutEntities))
+            cutEntities = SectionCalloutFactory.BuildCalloutEntities(path, options, style, unit, true);
+            _entities = SectionCalloutFactory.BuildTitleEntities(options, style, unit);
+            Position = position;
+            var displacement = Matrix3d.Displacement(position - Point3d.Origin);
+            foreach (var entity in _entities) entity.TransformBy(displacement);
+            foreach (var entity in _entities.Concat(cutEntities))
             {
                 // SetDatabaseDefaults overwrites colour and resets text rotation, so both are
                 // saved first and restored afterwards.
-                var aq = ap.Color;
-                var ar = (ap as DBText)?.Rotation;
-                ap.SetDatabaseDefaults(al);
-                ap.Color = aq;
-                if (ap is DBText at)
+                var color = entity.Color;
+                var rotation = (entity as DBText)?.Rotation;
+                entity.SetDatabaseDefaults(database);
+                entity.Color = color;
+                if (entity is DBText text)
                 {
-                    at.Rotation = ar!.Value;
+                    text.Rotation = rotation!.Value;
                     // After rotation changes, the text alignment is recomputed against the
                     // database so the preview places the text correctly.
-                    at.AdjustAlignment(al);
+                    text.AdjustAlignment(database);
                 }
             }
 
             // When the style names this linetype the polylines keep their default linetype and the
             // table is not opened.
-            if (ah.LinetypeName == Localization.Messages.FN()) return;
+            if (style.LinetypeName == Localization.Messages.FN()) return;
 
-            using var as_ = al.TransactionManager.StartOpenCloseTransaction();
-            var au = (LinetypeTable)as_.GetObject(al.LinetypeTableId, OpenMode.ForRead);
+            using var transaction = database.TransactionManager.StartOpenCloseTransaction();
+            var linetypes = (LinetypeTable)transaction.GetObject(database.LinetypeTableId, OpenMode.ForRead);
             // A linetype that is not loaded in the drawing is skipped silently and the cut lines
             // keep the default linetype.
-            if (!au.Has(ah.LinetypeName)) return;
+            if (!linetypes.Has(style.LinetypeName)) return;
 
-            foreach (var aw in cutEntities.OfType<Polyline>())
+            foreach (var polyline in cutEntities.OfType<Polyline>())
             {
-                aw.LinetypeId = au[ah.LinetypeName];
-                aw.LinetypeScale = ah.LinetypeScale;
+                polyline.LinetypeId = linetypes[style.LinetypeName];
+                polyline.LinetypeScale = style.LinetypeScale;
                 // Plinegen runs the linetype pattern along the whole polyline instead of
                 // restarting it at each vertex.
-                aw.Plinegen = true;
+                polyline.Plinegen = true;
             }
         }
 
         protected override SamplerStatus Sampler(JigPrompts prompts)
         {
-            var aj = prompts;
-            var ak = new JigPromptPointOptions(Localization.Messages.ob()) { UserInputControls = UserInputControls.Accept3dCoordinates };
-            var ag = aj.AcquirePoint(ak);
-            if (ag.Status != PromptStatus.OK) return SamplerStatus.Cancel;
+            var options = new JigPromptPointOptions(Localization.Messages.ob()) { UserInputControls = UserInputControls.Accept3dCoordinates };
+            var result = prompts.AcquirePoint(options);
+            if (result.Status != PromptStatus.OK) return SamplerStatus.Cancel;
             // A point off the Z=0 plane cancels the placement, because the callout is built in 2D.
-            if (Math.Abs(ag.Value.Z) > 1e-7) return SamplerStatus.Cancel;
+            if (Math.Abs(result.Value.Z) > 1e-7) return SamplerStatus.Cancel;
 
-            if (Position.DistanceTo(ag.Value) < 1e-9) return SamplerStatus.NoChange;
+            if (Position.DistanceTo(result.Value) < 1e-9) return SamplerStatus.NoChange;
 
             // The move is relative to the last position, so the title entities are moved by the
             // change only and the offsets build up correctly.
-            var an = Matrix3d.Displacement(ag.Value - Position);
-            foreach (var ao in _entities) ao.TransformBy(an);
-            Position = ag.Value;
+            var displacement = Matrix3d.Displacement(result.Value - Position);
+            foreach (var entity in _entities) entity.TransformBy(displacement);
+            Position = result.Value;
             return SamplerStatus.OK;
         }
 
         protected override bool WorldDraw(WorldDraw draw)
         {
-            foreach (var ah in cutEntities.Concat(_entities)) draw.Geometry.Draw(ah);
+            foreach (var entity in cutEntities.Concat(_entities)) draw.Geometry.Draw(entity);
             return true;
         }
 
         public void Dispose()
         {
-            foreach (var ah in _entities.Concat(cutEntities)) ah.Dispose();
+            foreach (var entity in _entities.Concat(cutEntities)) entity.Dispose();
         }
     }
 
