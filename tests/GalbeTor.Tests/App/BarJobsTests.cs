@@ -106,7 +106,7 @@ public class BarJobsTests
             // NEWSTIRRUP: the stirrup is dragged by its anchor and gets its beam outline.
             var link = DistributionTests.Link() with { Mark = "3", ShowBeamOutline = true };
             var anchor = StirrupPlacement.AnchorMm(link);
-            var jig = Drag(document, new StirrupPlacementJig2(PolylineConverter.CreatePolyline(link), new Point3d(anchor.X, anchor.Y, 0), BeamOutlineHelper.CreateOutlinePolyline(link)), 0, 1500);
+            var jig = Drag(document, new StirrupDragJig(PolylineConverter.CreatePolyline(link), new Point3d(anchor.X, anchor.Y, 0), BeamOutlineHelper.CreateOutlinePolyline(link)), 0, 1500);
             var stirrupId = Place(db, StirrupPlacement.PlaceAt(link, new Point2(jig.Position.X, jig.Position.Y)));
 
             Assert.Equal(BarPathMeasurements.CenterlineLengthMm(BarDrawingTests.Bar()), Length(db, plainId), 6);

@@ -371,14 +371,14 @@ internal static class StirrupDistributor
 /// A drag preview that moves the stirrup preview, and the beam outline when one is given, with the
 /// cursor.
 /// </summary>
-internal sealed class StirrupPlacementJig2 : DrawJig
+internal sealed class StirrupDragJig : DrawJig
 {
     private readonly Polyline _preview;
     private readonly Polyline? _beam;
     private readonly double _factor;
     private Point3d _position;
 
-    internal StirrupPlacementJig2(Polyline preview, Point3d position, Polyline? beam = null, double factor = 1.0)
+    internal StirrupDragJig(Polyline preview, Point3d position, Polyline? beam = null, double factor = 1.0)
     {
         _preview = preview;
         _beam = beam;

@@ -208,7 +208,7 @@ public sealed partial class GalbeTorCommands
     [B.MethodImpl(B.MethodImplOptions.NoInlining)]
     private void ConvertPolylineToBar()
     {
-        var state = new CommandState2();
+        var state = new PolylineToBarState();
         if (!LicenseGuard.EnsureLicensed()) return;
         state.doc = AcadApplication.DocumentManager.MdiActiveDocument; if (state.doc is null) return;
         try

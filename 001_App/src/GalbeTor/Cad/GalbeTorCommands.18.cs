@@ -193,11 +193,8 @@ public sealed partial class GalbeTorCommands
             ApplyBarStyle(entity, settings, false, Localization.Messages.Bc());
         }
 
-        /// <summary>
-        /// Despite the name, the object is opened ForRead; callers must upgrade it before making
-        /// any change.
-        /// </summary>
-        internal DBObject GetForWrite(ObjectId id)
+        /// <summary>The object is opened ForRead; callers must upgrade it before making any change.</summary>
+        internal DBObject GetForRead(ObjectId id)
         {
             return write.GetObject(id, OpenMode.ForRead);
         }
@@ -318,7 +315,7 @@ public sealed partial class GalbeTorCommands
         }
     }
 
-    sealed class CommandState2
+    sealed class PolylineToBarState
     {
         public Document doc;
         public GalbeTorSettings settings;
@@ -335,7 +332,7 @@ public sealed partial class GalbeTorCommands
             // The preview is shown with DrawingUnitMm replaced by factor; preview errors go to the
             // command line instead of ending the command.
             try { draft.Show(model == null ? null : model with { DrawingUnitMm = factor }); }
-            catch (System.Exception ag) { doc.Editor.WriteMessage(Localization.Messages.oD() + ag.Message); }
+            catch (System.Exception ex) { doc.Editor.WriteMessage(Localization.Messages.oD() + ex.Message); }
         }
     }
 

@@ -155,13 +155,13 @@ public sealed partial class GalbeTorCommands
         public double overlapMm;
         public string firstMark;
         public string secondMark;
-        public MarkAllocator Session2;
+        public MarkAllocator allocator;
 
-        internal IReadOnlyList<BarCurveDocument> SplitBar2(Point2 point)
+        internal IReadOnlyList<BarCurveDocument> SplitAt(Point2 point)
         {
             // Cuts at the body station nearest point on the original bar; the result lists First,
             // then Second.
-            BarSplitResult result = BarBodyOperations.Split(Session2.original, BarBodyOperations.ClosestBodyStation(Session2.original, point), overlapMm, firstMark, secondMark);
+            BarSplitResult result = BarBodyOperations.Split(allocator.original, BarBodyOperations.ClosestBodyStation(allocator.original, point), overlapMm, firstMark, secondMark);
             return new[] { result.First, result.Second };
         }
     }

@@ -9,7 +9,7 @@ namespace GalbeTor.Cad;
 public sealed partial class GalbeTorCommands
 {
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    private void DistributeStirrups2()
+    private void DistributeStirrups()
     {
         if (!LicenseGuard.EnsureLicensed())
         {

@@ -416,7 +416,7 @@ namespace GalbeTor.Cad
                             // The jig starts at the stirrup anchor converted from millimetres to
                             // drawing units; the position it returns is turned back to millimetres
                             // by the same factor.
-                            var jig = new StirrupPlacementJig2(shape, new Point3d(anchor.X / accepted.DrawingUnitMm, anchor.Y / accepted.DrawingUnitMm, 0), cover, accepted.DrawingUnitMm);
+                            var jig = new StirrupDragJig(shape, new Point3d(anchor.X / accepted.DrawingUnitMm, anchor.Y / accepted.DrawingUnitMm, 0), cover, accepted.DrawingUnitMm);
                             if (editor.Drag(jig).Status != PromptStatus.OK)
                             {
                                 // A cancelled drag ends quietly; a message is shown only when the

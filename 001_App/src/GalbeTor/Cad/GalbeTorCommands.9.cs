@@ -110,7 +110,7 @@ public sealed partial class GalbeTorCommands
             BlockTableRecord owner = (BlockTableRecord)state.write.GetObject(source.OwnerId, OpenMode.ForRead);
             BlockReference[] markReferences = owner.Cast<ObjectId>()
                 .Where(id => !id.IsErased)
-                .Select(state.GetForWrite)
+                .Select(state.GetForRead)
                 .OfType<BlockReference>()
                 .Where(state.IsSourceReference)
                 .ToArray();

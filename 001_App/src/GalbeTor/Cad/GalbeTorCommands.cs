@@ -317,12 +317,12 @@ public sealed partial class GalbeTorCommands
             if (split)
             {
                 var splitState = new BarSplitState();
-                splitState.Session2 = allocator;
+                splitState.allocator = allocator;
                 // Both marks are reserved before the dialog so they can be shown to the user; they
                 // are drawn in order from the same allocator and so differ.
-                splitState.firstMark = splitState.Session2.NextFreeMark();
-                splitState.secondMark = splitState.Session2.NextFreeMark();
-                using (var dialog = new BarSplitOptionsForm(splitState.Session2.original))
+                splitState.firstMark = splitState.allocator.NextFreeMark();
+                splitState.secondMark = splitState.allocator.NextFreeMark();
+                using (var dialog = new BarSplitOptionsForm(splitState.allocator.original))
                 {
                     if (AcadApplication.ShowModalDialog(dialog) != DialogResult.OK) { return; }
 
@@ -331,7 +331,7 @@ public sealed partial class GalbeTorCommands
                     // display, e.g. 500 mm with unit 10 shows 50.
                     editor.WriteMessage(Messages.FirstPieceMarkPrefix + splitState.firstMark + Messages.SecondPieceMarkPrefix + splitState.secondMark
                         + Messages.EnterZeroForExactCutLengthPrefix + (splitState.overlapMm / unit).ToString(Messages.LengthFormat) + Messages.UnitSeparator + unitName + Messages.LineEnd);
-                    using var splitJig = new BarSplitJig(Messages.PickSplitPointPrompt, unit, splitState.SplitBar2, HighlightEntity, null);
+                    using var splitJig = new BarSplitJig(Messages.PickSplitPointPrompt, unit, splitState.SplitAt, HighlightEntity, null);
                     while (true)
                     {
                         if (editor.Drag(splitJig).Status != PromptStatus.OK) { return; }
@@ -457,6 +457,6 @@ public sealed partial class GalbeTorCommands
         {
             return;
         }
-        DistributeStirrups2();
+        DistributeStirrups();
     }
 }
