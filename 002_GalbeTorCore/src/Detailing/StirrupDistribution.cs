@@ -263,7 +263,7 @@ public sealed record StirrupDistribution
     }
 
     /// <summary>Returns one stirrup line per station, from the top to the bottom of the steel range.</summary>
-    public IReadOnlyList<(Point2 Lower, Point2 Upper)> Lines(double heightMm, double coverMm = 0)
+    public IReadOnlyList<(Point2 Top, Point2 Bottom)> Lines(double heightMm, double coverMm = 0)
     {
         var steel = SteelRange(heightMm, coverMm);
         // Item1 is the bottom and Item2 the top; each override replaces its own edge on its own.
