@@ -11,5 +11,5 @@ internal static class ErrorLogger
     /// Any exception thrown by the diagnostics log is swallowed, so a logging failure never reaches
     /// the caller.
     /// </summary>
-    internal static void Log(string t, System.Exception? error = null) { try { DiagnosticsTracker.Log(t, error); } catch (System.Exception) { } }
+    internal static void Log(string message, System.Exception? error = null) { try { DiagnosticsTracker.Log(message, error); } catch (System.Exception) { } }
 }

@@ -46,8 +46,8 @@ internal sealed class SlabRebarGripOverrule : GripOverrule
     /// A block that is not yet database resident, such as a drag copy, falls back to the database
     /// of its block definition.
     /// </summary>
-    static Database? DatabaseFor(BlockReference t) =>
-        t.Database ?? (t.BlockTableRecord.IsNull ? null : t.BlockTableRecord.Database);
+    static Database? DatabaseFor(BlockReference reference) =>
+        reference.Database ?? (reference.BlockTableRecord.IsNull ? null : reference.BlockTableRecord.Database);
 #pragma warning restore CS0618
 
     /// <summary>
@@ -56,13 +56,13 @@ internal sealed class SlabRebarGripOverrule : GripOverrule
     /// end, and 2n+5 onward are representative bar grips. Any exception returns false so callers
     /// fall back to the default block grips.
     /// </summary>
-    static bool Points(Entity t, out (int Index, Point3d WorldPoint)[] points)
+    static bool Points(Entity entity, out (int Index, Point3d WorldPoint)[] points)
     {
         points = [];
         if (!LicenseGuard.AllowsRuntime) return false;
         try
         {
-            if (t is not BlockReference block ||
+            if (entity is not BlockReference block ||
                 DatabaseFor(block) is not { } db || block.IsErased) return false;
             using var transaction = db.TransactionManager.StartOpenCloseTransaction();
             if (SlabRebarPlacement.GetBoundaryPolyline(block, transaction) is not { } polyline) return false;
@@ -205,38 +205,38 @@ internal sealed class SlabRebarGripOverrule : GripOverrule
             base.MoveGripPointsAt(entity, grips, offset, flags);
     }
 
-    static void Move(BlockReference t, int index, Vector3d v)
+    static void Move(BlockReference reference, int index, Vector3d offset)
     {
         if (!LicenseGuard.AllowsRuntime) return;
         try
         {
             // Only finite, in-plane drags are stored. A drag with any Z component is ignored.
-            if (!double.IsFinite(v.X) || !double.IsFinite(v.Y) || Math.Abs(v.Z) > 1e-8) return;
+            if (!double.IsFinite(offset.X) || !double.IsFinite(offset.Y) || Math.Abs(offset.Z) > 1e-8) return;
 
             // Index 0 moves the whole block.
             if (index == 0)
             {
                 // The whole-block move is applied directly and stores no offset.
-                t.TransformBy(Matrix3d.Displacement(v));
+                reference.TransformBy(Matrix3d.Displacement(offset));
                 return;
             }
 
             // Every other grip stores its block-local delta for the pending update.
-            var local = v.TransformBy(t.BlockTransform.Inverse());
+            var local = offset.TransformBy(reference.BlockTransform.Inverse());
             // Grip editing can hand over the block opened for read, and writing XData needs write
             // access.
-            if (!t.IsWriteEnabled) t.UpgradeOpen();
+            if (!reference.IsWriteEnabled) reference.UpgradeOpen();
             using var xdata = new ResultBuffer(
                 new TypedValue(1001, Messages.nA()), new TypedValue(1070, checked((short)index)),
                 new TypedValue(1040, local.X), new TypedValue(1040, local.Y));
             // Each drag writes one grip number and offset under this application name. A later
             // drag replaces the earlier one, so only the latest edit is pending.
-            t.XData = xdata;
-            var db = DatabaseFor(t);
+            reference.XData = xdata;
+            var db = DatabaseFor(reference);
             // The reinforcement itself is rebuilt later by the queue. Here only the offset and a
             // redraw request are recorded.
             if (db is not null) RebarUpdateQueue.MarkPending(db);
-            if (!t.ObjectId.IsNull) t.RecordGraphicsModified(true);
+            if (!reference.ObjectId.IsNull) reference.RecordGraphicsModified(true);
         }
         catch (System.Exception ex) { Trace.WriteLine(Messages.nk() + ex.Message); }
     }
