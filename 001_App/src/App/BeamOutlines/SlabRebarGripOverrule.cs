@@ -75,18 +75,17 @@ internal sealed class SlabRebarGripOverrule : GripOverrule
                 polyline.GeometricExtents.MinPoint +
                     (polyline.GeometricExtents.MaxPoint - polyline.GeometricExtents.MinPoint) / 2d
             };
-            var live = local;
             // Preserve authored source topology: vertices followed by edge mids.
-            for (var i = 0; i < n; i++) live.Add(polyline.GetPoint3dAt(i));
+            for (var i = 0; i < n; i++) local.Add(polyline.GetPoint3dAt(i));
             for (var i = 0; i < n; i++)
             {
                 var a = polyline.GetDistanceAtParameter(i);
                 // For the last vertex the following distance is the full length, so on a closed
                 // polyline the closing edge also gets a middle grip.
                 var b = i + 1 < n ? polyline.GetDistanceAtParameter(i + 1) : polyline.Length;
-                live.Add(polyline.GetPointAtDist((a + b) / 2d));
+                local.Add(polyline.GetPointAtDist((a + b) / 2d));
             }
-            var all = live.Select((p, i) => (Index: i, WorldPoint: p.TransformBy(block.BlockTransform))).ToList();
+            var all = local.Select((p, i) => (Index: i, WorldPoint: p.TransformBy(block.BlockTransform))).ToList();
             var settings = GalbeTorSettingsStore.Load();
             var generated = SlabRebarStore.ReadRecord(polyline, transaction);
             var generatedPresentation = generated.Model.SourcePlacement is { } generatedSource

@@ -58,19 +58,18 @@ internal static class DistributionTools
     internal static int RefreshDistributions(
         BlockTableRecord space, Transaction tr, bool purgeOrphanDisplays = false)
     {
-        var trans = tr;
         var n = 0;
         // The ids are captured up front because erasing entities while walking the space would
         // change what is being enumerated.
         var ids = space.Cast<ObjectId>().Where(id => !id.IsErased).ToArray();
         foreach (var id in ids)
         {
-            if (trans.GetObject(id, OpenMode.ForRead) is not Polyline display)
+            if (tr.GetObject(id, OpenMode.ForRead) is not Polyline display)
             {
                 continue;
             }
 
-            var source = FindDistributionId(display, trans);
+            var source = FindDistributionId(display, tr);
             if (source.IsNull)
             {
                 continue;
@@ -82,8 +81,8 @@ internal static class DistributionTools
             if (purgeOrphanDisplays && !missing)
             {
                 missing = !ids.Any(display => !display.IsErased
-                    && trans.GetObject(display, OpenMode.ForRead) is BlockReference r
-                    && (BarDistributionOps.FindBarCurveOwner(r, trans) == id || StirrupDistributor.FindOwnerObject(r, trans) == id));
+                    && tr.GetObject(display, OpenMode.ForRead) is BlockReference r
+                    && (BarDistributionOps.FindBarCurveOwner(r, tr) == id || StirrupDistributor.FindOwnerObject(r, tr) == id));
             }
             if (missing)
             {
@@ -93,12 +92,12 @@ internal static class DistributionTools
                 continue;
             }
             // A source that is no longer a polyline is left alone rather than erased.
-            if (trans.GetObject(source, OpenMode.ForRead) is not Polyline master)
+            if (tr.GetObject(source, OpenMode.ForRead) is not Polyline master)
             {
                 continue;
             }
-            var masterDocument = BarCurveStorage.ReadDocument(master, trans, false);
-            var displayDocument = BarCurveStorage.ReadDocument(display, trans, false);
+            var masterDocument = BarCurveStorage.ReadDocument(master, tr, false);
+            var displayDocument = BarCurveStorage.ReadDocument(display, tr, false);
             if (masterDocument is null || displayDocument is null)
             {
                 continue;
@@ -112,7 +111,7 @@ internal static class DistributionTools
             }
             display.UpgradeOpen();
             PolylineConverter.ApplyToPolyline(display, document);
-            BarCurveStorage.SaveDocument(display, trans, document, true, true);
+            BarCurveStorage.SaveDocument(display, tr, document, true, true);
             n++;
         }
         return n;

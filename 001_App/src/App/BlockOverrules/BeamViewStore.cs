@@ -310,17 +310,16 @@ internal static class BeamViewStore
     internal static adb.ObjectId FindSoleReference(
         adb.Polyline polyline, adb.Transaction tr)
     {
-        var tr2 = tr;
-        var owner = (adb.BlockTableRecord)tr2.GetObject(
+        var owner = (adb.BlockTableRecord)tr.GetObject(
             polyline.OwnerId, adb.OpenMode.ForRead);
         // A polyline drawn directly in model or paper space belongs to no view.
         if (owner.IsLayout)
             return adb.ObjectId.Null;
         var matches = owner.GetBlockReferenceIds(true, false)
             .Cast<adb.ObjectId>()
-            .Where(id => !id.IsErased && tr2.GetObject(
+            .Where(id => !id.IsErased && tr.GetObject(
                 id, adb.OpenMode.ForRead) is adb.BlockReference reference
-                && ReadView(reference, tr2) is { CutIndex: -1 })
+                && ReadView(reference, tr) is { CutIndex: -1 })
             .ToArray();
         // A definition shared by two plans is ambiguous, so the caller cannot know which plan to
         // update.
