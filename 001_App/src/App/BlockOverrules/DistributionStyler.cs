@@ -50,11 +50,11 @@ internal static class DistributionStyler
                 double unitScale = settings.LengthUnit == Messages.ag() ? 1000 : settings.LengthUnit == Messages.aH() ? 10 : 1;
                 double dWidth = settings.DisplayWidth(Messages.cy(), unitScale);
                 // Lineweight 0 keeps the drawn thickness coming only from the constant width.
-                if (!ConstantWidthIs(glyphLine, dWidth) || (int)glyphLine.LineWeight != 0)
+                if (!ConstantWidthIs(glyphLine, dWidth) || glyphLine.LineWeight != LineWeight.LineWeight000)
                 {
                     if (!glyphLine.IsWriteEnabled) glyphLine.UpgradeOpen();
                     glyphLine.ConstantWidth = dWidth;
-                    glyphLine.LineWeight = (LineWeight)0;
+                    glyphLine.LineWeight = LineWeight.LineWeight000;
                     changed = true;
                 }
 
@@ -67,8 +67,8 @@ internal static class DistributionStyler
                 }
                 continue;
             }
-            // -2 is the ByBlock lineweight; glyphs that already inherit both are skipped.
-            if (glyph.Color.ColorMethod == ColorMethod.ByBlock && (int)glyph.LineWeight == -2) continue;
+            // Glyphs that already inherit both colour and lineweight ByBlock are skipped.
+            if (glyph.Color.ColorMethod == ColorMethod.ByBlock && glyph.LineWeight == LineWeight.ByBlock) continue;
 
             if (((LayerTableRecord)tr.GetObject(glyph.LayerId, OpenMode.ForRead)).IsLocked) continue;
             glyph.UpgradeOpen();
