@@ -3,7 +3,8 @@ using GalbeTor.Geometry;
 
 namespace GalbeTor.Core.Detailing;
 
-/// <summary>末端重选、回退/顺延、切分与切分点拾取的纯领域语义。</summary>
+/// <summary>Pure domain rules for reselecting an end, retracting or extending, splitting and
+/// picking split points.</summary>
 public static class BarBodyOperations
 {
     private const double Minimum = 0.001;
@@ -141,7 +142,7 @@ public static class BarBodyOperations
         return PrimaryBody(model, segments, body.StartDegrees, body.FinishDegrees, body.MirrorStart, body.MirrorFinish);
     }
 
-    /// <summary>求主体上离给定点最近位置的累计里程。</summary>
+    /// <summary>Finds the station along the body of the position nearest the given point.</summary>
     public static double ClosestBodyStation(BarCurveDocument model, Point2 point)
     {
         if (!double.IsFinite(point.X) || !double.IsFinite(point.Y)) throw new ArgumentException(BarEditingText.PickPointInvalid);
@@ -264,10 +265,11 @@ public static class BarBodyOperations
     }
 }
 
-/// <summary>按标准形状（L、U、Z）构造新 EntityId 的钢筋中心线文档。</summary>
+/// <summary>Builds a bar centreline document with a new EntityId from a standard L, U or Z shape.</summary>
 public static class BarCurveDocumentFactory
 {
-    /// <summary>以直线段与显式圆心圆弧生成形状中心线；弯弧中心线半径为内半径加半个直径。</summary>
+    /// <summary>Builds the shape centreline from straight segments and arcs with explicit centres; the
+    /// bend centreline radius is the inside radius plus half the diameter.</summary>
     public static BarCurveDocument Create(string mark, double diameterMm, string steelGrade, int quantity,
         string shape, double segmentAMm, double segmentBMm, double offsetMm, double insideRadiusMm,
         string? standardProfileId = null)
@@ -333,10 +335,12 @@ public static class BarCurveDocumentFactory
             CounterClockwise = counterClockwise });
 }
 
-/// <summary>把宿主 CAD 中原生编辑后观察到的凸度多段线顶点回写为钢筋曲线文档。</summary>
+/// <summary>Writes the bulge polyline vertices seen after a native edit in the host CAD back into
+/// the bar curve document.</summary>
 public static class BarCurveNativeEditReconciler
 {
-    /// <summary>仅接受整体平移；各顶点凸度与相对位置必须在容差内不变。</summary>
+    /// <summary>Accepts only a move of the whole bar; each vertex bulge and relative position must
+    /// stay unchanged within tolerance.</summary>
     public static BarCurveDocument ReconcileTranslation(
         BarCurveDocument existing,
         IReadOnlyList<BarPolylineBulgeGeometry.Vertex> observed,
@@ -459,10 +463,11 @@ public static class BarCurveNativeEditReconciler
     }
 }
 
-/// <summary>把钢筋曲线文档采样为预览用的中心线点列。</summary>
+/// <summary>Samples a bar curve document into a list of centreline points for preview.</summary>
 public static class BarCurvePreviewSampler
 {
-    /// <summary>直线段取终点；圆弧按给定细分数等角采样，末点取圆弧终点。</summary>
+    /// <summary>A line segment adds its end point; an arc is sampled at equal angles with the given
+    /// number of subdivisions, and its last point is the arc end point.</summary>
     public static IReadOnlyList<Point2> Sample(BarCurveDocument document, int subdivisionsPerArc = 32)
     {
         ArgumentNullException.ThrowIfNull(document, nameof(document));

@@ -188,7 +188,7 @@ public sealed partial record BeamDetailingPlan
             DetailScale = SectionScale,
         };
 
-    /// <summary>الطول الصافي لكل جزء مضافًا إليه عرض كل ركيزة.</summary>
+    /// <summary>The clear length of every span plus the width of every support.</summary>
     public double LengthMm =>
         Spans.Sum(s => s.ClearLengthMm) + Supports.Sum(s => s.WidthMm);
 

@@ -23,14 +23,14 @@ public static class BeamStockDetailing
         };
     }
 
-    /// <summary>Yönetmelik bindirme boyu, yukarı yuvarlanmış [mm].</summary>
+    /// <summary>Regulation lap length, rounded up [mm].</summary>
     public static double LapLength(BeamStockOptions options, double diameter, bool top, string grade = "B500B")
     {
         var lap = RegulationAuthority.Lap(diameter, grade, top ? options.TopGoodBond : options.BottomGoodBond, 100);
         return Math.Ceiling(lap.RequiredLengthMm);
     }
 
-    /// <summary>Üst/alt donatı için yönetmelik kenetlenme boyu, yukarı yuvarlanmış [mm].</summary>
+    /// <summary>Regulation anchorage length for top/bottom reinforcement, rounded up [mm].</summary>
     public static double AnchorageReference(BeamStockOptions options, double diameter, bool top, string grade = "B500B")
     {
         var anchorage = RegulationAuthority.Anchorage(diameter, grade, true, top ? options.TopGoodBond : options.BottomGoodBond);
@@ -93,7 +93,7 @@ public static class BeamStockDetailing
                 if (d0.DiameterMm > RegulationRules.Current.Detailing.AutomaticLapMaximumDiameterMm)
                     throw new ArgumentException($"{d0.Mark} {GalbeTorText.Tr("çapı otomatik bindirme sınırını aşıyor", "exceeds the automatic lap diameter limit")} ({RegulationRules.Current.Detailing.AutomaticLapMaximumDiameterMm:0.#} mm).");
                 var row = beam.Bars.First(b => b.Id == source.Slot);
-                // Yalnız düz yatay gövdeli çubuklar otomatik parçalanır.
+                // Only bars with a straight horizontal body are split automatically.
                 var hooks = BarEndHookEditor.Read(d0);
                 if (hooks.Body.Count != 1 || hooks.Body[0].Kind != "Line" || Math.Abs(hooks.Body[0].EndMm.Y - hooks.Body[0].StartMm.Y) > 1e-6 || hooks.Body[0].EndMm.X <= hooks.Body[0].StartMm.X)
                     throw new ArgumentException($"{row.Mark} gövde rotası düz yatay yatak olmalı.");
@@ -173,7 +173,7 @@ public static class BeamStockDetailing
                         };
                         child.StartHookDegrees = i == 0 ? hooks.StartDegrees : 0;
                         child.FinishHookDegrees = i == batchLaps.Count ? hooks.FinishDegrees : 0;
-                        // Kanca kolu yalnız dış uçtaki stok parçalarına aittir.
+                        // Hook tails belong only to the stock pieces at the outer ends.
                         child.StartHookTailMm = i == 0 ? d0.StartHookTailMm : null;
                         child.FinishHookTailMm = i == batchLaps.Count ? d0.FinishHookTailMm : null;
                         child.SectionReference = null;
@@ -200,7 +200,8 @@ public static class BeamStockDetailing
         return result;
     }
 
-    /// <summary>Bindirmeli stok parçalarından verilen istasyondaki kesit çubuk konumlarını üretir; planı değiştirmez.</summary>
+    /// <summary>Builds the section bar positions at the given station from the lapped stock pieces;
+    /// the plan is not changed.</summary>
     public static IReadOnlyList<BeamSectionPoint> SectionPoints(BeamDetailingPlan beam, double station, BeamStockResult result)
     {
         var points = new List<BeamSectionPoint>();

@@ -3,7 +3,7 @@ using System.Text.Json;
 
 namespace GalbeTor.Core.Detailing;
 
-/// <summary>A committed copy of the Phase 4A source scope captured for scale review.</summary>
+/// <summary>A committed copy of the source scope captured for scale review.</summary>
 public sealed record DetailScaleSourceRecord(
     int Version,
     DetailScalePlan Plan,
@@ -15,7 +15,7 @@ public sealed record DetailScaleSourceRecord(
     /// <summary>Assigned during an explicit schema load when older sidecars complete the root set.</summary>
     public int? RootSourceCount { get; init; }
 
-    /// <summary>Phase 4C additive in-place scope.</summary>
+    /// <summary>Additive in-place scope.</summary>
     public bool InPlace { get; init; }
     /// <summary>
     /// Falls back to the geometry source count when no root count was assigned, so version 1

@@ -2,13 +2,14 @@ using GalbeTor.Geometry;
 
 namespace GalbeTor.Core.Detailing;
 
-/// <summary>Бесшовная сетка одним листом — команда <c>Сетка_Лист</c> (REQ-0108).
-/// Лист разворачивается на фактические габариты без раскроя из бухты и без полей.</summary>
+/// <summary>A seamless mesh as one sheet, for the <c>GALBETOR_SINGLEMESH</c> command.
+/// The sheet is laid out at its actual size, with no cutting from the roll and no margins.</summary>
 public static class MeshSingleSheet
 {
-    /// <summary>Собирает документ сетки <b>одним листом</b>.
-    /// <paramref name="cutLengthMm"/>/<paramref name="cutWidthMm"/> — фактические габариты листа (пользователь
-    /// может задать лист произвольных размеров, не больше номинала бухты); по умолчанию — номинал (LengthMm×WidthMm).</summary>
+    /// <summary>Builds a mesh document as <b>one sheet</b>.
+    /// <paramref name="cutLengthMm"/>/<paramref name="cutWidthMm"/> are the actual sheet size (the user
+    /// may set any sheet size up to the nominal roll size); by default, the nominal size
+    /// (LengthMm×WidthMm).</summary>
     public static MeshAreaDocument Create(WeldedMeshProduct product, double drawingUnitMm, double? cutLengthMm = null, double? cutWidthMm = null)
     {
         // Validate the catalogue product before its nominal length and width serve as defaults and
@@ -43,13 +44,13 @@ public static class MeshSingleSheet
         return model;
     }
 
-    /// <summary>REQ-0108.3: визуальный стиль текущей презентации сетки с
-    /// переопределением режима отрисовки именно для одиночного листа.</summary>
+    /// <summary>The visual style of the current mesh presentation, with the display mode
+    /// overridden for a single sheet only.</summary>
     public static MeshDisplayStyle Presentation(MeshAreaDocument model, MeshDisplayStyle defaults)
         => model.Options.SingleSheet && model.SheetDisplayMode is { } mode ? defaults with { Mode = mode } : defaults;
 
-    /// <summary>Текст выносного обозначения листа: поз. №, обозначение из
-    /// каталога и габарит в текущих единицах чертежа.</summary>
+    /// <summary>Text of the sheet callout: the position number, the designation from the
+    /// catalogue and the size in the current drawing units.</summary>
     public static string LabelText(MeshAreaDocument model)
     {
         // Width and height come from the outline's extents, so a sheet of 6000×2300 mm gives 6000

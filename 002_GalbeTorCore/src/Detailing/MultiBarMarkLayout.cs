@@ -3,9 +3,9 @@ using GalbeTor.Geometry;
 
 namespace GalbeTor.Core.Detailing;
 
-/// <summary>Одна выноска бирки стержня в координатах модели (<c>MARKCOUNT</c>, REQ-0063.13).
-/// <paramref name="CutParameter"/> — параметр, по которому упорядочиваются выноски.
-/// <paramref name="Role"/> — роль арматуры (стержень или хомут).</summary>
+/// <summary>One bar mark callout in model coordinates (<c>MARKCOUNT</c>).
+/// <paramref name="CutParameter"/> is the parameter the callouts are ordered by.
+/// <paramref name="Role"/> is the reinforcement role (bar or stirrup).</summary>
 public sealed record MultiBarMarkHit(
     string SourceKey,
     string Mark,
@@ -16,29 +16,28 @@ public sealed record MultiBarMarkHit(
     double CutParameter,
     string Role = "Bar");
 
-/// <summary>Бирки с одним обозначением, диаметром, классом и ролью арматуры.
-/// Неравная спецификация внутри такой группы лежит в границах REQ-0063.14.</summary>
+/// <summary>Callouts with the same mark, diameter, steel grade and reinforcement role.
+/// The sources in such a group may still differ in the rest of their specification.</summary>
 public sealed record MultiBarMarkGroup(IReadOnlyList<MultiBarMarkHit> Sources)
 {
     public MultiBarMarkHit Primary => Sources[0];
 
-    /// <summary>Число условных стержней, покрытых одной группой выносок.</summary>
+    /// <summary>The number of bars covered by one group of callouts.</summary>
     public int Quantity => Sources.Sum(s => s.Quantity);
 }
 
-/// <summary>Размещение одной выноски в режиме <c>MARKCOUNT</c>.</summary>
+/// <summary>Placement of one callout in <c>MARKCOUNT</c> mode.</summary>
 public sealed record MultiBarMarkPlacement(MultiBarMarkGroup Group, Point2 KneeMm, Point2 DirectionMm);
 
-/// <summary>Детерминированные, изолированные от AutoCAD правила многобиркового режима
-/// <c>MARKCOUNT</c> (REQ-0063.13/.14): одна группа на обозначение, диаметр, класс и
-/// роль арматуры, бирки одной группы получают одну
-/// повторяющуюся компоновку, а группы располагаются без перекрытия.</summary>
+/// <summary>Deterministic rules of the multi-mark <c>MARKCOUNT</c> mode, kept apart from
+/// AutoCAD: one group per mark, diameter, steel grade and reinforcement role; the callouts
+/// of one group get one repeated layout, and the groups are placed without overlapping.</summary>
 public static class MultiBarMarkLayout
 {
     public static IReadOnlyList<MultiBarMarkGroup> Group(IEnumerable<MultiBarMarkHit> hits)
     {
         var values = hits.ToArray();
-        // REQ-0116.7: число выносок и групп ограничено, чтобы большой чертёж не подвесил AutoCAD.
+        // The number of callouts and groups is capped so that a large drawing cannot hang AutoCAD.
         if (values.Length > 20000) throw new ArgumentException(S.MarkCount_TooMany);
         if (values.Any(h => string.IsNullOrWhiteSpace(h.SourceKey) || string.IsNullOrWhiteSpace(h.Mark)
             || h.Mark.Length > 128 || !double.IsFinite(h.DiameterMm)
@@ -53,14 +52,14 @@ public static class MultiBarMarkLayout
         // The group limit is checked after merging, so 20000 hits may still give at most 200
         // groups.
         if (groups.Length > 200) throw new ArgumentException(S.MarkCount_TooManyGroups);
-        // REQ-0117.2a/.9: сумма количеств обязана покрывать полную спецификацию без переполнения.
+        // The summed quantities must cover the full specification without overflowing.
         foreach (var group in groups) _ = checked(group.Quantity);
         return groups;
     }
 
-    /// <summary>Общее количество совместимой бирочной серии. Группировка по SourceKey не объединяет
-    /// разные исполнения одной спецификации; если копий мало, но есть совместимые
-    /// носители с большим блоком, MARKCOUNT продолжает от суммарного количества (REQ-0063.14).</summary>
+    /// <summary>The total quantity of a compatible mark series. Grouping by SourceKey does not merge
+    /// different variants of one specification; when there are few copies but compatible
+    /// sources carry a larger block, MARKCOUNT continues from the summed quantity.</summary>
     public static int CompatibleQuantity(BarCurveDocument primary, IEnumerable<BarCurveDocument> sources)
     {
         // Sum the quantities of sources matching the primary by mark (case-insensitive), diameter,

@@ -16,9 +16,9 @@ public sealed record ReinforcementPdfReport(
     /// <summary>Page format and title/footer.</summary>
     public PdfExportOptions Options { get; init; } = new();
 
-    /// <summary>Cotes autour du dessin.</summary>
+    /// <summary>Dimensions around the drawing.</summary>
     public bool ShowDimensions { get; init; } = true;
 
-    /// <summary>Jumelle Core de la case "Récapitulatif des aciers" du modèle.</summary>
+    /// <summary>Core counterpart of the template's "Steel recap" checkbox.</summary>
     public bool IncludeBarRecap { get; init; }
 }

@@ -1,7 +1,7 @@
 namespace GalbeTor.Core.Detailing;
 
 /// <summary>
-/// Résolution pure des lots exportés et des rapports PDF de ferraillage.
+/// Pure resolution of the exported batches and the reinforcement PDF reports.
 /// </summary>
 public static class ReinforcementReportSelection
 {
@@ -39,7 +39,7 @@ public static class ReinforcementReportSelection
     }
 
     /// <summary>
-    /// Prépare un PDF de façon déterministe sans processus d'interface ou accès fichier.
+    /// Prepares a PDF deterministically, without a UI process or file access.
     /// </summary>
     public static ReinforcementPdfReport Select(string kind,
         IReadOnlyList<BarBendingScheduleRow> bars,

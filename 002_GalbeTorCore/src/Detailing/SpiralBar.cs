@@ -4,7 +4,7 @@ using System.Linq;
 using GalbeTor.Geometry;
 
 namespace GalbeTor.Core.Detailing;
-/// <summary>Spirală helicoidală pentru stâlp circular.</summary>
+/// <summary>Helical spiral for a circular column.</summary>
 public sealed record SpiralBar
 {
     public int Version { get; init; } = 1; public string Id { get; init; } = Guid.NewGuid().ToString("D");
@@ -25,7 +25,7 @@ public sealed record SpiralBar
     /// longitudinal bar, and the column diameter.
     /// </summary>
     public double ReferenceMaximumPitchMm => Math.Min(EffectiveLimits.SpiralMaximumPitchMm, Math.Min(EffectiveLimits.SpiralLongitudinalPitchFactor * LongitudinalMinMm, ColumnDiameterMm));
-    /// <summary>Validează.</summary>
+    /// <summary>Validates.</summary>
     public void Validate()
     {
         EffectiveLimits.Validate();
@@ -121,7 +121,7 @@ public sealed record SpiralBar
             throw new ArgumentException("Spirala prea lungă.");
         return runs;
     }
-    /// <summary>Validează clearance.</summary>
+    /// <summary>Validates clearance.</summary>
     public void ValidateClearance(double minimumClearMm)
     {
         if (!double.IsFinite(minimumClearMm) || minimumClearMm < 0)
@@ -142,7 +142,7 @@ public sealed record SpiralBar
         if (DetailingRules is { } rules)return angle switch { 90=>rules.Link90Mm,135=>rules.Link135Mm,180=>rules.Link180Mm,_=>throw new ArgumentException("Cârlig invalid.") };
         return Ec2HookTailDetailing2004.MinimumLinkHookTailMm(DiameterMm, angle);
     }
-    /// <summary>Lungimea mm.</summary>
+    /// <summary>Length mm.</summary>
     public double LengthMm()
     {
         var circumference = Math.PI * CentrelineDiameterMm;
@@ -187,7 +187,7 @@ public sealed record SpiralBar
         // The straight tail leaves the arc tangentially at angle theta.
         var end=points[^1];var tail=HookTailMm(angle);points.Add(new(end.X-tail*Math.Sin(theta),end.Y+sign*tail*Math.Cos(theta),z));return points;
     }
-    /// <summary>Program banc row.</summary>
+    /// <summary>Bending schedule row.</summary>
     public BarBendingScheduleRow ScheduleRow()
     {
         var points = Sample(48);

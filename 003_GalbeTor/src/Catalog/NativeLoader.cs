@@ -5,8 +5,8 @@ using SQLitePCL;
 namespace Catalog;
 
 /// <summary>
-/// Подгрузка нативной библиотеки SQLite из подпапки runtimes/{rid}/native рядом со сборкой или из самой
-/// папки сборки и регистрация провайдера e_sqlite3.
+/// Loads the native SQLite library from the runtimes/{rid}/native subfolder next to the assembly, or
+/// from the assembly folder itself, and registers the e_sqlite3 provider.
 /// </summary>
 internal static class NativeLoader
 {

@@ -3,8 +3,8 @@ using static StringTables.StringTable;
 namespace Catalog;
 
 /// <summary>
-/// Справочник сортамента. Верх — список источников (поставщик, страна, группа прочности, ссылка, редакция);
-/// у каждого — свои строки сечений: код, обозначение, размеры, шаги, длина, ширина и масса.
+/// Product range catalogue. At the top is a list of sources (supplier, country, strength grade, link,
+/// edition); each has its own rows: code, designation, sizes, pitches, length, width and mass.
 /// </summary>
 internal static class SourceCatalog
 {

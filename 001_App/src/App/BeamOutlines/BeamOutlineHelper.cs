@@ -9,13 +9,14 @@ using GalbeTor.Geometry;
 
 namespace App.BeamOutlines;
 
-/// <summary>Đường bao ngoài của dầm; geometry được dựng lại từ <see cref="StirrupBeamEnvelope"/> và liên kết hai chiều với đối tượng gốc qua extension dictionary.</summary>
+/// <summary>The outer outline of a beam; its geometry is rebuilt from <see cref="StirrupBeamEnvelope"/>
+/// and linked both ways to the source object through the extension dictionary.</summary>
 internal static class BeamOutlineHelper
 {
     private const string OutlineKey = "PNZ_GALBETOR_BEAM_OUTLINE";
     private const string OwnerKey = "PNZ_GALBETOR_BEAM_OWNER";
     private const string LayerName = "GALBETOR_BEAM";
-    /// <summary>Đối tượng gốc mà đường bao này thuộc về.</summary>
+    /// <summary>The source object this outline belongs to.</summary>
     internal static ObjectId GetOwnerId(Entity envelope, Transaction transaction) => GetLinkedId(envelope, transaction, Messages.OwnerKey());
     internal static Polyline CreateOutlinePolyline(BarCurveDocument element)
     {

@@ -9,7 +9,7 @@ using GalbeTor.Geometry;
 
 namespace App.BeamOutlines;
 
-/// <summary>Transient preview để chọn phía tham chiếu của phân bố đai.</summary>
+/// <summary>Transient preview for choosing the reference side of a stirrup distribution.</summary>
 internal sealed class StirrupPlacementJig : DrawJig, System.IDisposable
 {
     internal StirrupDistribution Plan { get; private set; }
@@ -50,8 +50,8 @@ internal sealed class StirrupPlacementJig : DrawJig, System.IDisposable
     {
         var pointResult = prompts.AcquirePoint(new JigPromptPointOptions(Messages.StirrupSidePrompt()) { UserInputControls = UserInputControls.Accept3dCoordinates });
         if (pointResult.Status != PromptStatus.OK) return SamplerStatus.Cancel;
-        // Preview bị khóa vào mặt phẳng dầm; nếu lệnh bị gọi trong view 3D, từ chối thay
-        // vì vẽ pattern lên mặt phẳng sai.
+        // The preview is locked to the beam plane; if the command is run in a 3D view, it refuses
+        // rather than drawing the pattern on the wrong plane.
         if (System.Math.Abs(pointResult.Value.Z * _factor) > 0.01)
         {
             InvalidPlane = true;

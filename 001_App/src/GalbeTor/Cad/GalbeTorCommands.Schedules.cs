@@ -19,7 +19,7 @@ using Database = Autodesk.AutoCAD.DatabaseServices.Database;
 public sealed partial class GalbeTorCommands
 {
     /// <summary>
-    /// Liste toutes les polylignes des présentations qui portent un document de barre.
+    /// Lists every polyline in the layouts that carries a bar document.
     /// </summary>
     private static List<(Polyline Line, BarCurveDocument Document)> CollectBarPolylines(Database database, Transaction transaction)
     {
@@ -49,8 +49,8 @@ public sealed partial class GalbeTorCommands
     }
 
     /// <summary>
-    /// Remonte d'une entité sélectionnée jusqu'à la polyligne de barre qui la porte.
-    /// La navigation reste purement topologique et refuse les boucles d'entités invalides.
+    /// Climbs from a selected entity up to the bar polyline that carries it.
+    /// The walk stays purely topological and rejects invalid loops between entities.
     /// </summary>
     internal static ObjectId ResolveHostId(ObjectId selectedId, Transaction transaction)
     {
@@ -105,7 +105,7 @@ public sealed partial class GalbeTorCommands
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    // Les dépendances des métiers sont résolues à l'exécution seulement lorsque la fonctionnalité est réellement utilisée.
+    // Domain dependencies are resolved at run time only when the feature is actually used.
     private void BarSectionCore()
     {
         if (!LicenseGuard.EnsureLicensed())
@@ -122,7 +122,7 @@ public sealed partial class GalbeTorCommands
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    // Les dépendances des métiers sont résolues à l'exécution seulement lorsque la fonctionnalité est réellement utilisée.
+    // Domain dependencies are resolved at run time only when the feature is actually used.
     private void StirrupBarsCore()
     {
         if (!LicenseGuard.EnsureLicensed())
@@ -131,7 +131,7 @@ public sealed partial class GalbeTorCommands
     }
 
     /// <summary>
-    /// Place des coupes successives de la barre choisie, éventuellement rattachées à un cadre hôte.
+    /// Places successive sections of the chosen bar, optionally attached to a host stirrup.
     /// </summary>
     private void PlaceSectionBars(bool followStirrupBars)
     {
@@ -215,7 +215,7 @@ public sealed partial class GalbeTorCommands
                     // / (2 × 10) = 0.8.
                     using var jigCircle = new Circle(Point3d.Origin, Vector3d.ZAxis, session.projection.DiameterMm / (2.0 * session.factor));
                     jigCircle.SetDatabaseDefaults();
-                    // La coupe reprend les propriétés de la barre choisie.
+                    // The section takes on the properties of the chosen bar.
                     using (Transaction prototypeTransaction = target.doc.Database.TransactionManager.StartTransaction())
                         jigCircle.SetPropertiesFrom((Entity)prototypeTransaction.GetObject(selectedBarId, OpenMode.ForRead));
                     // Only guide points with no section on them yet are offered as orientation
@@ -294,7 +294,7 @@ public sealed partial class GalbeTorCommands
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    // Les dépendances des métiers sont résolues à l'exécution seulement lorsque la fonctionnalité est réellement utilisée.
+    // Domain dependencies are resolved at run time only when the feature is actually used.
     private void BarShapesCore()
     {
         if (!LicenseGuard.EnsureLicensed())
@@ -350,7 +350,7 @@ public sealed partial class GalbeTorCommands
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    // Les dépendances des métiers sont résolues à l'exécution seulement lorsque la fonctionnalité est réellement utilisée.
+    // Domain dependencies are resolved at run time only when the feature is actually used.
     private void RefreshScheduleCore()
     {
         if (!LicenseGuard.EnsureLicensed())
@@ -371,7 +371,7 @@ public sealed partial class GalbeTorCommands
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    // Les dépendances des métiers sont résolues à l'exécution seulement lorsque la fonctionnalité est réellement utilisée.
+    // Domain dependencies are resolved at run time only when the feature is actually used.
     private void BarBendingScheduleCore()
     {
         if (!LicenseGuard.EnsureLicensed())
@@ -388,7 +388,7 @@ public sealed partial class GalbeTorCommands
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    // Les dépendances des métiers sont résolues à l'exécution seulement lorsque la fonctionnalité est réellement utilisée.
+    // Domain dependencies are resolved at run time only when the feature is actually used.
     private void BillOfMaterialCore()
     {
         if (!LicenseGuard.EnsureLicensed())
@@ -405,7 +405,7 @@ public sealed partial class GalbeTorCommands
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    // Les dépendances des métiers sont résolues à l'exécution seulement lorsque la fonctionnalité est réellement utilisée.
+    // Domain dependencies are resolved at run time only when the feature is actually used.
     private void RebarShapeCutListCore()
     {
         if (!LicenseGuard.EnsureLicensed())
@@ -422,7 +422,7 @@ public sealed partial class GalbeTorCommands
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    // Les dépendances des métiers sont résolues à l'exécution seulement lorsque la fonctionnalité est réellement utilisée.
+    // Domain dependencies are resolved at run time only when the feature is actually used.
     private void ReinforcementDetailsCore()
     {
         if (!LicenseGuard.EnsureLicensed())
@@ -439,7 +439,7 @@ public sealed partial class GalbeTorCommands
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    // Les dépendances des métiers sont résolues à l'exécution seulement lorsque la fonctionnalité est réellement utilisée.
+    // Domain dependencies are resolved at run time only when the feature is actually used.
     private void MeshMaterialRecapCore()
     {
         if (!LicenseGuard.EnsureLicensed())
