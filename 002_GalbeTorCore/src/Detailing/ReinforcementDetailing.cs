@@ -81,15 +81,12 @@ public static class ReinforcementDetailing
             direction.X - origin.X);
         var cos = Math.Cos(angle);
         var sin = Math.Sin(angle);
-        // Rounds to 3 decimals with the invariant culture so the key text ignores floating-point
-        // noise and does not depend on the current culture.
+        // Numbers are written as the analytical shape key writes them, so the key text ignores
+        // floating-point noise and does not depend on the current culture.
         return string.Join(";", a.SketchMm.Select(p =>
-            SignatureNum((p.X - origin.X) * cos + (p.Y - origin.Y) * sin) + ","
-            + SignatureNum(-(p.X - origin.X) * sin + (p.Y - origin.Y) * cos)));
+            BarBendingSchedule.Number((p.X - origin.X) * cos + (p.Y - origin.Y) * sin) + ","
+            + BarBendingSchedule.Number(-(p.X - origin.X) * sin + (p.Y - origin.Y) * cos)));
     }
-
-    private static string SignatureNum(double v)
-        => (Math.Round(v, 3) + 0.0).ToString("0.###", CultureInfo.InvariantCulture);
 
     public static string ScheduleCsv(IEnumerable<BarBendingScheduleRow> rows,
         bool shapesOnly = false)
