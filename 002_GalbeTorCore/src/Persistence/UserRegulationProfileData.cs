@@ -24,9 +24,9 @@ public sealed record BeamSectionParameters
             || WidthMm <= 2 * coverMm || HeightMm <= 2 * coverMm)
             throw new ArgumentException("Building profile geometry is invalid.");
         if (template.Shape == "beam-closed") throw new ArgumentException("Building profile regulations require a pillar steel shape.");
-        // Circular shapes need a square section, within 1e-6 mm, so that both inner dimensions are
-        // equal.
-        if (template.Shape is "circle" or "closed-loop" && Math.Abs(WidthMm - HeightMm) > 1e-6)
+        // Circular and spirally coiled shapes need a square section, within 1e-6 mm, so that both
+        // inner dimensions are equal.
+        if (template.Shape is "Circular" or "SpirallyCoiledBar" && Math.Abs(WidthMm - HeightMm) > 1e-6)
             throw new ArgumentException("Circular pillar profiles require equal width and height.");
         // Cover is taken off both faces; a 300 by 500 section with 25 cover gives a 250 by 450
         // cage, and all other template fields are kept.

@@ -33,4 +33,14 @@ public class RegulationProfileTests
         Assert.Equal("{ broken", File.ReadAllText(backup));
         Assert.Equal("recovered", library.Load().ActiveId);
     }
+
+    [Fact]
+    public void ABuildingProfileTakesTheCoverOffItsCageAndRefusesARoundCageOnANonSquareSection()
+    {
+        var round = new StirrupShapeParameters { Shape = "Circular", WidthMm = 400, HeightMm = 400 };
+        var cage = new BeamSectionParameters(400, 400).SteelShape(round, 40);
+        Assert.Equal((320.0, 320.0), (cage.WidthMm, cage.HeightMm));
+        Assert.Throws<ArgumentException>(() => new BeamSectionParameters(300, 500).SteelShape(round, 25));
+        Assert.Throws<ArgumentException>(() => new BeamSectionParameters(300, 500).SteelShape(round with { Shape = "SpirallyCoiledBar" }, 25));
+    }
 }
